@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
@@ -208,7 +209,7 @@ public static class Analiza
     /// vstopna dolzina (pot vzdolz tras do prvega vstopa v parcelo) in povrsina,
     /// ki jo pokrije sirina pasu.
     /// </summary>
-    public static List<VrsticaTrase> Presecisca(IList<Point2d[]> trase, IList<Parcela> parcele, double sirinaPasu)
+    public static List<VrsticaTrase> Presecisca(IList<Point2d[]> trase, IList<Parcela> parcele, double sirinaPasu = 0)
     {
         // kumulativne dolzine po trasah, da lahko vstop beremo v dolzini od zacetka trase
         var zac = new double[trase.Count];

@@ -218,6 +218,24 @@ namespace Galtalio
             return rezultat;
         }
 
+        /// <summary>
+        /// Icon for the ribbon: the figure from Lik in the theme colour (BarvaSvetla on AutoCAD's
+        /// light theme, BarvaTemna on the dark one), the 24x24 canvas scaled to px.
+        /// </summary>
+        internal static ImageSource Naredi(string pot, int px)
+        {
+            var barva = (Color)ColorConverter.ConvertFromString(Slog.Svetla() ? BarvaSvetla : BarvaTemna);
+            var skupina = new DrawingGroup { Transform = new ScaleTransform(px / 24.0, px / 24.0) };
+            // The transparent frame keeps the whole canvas, so an icon is not cropped to its figure.
+            skupina.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Wpf.Rect(0, 0, 24, 24))));
+            Geometry lik = Lik(pot);
+            if (lik != null)
+                skupina.Children.Add(new GeometryDrawing(Copic(barva), null, lik));
+            var slika = new DrawingImage(skupina);
+            slika.Freeze();
+            return slika;
+        }
+
         private static Brush Copic(Color barva)
         {
             var c = new SolidColorBrush(barva);

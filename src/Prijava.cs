@@ -202,6 +202,21 @@ namespace Galtalio
         /// <summary>Odstrani licenco.</summary>
         public static void OdstraniLicenco() => Licenca.Odstrani();
 
+        /// <summary>Okno z računom; odpre se tudi brez licence, saj se v njem licenca zamenja.</summary>
+        [Autodesk.AutoCAD.Runtime.CommandMethod("ZRRACUN")]
+        public static void UkazRacun()
+        {
+            try { Application.ShowModalWindow(new RacunOkno()); }
+            catch (Exception e) { Javi("okna Racun ni bilo mogoce prikazat", e); }
+        }
+
+        [Autodesk.AutoCAD.Runtime.CommandMethod("ZRODJAVA")]
+        public static void UkazOdjava()
+        {
+            Odjavi();
+            Izpisi("odjavljen. Naslednji ukaz bo vprasal za e-posto in geslo.");
+        }
+
         internal static void Javi(string kaj, Exception e)
         {
             try

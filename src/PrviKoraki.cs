@@ -176,13 +176,34 @@ namespace Galtalio
             }
 
             // The final argument is T only if a new drawing opened and is the active one,
-            // otherwise nil. The trailing space makes the command line run the expression.
-            string kaj = string.Format(
+            // otherwise nil.
+            Lisp.Poslji(dok, Izraz(ko, parcela, rob, sloji, nova && !ReferenceEquals(dok, prej)));
+        }
+
+        /// <summary>
+        /// Okno za uvoz po katastrski občini in parceli (gumb Parcela na traku); izbiro preda
+        /// Lispu <c>zr:prvi-uvoz</c> v tekoči risbi.
+        /// </summary>
+        [CommandMethod(@"ZRUVOZ")]
+        public static void Uvoz()
+        {
+            if (!Prijava.Zahtevaj()) return;
+            var okno = new UvozOkno();
+            if (Application.ShowModalWindow(okno) != true) return;
+            Lisp.Poslji(Izraz(okno.Ko, okno.Parcela, okno.Rob, okno.Sloji, false));
+        }
+
+        /// <summary>
+        /// <c>(zr:prvi-uvoz "KO" "parc" rob "k1,k2" T|nil)</c>; the trailing space makes the
+        /// command line run the expression.
+        /// </summary>
+        internal static string Izraz(string ko, string parcela, double rob, string sloji, bool nova)
+        {
+            return string.Format(
                 CultureInfo.InvariantCulture,
                 @"(zr:prvi-uvoz ""{0}"" ""{1}"" {2} ""{3}"" {4}) ",
                 ZaLisp(ko), ZaLisp(parcela), rob.ToString(@"0.###", CultureInfo.InvariantCulture),
-                ZaLisp(sloji), nova && !ReferenceEquals(dok, prej) ? @"T" : @"nil");
-            Lisp.Poslji(dok, kaj);
+                ZaLisp(sloji), nova ? @"T" : @"nil");
         }
 
         /// <summary>Odpre in aktivira novo risbo prek COM; ob neuspehu vrne false.</summary>

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Autodesk.AutoCAD.Runtime;
+using PaletteSet = Autodesk.AutoCAD.Windows.PaletteSet;
 
 namespace Galtalio
 {
@@ -19,6 +21,21 @@ namespace Galtalio
         private static readonly System.Windows.Media.Color Oranzna = System.Windows.Media.Color.FromRgb(0xD2, 0x99, 0x22);
         private static readonly System.Windows.Media.Color Rdeca = System.Windows.Media.Color.FromRgb(0xF8, 0x51, 0x49);
         private static readonly System.Windows.Media.Color Siva = System.Windows.Media.Color.FromRgb(0x8B, 0x94, 0x9E);
+
+        private static PaletteSet _paleta;
+
+        /// <summary>Samo paleta slojev (gumb Sloji na traku); ob ponovnem ukazu se pokaže ista paleta.</summary>
+        [CommandMethod("ZRSLOJI")]
+        public static void Pokazi()
+        {
+            if (!Prijava.Zahtevaj()) return;
+            if (_paleta == null)
+            {
+                _paleta = new PaletteSet("GALTALIO - sloji");
+                _paleta.AddVisual("Sloji", new SlojiPogled());
+            }
+            _paleta.Visible = true;
+        }
 
         public SlojiPogled()
         {

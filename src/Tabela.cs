@@ -49,7 +49,7 @@ namespace Galtalio
 
         /// <summary>Osnovna tabela: glava in vrstice.</summary>
         public static void Vstavi(string naslov, IList<string> glava, IList<IList<string>> vrstice,
-            Point3d tocka, IList<double> sirine, double visinaTeksta)
+            Point3d tocka, IList<double> sirine, double visinaTeksta = 1.0)
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;

@@ -48,7 +48,7 @@ namespace Galtalio
                 // The message is handed to the dialog only once. It is cleared here so that only
                 // the action that set it shows it on the next pass.
                 spSimulacije = "";
-                if (okno.Dejanje == DejanjeGeodeta.Zapri) return;
+                if (okno.Dejanje == DejanjeGeodeta.Preklici) return;
 
                 // Edits are saved before any action runs, so Preberi and the show actions read the
                 // settings the user just confirmed. Removed grids go only to the erase list and

@@ -21,7 +21,8 @@ public static partial class UkaziKanala
         List<Element> elementi = Preberi(db);
         List<Element> jaski = elementi.Where(e => e.Vrsta == "JASEK").ToList();
         List<Element> odseki = elementi.Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2).ToList();
-        Element tu = jaski.FirstOrDefault(j => Kljuc(Pika(j)) == Kljuc(pr.Tocka));
+        // The profile holds its start manhole by handle.
+        Element tu = jaski.FirstOrDefault(j => string.Equals(j.Rocaj, pr.Od, StringComparison.OrdinalIgnoreCase));
         if (tu == null) return "Zacetnega jaska profila ni vec v risbi.";
         Element JasekNa(Point2d t) => jaski.FirstOrDefault(j => Kljuc(Pika(j)) == Kljuc(t));
         string kanal = Vrednost(tu, "KANAL");
@@ -61,6 +62,14 @@ public static partial class UkaziKanala
         return "Temena na globino " + KanalJedro.Lepo(g, 2) + " m: " + stevec.ToString(CultureInfo.InvariantCulture) + " odsekov.";
     }
 
+    /// <summary>Kljuc polozaja za natancno ujemanje: koordinati, zaokrozeni na mm.</summary>
+    private static string Kljuc(Point2d t) =>
+        t.X.ToString("F3", CultureInfo.InvariantCulture) + ";" + t.Y.ToString("F3", CultureInfo.InvariantCulture);
+
+    /// <summary>Zacetna tocka elementa: polozaj jaska ali prva tocka odseka.</summary>
+    private static Point2d Pika(Element e) => e.Vrsta == "ODSEK" && e.Tocke.Count > 0 ? e.Tocke[0] : Tocka2d(e);
+
+    private static Point2d Tocka2d(Element e) => new Point2d(e.X, e.Y);
 
     // Vrne null, ko izracun ne vrne sporocila.
     private static string MinimalniNakloni(Autodesk.AutoCAD.ApplicationServices.Document doc, List<Element> izbrani)

@@ -131,6 +131,32 @@ namespace Galtalio {
             return spremenjeni.Count;
         }
 
+        /// <summary>Jasek, ki stoji v tocki (znotraj dopusta povezave), ali null.</summary>
+        private static Element PosiziOd(Point2d t, System.Collections.Generic.List<Element> jaski) {
+            int i = KanalJedro.NajblizjiJasek(jaski.Select(j => new Tc(j.X, j.Y)).ToList(), Vtc(t), KanalJedro.DopustPovezave);
+            return i < 0 ? null : jaski[i];
+        }
+
+        /// <summary>A bend without a manhole (NI_JASEK) is numbered without the prefix, so its long
+        /// name reads K1.3.</summary>
+        private static bool BrezPredpone(Element j) => nc(j);
+
+        /// <summary>
+        /// Every manhole gets a number. A bend (NI_JASEK) keeps one once it has a name (an old "L"
+        /// name included) or is labelled (KOTIRAJ), and gets one when handed over in namig (a bend
+        /// just made on an axis); an unnamed bend is skipped. The upstream map is not needed for
+        /// this choice.
+        /// </summary>
+        private static bool PotrebujeStevilko(Element j, Dictionary<string, Element> gorvodni, HashSet<string> namig) =>
+            !nc(j) || Vrednost(j, "IME") != "" || Vrednost(j, "KOTIRAJ") == "1" || namig.Contains(j.Rocaj);
+
+        /// <summary>
+        /// Kljuc razvrscanja po koti jaska: vpisana ali izracunana kota dna, negirana, da pride
+        /// najvisji (gorvodni) jasek prvi; jasek brez kote pride na konec.
+        /// </summary>
+        private static double KotaJaska(Element j) =>
+            -(Stevilo(Vrednost(j, "KD")) ?? Stevilo(Vrednost(j, "KD_IZR")) ?? double.NegativeInfinity);
+
         /// <summary>
         /// Follows pipes downstream from the given manhole, chaining each pipe's end to the nearest
         /// manhole within 0.05. Returns the path vertices, with consecutive duplicates dropped.
@@ -166,7 +192,7 @@ namespace Galtalio {
                 // measure plot and crossing intersections.
                 using (var os = new Polyline()) {
                     for (int i = 0; i < pot.Count; i++) os.AddVertexAt(i, new Point2d(pot[i].X, pot[i].Y), 0, 0, 0);
-                    var r = Profil.Odseki(tr, os, parcele);
+                    var r = Galtalio.Profil.Odseki(tr, os, parcele);
                     tr.Commit();
                     return r;
                 }

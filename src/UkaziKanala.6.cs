@@ -440,7 +440,7 @@ public static partial class UkaziKanala
 
     private static string MapaIzhoda()
     {
-        var m = Profil.MapaIzmenjave(Katalog.Koren());
+        var m = Galtalio.Profil.MapaIzmenjave(Katalog.Koren());
         Directory.CreateDirectory(m);
         return m;
     }

@@ -25,7 +25,11 @@ namespace Galtalio
             // Only sections accepted by OznakaGaltalio.JeMoj serve as originals to compare against.
             var vsi = odseki.Where(OznakaGaltalio.JeMoj).ToList();
             var brisi = new List<ObjectId>();
-            // Only sections accepted by JeKopija can be deleted.
+            // Only sections accepted by JeKopija can be deleted: an edge copy lies beside its pipe,
+            // so neither of its ends sits on a manhole.
+            bool JeKopija(Element o) =>
+                KanalJedro.NajblizjiJasek(jaski, Vtc(o.Tocke[0]), KanalJedro.DopustPovezave) < 0
+                && KanalJedro.NajblizjiJasek(jaski, Vtc(o.Tocke[o.Tocke.Count - 1]), KanalJedro.DopustPovezave) < 0;
             foreach (var o in odseki.Where(JeKopija))
             {
                 Tc a = Vtc(o.Tocke[0]), b = Vtc(o.Tocke[o.Tocke.Count - 1]);
@@ -43,6 +47,12 @@ namespace Galtalio
             // Nothing is deleted when no copies are found, and the count returned is 0.
             if (brisi.Count > 0) Pobrisi(db, brisi);
             return brisi.Count;
+        }
+
+        /// <summary>Oznaka GALTALIO na elementu: XData tega dodatka za odsek kanala.</summary>
+        private static class OznakaGaltalio
+        {
+            public static bool JeMoj(Element e) => Vrednost(e, "VIR") == Vir && e.Vrsta == "ODSEK";
         }
 
         private static void UrediJaske(Database db, List<Element> elementi, double stena)

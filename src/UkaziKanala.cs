@@ -121,13 +121,14 @@ namespace Galtalio
                 okno.NastaviOznake(oznP, oznC);
                 AcadApp.ShowModalWindow(okno);
                 // The pipe-width setting is applied even if the window returned another action,
-                // but not when the window is simply closed.
-                if (okno.Dejanje != DejanjeKanala.Zapri && okno.DebelinaCevi != debelina) NastaviSirinoCevi(db, okno.DebelinaCevi);
+                // but not when the window is cancelled.
+                if (okno.Dejanje != DejanjeKanala.Preklici && okno.DebelinaCevi != debelina) NastaviSirinoCevi(db, okno.DebelinaCevi);
                 opozorilo = "";
                 _zavihek = okno.Zavihek;
                 _iskanje = okno.Iskanje;
 
-                if (okno.Dejanje == DejanjeKanala.Zapri) return;
+                // Cancel leaves without saving; Zapri goes on, so its edits are saved below first.
+                if (okno.Dejanje == DejanjeKanala.Preklici) return;
                 izbrani = okno.IzbraniRocaji;
                 // The lookup ignores case in handles. It assumes handles are unique within els,
                 // because ToDictionary throws on a duplicate key.

@@ -248,11 +248,11 @@ namespace Galtalio
                 }
                 // All deletions use StariNaziv, the name before any edit in the window, because
                 // the drawing entities and the stored record are still under that name.
-                int n = Profili.Pobrisi(uredi.StariNaziv);
+                int izbrisanih = Profili.Pobrisi(uredi.StariNaziv);
                 bool napisi = ProfilRis.OdstraniTraso(trasa, uredi.StariNaziv, risjiTrase);
                 Profili.Odstrani(uredi.StariNaziv);
                 ed.WriteMessage("\nProfil {0} je izbrisan: {1} entitet izrisa{2}.\n", uredi.StariNaziv,
-                    n, risjiTrase ? ", trasa in njeni napisi" : (napisi ? "; trasa ostane v risbi, napisa ob njej sta odstranjena" : ""));
+                    izbrisanih, risjiTrase ? ", trasa in njeni napisi" : (napisi ? "; trasa ostane v risbi, napisa ob njej sta odstranjena" : ""));
                 return;
             }
 

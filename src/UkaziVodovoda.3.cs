@@ -127,7 +127,7 @@ namespace Galtalio
                 if (b[b.Count - 1].Do(tv) <= Dopust) b.Reverse();
                 // If the far ends coincide, the two pipes close a loop, and merging them would
                 // give a pipe that starts and ends at the same point.
-                if (a[a.Count - 1].Do(b[b.Count - 1]) <= Dopust) return "Voda tvorita zanko - vozlisce ostane.";
+                if (a[0].Do(b[b.Count - 1]) <= Dopust) return "Voda tvorita zanko - vozlisce ostane.";
                 a.AddRange(b.Skip(1));
                 NastaviVod(db, vodi[0].Id, a);
                 // The first pipe keeps its identity and data. The second pipe and the node are

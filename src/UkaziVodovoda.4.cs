@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Text;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -125,7 +128,7 @@ public static partial class UkaziVodovoda
             }
             ed.WriteMessage($"\nPobrisanih kopij (ista lega in enaki podatki): {pobrisanih}.");
         }
-        var mapa = Profil.MapaIzmenjave(Katalog.Koren());
+        var mapa = Galtalio.Profil.MapaIzmenjave(Katalog.Koren());
         Directory.CreateDirectory(mapa);
         var vhod = Path.Combine(mapa, "vodovod_vhod.json");
         var izhod = Path.Combine(mapa, "vodovod_izhod.json");
@@ -273,14 +276,14 @@ public static partial class UkaziVodovoda
         var obstojeci = new List<Element>();
         // Ordering by handle value means the element with the lowest handle is kept and later
         // copies map to it. A copy counts as a duplicate only with the same kind, equal data from
-        // oz, and the same position: nodes within Dopust, pipes by pa on their points.
+        // Podpis, and the same position: nodes within Dopust, pipes by EnakeTocke on their points.
         foreach (var e in elementi.Where(x => x.Vrsta == "VOZLISCE" || x.Vrsta == "VOD").OrderBy(x => x.Id.Handle.Value))
         {
-            var pod = oz(e);
-            var dvojnik = obstojeci.FirstOrDefault(o => o.Vrsta == e.Vrsta && oz(o) == pod
+            var pod = Podpis(e);
+            var dvojnik = obstojeci.FirstOrDefault(o => o.Vrsta == e.Vrsta && Podpis(o) == pod
                 && (e.Vrsta == "VOZLISCE"
                     ? new Tc(o.X, o.Y).Do(new Tc(e.X, e.Y)) <= Dopust
-                    : pa(o.Tocke, e.Tocke)));
+                    : EnakeTocke(o.Tocke, e.Tocke)));
             if (dvojnik == null) obstojeci.Add(e);
             else { preslikava[e.Rocaj] = dvojnik.Rocaj; pobrisi.Add(e.Id); }
         }

@@ -91,8 +91,8 @@ namespace Galtalio
             Database db = doc.Database;
 
             // After each action the dialog reopens on a fresh read of the drawing, so every pass
-            // works on current geometry and data. Only Zapri, an empty drawing, or a command sent
-            // to the command line ends the loop.
+            // works on current geometry and data. Only Zapri, Preklici (which keeps the drawing as
+            // it is), an empty drawing, or a command sent to the command line ends the loop.
             while (true)
             {
                 List<Element> elementi = Preberi(db);
@@ -113,7 +113,8 @@ namespace Galtalio
                 _zavihek = okno.Zavihek;
                 _iskanje = okno.Iskanje;
 
-                if (okno.Dejanje == DejanjeVodovoda.Zapri) return;
+                // Preklici leaves before the edits are saved; Zapri saves them and ends below.
+                if (okno.Dejanje == DejanjeVodovoda.Preklici) return;
                 if (okno.Merilo.HasValue) _merilo = okno.Merilo.Value;
                 if (okno.Pisava.HasValue) _pisava = okno.Pisava.Value;
                 izbrani = okno.IzbraniRocaji;

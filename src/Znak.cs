@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Media;
 
 namespace Galtalio
@@ -13,5 +14,19 @@ namespace Galtalio
         public const string Rocaja = "M3.4 4.4 H6.6 V7.6 H3.4 Z M17.4 16.4 H20.6 V19.6 H17.4 Z";
         /// <summary>Zarisova modrina (#4EA1FF).</summary>
         public static readonly Color Modra = Color.FromRgb(78, 161, 255);
+
+        /// <summary>Znak v dani barvi: poteza Crta in polna Rocaja, platno 24x24 povecano na px tock.</summary>
+        public static ImageSource Slika(int px, Color barva)
+        {
+            var copic = new SolidColorBrush(barva);
+            var skupina = new DrawingGroup { Transform = new ScaleTransform(px / 24.0, px / 24.0) };
+            // Prozoren okvir ohrani celo platno, da znak ni obrezan na svoj lik.
+            skupina.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 24, 24))));
+            skupina.Children.Add(new GeometryDrawing(null, new Pen(copic, 2.2) { LineJoin = PenLineJoin.Round }, Geometry.Parse(Crta)));
+            skupina.Children.Add(new GeometryDrawing(copic, null, Geometry.Parse(Rocaja)));
+            var slika = new DrawingImage(skupina);
+            slika.Freeze();
+            return slika;
+        }
     }
 }
