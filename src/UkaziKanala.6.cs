@@ -307,7 +307,7 @@ public static partial class UkaziKanala
         return seznam;
     }
 
-    private static void NastaviTocke(Polyline pl, IList<Tc> t)
+    internal static void NastaviTocke(Polyline pl, IList<Tc> t)
     {
         while (pl.NumberOfVertices > t.Count) pl.RemoveVertexAt(pl.NumberOfVertices - 1);
         for (var i = 0; i < t.Count; i++)

@@ -162,16 +162,8 @@ namespace Galtalio
             }
         }
 
-        static void NastaviTocke(Polyline pl, IList<Tc> t)
-        {
-            while (pl.NumberOfVertices > t.Count) pl.RemoveVertexAt(pl.NumberOfVertices - 1);
-            for (int i = 0; i < t.Count; i++)
-            {
-                Point2d p = new Point2d(t[i].X, t[i].Y);
-                if (i < pl.NumberOfVertices) { pl.SetPointAt(i, p); pl.SetBulgeAt(i, 0); }
-                else pl.AddVertexAt(i, p, 0, 0, 0);
-            }
-        }
+        // Isti zapis točk kot pri kanalu.
+        static void NastaviTocke(Polyline pl, IList<Tc> t) => UkaziKanala.NastaviTocke(pl, t);
 
         static Polyline Polilinija(List<Tc> tocke)
         {

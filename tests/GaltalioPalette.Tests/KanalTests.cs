@@ -211,7 +211,8 @@ namespace GaltalioPalette.Tests
             OznakeSituacije.Shrani(db, "KANAL", new[] { "IME" }, new string[0]);
             OznakeSituacije.Shrani(db, "KANAL", new[] { "KP", "KD" }, new[] { "DN" });
             OznakeSituacije.Preberi(db, "KANAL", out t, out c);
-            Assert.Equal((new[] { "KP", "KD" }, new[] { "DN" }), (t, c));
+            Assert.Equal(new[] { "KP", "KD" }, t);
+            Assert.Equal(new[] { "DN" }, c);
             Assert.Equal(",\"tocke\":[\"KP\",\"KD\"],\"cevi\":[\"DN\"]", OznakeSituacije.Json(db, "KANAL"));
             Assert.Equal("", OznakeSituacije.Json(db, "VODOVOD"));
             OznakeSituacije.Shrani(db, "VODOVOD", new string[0], new string[0]);
