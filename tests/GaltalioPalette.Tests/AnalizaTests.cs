@@ -78,7 +78,6 @@ namespace GaltalioPalette.Tests
     }
 
     /// <summary>Posli, ki tečejo skozi Analiza, Krizanja, Napisi, Sluznost, Profil in zapisovalnike.</summary>
-    [Collection("Risba")]
     public class AnalizaTests
     {
         static readonly XNamespace S = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
@@ -162,6 +161,28 @@ namespace GaltalioPalette.Tests
         }
 
         [Fact]
+        public void Napisi_PremakneOznakoSTujeCrte()
+        {
+            var r = new Risba();
+            BlockReference Oznaka(double x, string za)
+            {
+                var b = r.Dodaj(new BlockReference(new Point3d(x, 0, 0), ObjectId.Null), "OZN", "VIR=GALTALIO_KANAL", "VRSTA=OZNAKA", "KAJ=ODSEK", "ZA=" + za);
+                b.AttributeCollection.AppendAttribute(new AttributeReference { TextString = "K1-1", Height = 1, Position = new Point3d(x, 0, 0) });
+                return b;
+            }
+            var tuja = Oznaka(0, "C1");
+            var svoja = Oznaka(20, "C2");
+            // Odsek čez prvo oznako jo odrine; rob cevi, ki ji pripada, druge ne.
+            r.Dodaj(new Line(new Point3d(-5, 0.5, 0), new Point3d(5, 0.5, 0)), "KAN", "VIR=GALTALIO_KANAL", "VRSTA=ODSEK");
+            r.Dodaj(new Line(new Point3d(15, 0.5, 0), new Point3d(25, 0.5, 0)), "KAN", "VIR=GALTALIO_KANAL", "VRSTA=ROB_CEVI", "ZA=C2");
+            r.Shrani();
+            Assert.Equal(1, Napisi.RazporediVRisbi(r.Db, out int vseh));
+            Assert.Equal(2, vseh);
+            Assert.Equal(new Point3d(0, 1.6, 0), tuja.Position);
+            Assert.Equal(new Point3d(20, 0, 0), svoja.Position);
+        }
+
+        [Fact]
         public void Sluznost_PreglednicaInSpis()
         {
             var v = Presecisca(0, out _);
@@ -190,7 +211,7 @@ namespace GaltalioPalette.Tests
                 Assert.Equal("POPIS PARCEL ZA PRIDOBIVANJE SLUŽNOSTI – K.O. MESTO", telo[2].Value);
                 Assert.Equal(4, telo[1].Elements(W + "tr").Count());
                 Assert.Equal(14, telo.Count);
-                Assert.Single(telo[6].Descendants().Where(e => e.Name.LocalName == "blip"));
+                Assert.Single(telo[6].Descendants(), e => e.Name.LocalName == "blip");
                 Assert.False(telo[9].HasElements);
                 Assert.Equal(new[] { "1234", "VAS", "13", "10,0", "" }, telo[8].Elements(W + "tr").Last().Elements(W + "tc").Select(c => c.Value));
             }

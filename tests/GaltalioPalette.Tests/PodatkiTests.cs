@@ -13,7 +13,6 @@ using Xunit;
 namespace GaltalioPalette.Tests
 {
     /// <summary>Zapis .xlsx in .docx, D96Wgs in Podatki.Slovar.</summary>
-    [Collection("Risba")]
     public class PodatkiTests
     {
         internal static XDocument Del(string pot, string ime)
