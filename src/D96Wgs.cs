@@ -8,15 +8,13 @@ namespace Galtalio
     /// </summary>
     public static class D96Wgs
     {
-        private const double Grs80A = 6378137.0, Grs80F = 1.0 / 298.257222101;
-
         /// <summary>Obseg Slovenije v D96/TM z nekaj km roba.</summary>
         public static bool VSloveniji(double e, double n) =>
             e >= 360000 && e <= 630000 && n >= 20000 && n <= 200000;
 
         public static void VWgs(double e, double n, out double sirina, out double dolzina)
         {
-            (sirina, dolzina) = Koordinate.IzTm(e, n, Grs80A, Grs80F);
+            (sirina, dolzina) = Koordinate.IzTm(e, n, Koordinate.Grs80A, Koordinate.Grs80F);
         }
 
         /// <summary>

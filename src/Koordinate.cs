@@ -20,7 +20,7 @@ namespace Galtalio
         /// <summary>
         /// Bessel belongs to D48 and GRS80 to D96. Drzavno relies on this pairing.
         /// </summary>
-        private const double Grs80A = 6378137.0, Grs80F = 1.0 / 298.257222101;
+        internal const double Grs80A = 6378137.0, Grs80F = 1.0 / 298.257222101;
 
         // Transverzalna Mercatorjeva projekcija
         private const double Lon0 = 15.0;

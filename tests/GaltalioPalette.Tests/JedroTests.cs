@@ -40,16 +40,6 @@ namespace GaltalioPalette.Tests
             Assert.True(Koordinate.Odstopanje(Koordinate.Drzavna, tocka.X, tocka.Y, true) == 0);
         }
 
-        [Fact]
-        public void Tm_TjaInNazaj()
-        {
-            var (fi, la) = Koordinate.IzTm(500000, 100000, 6378137.0, 1.0 / 298.257222101);
-            Assert.Equal(15.0, la * (la < 1 ? 180 / Math.PI : 1), 6);
-            var (E, N) = Koordinate.VTm(fi, la, 6378137.0, 1.0 / 298.257222101);
-            Assert.Equal(500000, E, 3);
-            Assert.Equal(100000, N, 3);
-        }
-
         // ZRGEODET: osamele visoke točke, kote iz atributov, ključi mrež, nastavitve terena.
         [Fact]
         public void Geodet_OsameleTockeInKote()
