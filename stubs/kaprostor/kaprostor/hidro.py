@@ -23,21 +23,18 @@ def cn(poz, opc):
         napredek(k, len(osnova.get("povodja", [])), "Povodje " + p.get("ime", ""))
         vsota = ploskev = 0.0
         for d in p.get("deli", []):
-            skupina = (hsg.get(d.get("id")) or {}).get("vrednost") or d.get("hsg")
-            rocno = (pop_cn.get(p.get("ime"), {}).get(d.get("raba")) or {}).get("vrednost")
-            vrstica = tabela.get(d.get("raba"), {}).get("cn", {})
-            if d.get("id") in hsg:
+            skupina = (hsg.get(d.get("id")) or {}).get("vrednost")
+            if skupina:
                 dnevnik.append(f"{p.get('ime')}: del {d['id']} skupina tal {skupina} ({hsg[d['id']].get('razlog', '')})")
-            if rocno is not None:
-                v = rocno
-            elif d.get("delezi") and d.get("id") not in hsg:
-                w = {s: x for s, x in d["delezi"].items() if s in vrstica}
-                v = sum(vrstica[s] * x for s, x in w.items()) / sum(w.values()) if w and sum(w.values()) else None
-            else:
-                v = vrstica.get(skupina)
-            if v is not None:
-                vsota += v * stev(d.get("povrsina"), 0)
-                ploskev += stev(d.get("povrsina"), 0)
+            # As HidroJedro.Preracunaj: the area splits by soil-group shares (a manual group takes
+            # the whole part); a CN override is keyed "raba|HSG"; shares without a CN drop out.
+            delezi = {skupina: 1} if skupina else d.get("delezi") or ({d["hsg"]: 1} if d.get("hsg") else {})
+            vrstica = tabela.get(d.get("raba"), {}).get("cn", {})
+            for s, x in delezi.items():
+                v = (pop_cn.get(p.get("ime"), {}).get(f"{d.get('raba')}|{s}") or {}).get("vrednost", vrstica.get(s))
+                if v is not None:
+                    vsota += v * stev(d.get("povrsina"), 0) * x
+                    ploskev += stev(d.get("povrsina"), 0) * x
         c2 = vsota / ploskev if ploskev else None
         povodja.append({"ime": p.get("ime", ""), "povrsina": stev(p.get("povrsina"), ploskev), "cn_ii": None if c2 is None else round(c2, 2),
                         "cn_i": None if c2 is None else round(4.2 * c2 / (10 - 0.058 * c2), 2),
