@@ -491,6 +491,7 @@ namespace Galtalio
                     DxfSloj = dxf,
                     Skupina = Razvrsti(dxf).Skupina,
                     Podskupina = Razvrsti(dxf).Podskupina,
+                    Barva = par.Value.Dobi("barva", out Jv barva) && barva.Stevilo() is double b ? (int)b : 7,
                 });
             }
             return ostalo;

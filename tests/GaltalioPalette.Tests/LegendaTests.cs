@@ -201,8 +201,9 @@ namespace GaltalioPalette.Tests
             // podsloj se razreši v ključ, podobno ime brez "-" ne
             Assert.Equal("stavbe", Katalog.KljucZaSloj("KAT-STAVBE-ST"));
             Assert.Null(Katalog.KljucZaSloj("KAT-STAVBEX"));
-            Assert.Equal(new[] { "stavbe", "kanalizacija", "plin", "elektro", "vodotoki", "dof" },
-                Katalog.Manjkajoci(new[] { "KAT-PARCELE", "GJI-VODOVOD-TLAK" }).Select(n => n.Kljuc));
+            var manjkajoci = Katalog.Manjkajoci(new[] { "KAT-PARCELE", "GJI-VODOVOD-TLAK" });
+            Assert.Equal(new[] { "stavbe", "kanalizacija", "plin", "elektro", "vodotoki", "dof" }, manjkajoci.Select(n => n.Kljuc));
+            Assert.Equal(30, manjkajoci[1].Barva);
             Assert.Equal(new[] { "Parcele", "Plinovod", "ploskev", "tekst" },
                 new[] { Katalog.PrikaznoIme("KAT-PARCELE"), Katalog.PrikaznoIme("GJI-PLIN"), Katalog.Simbol("KAT-STAVBE"), Katalog.Simbol("GJI-PLIN-TEKST") });
         }
