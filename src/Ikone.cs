@@ -222,9 +222,12 @@ namespace Galtalio
         /// Icon for the ribbon: the figure from Lik in the theme colour (BarvaSvetla on AutoCAD's
         /// light theme, BarvaTemna on the dark one), the 24x24 canvas scaled to px.
         /// </summary>
-        internal static ImageSource Naredi(string pot, int px)
+        internal static ImageSource Naredi(string pot, int px) =>
+            Naredi(pot, px, (Color)ColorConverter.ConvertFromString(Slog.Svetla() ? BarvaSvetla : BarvaTemna));
+
+        /// <summary>The figure from Lik in the given colour, the 24x24 canvas scaled to px.</summary>
+        internal static ImageSource Naredi(string pot, int px, Color barva)
         {
-            var barva = (Color)ColorConverter.ConvertFromString(Slog.Svetla() ? BarvaSvetla : BarvaTemna);
             var skupina = new DrawingGroup { Transform = new ScaleTransform(px / 24.0, px / 24.0) };
             // The transparent frame keeps the whole canvas, so an icon is not cropped to its figure.
             skupina.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Wpf.Rect(0, 0, 24, 24))));

@@ -141,7 +141,6 @@ namespace Galtalio
         private static string Podpisano(string kljuc, out Jv j)
         {
             j = null;
-            kljuc = (kljuc ?? "").Trim();
             int pika = kljuc.IndexOf('.');
             byte[] vsebina = Base64Url(pika < 0 ? kljuc : kljuc.Substring(0, pika));
             try { if (vsebina != null) j = Json.Razclen(Encoding.UTF8.GetString(vsebina)); }
@@ -298,14 +297,7 @@ namespace Galtalio
             return d < 0 ? "Licenca je potekla" : (v.Vrsta == "preizkus" ? "Preizkus: " : "Licenca: ") + SeDni(d);
         }
 
-        /// <summary>Opozorilo o izteku veljavne licence, največ enkrat na dan (dan si zapomni v Mapa()).</summary>
-        public static string Opozorilo()
-        {
-            string opis = OpisPoteka(Veljavna());
-            string danes = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-            if (opis.Length == 0 || Beri("opozorjeno.txt") == danes) return "";
-            Zapisi("opozorjeno.txt", danes);
-            return opis;
-        }
+        /// <summary>Opozorilo o izteku veljavne licence ("" brez njega); enkrat na dan ga izpiše Prijava.Opozori.</summary>
+        public static string Opozorilo() => OpisPoteka(Veljavna());
     }
 }

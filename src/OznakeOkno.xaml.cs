@@ -23,7 +23,7 @@ namespace Galtalio
         private static void Napolni(StackPanel panel, string[][] polja, string[] izbrana)
         {
             foreach (string[] p in polja)
-                panel.Children.Add(new CheckBox { Content = p[1], Tag = p[0], IsChecked = izbrana != null && izbrana.Contains(p[0]), Margin = new Thickness(0, 2, 0, 2) });
+                panel.Children.Add(new CheckBox { Content = p[1], Tag = p[0], IsChecked = izbrana.Contains(p[0]), Margin = new Thickness(0, 2, 0, 2) });
         }
 
         private static string[] Izbrana(StackPanel panel) =>

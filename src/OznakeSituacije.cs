@@ -54,8 +54,8 @@ namespace Galtalio
                 // comma-separated text.
                 var zapis = new Xrecord
                 {
-                    Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, string.Join(",", tocke ?? new string[0])),
-                                            new TypedValue((int)DxfCode.Text, string.Join(",", cevi ?? new string[0])))
+                    Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, string.Join(",", tocke)),
+                                            new TypedValue((int)DxfCode.Text, string.Join(",", cevi)))
                 };
                 if (imenik.Contains(mreza)) imenik.Remove(mreza);
                 imenik.SetAt(mreza, zapis);
@@ -72,7 +72,7 @@ namespace Galtalio
         {
             string[] zapis = Zapis(db, mreza);
             if (zapis == null) return "";
-            string Seznam(string s) => "[" + string.Join(",", Razbij(s).Select(k => "\"" + k.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")) + "]";
+            string Seznam(string s) => "[" + string.Join(",", Razbij(s).Select(HidroJedro.Niz)) + "]";
             return ",\"tocke\":" + Seznam(zapis[0]) + ",\"cevi\":" + Seznam(zapis[1]);
         }
 

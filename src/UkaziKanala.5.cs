@@ -132,10 +132,7 @@ namespace Galtalio {
         }
 
         /// <summary>Jasek, ki stoji v tocki (znotraj dopusta povezave), ali null.</summary>
-        private static Element PosiziOd(Point2d t, System.Collections.Generic.List<Element> jaski) {
-            int i = KanalJedro.NajblizjiJasek(jaski.Select(j => new Tc(j.X, j.Y)).ToList(), Vtc(t), KanalJedro.DopustPovezave);
-            return i < 0 ? null : jaski[i];
-        }
+        private static Element PosiziOd(Point2d t, System.Collections.Generic.List<Element> jaski) => jaski.FirstOrDefault(j => mz(t, j));
 
         /// <summary>A bend without a manhole (NI_JASEK) is numbered without the prefix, so its long
         /// name reads K1.3.</summary>

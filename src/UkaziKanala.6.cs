@@ -300,7 +300,7 @@ public static partial class UkaziKanala
         ed.SetImpliedSelection(ids.ToArray());
     }
 
-    private static List<Tc> Tocke(Polyline pl)
+    internal static List<Tc> Tocke(Polyline pl)
     {
         var seznam = new List<Tc>();
         for (var i = 0; i < pl.NumberOfVertices; i++) { var t = pl.GetPoint3dAt(i); seznam.Add(new Tc(t.X, t.Y)); }

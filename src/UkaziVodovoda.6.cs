@@ -31,20 +31,13 @@ namespace Galtalio
                     // A node counts only as a block and a pipe only as a polyline; labels,
                     // profile and scheme markers carry other VRSTA values and are left out.
                     if (e.Vrsta == "VOZLISCE" && en is BlockReference br) { e.X = br.Position.X; e.Y = br.Position.Y; }
-                    else if (e.Vrsta == "VOD" && en is Polyline pl) e.Tocke = Tocke(pl);
+                    else if (e.Vrsta == "VOD" && en is Polyline pl) e.Tocke = UkaziKanala.Tocke(pl);
                     else continue;
                     s.Add(e);
                 }
                 tr.Commit();
             }
             return s;
-        }
-
-        static List<Tc> Tocke(Polyline pl)
-        {
-            List<Tc> t = new List<Tc>();
-            for (int i = 0; i < pl.NumberOfVertices; i++) { Point3d p = pl.GetPoint3dAt(i); t.Add(new Tc(p.X, p.Y)); }
-            return t;
         }
 
         // Ali je prva ali zadnja tocka voda v tocki t (do Dopust).
@@ -85,23 +78,15 @@ namespace Galtalio
         {
             Tc ta = new Tc(a.X, a.Y);
             List<ObjectId> brisi = new List<ObjectId>();
-            int izlocenih = 0;
-            List<Element> vodi = Preberi(db).Where(e => e.Vrsta == "VOD" && e.Tocke.Count >= 2 && Konec(e, ta)).ToList();
-            using (AcadAp.DocumentManager.MdiActiveDocument.LockDocument())
-            using (Transaction tr = db.TransactionManager.StartTransaction())
+            foreach (Element o in Preberi(db).Where(e => e.Vrsta == "VOD" && e.Tocke.Count >= 2 && Konec(e, ta)))
             {
-                foreach (Element o in vodi)
-                {
-                    List<Tc> tocke = new List<Tc>(o.Tocke);
-                    foreach (int i in new[] { 0, tocke.Count - 1 })
-                        if (tocke[i].Do(ta) <= Dopust) tocke[i] = t;
-                    if (tocke[0].Do(tocke[tocke.Count - 1]) <= Dopust) { brisi.Add(o.Id); izlocenih++; continue; }
-                    Polyline pl = (Polyline)tr.GetObject(o.Id, OpenMode.ForWrite);
-                    NastaviTocke(pl, tocke);
-                    pl.XData = XData(BrezRezultatov(o.P));
-                }
-                tr.Commit();
+                List<Tc> tocke = new List<Tc>(o.Tocke);
+                foreach (int i in new[] { 0, tocke.Count - 1 })
+                    if (tocke[i].Do(ta) <= Dopust) tocke[i] = t;
+                if (tocke[0].Do(tocke[tocke.Count - 1]) <= Dopust) brisi.Add(o.Id);
+                else NastaviVod(db, o.Id, tocke);
             }
+            int izlocenih = brisi.Count;
             // The node being connected is removed: its pipe ends now lie on the other node.
             brisi.Add(a.Id);
             Pobrisi(db, brisi);

@@ -1,4 +1,3 @@
-using System.Windows;
 using System.Windows.Media;
 
 namespace Galtalio
@@ -16,17 +15,6 @@ namespace Galtalio
         public static readonly Color Modra = Color.FromRgb(78, 161, 255);
 
         /// <summary>Znak v dani barvi: poteza Crta in polna Rocaja, platno 24x24 povecano na px tock.</summary>
-        public static ImageSource Slika(int px, Color barva)
-        {
-            var copic = new SolidColorBrush(barva);
-            var skupina = new DrawingGroup { Transform = new ScaleTransform(px / 24.0, px / 24.0) };
-            // Prozoren okvir ohrani celo platno, da znak ni obrezan na svoj lik.
-            skupina.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 24, 24))));
-            skupina.Children.Add(new GeometryDrawing(null, new Pen(copic, 2.2) { LineJoin = PenLineJoin.Round }, Geometry.Parse(Crta)));
-            skupina.Children.Add(new GeometryDrawing(copic, null, Geometry.Parse(Rocaja)));
-            var slika = new DrawingImage(skupina);
-            slika.Freeze();
-            return slika;
-        }
+        public static ImageSource Slika(int px, Color barva) => Ikone.Naredi("S2.2 " + Crta + " | F " + Rocaja, px, barva);
     }
 }

@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["COLORTHEME"] = (short)0,
             ["BACKGROUNDPLOT"] = (short)2,
             ["PLOTTRANSPARENCYOVERRIDE"] = (short)1,
-            ["WSCURRENT"] = "Drafting & Annotation",
         };
 
         public static DocumentCollection DocumentManager => _dokumenti;

@@ -43,9 +43,5 @@ namespace Autodesk.AutoCAD.Colors
         public override int GetHashCode() => ColorIndex;
     }
 
-    public struct Transparency
-    {
-        internal Transparency(byte alfa) { Alfa = alfa; }
-        internal byte Alfa { get; }
-    }
+    public struct Transparency { }
 }

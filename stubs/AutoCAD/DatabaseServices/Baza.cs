@@ -35,7 +35,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased => Objekt != null && Objekt.Izbrisan;
         public bool IsValid => Objekt != null && Objekt.Baza != null;
         public Handle Handle => Objekt == null ? new Handle(0) : Objekt.Handle;
-        public RXClass ObjectClass => Objekt == null ? null : new RXClass(Objekt.DxfIme, "AcDb" + Objekt.GetType().Name);
+        public RXClass ObjectClass => Objekt == null ? null : new RXClass(Objekt.DxfIme);
         public static bool operator ==(ObjectId a, ObjectId b) => ReferenceEquals(a.Objekt, b.Objekt);
         public static bool operator !=(ObjectId a, ObjectId b) => !ReferenceEquals(a.Objekt, b.Objekt);
         public override bool Equals(object obj) => obj is ObjectId o && o == this;
@@ -57,8 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal readonly List<TypedValue> Seznam;
         public ResultBuffer(params TypedValue[] values) { Seznam = new List<TypedValue>(values ?? new TypedValue[0]); }
-        internal void Add(TypedValue value) => Seznam.Add(value);
-        internal TypedValue[] AsArray() => Seznam.ToArray();
         public ResultBufferEnumerator GetEnumerator() => new ResultBufferEnumerator(Seznam);
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public static bool operator ==(ResultBuffer a, ResultBuffer b) =>
@@ -81,7 +79,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract class DBObject : RXObject
     {
         internal Database Baza;
-        internal DBObject Lastnik;
         internal long Rocaj;
         internal bool Izbrisan;
         internal List<TypedValue> Xpodatki = new List<TypedValue>();
@@ -150,7 +147,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override object Clone()
         {
             DBObject k = Kopija();
-            k.Baza = null; k.Lastnik = null; k.Rocaj = 0; k.Izbrisan = false;
+            k.Baza = null; k.Rocaj = 0; k.Izbrisan = false;
             k.Odklopi();
             return k;
         }
@@ -180,25 +177,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Database()
         {
-            TransactionManager = new TransactionManager(this);
-            Dodaj(Bloki = new BlockTable(), null);
+            TransactionManager = new TransactionManager();
+            Dodaj(Bloki = new BlockTable());
             Bloki.Add(Model = new BlockTableRecord { Name = "*Model_Space" });
             Bloki.Add(new BlockTableRecord { Name = "*Paper_Space" });
-            Dodaj(Tipi = new LinetypeTable(), null);
+            Dodaj(Tipi = new LinetypeTable());
             foreach (string ime in new[] { "ByBlock", "ByLayer", "Continuous" }) Tipi.Add(new LinetypeTableRecord { Name = ime });
-            Dodaj(Sloji = new LayerTable(), null);
+            Dodaj(Sloji = new LayerTable());
             Clayer = Sloji.Add(new LayerTableRecord { Name = "0" });
-            Dodaj(SlogiBesedila = new TextStyleTable(), null);
+            Dodaj(SlogiBesedila = new TextStyleTable());
             Textstyle = SlogiBesedila.Add(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
-            Dodaj(SlogiKot = new DimStyleTable(), null);
+            Dodaj(SlogiKot = new DimStyleTable());
             SlogiKot.Add(new DimStyleTableRecord { Name = "Standard" });
-            Dodaj(Aplikacije = new RegAppTable(), null);
+            Dodaj(Aplikacije = new RegAppTable());
             Aplikacije.Add(new RegAppTableRecord { Name = "ACAD" });
-            Dodaj(Imeniki = new DBDictionary(), null);
+            Dodaj(Imeniki = new DBDictionary());
             var postavitve = new DBDictionary();
             Imeniki.SetAt("ACAD_LAYOUT", postavitve);
-            postavitve.SetAt("Model", new Layout("Model", true));
-            postavitve.SetAt("Layout1", new Layout("Layout1", false));
+            postavitve.SetAt("Model", new Layout());
+            postavitve.SetAt("Layout1", new Layout());
             var slogiTabel = new DBDictionary();
             Imeniki.SetAt("ACAD_TABLESTYLE", slogiTabel);
             Tablestyle = slogiTabel.SetAt("Standard", new SlogTabele());
@@ -235,14 +232,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Tipi.Add(new LinetypeTableRecord { Name = lineTypeName.ToUpperInvariant(), PatternLength = iso ? d * 25.4 : d });
         }
 
-        internal ObjectId Dodaj(DBObject o, DBObject lastnik)
+        internal ObjectId Dodaj(DBObject o)
         {
             if (o.Baza != null) throw new Exception("eAlreadyInDb");
-            o.Baza = this; o.Lastnik = lastnik; o.Izbrisan = false; o.Rocaj = _naslednji++;
+            o.Baza = this; o.Izbrisan = false; o.Rocaj = _naslednji++;
             _poRocaju[o.Rocaj] = o;
             TransactionManager.Dodan(o);
             o.Dodan();
-            foreach (DBObject p in o.Podrejeni().ToList()) if (p.Baza == null) Dodaj(p, o);
+            foreach (DBObject p in o.Podrejeni().ToList()) if (p.Baza == null) Dodaj(p);
             return o.ObjectId;
         }
 
@@ -253,9 +250,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class TransactionManager : RXObject
     {
-        internal readonly Database Baza;
         internal readonly List<Transaction> Sklad = new List<Transaction>();
-        internal TransactionManager(Database db) { Baza = db; }
+        internal TransactionManager() { }
         public Transaction StartTransaction() { var t = new Transaction(this); Sklad.Add(t); return t; }
         public OpenCloseTransaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(this); Sklad.Add(t); return t; }
         internal void Zabelezi(DBObject o) { if (Sklad.Count > 0) Sklad[Sklad.Count - 1].Zabelezi(o); }
@@ -358,8 +354,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Zabelezi();
             if (Vnosi.TryGetValue(searchKey, out DBObject stari) && !ReferenceEquals(stari, newValue)) stari.Erase();
             Vnosi[searchKey] = newValue;
-            if (Baza != null && newValue.Baza == null) return Baza.Dodaj(newValue, this);
-            newValue.Lastnik = this;
+            if (Baza != null && newValue.Baza == null) return Baza.Dodaj(newValue);
             return newValue.ObjectId;
         }
 
@@ -399,7 +394,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         void IEnumerator.Reset() => _i = -1;
     }
 
-    public abstract class SymbolTable : DBObject, IEnumerable
+    public abstract class SymbolTable : DBObject
     {
         internal List<SymbolTableRecord> Zapisi = new List<SymbolTableRecord>();
         internal SymbolTable() { }
@@ -419,13 +414,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (Has(value.Name)) throw new Exception("eDuplicateRecordName");
             Zabelezi();
             Zapisi.Add(value);
-            if (Baza != null) return Baza.Dodaj(value, this);
-            value.Lastnik = this;
+            if (Baza != null) return Baza.Dodaj(value);
             return ObjectId.Null;
         }
-
-        public SymbolTableEnumerator GetEnumerator() => new SymbolTableEnumerator(Zapisi.Where(z => !z.Izbrisan).Select(z => z.ObjectId).ToList());
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public abstract class SymbolTableRecord : DBObject
@@ -435,7 +426,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     public sealed class BlockTable : SymbolTable { internal BlockTable() { } }
-    public sealed class LayerTable : SymbolTable { internal LayerTable() { } }
+    public sealed class LayerTable : SymbolTable, IEnumerable
+    {
+        internal LayerTable() { }
+        public SymbolTableEnumerator GetEnumerator() => new SymbolTableEnumerator(Zapisi.Where(z => !z.Izbrisan).Select(z => z.ObjectId).ToList());
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
     public sealed class LinetypeTable : SymbolTable { internal LinetypeTable() { } }
     public sealed class TextStyleTable : SymbolTable { internal TextStyleTable() { } }
     public sealed class DimStyleTable : SymbolTable { internal DimStyleTable() { } }
@@ -465,8 +461,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (entity.Baza != null) throw new Exception("eAlreadyInDb");
             Zabelezi();
             Entitete.Add(entity);
-            if (Baza != null) return Baza.Dodaj(entity, this);
-            entity.Lastnik = this;
+            if (Baza != null) return Baza.Dodaj(entity);
             return ObjectId.Null;
         }
 

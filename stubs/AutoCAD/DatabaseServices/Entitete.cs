@@ -133,8 +133,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Lastnik.Zabelezi();
             Seznam.Add(atribut);
-            if (Lastnik.Baza != null) return Lastnik.Baza.Dodaj(atribut, Lastnik);
-            atribut.Lastnik = Lastnik;
+            if (Lastnik.Baza != null) return Lastnik.Baza.Dodaj(atribut);
             return ObjectId.Null;
         }
 
@@ -229,7 +228,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Hatch : Entity
     {
-        internal List<(List<Point2d> Tocke, List<double> Izbokline)> Zanke = new List<(List<Point2d>, List<double>)>();
+        internal List<List<Point2d>> Zanke = new List<List<Point2d>>();
         public Hatch() { }
         internal override string DxfIme => "HATCH";
         public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
@@ -237,19 +236,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Associative { get; set; }
         public double PatternAngle { get; set; }
         public double PatternScale { get; set; } = 1;
-        internal override void Razkleni() { base.Razkleni(); Zanke = Zanke.Select(z => (new List<Point2d>(z.Tocke), new List<double>(z.Izbokline))).ToList(); }
+        internal override void Razkleni() { base.Razkleni(); Zanke = Zanke.Select(z => new List<Point2d>(z)).ToList(); }
 
         public void SetHatchPattern(HatchPatternType patternType, string patternName) { PatternType = patternType; PatternName = patternName; }
         public void AppendLoop(HatchLoopTypes loopType, Point2dCollection vertexCollection, DoubleCollection bulgeCollection) =>
-            Zanke.Add((new List<Point2d>(vertexCollection.Seznam), new List<double>(bulgeCollection.Seznam)));
+            Zanke.Add(new List<Point2d>(vertexCollection.Seznam));
         public void EvaluateHatch(bool underEstimateNumLines) { if (Zanke.Count == 0) throw new Exception("eInvalidInput"); }
 
-        internal override IEnumerable<Point3d> Obseg() => Zanke.SelectMany(z => z.Tocke).Select(t => new Point3d(t.X, t.Y, 0)).ToList();
+        internal override IEnumerable<Point3d> Obseg() => Zanke.SelectMany(z => z).Select(t => new Point3d(t.X, t.Y, 0)).ToList();
 
         public override void TransformBy(Matrix3d transform)
         {
-            Zanke = Zanke.Select(z => (z.Tocke.Select(t => { Point3d q = new Point3d(t.X, t.Y, 0).TransformBy(transform); return new Point2d(q.X, q.Y); }).ToList(),
-                z.Izbokline)).ToList();
+            Zanke = Zanke.Select(z => z.Select(t => { Point3d q = new Point3d(t.X, t.Y, 0).TransformBy(transform); return new Point2d(q.X, q.Y); }).ToList()).ToList();
         }
     }
 
@@ -263,11 +261,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void TransformBy(Matrix3d transform) => Oglisca = Oglisca.Select(p => p.TransformBy(transform)).ToArray();
     }
 
+    // Le vrsta: nic je ne ustvari.
     public class Region : Entity
     {
         internal Region() { }
-        internal override string DxfIme => "REGION";
-        public override void TransformBy(Matrix3d transform) { }
     }
 
     public class AlignedDimension : Entity

@@ -1,5 +1,5 @@
 // Stand-in for the AutoCAD .NET API (AutoCAD cannot be had here): layouts and plot settings.
-// There is no plot device here: the settings keep what they are given and nothing is plotted.
+// There is no plot device here: the settings keep device, plot type, area, scale type and centring; nothing is plotted.
 using System.Collections.Specialized;
 using Autodesk.AutoCAD.Runtime;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -12,28 +12,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class PlotSettings : DBObject
     {
-        internal bool Model;
-        internal string Naprava = "None", Medij = "";
+        internal string Naprava = "None";
         internal PlotType Vrsta;
-        internal PlotRotation Zasuk;
         internal StdScaleType Merilo;
-        internal bool Sredina, StandardnoMerilo;
+        internal bool Sredina;
         internal Extents2d Okno;
-        public PlotSettings(bool modelType) { Model = modelType; }
+        public PlotSettings(bool modelType) { }
         internal override string DxfIme => "PLOTSETTINGS";
 
         public override void CopyFrom(RXObject source)
         {
             if (source is not PlotSettings p) throw new Exception("eWrongObjectType");
-            Model = p.Model; Naprava = p.Naprava; Medij = p.Medij; Vrsta = p.Vrsta; Zasuk = p.Zasuk;
-            Merilo = p.Merilo; Sredina = p.Sredina; StandardnoMerilo = p.StandardnoMerilo; Okno = p.Okno;
+            Naprava = p.Naprava; Vrsta = p.Vrsta; Merilo = p.Merilo; Sredina = p.Sredina; Okno = p.Okno;
         }
     }
 
     public class Layout : PlotSettings
     {
-        internal readonly string Ime;
-        internal Layout(string ime, bool model) : base(model) { Ime = ime; }
+        internal Layout() : base(false) { }
         internal override string DxfIme => "LAYOUT";
     }
 
@@ -64,17 +60,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public StringCollection GetCanonicalMediaNameList(PlotSettings plotSet) => new StringCollection();
         public string GetLocaleMediaName(PlotSettings plotSet, string canonicalName) => canonicalName;
         public void RefreshLists(PlotSettings plotSet) { }
-        public void SetPlotConfigurationName(PlotSettings plotSet, string plotDeviceName, string mediaName)
-        {
-            plotSet.Naprava = plotDeviceName;
-            plotSet.Medij = mediaName ?? "";
-        }
-        public void SetCanonicalMediaName(PlotSettings plotSet, string mediaName) => plotSet.Medij = mediaName;
+        public void SetPlotConfigurationName(PlotSettings plotSet, string plotDeviceName, string mediaName) => plotSet.Naprava = plotDeviceName;
+        public void SetCanonicalMediaName(PlotSettings plotSet, string mediaName) { }
         public void SetPlotCentered(PlotSettings plotSet, bool isCentered) => plotSet.Sredina = isCentered;
-        public void SetPlotRotation(PlotSettings plotSet, PlotRotation rotationType) => plotSet.Zasuk = rotationType;
+        public void SetPlotRotation(PlotSettings plotSet, PlotRotation rotationType) { }
         public void SetPlotType(PlotSettings plotSet, PlotType plotAreaType) => plotSet.Vrsta = plotAreaType;
         public void SetPlotWindowArea(PlotSettings plotSet, Extents2d windowArea) => plotSet.Okno = windowArea;
         public void SetStdScaleType(PlotSettings plotSet, StdScaleType scaleType) => plotSet.Merilo = scaleType;
-        public void SetUseStandardScale(PlotSettings plotSet, bool useStandard) => plotSet.StandardnoMerilo = useStandard;
+        public void SetUseStandardScale(PlotSettings plotSet, bool useStandard) { }
     }
 }

@@ -279,10 +279,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Circle : Curve
     {
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
+        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
         internal override string DxfIme => "CIRCLE";
         internal Point3d Center { get; set; }
-        internal Vector3d Normal { get; set; }
         internal double Radius { get; set; }
         internal override bool JeZaprta => true;
         internal override double Razpon(Lok l) => Math.PI;
@@ -304,7 +303,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (Radius + offsetDist <= 0) throw new Exception("eInvalidInput");
             var r = new DBObjectCollection();
-            r.Add(new Circle(Center, Normal, Radius + offsetDist) { Layer = Layer, Color = Color });
+            r.Add(new Circle(Center, Vector3d.ZAxis, Radius + offsetDist) { Layer = Layer, Color = Color });
             return r;
         }
 
@@ -418,47 +417,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
+    // Polyline2d, Polyline3d in PolylineVertex3d so le vrste: nic jih ne ustvari.
     public class Polyline2d : Curve
     {
-        internal List<Point3d> Oglisca;
-        private bool _zaprta;
-        internal Polyline2d(IEnumerable<Point3d> tocke, bool zaprta = false) { Oglisca = tocke.ToList(); _zaprta = zaprta; }
-        internal override string DxfIme => "POLYLINE";
-        internal override void Razkleni() { base.Razkleni(); Oglisca = new List<Point3d>(Oglisca); }
-        internal override bool JeZaprta => _zaprta;
-        public new bool Closed { get => _zaprta; set => _zaprta = value; }
-        internal override List<Lok> Loki() => Odseki(Oglisca, _zaprta);
-        public override void TransformBy(Matrix3d transform) => Oglisca = Oglisca.Select(p => p.TransformBy(transform)).ToList();
-
-        internal static List<Lok> Odseki(List<Point3d> t, bool zaprta)
-        {
-            var s = new List<Lok>();
-            for (int i = 0; i < (zaprta && t.Count > 1 ? t.Count : t.Count - 1); i++) s.Add(new Lok(t[i], t[(i + 1) % t.Count], 0));
-            return s;
-        }
+        internal Polyline2d() { }
+        internal override List<Lok> Loki() => new List<Lok>();
+        public new bool Closed { get; set; }
     }
 
     public class Polyline3d : Curve, IEnumerable
     {
-        internal List<PolylineVertex3d> Oglisca;
-        internal bool Zaprta;
-        internal Polyline3d(IEnumerable<Point3d> tocke, bool zaprta = false) { Oglisca = tocke.Select(p => new PolylineVertex3d(p)).ToList(); Zaprta = zaprta; }
-        internal override string DxfIme => "POLYLINE";
-        internal override void Razkleni() { base.Razkleni(); Oglisca = new List<PolylineVertex3d>(Oglisca); }
-        internal override void Odklopi() => Oglisca = Oglisca.Select(v => new PolylineVertex3d(v.Position)).ToList();
-        internal override IEnumerable<DBObject> Podrejeni() => Oglisca;
-        internal override bool JeZaprta => Zaprta;
-        internal override List<Lok> Loki() => Polyline2d.Odseki(Oglisca.Where(v => !v.Izbrisan).Select(v => v.Position).ToList(), Zaprta);
-        public override void TransformBy(Matrix3d transform) { foreach (PolylineVertex3d v in Oglisca) v.TransformBy(transform); }
-        public IEnumerator GetEnumerator() => Oglisca.Where(v => !v.Izbrisan).Select(v => (object)v.ObjectId).ToList().GetEnumerator();
+        internal Polyline3d() { }
+        internal override List<Lok> Loki() => new List<Lok>();
+        public IEnumerator GetEnumerator() => new object[0].GetEnumerator();
     }
 
     public class PolylineVertex3d : Entity
     {
-        internal PolylineVertex3d(Point3d p) { Position = p; }
-        internal override string DxfIme => "VERTEX";
+        internal PolylineVertex3d() { }
         public Point3d Position { get; set; }
-        internal override IEnumerable<Point3d> Obseg() => new[] { Position };
-        public override void TransformBy(Matrix3d transform) => Position = Position.TransformBy(transform);
     }
 }

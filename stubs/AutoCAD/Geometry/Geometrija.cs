@@ -71,7 +71,6 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly double[] _m; // 4x4, po vrsticah; null = enotska
         private Matrix3d(double[] m) { _m = m; }
-        internal static Matrix3d Identiteta => new Matrix3d(null);
         internal double this[int i, int j] => _m == null ? (i == j ? 1 : 0) : _m[i * 4 + j];
 
         internal static Matrix3d Iz(Vector3d x, Vector3d y, Vector3d z, Point3d o) => new Matrix3d(new[] {
@@ -160,10 +159,8 @@ namespace Autodesk.AutoCAD.Geometry
         public IEnumerator GetEnumerator() => Seznam.GetEnumerator();
     }
 
-    public sealed class DoubleCollection : IEnumerable
+    public sealed class DoubleCollection
     {
-        internal readonly List<double> Seznam;
-        public DoubleCollection(double[] values) { Seznam = new List<double>(values); }
-        IEnumerator IEnumerable.GetEnumerator() => Seznam.GetEnumerator();
+        public DoubleCollection(double[] values) { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the AutoCAD .NET API (AutoCAD cannot be had here): plotting keeps its inputs; there is no device.
+// Stand-in for the AutoCAD .NET API (AutoCAD cannot be had here): plotting does nothing; there is no device.
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 
@@ -16,16 +16,9 @@ namespace Autodesk.AutoCAD.PlottingServices
 
     public class PlotEngine : DisposableWrapper
     {
-        internal PlotInfo Opis;
-        internal string Dokument, Datoteka;
         internal PlotEngine() { }
         public void BeginPlot(PlotProgressDialog plotProgress, object parameters) { }
-        public void BeginDocument(PlotInfo plotInfo, string documentName, object parameters, int copies, bool plotToFile, string fileName)
-        {
-            Opis = plotInfo;
-            Dokument = documentName;
-            Datoteka = plotToFile ? fileName : null;
-        }
+        public void BeginDocument(PlotInfo plotInfo, string documentName, object parameters, int copies, bool plotToFile, string fileName) { }
         public void BeginPage(PlotPageInfo pageInfo, PlotInfo plotInfo, bool lastPage, object parameters) { }
         public void BeginGenerateGraphics(object parameters) { }
         public void EndGenerateGraphics(object parameters) { }

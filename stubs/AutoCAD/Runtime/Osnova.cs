@@ -10,6 +10,7 @@ namespace Autodesk.AutoCAD.Runtime
 
     public abstract class DisposableWrapper : IDisposable
     {
+        internal DisposableWrapper() { }
         public void Dispose() { Zapri(); GC.SuppressFinalize(this); }
         internal virtual void Zapri() { }
     }
@@ -23,8 +24,7 @@ namespace Autodesk.AutoCAD.Runtime
 
     public class RXClass : RXObject
     {
-        internal RXClass(string dxf, string ime) { DxfName = dxf; Ime = ime; }
+        internal RXClass(string dxf) { DxfName = dxf; }
         public string DxfName { get; }
-        internal string Ime { get; }
     }
 }

@@ -9,10 +9,9 @@ namespace Autodesk.AutoCAD.Runtime
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal) { }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+        public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
+        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]

@@ -9,18 +9,8 @@ namespace Autodesk.Windows
 {
     public static class ComponentManager
     {
-        private static RibbonControl _trak = new RibbonControl();
-
-        // Gostitelj ima trak od začetka; nov trak sproži ItemInitialized kot v AutoCADu.
-        public static RibbonControl Ribbon
-        {
-            get => _trak;
-            internal set
-            {
-                _trak = value;
-                if (value != null) ItemInitialized?.Invoke(value, new RibbonItemEventArgs());
-            }
-        }
+        // Trak je tu od začetka, zato se ItemInitialized ne sproži.
+        public static RibbonControl Ribbon { get; } = new RibbonControl();
 
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
     }
