@@ -26,14 +26,7 @@ namespace GaltalioPalette.Tests
         static object P(string ime, params object[] a) =>
             typeof(UkaziPrikljuckov).GetMethod(ime, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, a);
 
-        static Database Risba(string vhod = "")
-        {
-            var db = new Database();
-            Application.DocumentManager.MdiActiveDocument = new Document(db);
-            Editor.Vhod = new StringReader(vhod);
-            Editor.Izhod = TextWriter.Null;
-            return db;
-        }
+        static Database Risba(string vhod = "") => Skupno.NovaRisba(vhod);
 
         static Dictionary<string, string> D(string podatki)
         {

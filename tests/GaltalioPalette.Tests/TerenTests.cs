@@ -20,14 +20,7 @@ namespace GaltalioPalette.Tests
             t.GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
                 .Single(m => m.Name == ime && m.GetParameters().Length == a.Length).Invoke(null, a);
 
-        static Database Risba(string vhod = "")
-        {
-            var db = new Database();
-            Application.DocumentManager.MdiActiveDocument = new Document(db);
-            Editor.Vhod = new StringReader(vhod);
-            Editor.Izhod = TextWriter.Null;
-            return db;
-        }
+        static Database Risba(string vhod = "") => Skupno.NovaRisba(vhod);
 
         static T Dodaj<T>(Database db, T en, string xdata = null) where T : Entity
         {

@@ -25,13 +25,7 @@ namespace GaltalioPalette.Tests
 
         static Document Doc => Application.DocumentManager.MdiActiveDocument;
 
-        static Database Risba()
-        {
-            var db = new Database();
-            Application.DocumentManager.MdiActiveDocument = new Document(db);
-            Editor.Izhod = TextWriter.Null;
-            return db;
-        }
+        static Database Risba() => Skupno.NovaRisba();
 
         static void Vnos(string vrstice) => Editor.Vhod = new StringReader(vrstice);
 
