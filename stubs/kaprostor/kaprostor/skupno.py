@@ -1,9 +1,12 @@
 """Stand-in for the product's Python tools: shared parts (progress lines, JSON, geometry,
-a plain DXF writer, terrain heights from survey points, the pipe catalogue, the profile drawing)."""
+a plain DXF writer, a plain xlsx writer, terrain heights from survey points, the pipe catalogue,
+the profile drawing)."""
 import heapq
 import json
 import math
 import os
+import zipfile
+from xml.sax.saxutils import escape
 
 MAPA = os.path.dirname(os.path.abspath(__file__))
 CLSS = "Strežnik CLSS (višine terena) ni dosegljiv; kote terena niso znane."
@@ -262,6 +265,47 @@ class Dxf:
         with open(pot, "w", encoding="ascii", newline="\r\n") as f:
             for koda, vr in v:
                 f.write(f"{koda}\n{round(vr, 6) if isinstance(vr, float) else _dxfniz(vr)}\n")
+
+
+# --- preglednica ------------------------------------------------------------
+
+def xlsx(pot, ime, vrstice):
+    """One plain sheet of the rows (numbers as numbers, the rest as text) in an .xlsx; returns its path."""
+    def stolpec(j):
+        return (stolpec(j // 26 - 1) if j >= 26 else "") + chr(65 + j % 26)
+
+    def celica(r, v):
+        if isinstance(v, (int, float)):
+            return f'<c r="{r}"><v>{v}</v></c>'
+        return f'<c r="{r}" t="inlineStr"><is><t xml:space="preserve">{escape(v)}</t></is></c>'
+
+    list_ = "".join(f'<row r="{i}">' + "".join(celica(f"{stolpec(j)}{i}", v) for j, v in enumerate(vr) if v not in (None, ""))
+                    + "</row>" for i, vr in enumerate(vrstice, 1))
+    glava, ns = '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>', "http://schemas.openxmlformats.org/"
+    rel = ns + "officeDocument/2006/relationships"
+    deli = {"[Content_Types].xml": f'<Types xmlns="{ns}package/2006/content-types">'
+            '<Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/>'
+            '<Default Extension="xml" ContentType="application/xml"/>'
+            '<Override PartName="/xl/workbook.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"/>'
+            '<Override PartName="/xl/worksheets/sheet1.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"/></Types>',
+            "_rels/.rels": f'<Relationships xmlns="{ns}package/2006/relationships">'
+            f'<Relationship Id="rId1" Type="{rel}/officeDocument" Target="xl/workbook.xml"/></Relationships>',
+            "xl/workbook.xml": f'<workbook xmlns="{ns}spreadsheetml/2006/main" xmlns:r="{rel}"><sheets>'
+            f'<sheet name="{escape(ime[:31])}" sheetId="1" r:id="rId1"/></sheets></workbook>',
+            "xl/_rels/workbook.xml.rels": f'<Relationships xmlns="{ns}package/2006/relationships">'
+            f'<Relationship Id="rId1" Type="{rel}/worksheet" Target="worksheets/sheet1.xml"/></Relationships>',
+            "xl/worksheets/sheet1.xml": f'<worksheet xmlns="{ns}spreadsheetml/2006/main"><sheetData>{list_}</sheetData></worksheet>'}
+    os.makedirs(os.path.dirname(os.path.abspath(pot)), exist_ok=True)
+    with zipfile.ZipFile(pot, "w", zipfile.ZIP_DEFLATED) as z:
+        for k, v in deli.items():
+            z.writestr(k, glava + v)
+    return pot
+
+
+def tabela(R, imena):
+    """Result rows (handle -> {KEY: value}) as a sheet: name, handle, then every key (numbers as numbers)."""
+    kljuci = list(dict.fromkeys(k for p in R.values() for k in p))
+    return [["Ime", "Ročaj"] + kljuci] + [[imena.get(i, ""), i] + [stev(p.get(k), p.get(k)) for k in kljuci] for i, p in R.items()]
 
 
 # --- oznake v situaciji ------------------------------------------------------
