@@ -4,7 +4,7 @@ from the sources (PRIKLJUCEK, VODOHRAN) along a spanning tree, Darcy-Weisbach lo
 import math
 
 from .skupno import (CLSS, G, Dxf, Teren, beri, dolzina, izbrana, napredek, niz, oznaka, pisi,
-                     profil, razdalja, stev)
+                     profil, projekcija, razdalja, stev, tabela, xlsx)
 
 VIR = "GALTALIO_VODOVOD"
 DOPUST = 0.05
@@ -82,6 +82,19 @@ def racun(poz, opc):
         R[v["id"]].update({"L_IZR": niz(v["_L"], 2), "DZ_IZR": niz(zun, 1)})
         if not v["_a"] or not v["_b"]:
             K[v["id"]].append(("OPOZORILO", "Konec voda ni na vozliscu.", ""))
+    # prikljucki: njihov odvzem gre na konca voda, na katerega se prikljucijo, po legi na vodu
+    pri, vezani = [], [v for v in vodi if v["_a"] and v["_b"]]
+    for p in m.get("prikljucki", []):
+        t = p.get("tocke") or []
+        if len(t) < 2 or not vezani:
+            continue
+        d, v, konec = min(((projekcija(v["tocke"], k)[0], v, k) for v in vezani for k in (t[0], t[-1])), key=lambda x: x[0])
+        u = projekcija(v["tocke"], konec)[1] / v["_L"] if v["_L"] else 0.0
+        q = stev(p.get("pe"), 0) * PORABA * FD * FH + stev(p.get("q_dodatni"), 0)
+        voz[v["_a"]]["_q"] += q * (1 - u)
+        voz[v["_b"]]["_q"] += q * u
+        pri.append((p, v, u))
+        R[p["id"]] = {"L_IZR": niz(dolzina(t), 2), "Q_IZR": niz(q, 3)}
 
     napredek(2, 5, "Drevo od virov")
     viri = [i for i, n in voz.items() if n.get("vrsta") in ("PRIKLJUCEK", "VODOHRAN")]
@@ -141,6 +154,10 @@ def racun(poz, opc):
             R[i]["P_MIR_IZR"] = niz((Hm[i] - n["_z"]) / BAR, 2)
         if i in pred:
             R[i].update({"P_SES_IZR": niz((pred[i] - n["_z"]) / BAR, 2), "DVIG_IZR": niz(H[i] - pred[i], 2), "Q_HP_IZR": niz(qs[i], 2)})
+    for p, v, u in pri:
+        a, b = v["_a"], v["_b"]
+        if None not in (H.get(a), H.get(b), voz[a]["_z"], voz[b]["_z"]):
+            R[p["id"]]["P_IZR"] = niz(((H[a] - voz[a]["_z"]) * (1 - u) + (H[b] - voz[b]["_z"]) * u) / BAR, 2)
     for v in vodi:
         if v["id"] in tok:
             q = tok[v["id"]]
@@ -167,7 +184,7 @@ def racun(poz, opc):
             kontrole += [{"raven": r, "ime": ime, "besedilo": b, "clen": c} for r, b, c in k]
     if not viri:
         kontrole.append({"raven": "NAPAKA", "ime": "", "besedilo": "V omrezju ni vira (prikljucek ali vodohran).", "clen": ""})
-    pe = sum(stev(n.get("pe"), 0) for n in voz.values())
+    pe = sum(stev(n.get("pe"), 0) for n in voz.values()) + sum(stev(p.get("pe"), 0) for p, _, _ in pri)
 
     napredek(4, 5, "Oznake, profili, sheme")
     oz = m.get("oznake") or {}
@@ -189,7 +206,9 @@ def racun(poz, opc):
             "rezultat": {"poraba": {"prebivalcev": pe, "q_hmax": round(sum(n["_q"] for n in voz.values()), 3), "fd": FD, "fh": FH,
                                     "q_pozar": POZAR if any(n.get("vrsta") == "HIDRANT" for n in voz.values()) else 0},
                          "kontrole": kontrole},
-            "xlsx": "", "popis": "", "porocilo": "",
+            "xlsx": xlsx(m["xlsx"], "Vodovod", tabela(R, {**{i: n.get("ime", "") for i, n in voz.items()}, **{p["id"]: p.get("ime", "") for p, _, _ in pri},
+                **{v["id"]: f"{voz.get(v['_a'], {}).get('ime', '?')}-{voz.get(v['_b'], {}).get('ime', '?')}" for v in vodi}})) if m.get("xlsx") else "",
+            "popis": "", "porocilo": "",
             "profili": [narisi(pr, voz, vodi, R) for pr in m.get("profili", [])]}
     if m.get("sheme"):
         izid["sheme"] = sheme(m["sheme"], voz, vodi)
