@@ -6,7 +6,7 @@ import os
 import sqlite3
 import struct
 
-from .skupno import Dxf, beri, napredek, niz, pisi, presecisce, projekcija, razdalja, stev
+from .skupno import Dxf, beri, napredek, niz, pisi, presecisce, projekcija, razdalja, stev, xlsx
 
 MIN_VISINSKI = 0.3      # m, najmanjsi navpicni odmik v krizanju
 MIN_VZPOREDNI = 1.0     # m, najmanjsi vodoravni odmik vzporednih vodov
@@ -15,6 +15,8 @@ D96TM = ('PROJCS["Slovenia_1996_Slovene_National_Grid",GEOGCS["GCS_Slovenia_1996
          'SPHEROID["GRS_1980",6378137.0,298.257222101]],PRIMEM["Greenwich",0.0],UNIT["Degree",0.0174532925199433]],'
          'PROJECTION["Transverse_Mercator"],PARAMETER["False_Easting",500000.0],PARAMETER["False_Northing",-5000000.0],'
          'PARAMETER["Central_Meridian",15.0],PARAMETER["Scale_Factor",0.9999],PARAMETER["Latitude_Of_Origin",0.0],UNIT["Meter",1.0]]')
+WGS84 = ('GEOGCS["WGS 84",DATUM["WGS_1984",SPHEROID["WGS 84",6378137,298.257223563,AUTHORITY["EPSG","7030"]],AUTHORITY["EPSG","6326"]],'
+         'PRIMEM["Greenwich",0,AUTHORITY["EPSG","8901"]],UNIT["degree",0.0174532925199433,AUTHORITY["EPSG","9122"]],AUTHORITY["EPSG","4326"]]')
 
 
 def _visina(e, s):
@@ -72,7 +74,8 @@ def kolizije(poz, opc):
                     if vv[1] < vk[0]:
                         dodaj("OPOZORILO", f"Krizanje {ime}: vodovod poteka pod kanalom.", p)
             if not krizanja and e["_vrsta"] != f["_vrsta"]:
-                d, p = min(((projekcija(f["tocke"], t)[0], t) for t in e["tocke"]), key=lambda x: x[0])
+                d, p = min([(projekcija(f["tocke"], t)[0], t) for t in e["tocke"]] + [(projekcija(e["tocke"], t)[0], t) for t in f["tocke"]],
+                           key=lambda x: x[0])
                 if d < MIN_VZPOREDNI:
                     dodaj("OPOZORILO", f"{ime}: vodoravni odmik {niz(d, 2)} m je manjsi od {niz(MIN_VZPOREDNI, 1)} m.", p)
     napredek(2, 3, "GJI in stavbe")
@@ -94,7 +97,8 @@ def kolizije(poz, opc):
         dxf.tekst("ZR-KOLIZIJE", p[0] + r, p[1] + r, r, f"K{k}", barva=RAVNI[raven])
     if m.get("dxf") and najdbe:
         dxf.shrani(m["dxf"])
-    pisi(poz[1], {"kolizije": izid, "xlsx": ""})
+    pisi(poz[1], {"kolizije": izid, "xlsx": xlsx(m["xlsx"], "Kolizije", [["Oznaka", "Raven", "Besedilo", "Člen"]]
+                                                 + [[k["oznaka"], k["raven"], k["besedilo"], k["clen"]] for k in izid]) if m.get("xlsx") else ""})
     napredek(3, 3, "Zapisano")
     print(f"Kolizije: {len(izid)} ugotovitev.")
     return 0
@@ -127,6 +131,7 @@ def izvoz(poz, opc):
             srs_id INTEGER NOT NULL, z TINYINT NOT NULL, m TINYINT NOT NULL, PRIMARY KEY (table_name, column_name));""")
     db.executemany("INSERT INTO gpkg_spatial_ref_sys VALUES (?,?,?,?,?,?)",
                    [("Undefined cartesian SRS", -1, "NONE", -1, "undefined", ""), ("Undefined geographic SRS", 0, "NONE", 0, "undefined", ""),
+                    ("WGS 84 geodetic", 4326, "EPSG", 4326, WGS84, "longitude/latitude coordinates in decimal degrees on the WGS 84 spheroid"),
                     ("Slovenia 1996 / Slovene National Grid", 3794, "EPSG", 3794, D96TM, "D96/TM")])
     for k, s in enumerate(sloji, 1):
         napredek(k, len(sloji), "Sloj " + s["ime"])
