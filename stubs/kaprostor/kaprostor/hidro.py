@@ -2,7 +2,7 @@
 UkaziHidra.Cn.cs). The first run needs land use and soils from the GURS and ARSO services, which
 cannot be reached here; the second computes the area-weighted CN from the first run's result."""
 
-from .skupno import Dxf, beri, napredek, niz, pisi, pisi_besedilo, stev
+from .skupno import Dxf, beri, napredek, niz, pisi, pisi_besedilo, stev, xlsx
 
 NAPAKA = "Prenos rabe in tal ni uspel: streznika GURS in ARSO nista dosegljiva (nadomestek orodij nima povezave)."
 
@@ -27,11 +27,12 @@ def cn(poz, opc):
             if skupina:
                 dnevnik.append(f"{p.get('ime')}: del {d['id']} skupina tal {skupina} ({hsg[d['id']].get('razlog', '')})")
             # As HidroJedro.Preracunaj: the area splits by soil-group shares (a manual group takes
-            # the whole part); a CN override is keyed "raba|HSG"; shares without a CN drop out.
-            delezi = {skupina: 1} if skupina else d.get("delezi") or ({d["hsg"]: 1} if d.get("hsg") else {})
+            # the whole part, a part without shares is one row "-"); a CN override is keyed
+            # "raba|HSG"; shares without a numeric CN drop out.
+            delezi = {skupina: 1} if skupina else d.get("delezi") or {"-": 1}
             vrstica = tabela.get(d.get("raba"), {}).get("cn", {})
             for s, x in delezi.items():
-                v = (pop_cn.get(p.get("ime"), {}).get(f"{d.get('raba')}|{s}") or {}).get("vrednost", vrstica.get(s))
+                v = (pop_cn.get(p.get("ime"), {}).get(f"{d.get('raba')}|{s}") or {}).get("vrednost", stev(vrstica.get(s)))
                 if v is not None:
                     vsota += v * stev(d.get("povrsina"), 0) * x
                     ploskev += stev(d.get("povrsina"), 0) * x
@@ -49,6 +50,9 @@ def cn(poz, opc):
             f"{p['ime']}: A = {niz(p['povrsina'], 1)} m2, CN(II) = {niz(p['cn_ii'], 1)}, CN(AMC) = {niz(p[amc], 1)}" for p in povodja)
             + ("\nPopravki:\n" + "\n".join(dnevnik) if dnevnik else ""))
         izdelki.append(izd["besedilo"])
+    if izd.get("xlsx"):
+        izdelki.append(xlsx(izd["xlsx"], "CN", [["Povodje", "A (m2)", "CN(I)", "CN(II)", "CN(III)"]]
+                            + [[p["ime"], p["povrsina"], p["cn_i"], p["cn_ii"], p["cn_iii"]] for p in povodja]))
     if izd.get("dxf") and izd.get("izhodisce_tabele"):
         dxf = Dxf()
         x, y = izd["izhodisce_tabele"]
