@@ -162,7 +162,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public IEnumerator GetEnumerator() => Seznam.GetEnumerator();
     }
 
-    public sealed class Database : RXObject
+    public sealed partial class Database : RXObject
     {
         private long _naslednji = 0x20;
         private readonly Dictionary<long, DBObject> _poRocaju = new Dictionary<long, DBObject>();

@@ -190,6 +190,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Invisible { get; set; }
     }
 
+    // Atribut v bloku; ustvari ga le DxfIn (ATTDEF), vticnik ga ne bere.
+    public class AttributeDefinition : DBText
+    {
+        internal AttributeDefinition() { }
+        internal override string DxfIme => "ATTDEF";
+        internal string Tag { get; set; } = "";
+        internal string Prompt { get; set; } = "";
+        internal bool Invisible { get; set; }
+    }
+
     public class MText : Entity
     {
         internal MText() { }

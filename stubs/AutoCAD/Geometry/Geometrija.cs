@@ -76,6 +76,8 @@ namespace Autodesk.AutoCAD.Geometry
         internal static Matrix3d Iz(Vector3d x, Vector3d y, Vector3d z, Point3d o) => new Matrix3d(new[] {
             x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1.0 });
 
+        public static Matrix3d Identity => default;
+
         public static Matrix3d Displacement(Vector3d vector) => Iz(new Vector3d(1, 0, 0), new Vector3d(0, 1, 0), new Vector3d(0, 0, 1), Point3d.Origin + vector);
 
         public static Matrix3d Scaling(double scaleAll, Point3d center) => Iz(new Vector3d(scaleAll, 0, 0), new Vector3d(0, scaleAll, 0),
