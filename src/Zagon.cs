@@ -278,5 +278,85 @@ namespace Galtalio
                 return -1;
             }
         }
+
+        /// <summary>(zr:vstavi "pot/izdelek.dxf") - DXF orodij v modelni prostor na njegove koordinate; T ali nil.</summary>
+        [LispFunction("zr:vstavi")]
+        public static object VstaviIzLispa(ResultBuffer zahteva)
+        {
+            string pot = "";
+            if (zahteva != null)
+            {
+                foreach (var dat in zahteva) { pot = dat.Value as string ?? ""; break; }
+            }
+            if (!System.IO.File.Exists(pot))
+            {
+                Javi("Ne najdem datoteke: " + pot);
+                return null;
+            }
+            try
+            {
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                // The file is read into a side drawing first, so a file that cannot be read leaves
+                // the drawing as it was; Insert brings its layers, blocks, attributes and XData.
+                using (Database vir = new Database(false, true))
+                {
+                    vir.DxfIn(pot, null);
+                    using (doc.LockDocument())
+                    {
+                        doc.Database.Insert(Autodesk.AutoCAD.Geometry.Matrix3d.Identity, vir, false);
+                    }
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Javi("Datoteke ni mogoce prebrati: " + pot + " (" + ex.Message + ")");
+                return null;
+            }
+        }
+
+        /// <summary>(zr:odstrani-sloje '("SLOJ" ...)) - izbrise entitete na slojih in sloje same; nil brez slojev.</summary>
+        [LispFunction("zr:odstrani-sloje")]
+        public static object OdstraniSlojeIzLispa(ResultBuffer zahteva)
+        {
+            var imena = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (zahteva != null)
+            {
+                // The list's begin and end marks carry no string, so only the names are kept.
+                foreach (TypedValue dat in zahteva) { if (dat.Value is string v) imena.Add(v); }
+            }
+            if (imena.Count == 0) return null;
+            try
+            {
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                Database db = doc.Database;
+                using (doc.LockDocument())
+                using (Transaction t = db.TransactionManager.StartTransaction())
+                {
+                    foreach (ObjectId id in (BlockTableRecord)t.GetObject(
+                        SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
+                    {
+                        Entity ent = t.GetObject(id, OpenMode.ForRead) as Entity;
+                        // Entities on a locked layer are erased too.
+                        if (ent != null && imena.Contains(ent.Layer)) t.GetObject(id, OpenMode.ForWrite, false, true).Erase();
+                    }
+                    LayerTable lt = (LayerTable)t.GetObject(db.LayerTableId, OpenMode.ForRead);
+                    string trenutni = ((LayerTableRecord)t.GetObject(db.Clayer, OpenMode.ForRead)).Name;
+                    foreach (string ime in imena)
+                    {
+                        // Layer 0 and the current layer cannot be erased, so they are only emptied.
+                        if (!lt.Has(ime) || ime == "0" || string.Equals(ime, trenutni, StringComparison.OrdinalIgnoreCase)) continue;
+                        t.GetObject(lt[ime], OpenMode.ForWrite).Erase();
+                    }
+                    t.Commit();
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Prijava.Javi("odstranitev slojev", ex);
+                return null;
+            }
+        }
     }
 }
