@@ -242,7 +242,7 @@ def odsek(o, jaski, r, k, kt, cevi, teren):
 def oznake(oz, jaski, odseki, R):
     dxf = Dxf()
     tocke = izbrana(oz, "tocke", ["IME", "KP", "KD"])
-    cevi = izbrana(oz, "cevi", ["CEV", "L", "PADEC"])
+    cevi = izbrana(oz, "cevi", ["DN", "MATERIAL", "PADEC", "DOLZINA"])
     for j in jaski.values():
         if j.get("ni_jasek"):
             continue
@@ -250,21 +250,20 @@ def oznake(oz, jaski, odseki, R):
         kp = stev(j.get("kp")) if j.get("kp") is not None else stev(r.get("KP_IZR"))
         kd = stev(j.get("kd")) if j.get("kd") is not None else stev(r.get("KD_IZR"))
         vr = {"IME": j.get("ime", ""), "KP": kp is not None and "KP " + niz(kp, 2), "KD": kd is not None and "KD " + niz(kd, 2),
-              "KT": r.get("KT_IZR") and "KT " + r["KT_IZR"], "IZKOP": r.get("IZKOP_IZR") and "H " + r["IZKOP_IZR"] + " m",
-              "DN_JASKA": j.get("dn_jaska") and "DN " + niz(j["dn_jaska"], 0)}
-        oznaka(dxf, VIR, f"ZR-KAN-{j.get('sistem') or 'F'}-OZNAKE", j["id"], (j["x"], j["y"]), [vr[x] for x in tocke if vr.get(x)], oz)
+              "GLOBINA": r.get("IZKOP_IZR") and "H " + r["IZKOP_IZR"] + " m"}
+        oznaka(dxf, VIR, f"ZR-KAN-{j.get('sistem') or 'F'}-OZNAKE", "JASEK", j["id"], (j["x"], j["y"]),
+               [(x, vr[x]) for x in tocke if vr.get(x)], oz)
     for o in odseki:
         r = R[o["id"]]
         t = o["tocke"]
         a, b = t[len(t) // 2 - 1], t[len(t) // 2]
         kot = math.degrees(math.atan2(b[1] - a[1], b[0] - a[0]))
         kot = kot + 180 if abs(kot) > 90 else kot
-        vr = {"CEV": f"{o.get('material') or ''} DN{niz(stev(o.get('dn'), 0), 0)}", "L": "L=" + r["L_IZR"] + " m",
-              "PADEC": r.get("PADEC_IZR") and "I=" + r["PADEC_IZR"] + " ‰", "QMAX": "Q=" + r["QMAX_IZR"] + " l/s",
-              "V": r.get("V_IZR") and "v=" + r["V_IZR"] + " m/s", "HD": r.get("HD_IZR") and "h/D=" + r["HD_IZR"]}
+        vr = {"DN": f"DN{niz(stev(o.get('dn'), 0), 0)}", "MATERIAL": o.get("material") or "", "DOLZINA": "L=" + r["L_IZR"] + " m",
+              "PADEC": r.get("PADEC_IZR") and "I=" + r["PADEC_IZR"] + " ‰"}
         tl = "-TLACNI" if r.get("TLACNI_IZR") == "da" else ""
-        oznaka(dxf, VIR, f"ZR-KAN-{o.get('sistem') or 'F'}{tl}-OZNAKE", o["id"], ((a[0] + b[0]) / 2, (a[1] + b[1]) / 2),
-               [vr[x] for x in cevi if vr.get(x)], oz, kot)
+        oznaka(dxf, VIR, f"ZR-KAN-{o.get('sistem') or 'F'}{tl}-OZNAKE", "ODSEK", o["id"], ((a[0] + b[0]) / 2, (a[1] + b[1]) / 2),
+               [(x, vr[x]) for x in cevi if vr.get(x)], oz, kot)
     dxf.shrani(oz["dxf"])
 
 

@@ -244,8 +244,18 @@ class Dxf:
     def tocka(self, sloj, x, y, xd=None, cilj=None):
         self._dodaj([(0, "POINT"), (8, sloj), (10, x), (20, y), (30, 0.0)], xd, cilj)
 
-    def vstavi(self, sloj, blok, x, y, kot=0.0, xd=None):
-        self._dodaj([(0, "INSERT"), (8, sloj), (2, blok), (10, x), (20, y), (30, 0.0), (50, kot)], xd, None)
+    def atdef(self, cilj, x, y, h, privzeto, oznaka):
+        """A visible attribute definition in a block: tag and prompt are the field key."""
+        cilj.append([(0, "ATTDEF"), (8, "0"), (10, x), (20, y), (30, 0.0), (40, h), (1, privzeto), (3, oznaka), (2, oznaka),
+                     (70, 0), (50, 0.0)])
+
+    def vstavi(self, sloj, blok, x, y, kot=0.0, xd=None, atributi=()):
+        """A block reference; atributi (tag, text, x, y, height) follow it as ATTRIBs, then SEQEND."""
+        k = [(0, "INSERT"), (8, sloj), (2, blok), (10, x), (20, y), (30, 0.0), (50, kot)] + ([(66, 1)] if atributi else [])
+        k += self._xd(xd)
+        for oznaka, besedilo, ax, ay, h in atributi:
+            k += [(0, "ATTRIB"), (8, sloj), (10, ax), (20, ay), (30, 0.0), (40, h), (1, besedilo), (2, oznaka), (70, 0), (50, kot)]
+        self.ent.append(k + ([(0, "SEQEND"), (8, sloj)] if atributi else []))
 
     def shrani(self, pot):
         v = [(0, "SECTION"), (2, "TABLES"), (0, "TABLE"), (2, "LAYER"), (70, len(self.sloji))]
@@ -266,9 +276,12 @@ class Dxf:
 
 # --- oznake v situaciji ------------------------------------------------------
 
-def oznaka(dxf, vir, sloj, za, sidro, vrstice, oz, kot=0.0):
-    """One label block (VRSTA=OZNAKA, ZA = element handle) as OdmikiOznak reads it back: a label
-    the user moved keeps its offset from the element (x - sx, y - sy) and its angle."""
+def oznaka(dxf, vir, sloj, kaj, za, sidro, vrstice, oz, kot=0.0):
+    """One label block (VRSTA=OZNAKA, KAJ = JASEK/ODSEK/VOZLISCE/VOD, ZA = element handle) as
+    OdmikiOznak and ZRNAPISI read it back: one visible attribute per chosen field (vrstice: [(key,
+    text)]); a label the user moved keeps its offset from the element (x - sx, y - sy) and its angle."""
+    if not vrstice:
+        return
     merilo, pisava = stev(oz.get("merilo"), 500), stev(oz.get("pisava_mm"), 2.5)
     h = pisava * merilo / 1000
     o = (oz.get("odmiki") or {}).get(za)
@@ -277,17 +290,21 @@ def oznaka(dxf, vir, sloj, za, sidro, vrstice, oz, kot=0.0):
     else:
         x, y = sidro[0] + h, sidro[1] + h
     blok = dxf.blok("ZR_OZNAKA_" + za)
-    for i, v in enumerate(vrstice):
-        dxf.tekst("0", 0.0, -i * 1.5 * h, h, v, cilj=blok)
+    c, s, atributi = math.cos(math.radians(kot)), math.sin(math.radians(kot)), []
+    for i, (kljuc, v) in enumerate(vrstice):
+        dy = -i * 1.5 * h
+        dxf.atdef(blok, 0.0, dy, h, v, kljuc)
+        atributi.append((kljuc, v, x - dy * s, y + dy * c, h))
     dxf.vstavi(dxf.sloj(sloj), "ZR_OZNAKA_" + za, x, y, kot,
-               {"VIR": vir, "VRSTA": "OZNAKA", "ZA": za, "SX": niz(sidro[0]), "SY": niz(sidro[1]),
-                "SKOT": niz(kot), "MERILO": niz(merilo, 0), "PISAVA": niz(pisava)})
+               {"VIR": vir, "VRSTA": "OZNAKA", "KAJ": kaj, "ZA": za, "SX": niz(sidro[0]), "SY": niz(sidro[1]),
+                "SKOT": niz(kot), "MERILO": niz(merilo, 0), "PISAVA": niz(pisava)}, atributi)
 
 
 def izbrana(oz, kljuc, privzeto):
-    """Label fields chosen in the drawing (OznakeSituacije), else the defaults."""
+    """Label fields chosen in the drawing (OznakeSituacije, keys of its Polja; none chosen draws
+    none), else the defaults."""
     v = oz.get(kljuc)
-    return [str(x).upper() for x in v] if isinstance(v, list) and v else privzeto
+    return [str(x).upper() for x in v] if isinstance(v, list) else privzeto
 
 
 # --- vzdolzni profil ---------------------------------------------------------

@@ -174,16 +174,18 @@ def racun(poz, opc):
     if oz.get("dxf"):
         dxf = Dxf()
         for n in voz.values():
-            vr = {"IME": n.get("ime", ""), "P": R[n["id"]].get("P_IZR") and "p " + R[n["id"]]["P_IZR"] + " bar",
-                  "KT": R[n["id"]].get("KT_IZR") and "KT " + R[n["id"]]["KT_IZR"], "Z": R[n["id"]].get("Z_IZR") and "Z " + R[n["id"]]["Z_IZR"]}
-            oznaka(dxf, VIR, "ZR-VOD-OZNAKE", n["id"], (n["x"], n["y"]), [vr[x] for x in izbrana(oz, "tocke", ["IME", "P"]) if vr.get(x)], oz)
+            vr = {"IME": n.get("ime", ""), "TLAK": R[n["id"]].get("P_IZR") and "p " + R[n["id"]]["P_IZR"] + " bar",
+                  "KOTA": R[n["id"]].get("Z_IZR") and "Z " + R[n["id"]]["Z_IZR"]}
+            oznaka(dxf, VIR, "ZR-VOD-OZNAKE", "VOZLISCE", n["id"], (n["x"], n["y"]),
+                   [(x, vr[x]) for x in izbrana(oz, "tocke", ["IME", "TLAK"]) if vr.get(x)], oz)
         for v in vodi:
             a, b = v["tocke"][len(v["tocke"]) // 2 - 1], v["tocke"][len(v["tocke"]) // 2]
             kot = math.degrees(math.atan2(b[1] - a[1], b[0] - a[0]))
-            vr = {"CEV": oznaka_cevi(v), "L": "L=" + R[v["id"]]["L_IZR"] + " m", "Q": R[v["id"]].get("Q_IZR") and "Q=" + R[v["id"]]["Q_IZR"] + " l/s",
-                  "V": R[v["id"]].get("V_IZR") and "v=" + R[v["id"]]["V_IZR"].lstrip("-") + " m/s"}
-            oznaka(dxf, VIR, "ZR-VOD-OZNAKE", v["id"], ((a[0] + b[0]) / 2, (a[1] + b[1]) / 2),
-                   [vr[x] for x in izbrana(oz, "cevi", ["CEV", "L"]) if vr.get(x)], oz, kot + 180 if abs(kot) > 90 else kot)
+            c = oznaka_cevi(v).split()   # PE100 d110 SDR11 | NL DN100
+            vr = {"DN": c[1], "MATERIAL": " ".join(c[:1] + c[2:]), "DOLZINA": "L=" + R[v["id"]]["L_IZR"] + " m",
+                  "HITROST": R[v["id"]].get("V_IZR") and "v=" + R[v["id"]]["V_IZR"].lstrip("-") + " m/s"}
+            oznaka(dxf, VIR, "ZR-VOD-OZNAKE", "VOD", v["id"], ((a[0] + b[0]) / 2, (a[1] + b[1]) / 2),
+                   [(x, vr[x]) for x in izbrana(oz, "cevi", ["DN", "MATERIAL", "DOLZINA"]) if vr.get(x)], oz, kot + 180 if abs(kot) > 90 else kot)
         dxf.shrani(oz["dxf"])
     izid = {"zapisi": [{"rocaj": i, "podatki": p} for i, p in R.items()],
             "rezultat": {"poraba": {"prebivalcev": pe, "q_hmax": round(sum(n["_q"] for n in voz.values()), 3), "fd": FD, "fh": FH,
