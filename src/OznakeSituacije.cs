@@ -23,6 +23,15 @@ namespace Galtalio
             _ => new[] { new[] { "DN", "DN" }, new[] { "MATERIAL", "Material" }, new[] { "DOLZINA", "Dolžina" }, new[] { "HITROST", "Hitrost" } },
         };
 
+        /// <summary>Polja, ki jih racun pokaze sam, ko risba izbire nima.</summary>
+        private static string[] Privzeta(string mreza, bool cevi) => (mreza, cevi) switch
+        {
+            ("KANAL", false) => new[] { "IME", "KP", "KD" },
+            ("KANAL", true) => new[] { "DN", "MATERIAL", "PADEC", "DOLZINA" },
+            (_, false) => new[] { "IME", "TLAK" },
+            _ => new[] { "DN", "MATERIAL", "DOLZINA" },
+        };
+
         /// <summary>
         /// Izbrana polja omrezja; brez zapisa v risbi so izbrana vsa polja, ki jih racun sicer
         /// pokaze sam.
@@ -30,8 +39,8 @@ namespace Galtalio
         public static void Preberi(Database db, string mreza, out string[] tocke, out string[] cevi)
         {
             string[] zapis = Zapis(db, mreza);
-            tocke = zapis != null ? Razbij(zapis[0]) : Polja(mreza, false).Select(p => p[0]).ToArray();
-            cevi = zapis != null ? Razbij(zapis[1]) : Polja(mreza, true).Select(p => p[0]).ToArray();
+            tocke = zapis != null ? Razbij(zapis[0]) : Privzeta(mreza, false);
+            cevi = zapis != null ? Razbij(zapis[1]) : Privzeta(mreza, true);
         }
 
         public static void Shrani(Database db, string mreza, string[] tocke, string[] cevi)

@@ -199,7 +199,7 @@ namespace GaltalioPalette.Tests
             var db = Risba();
             Assert.Equal("", OznakeSituacije.Json(db, "KANAL"));
             OznakeSituacije.Preberi(db, "KANAL", out var t, out var c);
-            Assert.Equal(OznakeSituacije.Polja("KANAL", false).Select(p => p[0]), t);
+            Assert.Equal(new[] { "IME", "KP", "KD" }, t);
 
             OznakeSituacije.Shrani(db, "KANAL", new[] { "IME" }, new string[0]);
             OznakeSituacije.Shrani(db, "KANAL", new[] { "KP", "KD" }, new[] { "DN" });
