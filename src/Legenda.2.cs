@@ -168,7 +168,7 @@ public static class Legenda
         string os = ime;
         // Only the first matching prefix is stripped; for example "KAT-MEJA-PARCELE" gives "meja
         // parcele".
-        foreach (string p in new[] { "KAT-", "GJI-", "VODE-", "NRP" })
+        foreach (string p in new[] { "KAT-", "GJI-", "VODE-", "NRP-" })
             if (os.StartsWith(p, StringComparison.OrdinalIgnoreCase)) { os = os[p.Length..]; break; }
         return os.Replace('-', ' ').ToLowerInvariant();
     }

@@ -124,20 +124,21 @@ namespace GaltalioPalette.Tests
             r.Dodaj(Crta(0, 0, 5, 0), "GJI-PLIN");
             r.Dodaj(new DBText { TextString = "V" }, "VODE-VODOTOKI-TEKST");
             r.Dodaj(Crta(0, 0, 5, 0), "DOF");
+            r.Dodaj(Crta(0, 0, 5, 0), "NRP-ZAZIDAVA");
             r.Shrani();
             Sloj(r.Db, "GJI-PLIN", s => s.IsOff = true);
             Sloj(r.Db, "GJI-VODOVOD", s => s.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 5));
 
             var bloki = Legenda.Zberi();
-            Assert.Equal(new[] { "LEGENDA: novo, Parcelna meja, Stavba", "LEGENDA INFRASTRUKTURE: Vodovod" },
+            Assert.Equal(new[] { "LEGENDA: novo, Parcelna meja, Stavba", "LEGENDA INFRASTRUKTURE: Vodovod", "LEGENDA NAMENSKE RABE: zazidava" },
                 bloki.Select(b => b.Naslov + ": " + string.Join(", ", b.Vrstice.Select(v => v.Naziv))));
             var stavba = bloki[0].Vrstice[2];
             Assert.True(stavba.Ploskev);
             Assert.Equal("ANSI31", stavba.Polnilo.Vzorec);
 
-            Assert.Equal(4, Legenda.Izrisi(bloki, new Point3d(100, 100, 0), 1));
+            Assert.Equal(5, Legenda.Izrisi(bloki, new Point3d(100, 100, 0), 1));
             var leg = Vse(r.Db).Where(e => e.Layer == Legenda.Sloj).ToList();
-            Assert.Equal(new[] { "LEGENDA", "novo", "Parcelna meja", "Stavba", "LEGENDA INFRASTRUKTURE", "Vodovod" },
+            Assert.Equal(new[] { "LEGENDA", "novo", "Parcelna meja", "Stavba", "LEGENDA INFRASTRUKTURE", "Vodovod", "LEGENDA NAMENSKE RABE", "zazidava" },
                 leg.OfType<DBText>().Select(t => t.TextString));
             Assert.Equal(2, leg.OfType<Hatch>().Single(x => x.PatternName == "ANSI31").PatternScale);
             Assert.Single(leg.OfType<Line>(), x => x.Color.ColorIndex == 5);
