@@ -204,7 +204,28 @@ namespace Galtalio
 
         // ── XDATA ──────────────────────────────────────────────────────────────
 
-        public static Dictionary<string, string> Podatki(Entity ent) => Galtalio.Podatki.Slovar(ent);
+        public static Dictionary<string, string> Podatki(Entity ent)
+        {
+            var p = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            ResultBuffer rb = null;
+            // Only XDATA registered under "GALTALIO" is read; entities without it give an empty
+            // dictionary.
+            try { rb = ent.GetXDataForApplication("GALTALIO"); }
+            catch (Autodesk.AutoCAD.Runtime.Exception) { }
+            if (rb == null) return p;
+            using (rb)
+                foreach (var tv in rb)
+                    if (tv.TypeCode == (short)DxfCode.ExtendedDataAsciiString)
+                    {
+                        string v = tv.Value as string ?? "";
+                        int i = v.IndexOf('=');
+                        // Entries are "KEY=value" strings; a string with no key before '=' is
+                        // ignored, and for a repeated key the first value is kept.
+                        if (i > 0 && !p.ContainsKey(v.Substring(0, i)))
+                            p[v.Substring(0, i)] = v.Substring(i + 1).Trim();
+                    }
+            return p;
+        }
 
         /// <returns>Nov seznam obeh, urejen po stacionaži; izvorna seznama nista spremenjena.</returns>
         public static List<Krizanje> Dodaj(List<Krizanje> prvi, IList<Krizanje> drugi)
