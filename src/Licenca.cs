@@ -51,7 +51,7 @@ namespace Galtalio
 
         /// <summary>Mapa z licenco, sejo, žetonom in zapisi o različici (%APPDATA%\GALTALIO).</summary>
         public static string Mapa() =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GALTALIO");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GALTALIO");
 
         private static string Pot(string ime) => Path.Combine(Mapa(), ime);
 
