@@ -22,21 +22,6 @@ namespace Galtalio
         private static readonly System.Windows.Media.Color Rdeca = System.Windows.Media.Color.FromRgb(0xF8, 0x51, 0x49);
         private static readonly System.Windows.Media.Color Siva = System.Windows.Media.Color.FromRgb(0x8B, 0x94, 0x9E);
 
-        private static PaletteSet _paleta;
-
-        /// <summary>Samo paleta slojev (gumb Sloji na traku); ob ponovnem ukazu se pokaže ista paleta.</summary>
-        [CommandMethod("ZRSLOJI")]
-        public static void Pokazi()
-        {
-            if (!Prijava.Zahtevaj()) return;
-            if (_paleta == null)
-            {
-                _paleta = new PaletteSet("GALTALIO - sloji");
-                _paleta.AddVisual("Sloji", new SlojiPogled());
-            }
-            _paleta.Visible = true;
-        }
-
         public SlojiPogled()
         {
             Resources.MergedDictionaries.Add(Slog.Slovar());
@@ -235,6 +220,24 @@ namespace Galtalio
         {
             // The trailing space ends the command when sent to the command line.
             Lisp.Poslji("_ZRRACUN ");
+        }
+    }
+
+    public static class UkaziSlojev
+    {
+        private static PaletteSet _paleta;
+
+        /// <summary>Samo paleta slojev (gumb Sloji na traku); ob ponovnem ukazu se pokaže ista paleta.</summary>
+        [CommandMethod("ZRSLOJI")]
+        public static void Pokazi()
+        {
+            if (!Prijava.Zahtevaj()) return;
+            if (_paleta == null)
+            {
+                _paleta = new PaletteSet("GALTALIO - sloji");
+                _paleta.AddVisual("Sloji", new SlojiPogled());
+            }
+            _paleta.Visible = true;
         }
     }
 }
