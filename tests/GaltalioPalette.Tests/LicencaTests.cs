@@ -9,12 +9,9 @@ using Xunit;
 
 namespace GaltalioPalette.Tests;
 
-// Licenca, seja in žeton. Datoteke v Licenca.Mapa() se po vsakem testu vrnejo, kakor so bile.
-public class LicencaTests : IDisposable
+// Licenca, seja in žeton. Licenca.Mapa() je v začasni mapi nastavitev (Skupno.ZacasnaMapa).
+public class LicencaTests
 {
-    static readonly string[] Datoteke = { "licenca.txt", "seja.txt", "zeton.txt" };
-    readonly string[] _prej = Array.ConvertAll(Datoteke, d => File.Exists(Pot(d)) ? File.ReadAllText(Pot(d)) : null);
-
     const string Vsebina = "{\"narocnik\":\"Firma\",\"eposta\":\"a@b.si\",\"oznaka\":\"L-1\",\"vrsta\":\"letna\","
         + "\"izdano\":\"2025-01-01\",\"do\":\"2099-01-01\",\"moduli\":[\"kanal\",\"vodovod\",\"hidro\",\"hecras\"]}";
 
@@ -26,13 +23,6 @@ public class LicencaTests : IDisposable
     {
         Directory.CreateDirectory(Licenca.Mapa());
         File.WriteAllText(Pot(ime), besedilo);
-    }
-
-    public void Dispose()
-    {
-        for (int i = 0; i < Datoteke.Length; i++)
-            if (_prej[i] != null) Vpisi(Datoteke[i], _prej[i]);
-            else if (File.Exists(Pot(Datoteke[i]))) File.Delete(Pot(Datoteke[i]));
     }
 
     [Fact]

@@ -18,7 +18,6 @@ namespace GaltalioPalette.Tests
     {
         static readonly FieldInfo KorenPolje = typeof(Katalog).GetField("_koren", BindingFlags.NonPublic | BindingFlags.Static);
         readonly object _korenPrej = KorenPolje.GetValue(null);
-        readonly string _skrijPrej = File.Exists(PrviKoraki.PotSkrij()) ? File.ReadAllText(PrviKoraki.PotSkrij()) : null;
         readonly string _koren = Path.Combine(Path.GetTempPath(), "galtalio_paleta_" + Guid.NewGuid().ToString("N"));
         readonly Database _db = new Database();
         readonly Document _dok;
@@ -48,7 +47,6 @@ namespace GaltalioPalette.Tests
         {
             Pocisti(_korenPrej);
             DocumentCollection.Vrsta.Clear();
-            PrviKoraki.NastaviSkrij(_skrijPrej != null);
             Directory.Delete(_koren, true);
         }
 

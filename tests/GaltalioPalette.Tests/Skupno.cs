@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -11,6 +13,18 @@ namespace GaltalioPalette.Tests
 {
     internal static class Skupno
     {
+        /// <summary>
+        /// Mapa nastavitev uporabnika (AppData, na Linuxu XDG_CONFIG_HOME) je za vse teste začasna,
+        /// zato licenca, seja, žeton in prvi koraki uporabnika ostanejo nedotaknjeni.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void ZacasnaMapa()
+        {
+            string mapa = Directory.CreateTempSubdirectory("galtalio_").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", mapa);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(mapa, true);
+        }
+
         /// <summary>Nova prazna risba kot dejavni dokument; urejevalnik bere vhod, izpis gre v nič.</summary>
         internal static Database NovaRisba(string vhod = "")
         {

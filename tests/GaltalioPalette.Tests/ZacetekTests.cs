@@ -27,13 +27,14 @@ namespace GaltalioPalette.Tests
         [Fact]
         public void Initialize_PrijaviTrakInPrveKorake()
         {
+            PrviKoraki.NastaviSkrij(false);
             new Zacetek().Initialize();
             try
             {
                 // Without a ribbon Namesti waits for it and listens for workspace changes; the
                 // first-steps window waits for the first Idle while it is still due.
                 Assert.True((bool)Polje(typeof(Trak), "_poslusamo"));
-                Assert.Equal(PrviKoraki.ObZagonu(), (bool)Polje(typeof(PrviKoraki), "_cakamo"));
+                Assert.True((bool)Polje(typeof(PrviKoraki), "_cakamo"));
             }
             finally
             {
