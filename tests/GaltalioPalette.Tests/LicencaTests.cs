@@ -41,9 +41,12 @@ public class LicencaTests
     }
 
     [Fact]
-    public void Spremenjena_vsebina_in_napacna_oblika_sta_zavrnjeni()
+    public void Tuj_podpis_in_napacna_oblika_sta_zavrnjena()
     {
-        Vpisi("licenca.txt", Kljuc() + "." + B64(new byte[64]));
+        // Pravilen podpis P-256 nad vsebino, a s ključem, ki ni izdajateljev.
+        using var tuj = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        byte[] podpis = tuj.SignData(Encoding.UTF8.GetBytes(Vsebina), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+        Vpisi("licenca.txt", Kljuc() + "." + B64(podpis));
         Assert.Null(Licenca.Veljavna());
         Assert.Contains("se ne ujema z vsebino", Licenca.Tezava());
         Assert.False(Licenca.Shrani("ni.kljuc", out string sporocilo));
