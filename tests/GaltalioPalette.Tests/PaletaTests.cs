@@ -208,6 +208,23 @@ namespace GaltalioPalette.Tests
         [Fact]
         public void Trak_GumbPosljeSvojUkazVRisbo()
         {
+            // Gumbov traku tu ni mogoče zgraditi (ikone so WPF), zato se njihovi ukazi preberejo iz
+            // nizov (ldstr) v ploščah Trak; vsak mora biti ukaz vtičnika ali Lispovega dela, ki ga tu ni.
+            Type[] tipi;
+            try { tipi = typeof(Trak).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { tipi = e.Types.Where(t => t != null).ToArray(); }
+            var ukazi = tipi.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+                .SelectMany(m => m.GetCustomAttributes<Autodesk.AutoCAD.Runtime.CommandMethodAttribute>()).Select(a => a.GlobalName)
+                .Concat(new[] { "ZRPOF", "ZROSVEZI", "ZRBRISI", "ZRPALETA", "ZRLOCENO", "ZRPODATKIOKNO", "ZRPRECNI",
+                                "ZRSHP", "ZRIZVOZSHP", "ZRLANDCOVER", "ZRXS", "ZRKARTE", "ZRKOTE" }).ToHashSet();
+            var nizi = typeof(Trak).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).Where(m => m.Name.StartsWith("Plosca"))
+                .SelectMany(m => { byte[] il = m.GetMethodBody().GetILAsByteArray();
+                    return Enumerable.Range(0, il.Length - 4).Where(i => il[i] == 0x72 && il[i + 4] == 0x70)
+                        .Select(i => m.Module.ResolveString(BitConverter.ToInt32(il, i + 1))); });
+            var gumbi = nizi.Where(n => n.StartsWith("_") && n.EndsWith(" ")).ToList();
+            Assert.Contains("_ZRSLOJI ", gumbi);
+            Assert.All(gumbi, g => Assert.Contains(g.Trim('_', ' '), ukazi));
+
             // Vsi gumbi si delijo en UkazTraku; ukaz je v CommandParameter gumba.
             var gumb = new RibbonButton { CommandParameter = "_ZRSLOJI ", CommandHandler = new UkazTraku() };
             gumb.CommandHandler.Execute(gumb);
