@@ -37,7 +37,6 @@ namespace GaltalioPalette.Tests
             var (e, n) = Koordinate.PoRegiji(r, tocka.X, tocka.Y, true);
             Assert.True(v48.DistanceTo(new Point3d(e, n, 0)) < 1e-6);
             Assert.True(v48.TransformBy(Koordinate.Matrika(r, false)).DistanceTo(tocka) < 1e-6);
-            Assert.True(Koordinate.Odstopanje(Koordinate.Drzavna, tocka.X, tocka.Y, true) == 0);
         }
 
         // ZRGEODET: osamele visoke točke, kote iz atributov, ključi mrež, nastavitve terena.

@@ -152,8 +152,9 @@ namespace GaltalioPalette.Tests
             string mapa = Profil.MapaIzmenjave(Katalog.Koren());
             Directory.CreateDirectory(mapa);
             File.WriteAllText(Path.Combine(mapa, "profil_visine.txt"), "1\n2\n");
-            // Racun tece v oknu napredka (WPF), ki ga tu ni: vhod "X Y" je zapisan, stari izid pobrisan.
-            Assert.False(Profil.Visine(tocke, out string sporocilo) || sporocilo == "");
+            // Ob korenu ni zaganjalnika python/python.exe, zato se racun ne zacne: vhod "X Y" je zapisan, stari izid pobrisan.
+            Assert.False(Profil.Visine(tocke, out string sporocilo));
+            Assert.StartsWith("Ne najdem okolja", sporocilo);
             Assert.Equal(new[] { "1.235 2", "11.2 2" }, File.ReadAllLines(Path.Combine(mapa, "profil_tocke.txt")));
             Assert.False(File.Exists(Path.Combine(mapa, "profil_visine.txt")));
             // Vrstice "+ indeks delez visina" iz izida: lomna tocka med tockama; napacne se preskocijo.
