@@ -158,6 +158,19 @@ namespace GaltalioPalette.Tests
             Assert.Equal(90, k[0].Kot, 6);
             Assert.Equal("Potok", k[1].Objekt);
             Assert.Equal(Math.Atan2(10, 2) * 180 / Math.PI, k[1].Kot, 6);
+
+            // Korak ukaza ZRKRIZANJA: zaporedna številka, stacionaža in kot gredo v preglednico kot števila.
+            string pot = (string)Klic(typeof(UkaziKrizanj), "Preglednica", "krizanja", "Krizanja trase z GJI in vodotoki",
+                new List<string> { "Zap. st.", "Stacionaza (m)", "Vrsta objekta", "Kot (stopinj)" },
+                new List<IList<string>> { new List<string> { "1", Tabela.Stevilka(k[1].Stacionaza), k[1].Objekt, Tabela.Stevilka(k[1].Kot, 0) } },
+                new List<double> { 9, 15, 26, 13 }, new HashSet<int> { 0, 1, 3 }, r.Dok.Editor);
+            try
+            {
+                var c = PodatkiTests.Del(pot, "xl/worksheets/sheet1.xml").Descendants(S + "row").ElementAt(1).Elements(S + "c").ToList();
+                Assert.Equal(new[] { "1", "23", "Potok", "79" }, c.Select(x => x.Value));
+                Assert.Equal(new[] { null, null, "inlineStr", null }, c.Select(x => (string)x.Attribute("t")));
+            }
+            finally { File.Delete(pot); }
         }
 
         [Fact]
@@ -189,7 +202,7 @@ namespace GaltalioPalette.Tests
             string mapa = Directory.CreateTempSubdirectory().FullName, xlsx = Path.Combine(mapa, "s.xlsx"), docx = Path.Combine(mapa, "s.docx");
             try
             {
-                Sluznost.Preglednica(xlsx, "K1", Sluznost.PoObcinah(v));
+                Assert.True((bool)Klic(typeof(UkaziSluznosti), "ZapisiPreglednico", Application.DocumentManager.MdiActiveDocument.Editor, xlsx, Sluznost.PoObcinah(v)));
                 var vrstice = PodatkiTests.Del(xlsx, "xl/worksheets/sheet1.xml").Descendants(S + "row").ToList();
                 Assert.Equal(6, vrstice.Count);
                 // Po občinah: najprej k.o. 1000 (šifra kot število), nato 1234 po številki parcele.
@@ -205,7 +218,10 @@ namespace GaltalioPalette.Tests
                 File.WriteAllBytes(png, new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 1, 0, 0, 0, 1, 0 });
                 var poTrasi = Sluznost.PoTrasi(v);
                 var slike = new Dictionary<string, string> { [Sluznost.Oznaka(poTrasi[0].Parcela)] = png, [Sluznost.Oznaka(poTrasi[1].Parcela)] = Path.Combine(mapa, "02_13.png") };
-                Docx.Zapisi(docx, Sluznost.Deli(poTrasi, new Dictionary<string, string> { ["1234"] = "ŠENTJUR" }, slike));
+                // Občino, vpisano za k.o., si ukaz zapomni v risbi in jo ponudi ob naslednjem zagonu.
+                Sluznost.Zapomni(Sluznost.Kljuc(poTrasi[0].Parcela), "ŠENTJUR");
+                var obcine = new Dictionary<string, string> { ["1234"] = Sluznost.Zapomnjena("1234") };
+                Assert.True((bool)Klic(typeof(UkaziSluznosti), "ZapisiDokument", Application.DocumentManager.MdiActiveDocument.Editor, docx, poTrasi, obcine, slike));
                 var telo = PodatkiTests.Del(docx, "word/document.xml").Root.Element(W + "body").Elements().ToList();
                 Assert.Equal("POPIS PARCEL ZA PRIDOBIVANJE SLUŽNOSTI – K.O. VAS, OBČINA ŠENTJUR", telo[0].Value);
                 Assert.Equal("POPIS PARCEL ZA PRIDOBIVANJE SLUŽNOSTI – K.O. MESTO", telo[2].Value);
