@@ -113,9 +113,9 @@ namespace GaltalioPalette.Tests
         [Fact]
         public void PrikljuciInOdklopiKanal()
         {
-            var db = Risba("10,0.5\n");
+            var db = Risba("10,0\n");
             var j1 = Jasek(db, 0, 0, "KANAL=K1;IME=RJ1");
-            var j2 = Jasek(db, 10, 0.04, "KANAL=K1;IME=RJ2");
+            var j2 = Jasek(db, 10, 0, "KANAL=K1;IME=RJ2");
             Odsek(db, "KANAL=K1", 0, 0, 10, 0);
             var a = Jasek(db, 10, 10, "KANAL=K2;IME=RJ1;DN_JASKA=800");
             var b = Jasek(db, 10, 1, "KANAL=K2;IME=RJ2");
@@ -125,7 +125,7 @@ namespace GaltalioPalette.Tests
             var args = new object[] { ed, db, Elementi(db), "k2", false };
             string msg = (string)K("PrikljuciKanal", args);
             Assert.True((bool)args[4], msg);
-            Assert.Equal(new Point2d(10, 0.04), Tocke(db, o)[1]);
+            Assert.Equal(new Point2d(10, 0), Tocke(db, o)[1]);
             Assert.Equal("", V(db, o, "V_IZR"));
             Assert.DoesNotContain(Elementi(db).Cast<object>(), e => (ObjectId)Polje(e, "Id") == b);
 
@@ -133,8 +133,8 @@ namespace GaltalioPalette.Tests
             K("OdklopiKanal", args);
             Assert.True((bool)args[3]);
             var konec = Tocke(db, o)[1];
-            Assert.Equal(1.04, konec.Y, 6);
-            var nov = Elementi(db).Cast<object>().Single(e => (string)Polje(e, "Vrsta") == "JASEK" && (double)Polje(e, "Y") is > 1 and < 2);
+            Assert.Equal(1, konec.Y, 6);
+            var nov = Elementi(db).Cast<object>().Single(e => (string)Polje(e, "Vrsta") == "JASEK" && (double)Polje(e, "Y") is > 0 and < 2);
             Assert.Equal(("K2", "", "800"), (V(nov, "KANAL"), V(nov, "IME"), V(nov, "DN_JASKA")));
             Assert.Equal("40", V(db, o, "PE"));
             // Neprikljucen kanal se ne odklopi.

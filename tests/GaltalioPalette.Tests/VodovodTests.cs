@@ -41,7 +41,7 @@ namespace GaltalioPalette.Tests
                 tr.Commit();
             }
             ((NovVodovod)typeof(UkaziVodovoda).GetField("_novVod", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Vod = vod;
-            Vnos(xy[0] + "," + xy[1] + "\n");
+            Vnos((xy[0] + xy[2]) / 2 + "," + (xy[1] + xy[3]) / 2 + "\n");
             return (List<string>)K("IzPolilinije", Doc, "PE", 110, "SDR11", true);
         }
 

@@ -188,11 +188,11 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        // Najbližja entiteta modelnega prostora znotraj dopusta; ob enaki razdalji zadnja narisana.
+        // Najbližja entiteta modelnega prostora znotraj dopusta; ob enaki razdalji blok, sicer zadnja narisana.
         private Entity Poberi(Point3d p) =>
             _dokument.Database.ModelSpaceEntitete().Reverse()
                 .Select(e => new { e, d = e.RazdaljaDo(p) })
-                .Where(x => x.d <= Dopust).OrderBy(x => x.d).Select(x => x.e).FirstOrDefault();
+                .Where(x => x.d <= Dopust).OrderBy(x => x.d).ThenBy(x => !(x.e is BlockReference)).Select(x => x.e).FirstOrDefault();
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);
 
