@@ -255,6 +255,44 @@ namespace GaltalioPalette.Tests
             Assert.Empty((List<ProfilKanala>)K("ProfiliVRisbi", db));
         }
 
+        [Fact]
+        public void NovaVeja_NarisanaOsVVhodOrodja()
+        {
+            // Prvi klik se pripne na obstojeci jasek, tretja tocka je lom brez jaska, Enter konca.
+            var db = Risba("0.3,0.2\n10,0\nLom\n20,5\n30,5\n\n");
+            Jasek(db, 0, 0, "KANAL=K1;IME=RJ1");
+            var n = new NastavitveNovegaKanala { Kanal = "K2", Predpona = "RJ", Dn = 300, STokom = false };
+            string pot = Path.Combine(Profil.MapaIzmenjave(Katalog.Koren()), "kanal_veja.json");
+            if (File.Exists(pot)) File.Delete(pot);
+
+            // Orodje tece v oknu napredka (WPF), ki ga tu ni: do tja je os ze zapisana.
+            try { K("NovaVeja", Application.DocumentManager.MdiActiveDocument, n, null); } catch (TargetInvocationException) { }
+            string json = File.ReadAllText(pot);
+            Assert.Contains("\"os\":[[0,0],[10,0],[20,5],[30,5]],", json);
+            Assert.Contains("\"lomi\":[2],\"obrni\":true,", json);
+            Assert.Contains("\"dn\":300,", json);
+            Assert.Contains("\"kanal\":\"K2\",", json);
+            Assert.Contains("\"obstojeci\":[{\"ime\":\"RJ1\",\"kanal\":\"K1\",\"x\":0,\"y\":0}]", json);
+        }
+
+        [Fact]
+        public void ProfilVeje_NovProfilVVhoduRacuna()
+        {
+            var db = Risba("0,-50\n500\n50\n");
+            var j1 = Jasek(db, 0, 0, "KANAL=K1;IME=RJ1");
+            Jasek(db, 10, 0, "KANAL=K1;IME=RJ2");
+            Odsek(db, "KANAL=K1", 0, 0, 10, 0);
+            string mapa = Profil.MapaIzmenjave(Katalog.Koren());
+            if (File.Exists(Path.Combine(mapa, "kanal_vhod.json"))) File.Delete(Path.Combine(mapa, "kanal_vhod.json"));
+
+            // Racun tece v oknu napredka (WPF), ki ga tu ni: do tja je vhod z novim profilom ze zapisan.
+            try { K("ProfilVeje", Application.DocumentManager.MdiActiveDocument, Elementi(db), El(db, j1)); } catch (TargetInvocationException) { }
+            Assert.Matches("\"profili\":\\[\\{\"id\":\"(P\\d{12})\",\"od\":\"" + j1.Handle + "\",\"dxf\":\"[^\"]*kanal_profil_\\1\\.dxf\","
+                + "\"izhodisce\":\\[0,-50\\],\"merilo_h\":500,\"merilo_v\":50,", File.ReadAllText(Path.Combine(mapa, "kanal_vhod.json")));
+            // V risbo pride profil sele z DXF-om orodja.
+            Assert.Empty((List<ProfilKanala>)K("ProfiliVRisbi", db));
+        }
+
         // ---- pravila ----
 
         [Fact]

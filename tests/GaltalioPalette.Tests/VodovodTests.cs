@@ -194,6 +194,63 @@ namespace GaltalioPalette.Tests
 
         static string Stev(Jv o, string k) => o.Dobi(k, out var v) ? v.Stevilo().ToString() : "";
 
+        [Fact]
+        public void ProfiliUredi_ZapisInTemenaNaGlobino()
+        {
+            var db = Risba();
+            Linija(db, "V1", 0, 0, 10, 0, 20, 0);
+            var (v1, v2, v3) = (Vozlisce(db, "V1"), Vozlisce(db, "V2"), Vozlisce(db, "V3"));
+            P(v1)["KT"] = "300"; P(v2)["KT_IZR"] = "299.5"; P(v2)["P_IZR"] = "4.2";
+            K("Zapisi", db, Seznam(v1, v2));
+            // Oznacevalna tocka profila, kot jo vstavi DXF orodja.
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var mt = new DBPoint(new Point3d(0, -50, 0));
+                ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(mt);
+                tr.AddNewlyCreatedDBObject(mt, true);
+                mt.XData = (ResultBuffer)K("XData", new Dictionary<string, string>
+                    { ["VRSTA"] = "PROFIL", ["PROFIL"] = "VP1", ["OD"] = (string)Polje(v1, "Rocaj"), ["DO"] = (string)Polje(v3, "Rocaj"), ["MH"] = "500" });
+                tr.Commit();
+            }
+
+            var pr = Assert.Single((List<ProfilKanala>)K("ProfiliVRisbi", db));
+            Assert.Equal(("VP1", 500.0, 100.0, (List<string>)null), (pr.Oznaka, pr.Mh, pr.Mv, pr.Vrstice));
+            pr.Mv = 200; pr.Vrstice = new List<string>();
+            K("ZapisiProfil", db, pr);
+            pr = ((List<ProfilKanala>)K("ProfiliVRisbi", db)).Single();
+            Assert.Equal((200.0, 0), (pr.Mv, pr.Vrstice.Count));
+
+            // Vozlisce brez kote terena: nic se ne zapise.
+            Assert.Equal("!Vozlisca brez kote terena (V3): najprej Izracunaj, da se teren prebere iz CLSS.", K("TemenaNaGlobino", db, pr, 1.2));
+            Assert.Equal("", V(Vozlisce(db, "V1"), "Z"));
+            P(v3)["KT"] = "299";
+            K("Zapisi", db, Seznam(v3));
+            // Teme cevi PE d110 na 1,2 m pod terenom: Z = KT - 1,2 - 0,055; stari rezultati odpadejo.
+            Assert.Equal("Temena na globino 1,20 m: 3 vozlisc na trasi profila.", K("TemenaNaGlobino", db, pr, 1.2));
+            Assert.Equal(new[] { "298.745", "298.245", "297.745" }, new[] { "V1", "V2", "V3" }.Select(i => V(Vozlisce(db, i), "Z")));
+            Assert.Equal("", V(Vozlisce(db, "V2"), "P_IZR"));
+        }
+
+        static object Pr(string ime, params object[] a) =>
+            typeof(UkaziPrikljuckov).GetMethod(ime, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, a);
+
+        [Fact]
+        public void Prikljucek_NaVodInVhodRacuna()
+        {
+            var db = Risba();
+            Linija(db, "V1", 0, 0, 20, 0);
+            var args = new object[] { db, UkaziPrikljuckov.VirVodovod, new Point2d(8, 0.6), null };
+            var na = (Point2d?)Pr("Pripni", args);
+            Assert.Equal((new Point2d(8, 0), "vod"), (na.Value, (string)args[3]));
+            Pr("Narisi", db, UkaziPrikljuckov.VirVodovod, new Point2d(8, 9), na.Value, new Dictionary<string, string>
+                { ["VRSTA"] = "PRIKLJUCEK", ["IME"] = (string)Pr("NovoIme", db, UkaziPrikljuckov.VirVodovod), ["MATERIAL"] = "PE", ["DN"] = "32", ["PE"] = "4" });
+
+            Racun(() => K("Izracunaj", Doc, null, null));
+            var pr = Prvi(Preberi(), "prikljucki");
+            Assert.Equal("VP1 4 32 8,9 8,0", pr.NizPri("ime") + " " + Stev(pr, "pe") + " " + Stev(pr, "dn") + " "
+                + (pr.Dobi("tocke", out var t) ? string.Join(" ", t.Elementi().Select(x => string.Join(",", x.Elementi().Select(e => e.Stevilo())))) : ""));
+        }
+
         // ---- pravila ----
 
         [Fact]
