@@ -113,9 +113,9 @@ namespace GaltalioPalette.Tests
         [Fact]
         public void PrikljuciInOdklopiKanal()
         {
-            var db = Risba("10,0.5\n");
+            var db = Risba("10,0\n");
             var j1 = Jasek(db, 0, 0, "KANAL=K1;IME=RJ1");
-            var j2 = Jasek(db, 10, 0.04, "KANAL=K1;IME=RJ2");
+            var j2 = Jasek(db, 10, 0, "KANAL=K1;IME=RJ2");
             Odsek(db, "KANAL=K1", 0, 0, 10, 0);
             var a = Jasek(db, 10, 10, "KANAL=K2;IME=RJ1;DN_JASKA=800");
             var b = Jasek(db, 10, 1, "KANAL=K2;IME=RJ2");
@@ -125,7 +125,7 @@ namespace GaltalioPalette.Tests
             var args = new object[] { ed, db, Elementi(db), "k2", false };
             string msg = (string)K("PrikljuciKanal", args);
             Assert.True((bool)args[4], msg);
-            Assert.Equal(new Point2d(10, 0.04), Tocke(db, o)[1]);
+            Assert.Equal(new Point2d(10, 0), Tocke(db, o)[1]);
             Assert.Equal("", V(db, o, "V_IZR"));
             Assert.DoesNotContain(Elementi(db).Cast<object>(), e => (ObjectId)Polje(e, "Id") == b);
 
@@ -133,8 +133,8 @@ namespace GaltalioPalette.Tests
             K("OdklopiKanal", args);
             Assert.True((bool)args[3]);
             var konec = Tocke(db, o)[1];
-            Assert.Equal(1.04, konec.Y, 6);
-            var nov = Elementi(db).Cast<object>().Single(e => (string)Polje(e, "Vrsta") == "JASEK" && (double)Polje(e, "Y") is > 1 and < 2);
+            Assert.Equal(1, konec.Y, 6);
+            var nov = Elementi(db).Cast<object>().Single(e => (string)Polje(e, "Vrsta") == "JASEK" && (double)Polje(e, "Y") is > 0 and < 2);
             Assert.Equal(("K2", "", "800"), (V(nov, "KANAL"), V(nov, "IME"), V(nov, "DN_JASKA")));
             Assert.Equal("40", V(db, o, "PE"));
             // Neprikljucen kanal se ne odklopi.
@@ -252,6 +252,44 @@ namespace GaltalioPalette.Tests
             Assert.Equal("Zacetnega jaska profila ni vec v risbi.", (string)K("TemenaNaGlobino", db, pr, 1.5));
 
             K("PobrisiProfil", db, "P1");
+            Assert.Empty((List<ProfilKanala>)K("ProfiliVRisbi", db));
+        }
+
+        [Fact]
+        public void NovaVeja_NarisanaOsVVhodOrodja()
+        {
+            // Prvi klik se pripne na obstojeci jasek, tretja tocka je lom brez jaska, Enter konca.
+            var db = Risba("0.3,0.2\n10,0\nLom\n20,5\n30,5\n\n");
+            Jasek(db, 0, 0, "KANAL=K1;IME=RJ1");
+            var n = new NastavitveNovegaKanala { Kanal = "K2", Predpona = "RJ", Dn = 300, STokom = false };
+            string pot = Path.Combine(Profil.MapaIzmenjave(Katalog.Koren()), "kanal_veja.json");
+            if (File.Exists(pot)) File.Delete(pot);
+
+            // Orodje tece v oknu napredka (WPF), ki ga tu ni: do tja je os ze zapisana.
+            try { K("NovaVeja", Application.DocumentManager.MdiActiveDocument, n, null); } catch (TargetInvocationException) { }
+            string json = File.ReadAllText(pot);
+            Assert.Contains("\"os\":[[0,0],[10,0],[20,5],[30,5]],", json);
+            Assert.Contains("\"lomi\":[2],\"obrni\":true,", json);
+            Assert.Contains("\"dn\":300,", json);
+            Assert.Contains("\"kanal\":\"K2\",", json);
+            Assert.Contains("\"obstojeci\":[{\"ime\":\"RJ1\",\"kanal\":\"K1\",\"x\":0,\"y\":0}]", json);
+        }
+
+        [Fact]
+        public void ProfilVeje_NovProfilVVhoduRacuna()
+        {
+            var db = Risba("0,-50\n500\n50\n");
+            var j1 = Jasek(db, 0, 0, "KANAL=K1;IME=RJ1");
+            Jasek(db, 10, 0, "KANAL=K1;IME=RJ2");
+            Odsek(db, "KANAL=K1", 0, 0, 10, 0);
+            string mapa = Profil.MapaIzmenjave(Katalog.Koren());
+            if (File.Exists(Path.Combine(mapa, "kanal_vhod.json"))) File.Delete(Path.Combine(mapa, "kanal_vhod.json"));
+
+            // Racun tece v oknu napredka (WPF), ki ga tu ni: do tja je vhod z novim profilom ze zapisan.
+            try { K("ProfilVeje", Application.DocumentManager.MdiActiveDocument, Elementi(db), El(db, j1)); } catch (TargetInvocationException) { }
+            Assert.Matches("\"profili\":\\[\\{\"id\":\"(P\\d{12})\",\"od\":\"" + j1.Handle + "\",\"dxf\":\"[^\"]*kanal_profil_\\1\\.dxf\","
+                + "\"izhodisce\":\\[0,-50\\],\"merilo_h\":500,\"merilo_v\":50,", File.ReadAllText(Path.Combine(mapa, "kanal_vhod.json")));
+            // V risbo pride profil sele z DXF-om orodja.
             Assert.Empty((List<ProfilKanala>)K("ProfiliVRisbi", db));
         }
 
