@@ -6,7 +6,7 @@ import os
 import re
 
 from .skupno import (CLSS, G, MAPA, Cevi, Dxf, Teren, beri, dolzina, izbrana, napredek, niz,
-                     oznaka, pisi, pisi_besedilo, profil, projekcija, razdalja, sporocilo_ob, stev, tabela, xlsx)
+                     oznaka, pisi, pisi_besedilo, popis, profil, projekcija, razdalja, sporocilo_ob, stev, tabela, xlsx)
 
 VIR = "GALTALIO_KANAL"
 DOPUST = 0.05
@@ -132,14 +132,12 @@ def racun(poz, opc):
     profili = [narisi(pr, jaski, odseki, R) for pr in m.get("profili", [])]
     imena = {**{i: j.get("ime", "") for i, j in jaski.items()}, **{o["id"]: f"{ime(o['_od'])}-{ime(o['_do'])}" for o in odseki},
              **{p["id"]: p.get("ime", "") for p, _, _ in pri}}
-    popis, cev = {}, lambda e, dn: " ".join(x for x in (e.get("material"), e.get("razred"), "DN" + niz(stev(e.get("dn"), dn), 0)) if x)
-    for k, n in [(("Cev " + cev(o, 250), "m"), o["_L"]) for o in odseki] + [(("Priključek " + cev(p, 0), "m"), dolzina(p["tocke"])) for p, _, _ in pri] \
-            + [((f"Jašek DN{niz(stev(j.get('dn_jaska'), 1000), 0)}", "kos"), 1) for j in jaski.values() if not j.get("ni_jasek")]:
-        popis[k] = popis.get(k, 0) + n
+    cev = lambda e, dn: " ".join(x for x in (e.get("material"), e.get("razred"), "DN" + niz(stev(e.get("dn"), dn), 0)) if x)
+    postavke = [(("Cev " + cev(o, 250), "m"), o["_L"]) for o in odseki] + [(("Priključek " + cev(p, 0), "m"), dolzina(p["tocke"])) for p, _, _ in pri] \
+        + [((f"Jašek DN{niz(stev(j.get('dn_jaska'), 1000), 0)}", "kos"), 1) for j in jaski.values() if not j.get("ni_jasek")]
     pisi(poz[1], {"zapisi": [{"rocaj": i, "podatki": p} for i, p in R.items()], "rezultat": {"kontrole": kontrole},
                   "xlsx": xlsx(m["xlsx"], "Kanal", tabela(R, imena)) if m.get("xlsx") else "",
-                  "popis": xlsx(m["popis"]["xlsx"], "Popis", [["Postavka", "Enota", "Količina"]] + [[k, e, round(n, 2)] for (k, e), n in popis.items()])
-                  if (m.get("popis") or {}).get("xlsx") else "", "porocilo": "", "profili": profili})
+                  "popis": popis(m, postavke), "porocilo": "", "profili": profili})
     napredek(5, 5, "Zapisano")
     if any(j.get("_kp") is None for j in jaski.values()):
         print(CLSS + " Kote so izracunane le, kjer je kota terena ali pokrova vpisana.")

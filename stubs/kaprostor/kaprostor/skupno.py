@@ -318,6 +318,17 @@ def tabela(R, imena):
     return [["Ime", "Ročaj"] + kljuci] + [[imena.get(i, ""), i] + [stev(p.get(k), p.get(k)) for k in kljuci] for i, p in R.items()]
 
 
+def popis(m, postavke):
+    """The bill of quantities, ((item, unit), amount) summed per item, as a sheet where m["popis"]["xlsx"] asks; else ""."""
+    pot = (m.get("popis") or {}).get("xlsx")
+    if not pot:
+        return ""
+    vsote = {}
+    for k, n in postavke:
+        vsote[k] = vsote.get(k, 0) + n
+    return xlsx(pot, "Popis", [["Postavka", "Enota", "Količina"]] + [[k, e, round(n, 2)] for (k, e), n in vsote.items()])
+
+
 # --- oznake v situaciji ------------------------------------------------------
 
 def oznaka(dxf, vir, sloj, kaj, za, sidro, vrstice, oz, kot=0.0):

@@ -3,7 +3,7 @@ branched-network hydraulics from the model the plug-in writes (UkaziVodovoda.4.c
 from the sources (PRIKLJUCEK, VODOHRAN) along a spanning tree, Darcy-Weisbach losses, pressures."""
 import math
 
-from .skupno import (CLSS, G, Dxf, Teren, beri, dolzina, izbrana, napredek, niz, oznaka, pisi,
+from .skupno import (CLSS, G, Dxf, Teren, beri, dolzina, izbrana, napredek, niz, oznaka, pisi, popis,
                      profil, projekcija, razdalja, stev, tabela, xlsx)
 
 VIR = "GALTALIO_VODOVOD"
@@ -204,18 +204,15 @@ def racun(poz, opc):
             oznaka(dxf, VIR, "ZR-VOD-OZNAKE", "VOD", v["id"], ((a[0] + b[0]) / 2, (a[1] + b[1]) / 2),
                    [(x, vr[x]) for x in izbrana(oz, "cevi", ["DN", "MATERIAL", "DOLZINA"]) if vr.get(x)], oz, kot + 180 if abs(kot) > 90 else kot)
         dxf.shrani(oz["dxf"])
-    popis = {}
-    for k, n in [(("Cev " + oznaka_cevi(v), "m"), v["_L"]) for v in vodi] + [(("Priključek", "m"), dolzina(p["tocke"])) for p, _, _ in pri] \
-            + [((n.get("vrsta", "VOZLISCE").capitalize(), "kos"), 1) for n in voz.values() if n.get("vrsta", "VOZLISCE") != "VOZLISCE"]:
-        popis[k] = popis.get(k, 0) + n
+    postavke = [(("Cev " + oznaka_cevi(v), "m"), v["_L"]) for v in vodi] + [(("Priključek", "m"), dolzina(p["tocke"])) for p, _, _ in pri] \
+        + [((n.get("vrsta", "VOZLISCE").capitalize(), "kos"), 1) for n in voz.values() if n.get("vrsta", "VOZLISCE") != "VOZLISCE"]
     izid = {"zapisi": [{"rocaj": i, "podatki": p} for i, p in R.items()],
             "rezultat": {"poraba": {"prebivalcev": pe, "q_hmax": round(sum(n["_q"] for n in voz.values()), 3), "fd": FD, "fh": FH,
                                     "q_pozar": POZAR if any(n.get("vrsta") == "HIDRANT" for n in voz.values()) else 0},
                          "kontrole": kontrole},
             "xlsx": xlsx(m["xlsx"], "Vodovod", tabela(R, {**{i: n.get("ime", "") for i, n in voz.items()}, **{p["id"]: p.get("ime", "") for p, _, _ in pri},
                 **{v["id"]: f"{voz.get(v['_a'], {}).get('ime', '?')}-{voz.get(v['_b'], {}).get('ime', '?')}" for v in vodi}})) if m.get("xlsx") else "",
-            "popis": xlsx(m["popis"]["xlsx"], "Popis", [["Postavka", "Enota", "Količina"]] + [[k, e, round(n, 2)] for (k, e), n in popis.items()])
-            if (m.get("popis") or {}).get("xlsx") else "", "porocilo": "",
+            "popis": popis(m, postavke), "porocilo": "",
             "profili": [narisi(pr, voz, vodi, R) for pr in m.get("profili", [])]}
     if m.get("sheme"):
         izid["sheme"] = sheme(m["sheme"], voz, vodi)
