@@ -63,13 +63,6 @@ namespace GaltalioPalette.Tests
             tr.Commit();
         }
 
-        static List<Entity> Vse(Database db)
-        {
-            using var tr = db.TransactionManager.StartOpenCloseTransaction();
-            return ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
-                .Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
-        }
-
         [Fact]
         public void Dvojniki_IstoOdvecnoVecjiObsegZamenjaStaregaInNjegovNapis()
         {
@@ -90,7 +83,7 @@ namespace GaltalioPalette.Tests
             Assert.Equal(0, UkaziDvojnikov.Odstrani(r.Db, 0));
             Assert.Equal(3, UkaziDvojnikov.Odstrani(r.Db, meja));
             Assert.Equal(new Entity[] { l, x, p2, t2, x2 }.Select(e => e.Handle.Value),
-                Vse(r.Db).Select(e => e.Handle.Value).OrderBy(h => h));
+                Skupno.Entitete(r.Db).Select(e => e.Handle.Value).OrderBy(h => h));
         }
 
         [Fact]
@@ -137,7 +130,7 @@ namespace GaltalioPalette.Tests
             Assert.Equal("ANSI31", stavba.Polnilo.Vzorec);
 
             Assert.Equal(5, Legenda.Izrisi(bloki, new Point3d(100, 100, 0), 1));
-            var leg = Vse(r.Db).Where(e => e.Layer == Legenda.Sloj).ToList();
+            var leg = Skupno.Entitete(r.Db).Where(e => e.Layer == Legenda.Sloj).ToList();
             Assert.Equal(new[] { "LEGENDA", "novo", "Parcelna meja", "Stavba", "LEGENDA INFRASTRUKTURE", "Vodovod", "LEGENDA NAMENSKE RABE", "zazidava" },
                 leg.OfType<DBText>().Select(t => t.TextString));
             Assert.Equal(2, leg.OfType<Hatch>().Single(x => x.PatternName == "ANSI31").PatternScale);

@@ -19,13 +19,6 @@ namespace GaltalioPalette.Tests
         static object Klic(Type t, string ime, params object[] a) =>
             t.GetMethod(ime, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, a);
 
-        static List<Entity> Entitete(Database db)
-        {
-            using var tr = db.TransactionManager.StartOpenCloseTransaction();
-            return ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
-                .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).Where(e => !e.IsErased).ToList();
-        }
-
         static LayerTableRecord Sloj(Database db, string ime)
         {
             using var tr = db.TransactionManager.StartOpenCloseTransaction();
@@ -33,7 +26,7 @@ namespace GaltalioPalette.Tests
         }
 
         static List<string> Besedila(Database db, string sloj) =>
-            Entitete(db).OfType<DBText>().Where(t => t.Layer == sloj).Select(t => t.TextString).ToList();
+            Skupno.Entitete(db).OfType<DBText>().Where(t => t.Layer == sloj).Select(t => t.TextString).ToList();
 
         static NastavitveProfila Nast() => new NastavitveProfila { Naziv = "P1", Predpona = "T", Razmik = 10, Visina = 1, MeriloV = 10 };
 
@@ -67,7 +60,7 @@ namespace GaltalioPalette.Tests
         {
             var trasa = Profil1(out var r, out var tocke);
             Assert.Equal(new[] { "T1", null, "T2", null, "T3" }, tocke.Select(t => t.Naziv));
-            var risba = Entitete(r.Db).Where(e => e.Layer.StartsWith("ZR-PROFIL-") && !e.Layer.StartsWith("ZR-PROFIL-TRASA")).ToList();
+            var risba = Skupno.Entitete(r.Db).Where(e => e.Layer.StartsWith("ZR-PROFIL-") && !e.Layer.StartsWith("ZR-PROFIL-TRASA")).ToList();
             Assert.All(risba, e => Assert.Equal("P1", Krizanja.Podatki(e)["PROFIL"]));
             // Letev 298-304 s korakom 1, prevecanje 10: teren od (100,20) do (130,50).
             var teren = (Polyline)Assert.Single(risba, e => e.Layer == ProfilRis.SlojTerena && e is Polyline);
@@ -80,7 +73,7 @@ namespace GaltalioPalette.Tests
             // Trasa: sloj, podatek TRASA in ime ob obeh koncih.
             Assert.Equal((ProfilRis.SlojTrase, "P1"), (trasa.Layer, Krizanja.Podatki(trasa)["TRASA"]));
             Assert.Equal(new[] { new Point3d(-7.5, 5, 0), new Point3d(27.5, 5, 0) },
-                Entitete(r.Db).OfType<DBText>().Where(t => t.Layer == ProfilRis.SlojTraseTekst).Select(t => t.AlignmentPoint));
+                Skupno.Entitete(r.Db).OfType<DBText>().Where(t => t.Layer == ProfilRis.SlojTraseTekst).Select(t => t.AlignmentPoint));
             // Zapis: trasa po rocaju, vir terena CLSS.
             var z = Profili.Preberi("P1");
             Assert.True(Profili.VRisbi("P1"));
@@ -115,7 +108,7 @@ namespace GaltalioPalette.Tests
             Profili.Odstrani("P2");
             Assert.Empty(Besedila(r.Db, ProfilRis.SlojTraseTekst));
             Assert.False(trasa.IsErased || trasa.GetXDataForApplication("GALTALIO") != null || Profili.Imena().Count > 0);
-            Assert.DoesNotContain(Entitete(r.Db), e => Profili.JeIzris(e.Layer));
+            Assert.DoesNotContain(Skupno.Entitete(r.Db), e => Profili.JeIzris(e.Layer));
             // Premaknjena trasa se pozna v odtisu; izbrisana ali napacen rocaj ni trasa.
             trasa.SetPointAt(0, new Point2d(-6, 5));
             Assert.True(Profil.Spremenjena(z.Odtis, trasa));
@@ -187,7 +180,7 @@ namespace GaltalioPalette.Tests
             var r = new Risba();
             var tocke = new List<TockaProfila> { new() { Stacionaza = 0, Visina = 300 }, new() { Stacionaza = 5 }, new() { Stacionaza = 10, Visina = 302 } };
             Assert.Equal(0, ProfilRis.Izrisi(tocke.Take(2).ToList(), Point3d.Origin, Nast()));
-            Assert.Empty(Entitete(r.Db));
+            Assert.Empty(Skupno.Entitete(r.Db));
             Assert.True(double.IsNaN(ProfilRis.VisinaNa(tocke, 7)));
             Assert.Equal(301, ProfilRis.VisinaNa(new[] { tocke[0], tocke[2] }, 5), 9);
             // Zapis profila: brez ziga ali naziva ni zapisa; prazna kota je null, "-" je brez visine, kratka vrstica odpade.
@@ -214,7 +207,7 @@ namespace GaltalioPalette.Tests
             Assert.Equal((new Point2d(-5, -15), new Point2d(35, 25)), (okno.MinPoint, okno.MaxPoint));
             var pomozni = Posnetek.Poudari(r.Dok, parcela, trase, okno, sredina);
             Assert.Equal(3, pomozni.Count);
-            Assert.Equal(new Point3d(15, 13, 0), Entitete(r.Db).OfType<DBText>().Single(t => t.Layer == Posnetek.SlojPoudarka && t.TextString == "13").AlignmentPoint);
+            Assert.Equal(new Point3d(15, 13, 0), Skupno.Entitete(r.Db).OfType<DBText>().Single(t => t.Layer == Posnetek.SlojPoudarka && t.TextString == "13").AlignmentPoint);
             string pot = Path.Combine(Path.GetTempPath(), "galtalio_posnetek_" + Guid.NewGuid() + ".png");
             using (var i = Izrisovalnik.Pripravi(r.Dok, out string razlog))
             {
@@ -231,7 +224,7 @@ namespace GaltalioPalette.Tests
             Assert.NotEqual(LineWeight.LineWeight030, Sloj(r.Db, Posnetek.SlojMej).LineWeight);
             Assert.Equal((short)2, Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("BACKGROUNDPLOT"));
             Posnetek.Pobrisi(r.Dok, pomozni);
-            Assert.DoesNotContain(Entitete(r.Db), e => e.Layer == Posnetek.SlojPoudarka);
+            Assert.DoesNotContain(Skupno.Entitete(r.Db), e => e.Layer == Posnetek.SlojPoudarka);
             // V postavitvi papirja posnetka ni.
             r.Db.TileMode = false;
             Assert.False(Posnetek.Zajemi(r.Dok, okno, pot, out string zakaj));
@@ -253,7 +246,7 @@ namespace GaltalioPalette.Tests
             var r = Risba.Parcele(out _);
             r.Shrani();
             Tabela.Vstavi("Odmiki", new[] { "Parcela", "Odmik" }, new List<IList<string>> { new[] { "12/1", "3,00" }, new[] { "13" } }, new Point3d(5, 5, 0), new[] { 20.0 }, 2);
-            var t = (Table)Assert.Single(Entitete(r.Db).OfType<Table>());
+            var t = (Table)Assert.Single(Skupno.Entitete(r.Db).OfType<Table>());
             Assert.Equal((Tabela.SlojTabel, new Point3d(5, 5, 0)), (t.Layer, t.Position));
             Assert.Equal(new[] { "Odmiki", "Parcela", "Odmik", "12/1", "3,00", "13", "" },
                 new[] { (0, 0), (1, 0), (1, 1), (2, 0), (2, 1), (3, 0), (3, 1) }.Select(c => t.Cells[c.Item1, c.Item2].TextString));
@@ -265,7 +258,7 @@ namespace GaltalioPalette.Tests
                 new() { Parcela = parcele[0], Odmik = 3, Od = new Point3d(0, 0, 0), Do = new Point3d(0, -3, 0) },
                 new() { Parcela = parcele[1], Odmik = 0 },
             }, 1.5);
-            var kota = (AlignedDimension)Assert.Single(Entitete(r.Db).OfType<AlignedDimension>());
+            var kota = (AlignedDimension)Assert.Single(Skupno.Entitete(r.Db).OfType<AlignedDimension>());
             Assert.Equal((Tabela.SlojOdmikov, "<> m\\X12/1", new Point3d(0, -1.5, 0)), (kota.Layer, kota.Besedilo, kota.TockaKote));
             var slog = (DimStyleTableRecord)r.Db.TransactionManager.StartOpenCloseTransaction().GetObject(kota.Slog, OpenMode.ForRead);
             Assert.Equal((Tabela.ImeSloga, 1.5, ',', 2), (slog.Name, slog.Dimtxt, slog.Dimdsep, slog.Dimdec));

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -33,6 +35,14 @@ namespace GaltalioPalette.Tests
             Editor.Vhod = new StringReader(vhod);
             Editor.Izhod = TextWriter.Null;
             return db;
+        }
+
+        /// <summary>Entitete modelnega prostora risbe, kot so zapisane.</summary>
+        internal static List<Entity> Entitete(Database db)
+        {
+            using var tr = db.TransactionManager.StartOpenCloseTransaction();
+            return ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).Where(e => !e.IsErased).ToList();
         }
     }
 }

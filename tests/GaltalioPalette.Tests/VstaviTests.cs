@@ -28,13 +28,6 @@ namespace GaltalioPalette.Tests
 
         static ResultBuffer Niz(string s) => new ResultBuffer(new TypedValue(5005, s));
 
-        static List<Entity> Model(Database db)
-        {
-            using var t = db.TransactionManager.StartTransaction();
-            var ms = (BlockTableRecord)t.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-            return ms.Cast<ObjectId>().Select(id => (Entity)t.GetObject(id, OpenMode.ForRead)).ToList();
-        }
-
         static bool ImaSloj(Database db, string ime)
         {
             using var t = db.TransactionManager.StartTransaction();
@@ -53,7 +46,7 @@ namespace GaltalioPalette.Tests
             }
             finally { File.Delete(pot); }
 
-            List<Entity> ent = Model(db);
+            List<Entity> ent = Skupno.Entitete(db);
             Assert.Equal(2, ent.Count);
             Assert.True(ImaSloj(db, "KAN-ODSEKI"));
             var odsek = Assert.IsType<Polyline>(ent[0]);
@@ -78,7 +71,7 @@ namespace GaltalioPalette.Tests
             Database db = Skupno.NovaRisba();
             string prej = Galtalio.Risba.Podpis();
             Assert.Null(Zagon.VstaviIzLispa(Niz(Path.Combine(Path.GetTempPath(), "galtalio_ni_" + Guid.NewGuid().ToString("N") + ".dxf"))));
-            Assert.Empty(Model(db));
+            Assert.Empty(Skupno.Entitete(db));
             Assert.Equal(prej, Galtalio.Risba.Podpis());
         }
 
@@ -106,7 +99,7 @@ namespace GaltalioPalette.Tests
             Assert.False(ImaSloj(db, "KAT-STAVBE"));
             Assert.False(ImaSloj(db, "KAT-STAVBE-ST"));
             Assert.True(ImaSloj(db, "KAT-PARCELE"));
-            Assert.Equal(new[] { "KAT-PARCELE", "KAT-PARCELE" }, Model(db).Select(e => e.Layer));
+            Assert.Equal(new[] { "KAT-PARCELE", "KAT-PARCELE" }, Skupno.Entitete(db).Select(e => e.Layer));
         }
     }
 }
