@@ -408,10 +408,11 @@ public static class Analiza
                 continue;
             }
             double dist = NajblizjaPara(objekt, parcela.Rob, out Point2d od, out Point2d kam);
-            if (dist > doseg) { continue; }
             // Overlap is checked both ways so an object enclosing the parcel, or enclosed by it,
-            // is caught.
+            // is caught. Only a closed object, whose last point repeats the first, can enclose one.
             bool seka = objekt.Any(t => VPoligonu(t, parcela.Rob)) || parcela.Rob.Any(t => VPoligonu(t, objekt));
+            if (seka && objekt[0] == objekt[objekt.Length - 1]) { dist = 0; }
+            if (dist > doseg) { continue; }
             vrstice.Add(new VrsticaOdmika
             {
                 Parcela = parcela,

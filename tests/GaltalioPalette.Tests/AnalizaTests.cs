@@ -139,6 +139,9 @@ namespace GaltalioPalette.Tests
             var cez = Analiza.Odmiki(Analiza.Tocke(Risba.Crta(true, 28, 4, 32, 4, 32, 6, 28, 6)), parcele, 1);
             Assert.True(Assert.Single(cez).Sega);
             Assert.Empty(Analiza.Odmiki(Analiza.Tocke(Risba.Crta(true, 2, 2, 4, 2, 4, 4, 2, 4)), parcele, 1));
+            // Zaprt objekt okoli parcele 13, ki se njene meje ne dotika, sega vanjo z odmikom 0.
+            var okoli = Analiza.Odmiki(Analiza.Tocke(Risba.Crta(true, 9.5, -1, 20.5, -1, 20.5, 11, 9.5, 11)), parcele, 1).Single(x => x.Parcela.Stevilka == "13");
+            Assert.True(okoli.Sega && okoli.Odmik == 0);
         }
 
         [Fact]
