@@ -87,6 +87,7 @@ namespace Galtalio
             // While this flag is set, the TextChanged handlers ignore the initial text
             // assignments, so building the table does not create or remove overrides.
             _polnimo = true;
+            Sporocilo.Text = "";
             var g = TabelaVrstic;
             Pripravi(g, SirineVrstic, GlavaVrstic, 3, 4, 5, 6);
             int r = 1;
