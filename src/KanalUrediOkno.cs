@@ -85,6 +85,7 @@ public partial class KanalUrediOkno : Window
         public string Kljuc;
         public string Vrednost;
         public bool Zacetna;
+        public bool Mesano;
         public List<PostavkaKanala> Cilj;
     }
 
@@ -874,7 +875,7 @@ public partial class KanalUrediOkno : Window
         c.SetResourceReference(StyleProperty, "Kljukica");
         // The starting state is true only when all targets hold the value, so turning an undecided
         // box off clears the value on all of them.
-        _kljukice.Add(new KljukicaObrazca { Polje = c, Kljuc = kljuc, Vrednost = vrednost, Zacetna = vsi, Cilj = cilj });
+        _kljukice.Add(new KljukicaObrazca { Polje = c, Kljuc = kljuc, Vrednost = vrednost, Zacetna = vsi, Mesano = !vsi && nobeden, Cilj = cilj });
         return c;
     }
 
@@ -1426,20 +1427,21 @@ public partial class KanalUrediOkno : Window
             // value.
             if (kljukica.Polje.IsChecked == null) continue;
             bool vrednost = kljukica.Polje.IsChecked == true;
-            if (vrednost != kljukica.Zacetna)
+            if (vrednost != kljukica.Zacetna || kljukica.Mesano)
             {
                 // A checked box writes its value. An unchecked box writes "", which clears the
                 // key.
                 foreach (var p in kljukica.Cilj ?? _izbrane) p.Nastavi(kljukica.Kljuc, vrednost ? kljukica.Vrednost : "");
                 kljukica.Zacetna = vrednost;
+                kljukica.Mesano = false;
             }
         }
-        if (_kljukicaLom != null && _kljukicaLom.IsChecked != null && _kljukicaLom.IsChecked != _zacLom)
+        if (_kljukicaLom != null && _kljukicaLom.IsChecked != null && _izbrane.Any(p => (p.Vrednost("NI_JASEK") == "1") != (_kljukicaLom.IsChecked == true)))
         {
             foreach (var p in _izbrane) p.Nastavi("NI_JASEK", (_kljukicaLom.IsChecked == true) ? "1" : "");
             _zacLom = _kljukicaLom.IsChecked == true;
         }
-        if (_kljukicaFiksna != null && _kljukicaFiksna.IsChecked != null && _kljukicaFiksna.IsChecked != _zacFiksna)
+        if (_kljukicaFiksna != null && _kljukicaFiksna.IsChecked != null && _izbrane.Any(p => (p.Vrednost("KD_FIKSNA") == "1") != (_kljukicaFiksna.IsChecked == true)))
         {
             foreach (var p in _izbrane) p.Nastavi("KD_FIKSNA", (_kljukicaFiksna.IsChecked == true) ? "1" : "");
             _zacFiksna = _kljukicaFiksna.IsChecked == true;
@@ -1509,13 +1511,14 @@ public partial class KanalUrediOkno : Window
     /// <summary>Preimenuje izbrane jaške in zveze odsekov nanje.</summary>
     private void Preimenuj(string staro, string novo)
     {
-        // Only the selected manholes are renamed. Sections are matched by the old name on either
-        // end, across all channels.
+        // Only the selected manholes are renamed. Sections are matched by the old name on an end
+        // that attaches to a selected manhole.
         foreach (var j in _izbrane.Where(x => x.JeJasek)) j.Naziv = novo;
-        foreach (var o in _vse.Where(x => !x.JeJasek && (x.Od == staro || x.Do == staro)))
+        var rocaji = _izbrane.Where(x => x.JeJasek).Select(x => x.Rocaj).ToList();
+        foreach (var o in _vse.Where(x => !x.JeJasek && ((x.Od == staro && rocaji.Contains(x.OdRocaj)) || (x.Do == staro && rocaji.Contains(x.DoRocaj)))))
         {
-            if (o.Od == staro) o.Od = novo;
-            if (o.Do == staro) o.Do = novo;
+            if (o.Od == staro && rocaji.Contains(o.OdRocaj)) o.Od = novo;
+            if (o.Do == staro && rocaji.Contains(o.DoRocaj)) o.Do = novo;
             // The shown section name is rebuilt as "from → to", with "?" for a missing end.
             o.Naziv = (o.Od == "" ? "?" : o.Od) + " → " + (o.Do == "" ? "?" : o.Do); // prikazan naziv odseka nosi oba jaška
         }
@@ -1562,10 +1565,16 @@ public partial class KanalUrediOkno : Window
     {
         if (_zapiram) return;
         // This asks to save only if something really differs. That covers an item already changed
-        // in memory, a text field whose trimmed text differs from its starting text, or area rows
-        // that no longer match their starting form. Area rows that don't parse count as an empty
-        // list.
+        // in memory, a text field whose trimmed text differs from its starting text, a changed
+        // material, class, DN or checkbox, or area rows that no longer match their starting form.
+        // Area rows that don't parse count as an empty list.
         bool naKanaliIzbiri = _vse.Any(p => p.Spremenjeno) || _polja.Any(p => (p.Vnos.Text ?? "").Trim() != p.Zacetna)
+                              || (_panelMaterial != null && ((IzbranMaterial != "" && IzbranMaterial != _zacMaterial)
+                                  || (IzbranRazred != "" && IzbranRazred != _zacRazred)
+                                  || ((_izbiraDn.Text ?? "").Trim() != "" && (_izbiraDn.Text ?? "").Trim() != _zacDn)))
+                              || _kljukice.Any(k => k.Polje.IsChecked != null && ((k.Polje.IsChecked == true) != k.Zacetna || k.Mesano))
+                              || (_kljukicaLom != null && _kljukicaLom.IsChecked != null && _izbrane.Any(p => (p.Vrednost("NI_JASEK") == "1") != (_kljukicaLom.IsChecked == true)))
+                              || (_kljukicaFiksna != null && _kljukicaFiksna.IsChecked != null && _izbrane.Any(p => (p.Vrednost("KD_FIKSNA") == "1") != (_kljukicaFiksna.IsChecked == true)))
                               || (_panelPloskev != null && Ploskev.Zapisi(PloskveIzVrstic(out _) ?? new List<Ploskev>()) != _zacPloskve);
         if (!naKanaliIzbiri) return;
         var odgovor = MessageBox.Show(this, "Shranim spremembe podatkov kanala v risbo?", "GALTALIO", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
