@@ -129,7 +129,7 @@ public static partial class UkaziKanala
                 // An empty row list is saved as "-". The reader splits on both ',' and '-' and
                 // drops empty entries, so "-" reads back as an empty list rather than null, which
                 // means the default rows.
-                if (p["VRSTICE"] == "") p["VRSTICE"] = "-";
+                if (pr.Vrstice != null && p["VRSTICE"] == "") p["VRSTICE"] = "-";
                 ent.UpgradeOpen();
                 ent.XData = XData(p);
             }

@@ -235,7 +235,10 @@ namespace GaltalioPalette.Tests
 
             var pr = Assert.Single((List<ProfilKanala>)K("ProfiliVRisbi", db));
             Assert.Equal((500.0, 100.0, (List<string>)null), (pr.Mh, pr.Mv, pr.Vrstice));
-            pr.Mv = 50; pr.Vrstice = new List<string>();
+            pr.Mv = 50;
+            K("ZapisiProfil", db, pr);
+            Assert.Null(((List<ProfilKanala>)K("ProfiliVRisbi", db)).Single().Vrstice);
+            pr.Vrstice = new List<string>();
             K("ZapisiProfil", db, pr);
             pr = ((List<ProfilKanala>)K("ProfiliVRisbi", db)).Single();
             Assert.Equal(50.0, pr.Mv);
