@@ -711,7 +711,7 @@ namespace Galtalio
             }
             else
             {
-                ltmr.UpgradeOpen();
+                if (!ltmr.IsWriteEnabled) ltmr.UpgradeOpen();
                 // Colour is set only on a new layer. An existing layer keeps its colour but always
                 // gets the line weight overwritten.
                 lrec = new LayerTableRecord { Name = ime, Color = Color.FromColorIndex(ColorMethod.ByAci, barva) };
@@ -836,7 +836,7 @@ namespace Galtalio
                 // the style is created.
                 if (tst.Has(ime)) return tst[ime];
 
-                tst.UpgradeOpen();
+                if (!tst.IsWriteEnabled) tst.UpgradeOpen();
                 var novSlog = new TextStyleTableRecord { Name = ime, FileName = pisava, XScale = sirina };
                 var id = tst.Add(novSlog);
                 tr.AddNewlyCreatedDBObject(novSlog, true);

@@ -323,7 +323,7 @@ public static partial class UkaziKanala
         string ime = "ZR_KAN_JASEK_" + ((int)Math.Round(dn)).ToString(CultureInfo.InvariantCulture);
         BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         if (bt.Has(ime)) return bt[ime];
-        bt.UpgradeOpen();
+        if (!bt.IsWriteEnabled) bt.UpgradeOpen();
         BlockTableRecord blok = new BlockTableRecord { Name = ime };
         ObjectId id = bt.Add(blok);
         tr.AddNewlyCreatedDBObject(blok, true);
@@ -342,7 +342,7 @@ public static partial class UkaziKanala
     {
         BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         if (bt.Has(BlokLoma)) return bt[BlokLoma];
-        bt.UpgradeOpen();
+        if (!bt.IsWriteEnabled) bt.UpgradeOpen();
         BlockTableRecord blok = new BlockTableRecord { Name = BlokLoma };
         ObjectId id = bt.Add(blok);
         tr.AddNewlyCreatedDBObject(blok, true);

@@ -107,7 +107,7 @@ namespace Galtalio
             // no effect on drawings that already contain it.
             if (bt.Has(BlokCrpalisca)) return bt[BlokCrpalisca];
 
-            bt.UpgradeOpen();
+            if (!bt.IsWriteEnabled) bt.UpgradeOpen();
             var btr = new BlockTableRecord { Name = BlokCrpalisca };
             ObjectId id = bt.Add(btr);
             tr.AddNewlyCreatedDBObject(btr, true);
@@ -139,7 +139,7 @@ namespace Galtalio
             // An existing block definition is reused as it is.
             if (bt.Has(BlokZadrzevalnika)) return bt[BlokZadrzevalnika];
 
-            bt.UpgradeOpen();
+            if (!bt.IsWriteEnabled) bt.UpgradeOpen();
             var btr = new BlockTableRecord { Name = BlokZadrzevalnika };
             ObjectId id = bt.Add(btr);
             tr.AddNewlyCreatedDBObject(btr, true);
@@ -200,7 +200,7 @@ namespace Galtalio
                 string Sloj(string ime)
                 {
                     if (lt.Has(ime)) return ime;
-                    lt.UpgradeOpen();
+                    if (!lt.IsWriteEnabled) lt.UpgradeOpen();
                     var l = new LayerTableRecord { Name = ime,
                         Color = Autodesk.AutoCAD.Colors.Color
                             .FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 1),

@@ -117,7 +117,7 @@ namespace Galtalio
             string ime = "ZR_VOD_" + tip;
             BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             if (bt.Has(ime)) return bt[ime];
-            bt.UpgradeOpen();
+            if (!bt.IsWriteEnabled) bt.UpgradeOpen();
             BlockTableRecord blok = new BlockTableRecord { Name = ime };
             ObjectId id = bt.Add(blok);
             tr.AddNewlyCreatedDBObject(blok, true);

@@ -304,13 +304,16 @@ namespace GaltalioPalette.Tests
             var db = Risba();
             Jasek(db, 0, 0, "KANAL=K1;IME=RJ1");
             var j = Jasek(db, 10, 0, "KANAL=K1;IME=RJ2");
-            Jasek(db, 20, 5, "KANAL=K1;IME=RJ3");
+            var crp = Jasek(db, 20, 5, "KANAL=K1;IME=RJ3;TIP=CRPALISCE");
             var gor = Odsek(db, "KANAL=K1;PE=10;KD_KON=299.5", 0, 0, 10, 0);
             Odsek(db, "KANAL=K1;PE=5;KD_KON=298", 10, 0, 20, 5);
             var ed = Application.DocumentManager.MdiActiveDocument.Editor;
 
             K("OdstraniJasek", ed, db, Elementi(db), El(db, j));
             Assert.Equal("1", V(db, j, "NI_JASEK"));
+            // Oba nova bloka, lom in crpalisce, nastaneta v isti transakciji.
+            using (var tr = db.TransactionManager.StartTransaction())
+                Assert.Equal(("ZR_KAN_TOCKA", "ZR_KAN_CRPALISCE"), (((BlockReference)tr.GetObject(j, OpenMode.ForRead)).Name, ((BlockReference)tr.GetObject(crp, OpenMode.ForRead)).Name));
             Assert.Equal(3, Elementi(db).Cast<object>().Count(e => (string)Polje(e, "Vrsta") == "JASEK"));
 
             K("OdstraniJasek", ed, db, Elementi(db), El(db, j));

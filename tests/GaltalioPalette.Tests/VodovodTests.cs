@@ -100,12 +100,15 @@ namespace GaltalioPalette.Tests
 
             // kot UrediZanka po oknu: spremenjeni podatki v risbo, bloki po vrsti vozlisca
             var v1 = Vozlisce(db, "V1");
+            var v3 = Vozlisce(db, "V3");
             P(v1)["TIP"] = "HIDRANT";
-            K("Zapisi", db, Seznam(v1));
+            P(v3)["TIP"] = "ZRACNIK";
+            K("Zapisi", db, Seznam(v1, v3));
             K("UrediBloke", db, K("Preberi", db));
             Assert.Equal("HIDRANT", V(Vozlisce(db, "V1"), "TIP"));
             using var tr = db.TransactionManager.StartTransaction();
             Assert.Equal("ZR_VOD_HIDRANT", ((BlockReference)tr.GetObject((ObjectId)Polje(v1, "Id"), OpenMode.ForRead)).Name);
+            Assert.Equal("ZR_VOD_ZRACNIK", ((BlockReference)tr.GetObject((ObjectId)Polje(v3, "Id"), OpenMode.ForRead)).Name);
         }
 
         [Fact]

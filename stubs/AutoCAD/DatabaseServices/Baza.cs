@@ -93,7 +93,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ObjectId => Baza == null ? ObjectId.Null : new ObjectId(this);
         public bool IsErased => Izbrisan;
         public void Erase() { Zabelezi(); Izbrisan = true; }
-        public void UpgradeOpen() => Zabelezi();
+        public bool IsWriteEnabled => Baza == null || Baza.TransactionManager.Odprt(this);
+        public void UpgradeOpen() { if (IsWriteEnabled) throw new Exception("eWasOpenForWrite"); Zabelezi(); }
         internal void Zabelezi() => Baza?.TransactionManager.Zabelezi(this);
 
         public ResultBuffer XData
@@ -256,6 +257,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public OpenCloseTransaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(this); Sklad.Add(t); return t; }
         internal void Zabelezi(DBObject o) { if (Sklad.Count > 0) Sklad[Sklad.Count - 1].Zabelezi(o); }
         internal void Dodan(DBObject o) { if (Sklad.Count > 0) Sklad[Sklad.Count - 1].Dodani.Add(o); }
+        internal bool Odprt(DBObject o) => Sklad.Any(t => t.Dodani.Contains(o) || t.Posnetki.ContainsKey(o));
     }
 
     public class Transaction : RXObject
