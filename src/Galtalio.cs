@@ -80,7 +80,7 @@ namespace Galtalio
             try { okno = new UrediPrecneOkno(seznam); }
             catch (System.Exception ex) { ed.WriteMessage("\nOkna ni bilo mogoce odpreti ({0}).\n", ex.Message); return; }
 
-            if (Application.ShowModalWindow(okno) != true || okno.Izbrano == null) { ed.WriteMessage("\nPreklicano.\n"); return; }
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) != true || okno.Izbrano == null) { ed.WriteMessage("\nPreklicano.\n"); return; }
             Lisp.Poslji(doc, PrecniJedro.Klic(okno.Izbrano, okno.Dejanje));
         }
 

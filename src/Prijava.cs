@@ -44,7 +44,7 @@ namespace Galtalio
             PrijavaOkno okno;
             try { okno = new PrijavaOkno(); }
             catch (Exception e) { Javi("prijavnega okna ni bilo mogoce ustvarit", e); return false; }
-            try { Application.ShowModalWindow(okno); }
+            try { Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno); }
             catch (Exception e) { Javi("prijavnega okna ni bilo mogoce prikazat", e); return false; }
             bool ok = Licenca.Veljavna() != null && Licenca.VeljavnaSeja() != null;
             if (ok && !PreveriZeton()) return false;
@@ -206,7 +206,7 @@ namespace Galtalio
         [Autodesk.AutoCAD.Runtime.CommandMethod("ZRRACUN")]
         public static void UkazRacun()
         {
-            try { Application.ShowModalWindow(new RacunOkno()); }
+            try { Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(new RacunOkno()); }
             catch (Exception e) { Javi("okna Racun ni bilo mogoce prikazat", e); }
         }
 

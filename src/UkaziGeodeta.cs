@@ -44,7 +44,7 @@ namespace Galtalio
                 // attribute is kept unless that attribute no longer exists on any block.
                 foreach (MrezaTock m in mreze) Napolni(db, m, false);
                 GeodetOkno okno = new GeodetOkno(mreze, Nastavitve(db), izbrana, spSimulacije);
-                Application.ShowModalWindow(okno);
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno);
                 // The message is handed to the dialog only once. It is cleared here so that only
                 // the action that set it shows it on the next pass.
                 spSimulacije = "";

@@ -63,7 +63,7 @@ namespace Galtalio
 
             var n = NaloziNastavitve();
             var okno = new HidroCnOkno(n, liki.Count);
-            if (HE.ShowModalWindow(okno) != true)
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) != true)
             {
                 ed.WriteMessage("\nPreklicano.\n");
                 return;
@@ -86,7 +86,7 @@ namespace Galtalio
             var opozorila = Nizi(cn, "opozorila");
 
             var rezultati = new HidroRezultatiOkno(povodja, tabela, opozorila, n.Amc);
-            if (HE.ShowModalWindow(rezultati) != true)
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(rezultati) != true)
             {
                 ed.WriteMessage("\nIzdelki niso zapisani (rezultat je v " + poti_racun + ").\n");
                 return;

@@ -480,7 +480,7 @@ namespace Galtalio
             }
 
             var okno = new KanalProfilOkno(profili, null);
-            if (!AcApp.ShowModalWindow(okno).GetValueOrDefault())
+            if (!Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno).GetValueOrDefault())
                 return "";
 
             // Depth-to-apex is applied before the profiles are written, and its message is

@@ -39,7 +39,7 @@ namespace Galtalio
             // The last settings are reused as the window's defaults. The channel name is cleared
             // after drawing, so the next branch does not take the same name.
             var okno = new KanalNovOkno(KatalogCevi.Preberi(PotKataloga()), KanalIme(Preberi(doc.Database)), _zadnje);
-            if (AcadApp.ShowModalWindow(okno) != true || okno.Izbrano == null)
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) != true || okno.Izbrano == null)
             {
                 ed.WriteMessage("\nPreklicano.\n");
                 return;
@@ -119,7 +119,7 @@ namespace Galtalio
                 var okno = new KanalUrediOkno(ponudba, katalog, PrivzetoDotoka.Preberi(PotNastavitev()), izbrani, _zavihek, _iskanje, opozorilo, debelina, pisava);
                 OznakeSituacije.Preberi(db, "KANAL", out string[] oznP, out string[] oznC);
                 okno.NastaviOznake(oznP, oznC);
-                AcadApp.ShowModalWindow(okno);
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno);
                 // The pipe-width setting is applied even if the window returned another action,
                 // but not when the window is cancelled.
                 if (okno.Dejanje != DejanjeKanala.Preklici && okno.DebelinaCevi != debelina) NastaviSirinoCevi(db, okno.DebelinaCevi);

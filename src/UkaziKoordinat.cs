@@ -95,7 +95,7 @@ namespace Galtalio
                 ed.WriteMessage("\nOkna ni bilo mogoce odpreti ({0}).\n", ex.Message);
                 return;
             }
-            if (Application.ShowModalWindow(okno) != true)
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) != true)
             {
                 ed.WriteMessage("\nPreklicano.\n");
                 return;

@@ -72,7 +72,7 @@ namespace Galtalio
             }
             // ShowModalWindow returns a nullable bool; a window closed without a result (null)
             // counts as a cancel.
-            if (!(Application.ShowModalWindow(aOkno) ?? false))
+            if (!(Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(aOkno) ?? false))
             {
                 aEditor.WriteMessage("\nPreklicano.\n");
                 return;

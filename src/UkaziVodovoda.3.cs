@@ -279,7 +279,7 @@ namespace Galtalio
             }
             var okno = new KanalProfilOkno(profili, "PROFILI VODOVODA");
             // Closing or cancelling the window leaves the drawing unchanged.
-            if (Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(okno) != true) return "";
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) != true) return "";
             int odst = 0;
             foreach (var pr in okno.Profili)
             {

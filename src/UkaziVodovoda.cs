@@ -106,7 +106,7 @@ namespace Galtalio
                 VodovodUrediOkno okno = new VodovodUrediOkno(postavke, izbrani, _zavihek, _iskanje, sporocilo, _merilo, _pisava);
                 OznakeSituacije.Preberi(db, "VODOVOD", out string[] t, out string[] c);
                 okno.NastaviOznake(t, c);
-                app.ShowModalWindow(okno);
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno);
                 // The message is shown only once; later passes start with an empty message unless
                 // an action sets a new one.
                 sporocilo = "";
@@ -294,7 +294,7 @@ namespace Galtalio
             _novVod.Vod = na ?? VodovodJedro.NaslednjiVod(obstojeci);
             var okno = new VodovodNovOkno(_novVod);
             // Cancelling the dialog returns an empty list, and the caller then does nothing.
-            if (app.ShowModalWindow(okno) != true || okno.Izbrano == null) return narisani;
+            if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) != true || okno.Izbrano == null) return narisani;
             _novVod = okno.Izbrano;
 
             string material = _novVod.Material;

@@ -21,9 +21,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static DocumentCollection DocumentManager => _dokumenti;
 
-        // Ni zaslona: okno se ne pokaže.
-        public static bool? ShowModalWindow(System.Windows.Window window) => false;
-
         public static event EventHandler Idle;
         public static event SystemVariableChangedEventHandler SystemVariableChanged;
 
@@ -49,6 +46,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public sealed class Application : Core.Application
     {
         private Application() { }
+
+        // Ni zaslona: okno se ne pokaže.
+        public static bool? ShowModalWindow(System.Windows.Window window) => false;
     }
 
     public sealed class DocumentCollection
