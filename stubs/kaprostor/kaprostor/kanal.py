@@ -1,6 +1,6 @@
 """Stand-in for the product's Python tools: the sewer calculation (--kanal IN OUT) and a new
 branch from a drawn axis (--kanal-mreza IN DXF). Plain flows, hydraulics and levels computed
-from the model the plug-in writes (UkaziKanala.6.cs Model, UkaziKanala.3.cs Izracunaj)."""
+from the model the plug-in writes (UkaziKanala.Risba.cs Model, UkaziKanala.Racun.cs Izracunaj)."""
 import math
 import os
 import re

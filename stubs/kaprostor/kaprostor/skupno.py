@@ -35,7 +35,7 @@ def pisi_besedilo(pot, besedilo):
 
 
 def sporocilo_ob(pot):
-    """The message file beside an output: x/net.dxf -> x/net_sporocilo.txt (UkaziKanala.6.cs)."""
+    """The message file beside an output: x/net.dxf -> x/net_sporocilo.txt (UkaziKanala.Risba.cs)."""
     return os.path.splitext(pot)[0] + "_sporocilo.txt"
 
 

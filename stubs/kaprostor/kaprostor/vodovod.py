@@ -1,5 +1,5 @@
 """Stand-in for the product's Python tools: the water calculation (--vodovod IN OUT). Plain
-branched-network hydraulics from the model the plug-in writes (UkaziVodovoda.4.cs): flows
+branched-network hydraulics from the model the plug-in writes (UkaziVodovoda.Racun.cs): flows
 from the sources (PRIKLJUCEK, VODOHRAN) along a spanning tree, Darcy-Weisbach losses, pressures."""
 import math
 
