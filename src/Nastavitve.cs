@@ -38,7 +38,7 @@ public class Nastavitve
         if (string.IsNullOrWhiteSpace(ko)) return;
         ko = ko.Trim();
         ZadnjeKo = new[] { ko }.Concat(ZadnjeKo.Where(k => !string.Equals(k, ko, StringComparison.OrdinalIgnoreCase)))
-                               .Take(8).ToList();   // največ 8 zadnjih, spredaj je najnovejša
+                               .Take(NajvecKo).ToList();   // največ 8 zadnjih, spredaj je najnovejša
     }
 
     public bool VD48 { get; set; }
