@@ -27,10 +27,9 @@ public class PodskupinaKataloga : INotifyPropertyChanged
     {
         get
         {
-            // Counts selected layers, not visible ones, despite the variable name; for 2 of 5
-            // selected this shows "2 / 5".
-            var viden = Sloji.Count(s => s.Izbran);
-            return viden + " / " + Sloji.Count;
+            // Counts selected layers, not visible ones; for 2 of 5 selected this shows "2 / 5".
+            var izbranih = Sloji.Count(s => s.Izbran);
+            return izbranih + " / " + Sloji.Count;
         }
     }
 

@@ -48,8 +48,8 @@ public class SkupinaKataloga : INotifyPropertyChanged
     {
         get
         {
-            var viden = Sloji.Count(s => s.Izbran);
-            return viden + " / " + Sloji.Count;
+            var izbranih = Sloji.Count(s => s.Izbran);
+            return izbranih + " / " + Sloji.Count;
         }
     }
 
