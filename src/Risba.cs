@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using AcRttM = Autodesk.AutoCAD.Runtime;
+using AcRuntime = Autodesk.AutoCAD.Runtime;
 
 namespace Galtalio
 {
@@ -292,7 +292,7 @@ namespace Galtalio
                 // Regen makes the off or frozen change visible in the drawing at once.
                 doc.Editor.Regen();
             }
-            catch (AcRttM.Exception) { }
+            catch (AcRuntime.Exception) { }
         }
     }
 }
