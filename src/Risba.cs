@@ -253,10 +253,10 @@ namespace Galtalio
             try
             {
                 System.Drawing.Color c = barva.ColorValue;
-                var mozna = new SolidColorBrush(System.Windows.Media.Color.FromRgb(c.R, c.G, c.B));
+                var copic = new SolidColorBrush(System.Windows.Media.Color.FromRgb(c.R, c.G, c.B));
                 // A frozen brush can be shared across threads and is cheaper for WPF to render.
-                mozna.Freeze();
-                return mozna;
+                copic.Freeze();
+                return copic;
             }
             catch { return System.Windows.Media.Brushes.Gray; }
         }
