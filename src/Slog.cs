@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Autodesk.AutoCAD.ApplicationServices;
-using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Galtalio;
 
@@ -95,7 +95,7 @@ public static class Slog
         try
         {
             // COLORTHEME: 0 = temna, 1 = svetla.
-            return Convert.ToInt32(ApplicationServices.GetSystemVariable("COLORTHEME")) == 1;
+            return Convert.ToInt32(AcApp.GetSystemVariable("COLORTHEME")) == 1;
         }
         catch
         {
