@@ -53,16 +53,16 @@ namespace Galtalio
             // Collects the names of groups the user has collapsed before the drawing is re-read;
             // Risba.Preberi returns fresh objects, so without this every group would reopen on
             // each reload. The comparison ignores case.
-            var razprteSkupine = new HashSet<string>(_skupine.Where(s => !s.Razprto).Select(s => s.Ime), StringComparer.OrdinalIgnoreCase);
+            var zaprteSkupine = new HashSet<string>(_skupine.Where(s => !s.Razprto).Select(s => s.Ime), StringComparer.OrdinalIgnoreCase);
             // Subgroups are keyed as "group|subgroup" so two subgroups with the same name under
             // different groups keep their own collapsed state.
-            var razprtePod = new HashSet<string>(_skupine.SelectMany(s => s.Podskupine.Where(p => !p.Razprto).Select(p => s.Ime + "|" + p.Ime)), StringComparer.OrdinalIgnoreCase);
+            var zaprtePod = new HashSet<string>(_skupine.SelectMany(s => s.Podskupine.Where(p => !p.Razprto).Select(p => s.Ime + "|" + p.Ime)), StringComparer.OrdinalIgnoreCase);
 
             _skupine = Risba.Preberi();
             foreach (var s in _skupine)
             {
-                if (razprteSkupine.Contains(s.Ime)) s.Razprto = false;
-                foreach (var p in s.Podskupine) if (razprtePod.Contains(s.Ime + "|" + p.Ime)) p.Razprto = false;
+                if (zaprteSkupine.Contains(s.Ime)) s.Razprto = false;
+                foreach (var p in s.Podskupine) if (zaprtePod.Contains(s.Ime + "|" + p.Ime)) p.Razprto = false;
             }
             _podpis = Risba.Podpis();
             // Iskalnik can still be null when the constructor calls this before
