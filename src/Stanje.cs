@@ -67,12 +67,12 @@ public static class StanjeStoritev
     public static void ObOdprtju()
     {
         // Reads the file first. Its return value says whether any group has a fresh, known state.
-        bool vBelezenju = Preberi(DateTime.Now);
+        bool svezo = Preberi(DateTime.Now);
         bool prviKrat;
         lock (Zaklep)
         {
             // A live check runs only once per session, and only when the file had nothing fresh.
-            prviKrat = !_preverjenoVSeji && !vBelezenju;
+            prviKrat = !_preverjenoVSeji && !svezo;
             _preverjenoVSeji = true;
         }
         if (prviKrat)
