@@ -155,16 +155,16 @@ public static class StanjeStoritev
         catch (Exception)
         {
         }
-        var zemljevid = Razberi(besedilo, zdaj);
+        var poSkupinah = Razberi(besedilo, zdaj);
         // "staro" and "neznano" never count as fresh, even if Svez is still true.
-        bool svez = zemljevid.Values.Any(s => s.Svez && s.Stanje is not ("staro" or "neznano"));
+        bool svez = poSkupinah.Values.Any(s => s.Svez && s.Stanje is not ("staro" or "neznano"));
         lock (Zaklep)
         {
             // A running check keeps its "preverjam" state. The file timestamp is left unchanged
             // too, so the file is read again later.
             if (_tece)
                 return svez;
-            _zadnje = zemljevid;
+            _zadnje = poSkupinah;
             _casDatoteke = cas;
         }
         Javi();
@@ -175,9 +175,9 @@ public static class StanjeStoritev
     public static Dictionary<string, StanjeSkupine> Razberi(string? besedilo, DateTime zdaj)
     {
         // Missing, empty or invalid text gives "neznano" for every group, never an exception.
-        var zemljevid = Prazno("neznano");
+        var poSkupinah = Prazno("neznano");
         if (string.IsNullOrWhiteSpace(besedilo))
-            return zemljevid;
+            return poSkupinah;
         Jv zapis;
         try
         {
@@ -185,7 +185,7 @@ public static class StanjeStoritev
         }
         catch (JsonNapaka)
         {
-            return zemljevid;
+            return poSkupinah;
         }
         foreach (string ime in Skupine)
         {
@@ -218,9 +218,9 @@ public static class StanjeStoritev
             {
                 stanje.Stanje = "neznano";
             }
-            zemljevid[ime] = stanje;
+            poSkupinah[ime] = stanje;
         }
-        return zemljevid;
+        return poSkupinah;
     }
 
     /// <summary>Opomba v dialogu - kaj barva kroglice pove v besedah.</summary>
