@@ -19,7 +19,7 @@ namespace Galtalio
         /// <summary>Argumenti za Lispov ukaz; sestavljeni šele, ko uporabnik izris potrdi.</summary>
         public string Argumenti { get; private set; } = "";
 
-        public TerenOkno(double aSirina, double aGlobina)
+        public TerenOkno(double sirina, double globina)
         {
             // The merged style dictionary must be in place before InitializeComponent so the XAML
             // can resolve its resources.
@@ -27,12 +27,12 @@ namespace Galtalio
             InitializeComponent();
             // The area size is stored before any field is filled, because filling the fields
             // raises TextChanged and Osvezi estimates the spot-height count from it.
-            _sirina = aSirina;
-            _globina = aGlobina;
+            _sirina = sirina;
+            _globina = globina;
             _nastavitve = Nastavitve.Preberi();
             // Kakšno je območje in koliko gradiva bo žrl, mora uporabnik videti, preden pritisne Izriši.
             Obseg.Text = string.Format(CultureInfo.CurrentCulture, "Izbrano območje: {0:0} × {1:0} m ({2:0.00} ha).",
-                aSirina, aGlobina, aSirina * aGlobina / 10000.0);
+                sirina, globina, sirina * globina / 10000.0);
 
             KljukicaPlastnice.IsChecked = _nastavitve.Plastnice;
             KljukicaKote.IsChecked = _nastavitve.Kote;
@@ -65,54 +65,54 @@ namespace Galtalio
             // description blocks exist; this guard skips those early calls.
             if (OpisPlastnic == null || OpisKot == null)
                 return;
-            bool aPl = KljukicaPlastnice.IsChecked == true;
-            PoljeEkvidistanca.IsEnabled = aPl;
-            PoljeGlavna.IsEnabled = aPl;
-            if (!aPl)
+            bool plastnice = KljukicaPlastnice.IsChecked == true;
+            PoljeEkvidistanca.IsEnabled = plastnice;
+            PoljeGlavna.IsEnabled = plastnice;
+            if (!plastnice)
                 OpisPlastnic.Text = "";
-            else if (UvozOkno.Stevilo(PoljeEkvidistanca.Text, out double aEkv) && aEkv > 0 &&
-                     int.TryParse(PoljeGlavna.Text?.Trim(), out int aGlavna) && aGlavna > 0)
+            else if (UvozOkno.Stevilo(PoljeEkvidistanca.Text, out double ekvidistanca) && ekvidistanca > 0 &&
+                     int.TryParse(PoljeGlavna.Text?.Trim(), out int glavna) && glavna > 0)
                 OpisPlastnic.Text = string.Format(CultureInfo.CurrentCulture,
-                    "Poudarjena in označena bo vsaka {0:0} m.", aEkv * aGlavna);
+                    "Poudarjena in označena bo vsaka {0:0} m.", ekvidistanca * glavna);
             else
                 OpisPlastnic.Text = "";
 
-            bool aKo = KljukicaKote.IsChecked == true;
-            PoljeKote.IsEnabled = aKo;
-            if (!aKo)
+            bool kote = KljukicaKote.IsChecked == true;
+            PoljeKote.IsEnabled = kote;
+            if (!kote)
                 OpisKot.Text = "";
-            else if (UvozOkno.Stevilo(PoljeKote.Text, out double aRazmik) && aRazmik > 0)
+            else if (UvozOkno.Stevilo(PoljeKote.Text, out double razmik) && razmik > 0)
             {
                 // Spot heights per side are side/spacing + 1 rounded; e.g. 100 × 50 m at 10 m
                 // spacing gives 11 × 6 = 66.
-                double aStOkvirov = Math.Round(_sirina / aRazmik + 1) * Math.Round(_globina / aRazmik + 1);
-                OpisKot.Text = string.Format(CultureInfo.CurrentCulture, "Približno {0:0} kot.", aStOkvirov);
+                double steviloKot = Math.Round(_sirina / razmik + 1) * Math.Round(_globina / razmik + 1);
+                OpisKot.Text = string.Format(CultureInfo.CurrentCulture, "Približno {0:0} kot.", steviloKot);
             }
             else
                 OpisKot.Text = "";
 
             // Scatter only applies to spot heights, so its checkbox and field follow the
             // spot-heights choice.
-            KljukicaRaztros.IsEnabled = aKo;
-            bool aRaztros = aKo && KljukicaRaztros.IsChecked == true;
-            PoljeRaztros.IsEnabled = aRaztros;
-            if (!aRaztros)
-                OpisRaztrosa.Text = aKo ? "Kote v pravilni mreži." : "";
+            KljukicaRaztros.IsEnabled = kote;
+            bool zRaztrosom = kote && KljukicaRaztros.IsChecked == true;
+            PoljeRaztros.IsEnabled = zRaztrosom;
+            if (!zRaztrosom)
+                OpisRaztrosa.Text = kote ? "Kote v pravilni mreži." : "";
             else
-                OpisRaztrosa.Text = UvozOkno.Stevilo(PoljeRaztros.Text, out double aR) && aR > 0 && aR <= 1
+                OpisRaztrosa.Text = UvozOkno.Stevilo(PoljeRaztros.Text, out double raztros) && raztros > 0 && raztros <= 1
                     ? "Gostota ostane enaka, lega se naključno premakne."
                     : "Vpiši število med 0 in 1.";
 
             // Višine vira so v mreži 0,5 m, gostejša mreža torej pomeni samo počasnejši, a nič bolj podroben teren.
-            if (UvozOkno.Stevilo(PoljeMreza.Text, out double aMreza) && aMreza > 0 && aMreza < 0.5)
+            if (UvozOkno.Stevilo(PoljeMreza.Text, out double mreza) && mreza > 0 && mreza < 0.5)
                 Pokazi("Vir je mreža 0,5 m; manjši korak ne prinese več podrobnosti.");
             else
                 Sporocilo.Visibility = Visibility.Collapsed;
         }
 
-        private void Pokazi(string aBesedilo)
+        private void Pokazi(string besedilo)
         {
-            Sporocilo.Text = aBesedilo;
+            Sporocilo.Text = besedilo;
             Sporocilo.Visibility = Visibility.Visible;
         }
 
@@ -127,36 +127,36 @@ namespace Galtalio
         /// </summary>
         private void Izrisi_Click(object sender, RoutedEventArgs e)
         {
-            bool aPl = KljukicaPlastnice.IsChecked == true;
-            bool aKo = KljukicaKote.IsChecked == true;
-            if (!aPl && !aKo)
+            bool plastnice = KljukicaPlastnice.IsChecked == true;
+            bool kote = KljukicaKote.IsChecked == true;
+            if (!plastnice && !kote)
             {
                 Pokazi("Izberi plastnice, kote terena ali oboje.");
                 return;
             }
             // Values for a disabled group are not validated; the defaults keep the argument string
             // complete, and zero spacing or interval marks that group as off.
-            double anEkv = 0;
-            int aGlavna = 5;
-            if (aPl)
+            double ekvidistanca = 0;
+            int glavna = 5;
+            if (plastnice)
             {
-                if (!UvozOkno.Stevilo(PoljeEkvidistanca.Text, out anEkv) || anEkv <= 0 || anEkv > 100)
+                if (!UvozOkno.Stevilo(PoljeEkvidistanca.Text, out ekvidistanca) || ekvidistanca <= 0 || ekvidistanca > 100)
                 {
                     Pokazi("Ekvidistanca naj bo število med 0 in 100 metri.");
                     PoljeEkvidistanca.Focus();
                     return;
                 }
-                if (!int.TryParse(PoljeGlavna.Text?.Trim(), out aGlavna) || aGlavna < 1 || aGlavna > 20)
+                if (!int.TryParse(PoljeGlavna.Text?.Trim(), out glavna) || glavna < 1 || glavna > 20)
                 {
                     Pokazi("Poudarjena naj bo vsaka 1. do 20. plastnica.");
                     PoljeGlavna.Focus();
                     return;
                 }
             }
-            double aRazmik = 0;
-            if (aKo)
+            double razmik = 0;
+            if (kote)
             {
-                if (!UvozOkno.Stevilo(PoljeKote.Text, out aRazmik) || aRazmik <= 0 || aRazmik > 500)
+                if (!UvozOkno.Stevilo(PoljeKote.Text, out razmik) || razmik <= 0 || razmik > 500)
                 {
                     Pokazi("Razmik med kotami naj bo število med 0 in 500 metri.");
                     PoljeKote.Focus();
@@ -164,65 +164,65 @@ namespace Galtalio
                 }
                 // Same estimate as in Osvezi; above 20,000 spot heights the user must widen the
                 // spacing before drawing.
-                double aStOkvirov = Math.Round(_sirina / aRazmik + 1) * Math.Round(_globina / aRazmik + 1);
-                if (aStOkvirov > 20000)
+                double steviloKot = Math.Round(_sirina / razmik + 1) * Math.Round(_globina / razmik + 1);
+                if (steviloKot > 20000)
                 {
                     Pokazi("Pri tem razmiku bi bilo več kot 20.000 kot - povečaj razmik.");
                     PoljeKote.Focus();
                     return;
                 }
             }
-            double aRaztros = 0;
-            if (aKo && KljukicaRaztros.IsChecked == true)
+            double raztros = 0;
+            if (kote && KljukicaRaztros.IsChecked == true)
             {
-                if (!UvozOkno.Stevilo(PoljeRaztros.Text, out aRaztros) || aRaztros <= 0 || aRaztros > 1)
+                if (!UvozOkno.Stevilo(PoljeRaztros.Text, out raztros) || raztros <= 0 || raztros > 1)
                 {
                     Pokazi("Razsutost naj bo število med 0 in 1.");
                     PoljeRaztros.Focus();
                     return;
                 }
             }
-            if (!UvozOkno.Stevilo(PoljeMreza.Text, out double aMreza) || aMreza <= 0 || aMreza > 50)
+            if (!UvozOkno.Stevilo(PoljeMreza.Text, out double mreza) || mreza <= 0 || mreza > 50)
             {
                 Pokazi("Korak mreže naj bo število med 0 in 50 metri.");
                 PoljeMreza.Focus();
                 return;
             }
-            if (!UvozOkno.Stevilo(PoljeTekst.Text, out double aTekst) || aTekst <= 0 || aTekst > 50)
+            if (!UvozOkno.Stevilo(PoljeTekst.Text, out double visinaTeksta) || visinaTeksta <= 0 || visinaTeksta > 50)
             {
                 Pokazi("Višina pisave naj bo število med 0 in 50 metri.");
                 PoljeTekst.Focus();
                 return;
             }
-            CultureInfo aClovSlog = CultureInfo.InvariantCulture;
-            var aBesedilo = new StringBuilder();
-            aBesedilo.Append("--ekvidistanca ").Append((aPl ? anEkv : 0.0).ToString("0.###", aClovSlog));
-            aBesedilo.Append(" --kote-razmik ").Append((aKo ? aRazmik : 0.0).ToString("0.###", aClovSlog));
+            CultureInfo kultura = CultureInfo.InvariantCulture;
+            var niz = new StringBuilder();
+            niz.Append("--ekvidistanca ").Append((plastnice ? ekvidistanca : 0.0).ToString("0.###", kultura));
+            niz.Append(" --kote-razmik ").Append((kote ? razmik : 0.0).ToString("0.###", kultura));
             // The scatter option is left out entirely when scatter is off, so zero is never
             // passed.
-            if (aRaztros > 0)
-                aBesedilo.Append(" --kote-raztros ").Append(aRaztros.ToString("0.###", aClovSlog));
-            aBesedilo.Append(" --mreza ").Append(aMreza.ToString("0.###", aClovSlog));
-            aBesedilo.Append(" --glajenje ").Append(KljukicaGlajenje.IsChecked == true ? "1" : "0");
-            aBesedilo.Append(" --glavna-vsaka ").Append(aGlavna.ToString(aClovSlog));
-            aBesedilo.Append(" --visina-teksta ").Append(aTekst.ToString("0.###", aClovSlog));
+            if (raztros > 0)
+                niz.Append(" --kote-raztros ").Append(raztros.ToString("0.###", kultura));
+            niz.Append(" --mreza ").Append(mreza.ToString("0.###", kultura));
+            niz.Append(" --glajenje ").Append(KljukicaGlajenje.IsChecked == true ? "1" : "0");
+            niz.Append(" --glavna-vsaka ").Append(glavna.ToString(kultura));
+            niz.Append(" --visina-teksta ").Append(visinaTeksta.ToString("0.###", kultura));
             if (Kljukica3D.IsChecked == true)
-                aBesedilo.Append(" --teren-3d");
-            Argumenti = aBesedilo.ToString();
+                niz.Append(" --teren-3d");
+            Argumenti = niz.ToString();
             // Settings are saved only after every check passes, so a rejected entry is never
             // remembered; spacing and interval stay as before when their group is off.
-            _nastavitve.Plastnice = aPl;
-            _nastavitve.Kote = aKo;
-            if (aPl)
+            _nastavitve.Plastnice = plastnice;
+            _nastavitve.Kote = kote;
+            if (plastnice)
             {
-                _nastavitve.Ekvidistanca = anEkv;
-                _nastavitve.GlavnaVsaka = aGlavna;
+                _nastavitve.Ekvidistanca = ekvidistanca;
+                _nastavitve.GlavnaVsaka = glavna;
             }
-            if (aKo)
-                _nastavitve.KoteRazmik = aRazmik;
-            _nastavitve.KoteRaztros = aRaztros;
-            _nastavitve.TerenMreza = aMreza;
-            _nastavitve.TerenVisinaTeksta = aTekst;
+            if (kote)
+                _nastavitve.KoteRazmik = razmik;
+            _nastavitve.KoteRaztros = raztros;
+            _nastavitve.TerenMreza = mreza;
+            _nastavitve.TerenVisinaTeksta = visinaTeksta;
             _nastavitve.TerenGlajenje = KljukicaGlajenje.IsChecked == true;
             _nastavitve.Teren3d = Kljukica3D.IsChecked == true;
             _nastavitve.Zapisi();
