@@ -25,64 +25,64 @@ namespace Galtalio
                 return;
             // Without an active document there is no editor to prompt in and nowhere to send the
             // script command, so the command ends silently.
-            if (!(Application.DocumentManager.MdiActiveDocument is { } aDocument))
+            if (!(Application.DocumentManager.MdiActiveDocument is { } doc))
                 return;
-            Editor aEditor = aDocument.Editor;
-            var aPrviVogal = aEditor.GetPoint("\nPrvi vogal obmocja terena: ");
-            if (aPrviVogal.Status != PromptStatus.OK)
+            Editor ed = doc.Editor;
+            var prviVogal = ed.GetPoint("\nPrvi vogal obmocja terena: ");
+            if (prviVogal.Status != PromptStatus.OK)
             {
-                aEditor.WriteMessage("\nPreklicano.\n");
+                ed.WriteMessage("\nPreklicano.\n");
                 return;
             }
-            var anOpcije = new Autodesk.AutoCAD.EditorInput.PromptCornerOptions("\nNasprotni vogal: ", aPrviVogal.Value);
-            var aNasprotniVogal = aEditor.GetCorner(anOpcije);
-            if (aNasprotniVogal.Status != PromptStatus.OK)
+            var opcije = new Autodesk.AutoCAD.EditorInput.PromptCornerOptions("\nNasprotni vogal: ", prviVogal.Value);
+            var nasprotniVogal = ed.GetCorner(opcije);
+            if (nasprotniVogal.Status != PromptStatus.OK)
             {
-                aEditor.WriteMessage("\nPreklicano.\n");
+                ed.WriteMessage("\nPreklicano.\n");
                 return;
             }
             // The two corners can be picked in any order; min and max normalise them so x0,y0 is
             // always the lower-left and x1,y1 the upper-right corner sent to the script.
-            double x0 = Math.Min(aPrviVogal.Value.X, aNasprotniVogal.Value.X);
-            double y0 = Math.Min(aPrviVogal.Value.Y, aNasprotniVogal.Value.Y);
-            double x1 = Math.Max(aPrviVogal.Value.X, aNasprotniVogal.Value.X);
-            double y1 = Math.Max(aPrviVogal.Value.Y, aNasprotniVogal.Value.Y);
+            double x0 = Math.Min(prviVogal.Value.X, nasprotniVogal.Value.X);
+            double y0 = Math.Min(prviVogal.Value.Y, nasprotniVogal.Value.Y);
+            double x1 = Math.Max(prviVogal.Value.X, nasprotniVogal.Value.X);
+            double y1 = Math.Max(prviVogal.Value.Y, nasprotniVogal.Value.Y);
             // Either side under one drawing unit is rejected, which also rules out a zero-width or
             // zero-height pick.
             if (x1 - x0 < 1.0 || y1 - y0 < 1.0)
             {
-                aEditor.WriteMessage("\nObmocje je premajhno.\n");
+                ed.WriteMessage("\nObmocje je premajhno.\n");
                 return;
             }
             // Območja, večja od 4 km², bi se izrisovala predolgo.
             if ((x1 - x0) * (y1 - y0) > 4000000.0)
             {
-                aEditor.WriteMessage("\nObmocje je vecje od 4 km2 - izris bi trajal predolgo. Razdeli ga na manjse dele.\n");
+                ed.WriteMessage("\nObmocje je vecje od 4 km2 - izris bi trajal predolgo. Razdeli ga na manjse dele.\n");
                 return;
             }
-            TerenOkno aOkno;
+            TerenOkno okno;
             try
             {
-                aOkno = new TerenOkno(x1 - x0, y1 - y0);
+                okno = new TerenOkno(x1 - x0, y1 - y0);
             }
-            catch (System.Exception anIzjema)
+            catch (System.Exception ex)
             {
-                aEditor.WriteMessage("\nOkna ni bilo mogoce odpreti ({0}).\n", anIzjema.Message);
+                ed.WriteMessage("\nOkna ni bilo mogoce odpreti ({0}).\n", ex.Message);
                 return;
             }
             // ShowModalWindow returns a nullable bool; a window closed without a result (null)
             // counts as a cancel.
-            if (!(Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(aOkno) ?? false))
+            if (!(Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) ?? false))
             {
-                aEditor.WriteMessage("\nPreklicano.\n");
+                ed.WriteMessage("\nPreklicano.\n");
                 return;
             }
             // Invariant culture keeps the decimal point a dot, so a comma-decimal locale cannot
             // split one coordinate into two script tokens; 1234.56789 is written as 1234.568.
-            CultureInfo aClovSlog = CultureInfo.InvariantCulture;
-            string anUkaz =
-                $"(zr:teren {x0.ToString("0.###", aClovSlog)} {y0.ToString("0.###", aClovSlog)} {x1.ToString("0.###", aClovSlog)} {y1.ToString("0.###", aClovSlog)} \"{ZaLisp(aOkno.Argumenti)}\") ";
-            Lisp.Poslji(aDocument, anUkaz);
+            CultureInfo kultura = CultureInfo.InvariantCulture;
+            string ukaz =
+                $"(zr:teren {x0.ToString("0.###", kultura)} {y0.ToString("0.###", kultura)} {x1.ToString("0.###", kultura)} {y1.ToString("0.###", kultura)} \"{ZaLisp(okno.Argumenti)}\") ";
+            Lisp.Poslji(doc, ukaz);
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace Galtalio
         /// parentheses are stripped so they cannot end the string or unbalance the expression; null
         /// becomes an empty string.
         /// </summary>
-        private static string ZaLisp(string aBesedilo)
-            => (aBesedilo ?? "").Replace("\"", "").Replace("\\", "").Replace("(", "").Replace(")", "").Trim();
+        private static string ZaLisp(string besedilo)
+            => (besedilo ?? "").Replace("\"", "").Replace("\\", "").Replace("(", "").Replace(")", "").Trim();
     }
 }
