@@ -46,7 +46,7 @@ public static class UkaziOmrezja
         var j = new StringBuilder("{\"kanal\":[");
         // The start and end of a sewer section are named after the manholes found at its first and
         // last vertex; system M is kept and every other value is sent as F.
-        j.Append(string.Join(",", vodi.Where(e => e.Vir == VirKanal).Select(e => "{\"id\":" + N(e.Rocaj) + ",\"ime\":" + N(nw(jaski, e.T[0], j => KanalJedro.DolgoIme(V(j, "KANAL"), V(j, "IME"))) + "-" + nw(jaski, e.T[^1], j => KanalJedro.DolgoIme(V(j, "KANAL"), V(j, "IME")))) +
+        j.Append(string.Join(",", vodi.Where(e => e.Vir == VirKanal).Select(e => "{\"id\":" + N(e.Rocaj) + ",\"ime\":" + N(ImePri(jaski, e.T[0], j => KanalJedro.DolgoIme(V(j, "KANAL"), V(j, "IME"))) + "-" + ImePri(jaski, e.T[^1], j => KanalJedro.DolgoIme(V(j, "KANAL"), V(j, "IME")))) +
             ",\"sistem\":" + N(V(e, "SISTEM") == "M" ? "M" : "F") + ",\"tocke\":" + Tocke(e.T) + ",\"kd_zac\":" + S(V(e, "KD_ZAC_IZR")) + ",\"kd_kon\":" + S(V(e, "KD_KON_IZR")) +
             ",\"d_zun\":" + Mm(V(e, "DZ_IZR")) + ",\"stena\":" + Mm(V(e, "STENA_IZR")) + "}")));
         j.Append("],\"vodovod\":[");
@@ -237,5 +237,5 @@ public static class UkaziOmrezja
     /// Returns the name of the first element whose first point lies within Dopust of t, or "?" when
     /// none does; only the first point of each candidate is compared.
     /// </summary>
-    private static string nw(List<El> tocke, Point2d t, Func<El, string> ime) => tocke.Where(x => x.T[0].GetDistanceTo(t) <= Dopust).Select(ime).FirstOrDefault() ?? "?";
+    private static string ImePri(List<El> elementi, Point2d t, Func<El, string> ime) => elementi.Where(x => x.T[0].GetDistanceTo(t) <= Dopust).Select(ime).FirstOrDefault() ?? "?";
 }
