@@ -60,9 +60,8 @@ namespace Galtalio
                 d.Add("M 1:" + MeriloH.ToString("0", CultureInfo.InvariantCulture) +
                       (Math.Abs(MeriloH - MeriloV) > 1e-9 ? "/" + MeriloV.ToString("0", CultureInfo.InvariantCulture) : ""));
                 d.Add("L " + Levo.ToString("0.##", CultureInfo.CurrentCulture) + " / D " + Desno.ToString("0.##", CultureInfo.CurrentCulture) + " m");
-                var v = d;
-                if (!ImaOs) v.Add("brez osi");
-                return string.Join(" · ", v);
+                if (!ImaOs) d.Add("brez osi");
+                return string.Join(" · ", d);
             }
         }
     }
