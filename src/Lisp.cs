@@ -70,17 +70,17 @@ namespace Galtalio
                 string g = izraz.Substring(konec, do_ - konec);
                 if (g.Trim() != "") izid.Add(g.Trim() + " ");
             };
-            bool nizvar = false;
+            bool vNizu = false;
             for (int i = 0; i < izraz.Length; i++)
             {
                 char c = izraz[i];
-                if (nizvar)
+                if (vNizu)
                 {
                     // Skips the escaped character, so \" does not end the string.
                     if (c == '\\') i++;                   // pobeg v nizu
-                    else if (c == '"') nizvar = false;
+                    else if (c == '"') vNizu = false;
                 }
-                else if (c == '"') nizvar = true;
+                else if (c == '"') vNizu = true;
                 else if (c == '(')
                 {
                     if (globina == 0) { Zunaj(i); odpre = i; }
