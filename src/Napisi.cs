@@ -127,7 +127,7 @@ namespace Galtalio
         private static NapisiJedro.Napis Napis(Transaction tr, BlockReference b, string kaj, string za,
             string sx, string sy)
         {
-            double rmX = double.MaxValue, rmY = double.MaxValue, rMX = double.MinValue, rMY = double.MinValue;
+            double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
             // Rotates back around the insertion point, so label extents are measured axis-aligned
             // in the block's own frame.
             Matrix3d nazaj = Matrix3d.Rotation(-b.Rotation, Vector3d.ZAxis, b.Position);
@@ -141,17 +141,17 @@ namespace Galtalio
                 visina = Math.Max(1e-6, ar.Height);
                 foreach (Point3d q in ObsegNapisa(ar, nazaj, b.Position))
                 {
-                    if (q.X < rmX) rmX = q.X; if (q.Y < rmY) rmY = q.Y;
-                    if (q.X > rMX) rMX = q.X; if (q.Y > rMY) rMY = q.Y;
+                    if (q.X < minX) minX = q.X; if (q.Y < minY) minY = q.Y;
+                    if (q.X > maxX) maxX = q.X; if (q.Y > maxY) maxY = q.Y;
                 }
             }
             // No visible non-empty attribute leaves the min above the max, so a label with nothing
             // to measure is skipped.
-            if (rmX > rMX) return null;
+            if (minX > maxX) return null;
             bool tocka = kaj == "JASEK" || kaj == "VOZLISCE";
             return new NapisiJedro.Napis {
                 Za = za, X = b.Position.X, Y = b.Position.Y, Kot = b.Rotation,
-                MinX = rmX, MinY = rmY, MaxX = rMX, MaxY = rMY,
+                MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY,
                 SidroX = KanalJedro.Stevilo(sx) ?? b.Position.X,
                 SidroY = KanalJedro.Stevilo(sy) ?? b.Position.Y,
                 Tocka = tocka, H = visina };
