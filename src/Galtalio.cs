@@ -115,9 +115,9 @@ namespace Galtalio
                             case (int)DxfCode.Real + 100: r.Stacionaze.Add(Convert.ToDouble(pod.Value, CultureInfo.InvariantCulture)); break;
                             case (int)DxfCode.HardPointerId:
                                 // Pot osi pove, ali je os na voljo in kolikšna je njena dolžina.
-                                var ar = (ObjectId)pod.Value;
-                                if (!ar.IsNull && ar.IsValid && !ar.IsErased
-                                    && tr.GetObject(ar, OpenMode.ForRead) is Curve pot)
+                                var idOsi = (ObjectId)pod.Value;
+                                if (!idOsi.IsNull && idOsi.IsValid && !idOsi.IsErased
+                                    && tr.GetObject(idOsi, OpenMode.ForRead) is Curve pot)
                                 { r.ImaOs = true; r.DolzinaOsi = pot.GetDistanceAtParameter(pot.EndParam); }
                                 break;
                         }
