@@ -171,7 +171,7 @@ namespace Galtalio
         /// <summary>Preglednica parcel za vzpostavitev služnosti.</summary>
         public static void Preglednica(string pot, string kanal, IList<VrsticaTrase> poObcinah)
         {
-            var videz = new Videz { Pisava = "Arial Narrow", Velikost = 11, BarvaGlave = "FFD9D9D9", ObilkaStevil = "0.0", Mreza = false };
+            var videz = new Videz { Pisava = "Arial Narrow", Velikost = 11, BarvaGlave = "FFD9D9D9", OblikaStevil = "0.0", Mreza = false };
             var vrstice = new List<IList<Celica>>
             {
                 new List<Celica> { Celica.Tekst("Popis parcel", true), Celica.Tekst("", true), Celica.Tekst("Kanal:", true), Celica.Tekst(kanal ?? "", true), Celica.Tekst("", true), Celica.Tekst("", true) },

@@ -37,7 +37,7 @@ namespace Galtalio
         /// <summary>ARGB polnilo glave (vodilne vrstice s samimi krepkimi celicami); null = brez.</summary>
         public string BarvaGlave { get; set; } = "FFD9D9D9";
         /// <summary>Oblika števil, npr. "0.0"; null = splošna.</summary>
-        public string ObilkaStevil { get; set; }
+        public string OblikaStevil { get; set; }
         /// <summary>Mrežne črte lista.</summary>
         public bool Mreza { get; set; } = true;
     }
@@ -106,7 +106,7 @@ namespace Galtalio
             string pisava = string.Format(V, "<sz val=\"{0}\"/><name val=\"{1}\"/>", videz.Velikost, SecurityElement.Escape(videz.Pisava ?? "Calibri"));
             string glavaPolnilo = videz.BarvaGlave == null ? "<patternFill patternType=\"none\"/>"
                 : "<patternFill patternType=\"solid\"><fgColor rgb=\"" + videz.BarvaGlave + "\"/><bgColor indexed=\"64\"/></patternFill>";
-            int oblika = videz.ObilkaStevil == null ? 0 : 164;
+            int oblika = videz.OblikaStevil == null ? 0 : 164;
             var xf = new StringBuilder();
             foreach (int polnilo in new[] { 0, 2 })
                 foreach (int stevilo in new[] { 0, oblika, 1 })
@@ -115,7 +115,7 @@ namespace Galtalio
                             stevilo, krepko, polnilo, (stevilo > 0 ? " applyNumberFormat=\"1\"" : "") + (polnilo > 0 ? " applyFill=\"1\"" : "") + (krepko > 0 ? " applyFont=\"1\"" : ""));
             string slogi = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
                 + "<styleSheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">"
-                + (oblika > 0 ? "<numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"" + SecurityElement.Escape(videz.ObilkaStevil) + "\"/></numFmts>" : "")
+                + (oblika > 0 ? "<numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"" + SecurityElement.Escape(videz.OblikaStevil) + "\"/></numFmts>" : "")
                 + "<fonts count=\"2\"><font>" + pisava + "</font><font><b/>" + pisava + "</font></fonts>"
                 + "<fills count=\"3\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill><fill>" + glavaPolnilo + "</fill></fills>"
                 + "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"

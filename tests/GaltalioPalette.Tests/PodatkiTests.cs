@@ -36,7 +36,7 @@ namespace GaltalioPalette.Tests
                 new List<Celica> { null, Celica.Sesteto("SUM(B2:B2)", 4.25) },
             };
             Xlsx.Zapisi(pot, "Krizanja trase z GJI in vodotoki", new[] { 14.0, 9.5 }, vrstice,
-                new Videz { Pisava = "Arial Narrow", ObilkaStevil = "0.0", Mreza = false }, new[] { 0, 30.0, 0 });
+                new Videz { Pisava = "Arial Narrow", OblikaStevil = "0.0", Mreza = false }, new[] { 0, 30.0, 0 });
             try
             {
                 var list = Del(pot, "xl/worksheets/sheet1.xml");
