@@ -71,14 +71,14 @@ namespace Galtalio
             ShraniNastavitve(n);
 
             var mapa = MapaIzmenjave();
-            var poti_vhod = System.IO.Path.Combine(mapa, "hidro_cn_vhod.json");
-            var poti_racun = System.IO.Path.Combine(mapa, "hidro_cn_osnova.json");
+            var pot_vhod = System.IO.Path.Combine(mapa, "hidro_cn_vhod.json");
+            var pot_racun = System.IO.Path.Combine(mapa, "hidro_cn_osnova.json");
             // Old output is deleted before the run so that Pozeni, which judges success by the
             // output file existing, cannot read a stale result.
-            Pobrisi(poti_racun);
-            System.IO.File.WriteAllText(poti_vhod, Vhod(liki, besedila, n), new UTF8Encoding(false));
+            Pobrisi(pot_racun);
+            System.IO.File.WriteAllText(pot_vhod, Vhod(liki, besedila, n), new UTF8Encoding(false));
 
-            var cn = Pozeni(ed, poti_vhod, poti_racun, "Število CN - prenos rabe in tal");
+            var cn = Pozeni(ed, pot_vhod, pot_racun, "Število CN - prenos rabe in tal");
             if (cn == null) return;
 
             var tabela = HidroJedro.Tabela(cn);
@@ -88,7 +88,7 @@ namespace Galtalio
             var rezultati = new HidroRezultatiOkno(povodja, tabela, opozorila, n.Amc);
             if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(rezultati) != true)
             {
-                ed.WriteMessage("\nIzdelki niso zapisani (rezultat je v " + poti_racun + ").\n");
+                ed.WriteMessage("\nIzdelki niso zapisani (rezultat je v " + pot_racun + ").\n");
                 return;
             }
 
@@ -127,7 +127,7 @@ namespace Galtalio
             var sb = new StringBuilder("{");
             // The second run reads the first run's result file and the AMC chosen in the results
             // window, which may differ from the one saved in settings.
-            sb.Append("\"deli_iz\":").Append(HidroJedro.Niz(poti_racun)).Append(',');
+            sb.Append("\"deli_iz\":").Append(HidroJedro.Niz(pot_racun)).Append(',');
             sb.Append("\"amc\":").Append(HidroJedro.Niz(rezultati.Amc)).Append(',');
             sb.Append("\"popravki\":").Append(HidroJedro.Popravki(povodja)).Append(',');
             sb.Append("\"izdelki\":{");
@@ -178,11 +178,11 @@ namespace Galtalio
         static List<ObjectId> Izberi(Editor ed)
         {
             var f = new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "LWPOLYLINE") });
-            var tudi = ed.SelectImplied();
+            var predizbor = ed.SelectImplied();
             // A preselection is taken as is, without the polyline filter; non-polylines are
             // dropped later in Preberi.
-            if (tudi.Status == PromptStatus.OK && tudi.Value != null && tudi.Value.Count > 0)
-                return tudi.Value.GetObjectIds().ToList();
+            if (predizbor.Status == PromptStatus.OK && predizbor.Value != null && predizbor.Value.Count > 0)
+                return predizbor.Value.GetObjectIds().ToList();
             var r = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nIzberi zaprte polilinije prispevnih površin: " }, f);
             return r.Status == PromptStatus.OK ? r.Value.GetObjectIds().ToList() : new List<ObjectId>();
         }
@@ -287,7 +287,7 @@ namespace Galtalio
             // Catchment names match case-sensitively, while layer names and XData keys are
             // compared ignoring case.
             var zahtevano = new HashSet<string>(imena, StringComparer.Ordinal);
-            var slojii = new HashSet<string>(Sloji, StringComparer.OrdinalIgnoreCase);
+            var sloji = new HashSet<string>(Sloji, StringComparer.OrdinalIgnoreCase);
             var db = doc.Database;
             using (doc.LockDocument())
             using (var tr = db.TransactionManager.StartTransaction())
@@ -296,7 +296,7 @@ namespace Galtalio
                 {
                     // Only entities on the three CN layers are examined, so objects carrying the
                     // same XData on other layers are never erased.
-                    if (tr.GetObject(id, OpenMode.ForRead) is not Entity e || !slojii.Contains(e.Layer)) continue;
+                    if (tr.GetObject(id, OpenMode.ForRead) is not Entity e || !sloji.Contains(e.Layer)) continue;
                     var xd = Xdata(e);
                     xd.TryGetValue("MODUL", out var modul);
                     bool stari = false;
