@@ -50,9 +50,7 @@ namespace Galtalio
             var ids = Izberi(ed);
             if (ids.Count == 0) return;
 
-            int preskoceno;
-            var besedila = new List<Napis>();
-            var liki = Preberi(doc.Database, ids, out besedila, out preskoceno);
+            var liki = Preberi(doc.Database, ids, out var besedila, out int preskoceno);
             if (preskoceno > 0)
                 ed.WriteMessage("\nPreskocenih odprtih polilinij: " + preskoceno + " (CN rabi zaprte like).");
             if (liki.Count == 0)
