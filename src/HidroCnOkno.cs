@@ -392,8 +392,7 @@ namespace Galtalio
         public static string Niz(string s)
         {
             var b = new System.Text.StringBuilder("\"");
-            string s_hequle = s ?? "";
-            foreach (char c in s_hequle)
+            foreach (char c in s ?? "")
             {
                 if (c == '"' || c == '\\') b.Append('\\').Append(c);
                 else if (c < 32) b.Append("\\u").Append(((int)c).ToString("x4"));
