@@ -229,12 +229,12 @@ namespace Galtalio
             // If the output has no "tabela_cn", an empty table is returned and every row then has
             // no table CN.
             if (!izhod.Dobi("tabela_cn", out tabela)) return t;
-            foreach (var rocaj in tabela.Pari())
+            foreach (var raba in tabela.Pari())
             {
-                t.Opisi[rocaj.Key] = rocaj.Value.NizPri("opis");
+                t.Opisi[raba.Key] = raba.Value.NizPri("opis");
                 var vrstica = new Dictionary<string, double>();
                 Jv cn;
-                if (rocaj.Value.Dobi("cn", out cn))
+                if (raba.Value.Dobi("cn", out cn))
                     foreach (var k in cn.Pari())
                     {
                         double? v = k.Value.Stevilo();
@@ -242,7 +242,7 @@ namespace Galtalio
                         // reads as missing.
                         if (v != null) vrstica[k.Key] = v.Value;
                     }
-                t.Cn[rocaj.Key] = vrstica;
+                t.Cn[raba.Key] = vrstica;
             }
             return t;
         }
@@ -264,9 +264,9 @@ namespace Galtalio
                             Opis = d.NizPri("opis"), Hsg = d.NizPri("hsg"),
                             Povrsina = Stev(d, "povrsina") ?? 0, VirTal = d.NizPri("vir_tal"),
                             OpisTal = d.NizPri("opis_tal") };
-                        Jv df;
-                        if (d.Dobi("delezi", out df))
-                            foreach (var k in df.Pari())
+                        Jv delezi;
+                        if (d.Dobi("delezi", out delezi))
+                            foreach (var k in delezi.Pari())
                             {
                                 double? v = k.Value.Stevilo();
                                 if (v != null) del.Delezi[k.Key] = v.Value;
@@ -338,10 +338,10 @@ namespace Galtalio
             // Only rows with a CN count toward the area-weighted mean. Rows with no table value
             // and no valid correction drop out of both sums. Example: 2 ha at 70 and 3 ha at 80
             // give (140+240)/5 = 76.
-            double stevec = p.Vrstice.Where(v => v.Cn != null).Sum(v => v.Povrsina);
+            double povrsinaSCn = p.Vrstice.Where(v => v.Cn != null).Sum(v => v.Povrsina);
             double vsota = p.Vrstice.Where(v => v.Cn != null).Sum(v => v.Povrsina * v.Cn.Value);
             // If no row has a CN, CN(II) is null, not zero, and CN(I) and CN(III) are cleared too.
-            p.CnII = stevec > 0 ? (double?)(vsota / stevec) : null;
+            p.CnII = povrsinaSCn > 0 ? (double?)(vsota / povrsinaSCn) : null;
             if (p.CnII != null)
             {
                 Tuple<double, double> amc = Amc(p.CnII.Value);
@@ -412,9 +412,9 @@ namespace Galtalio
                     h.Add(Niz(d.Id) + ":{\"vrednost\":" + Niz(d.NovaSkupina) + ",\"razlog\":" + Niz(d.Razlog) + "}");
                 // Corrections outside the valid range are left out of the JSON. A catchment with
                 // no valid corrections gets no entry under "cn".
-                var kz = p.PopravkiCn.Where(x => Veljaven(x.Value.Vrednost)).ToList();
-                if (kz.Count > 0)
-                    c.Add(Niz(p.Ime) + ":{" + string.Join(",", kz.Select(x =>
+                var veljavni = p.PopravkiCn.Where(x => Veljaven(x.Value.Vrednost)).ToList();
+                if (veljavni.Count > 0)
+                    c.Add(Niz(p.Ime) + ":{" + string.Join(",", veljavni.Select(x =>
                         Niz(x.Key) + ":{\"vrednost\":" + x.Value.Vrednost.ToString("0.###",
                             System.Globalization.CultureInfo.InvariantCulture) + ",\"razlog\":" + Niz(x.Value.Razlog) + "}")) + "}");
             }
