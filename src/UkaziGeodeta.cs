@@ -247,7 +247,7 @@ namespace Galtalio
             List<Tocka> bloki = Bloki(db, m.Blok);
             m.Blokov = bloki.Count;
             m.Izbire.Clear();
-            Dictionary<string, int> brezPrekrivanja = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, int> decimalnih = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             m.TockePoIzbiri.Clear();
             foreach (string atribut in bloki.SelectMany(b => b.Atributi.Keys).Distinct(StringComparer.OrdinalIgnoreCase))
             {
@@ -258,7 +258,7 @@ namespace Galtalio
                 // This counts blocks whose value parses as an elevation and also contains '.' or
                 // ','. For example "312.45" counts and "312" does not. Samodejno receives these
                 // counts per attribute.
-                brezPrekrivanja[atribut] = bloki.Count(b =>
+                decimalnih[atribut] = bloki.Count(b =>
                 {
                     string s;
                     return b.Atributi.TryGetValue(atribut, out s) && GeodetJedro.Kota(s).HasValue
@@ -273,7 +273,7 @@ namespace Galtalio
             m.Izbire[""] = GeodetJedro.Statistika(tocke0, brez0);
             // The stored attribute is also reselected when it has disappeared from the blocks.
             if (samodejno || !m.Izbire.ContainsKey(m.Atribut ?? ""))
-                m.Atribut = GeodetJedro.Samodejno(m, brezPrekrivanja);
+                m.Atribut = GeodetJedro.Samodejno(m, decimalnih);
             // With no blocks, SirinaM and VisinaM keep their previous values. Max and Min would
             // throw on an empty list.
             if (bloki.Count > 0)
