@@ -73,9 +73,9 @@ namespace Galtalio
                         if (prebrana != null) izbrana = prebrana;
                         break;
                     case DejanjeGeodeta.Pokazi:
-                        MrezaTock kjer = okno.Mreze.FirstOrDefault(m => m.Kljuc == okno.IzbranaKljuc);
-                        if (kjer != null)
-                            UkaziKanala.Pokazi(ed, db, Bloki(db, kjer.Blok).Select(b => b.Id).ToList());
+                        MrezaTock zaPrikaz = okno.Mreze.FirstOrDefault(m => m.Kljuc == okno.IzbranaKljuc);
+                        if (zaPrikaz != null)
+                            UkaziKanala.Pokazi(ed, db, Bloki(db, zaPrikaz.Blok).Select(b => b.Id).ToList());
                         break;
                     case DejanjeGeodeta.PokaziSum:
                         MrezaTock zaSum = okno.Mreze.FirstOrDefault(m => m.Kljuc == okno.IzbranaKljuc);
