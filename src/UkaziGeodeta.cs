@@ -138,11 +138,10 @@ namespace Galtalio
             // The full list is saved, existing grids included, with nothing removed. The current
             // stored settings are written back unchanged.
             Shrani(db, mreze, new List<string>(), Nastavitve(db));
-            StatistikaKot th = m.Izbrana;
             sporocilo = (popolnoma ? "Prebrano: " : "Ponovno prebrano: ") + m.Blokov.ToString(CultureInfo.InvariantCulture)
                       + " blokov " + blok + ", kota iz "
                       + (m.Atribut == "" ? "koordinate Z vstavitve" : "atributa " + m.Atribut)
-                      + ": " + th.Opis + ". Kot vir terena jo izberes zgoraj.";
+                      + ": " + m.Izbrana.Opis + ". Kot vir terena jo izberes zgoraj.";
             return m.Kljuc;
         }
 
