@@ -47,7 +47,7 @@ namespace Galtalio
             // OsveziVidnost call once filling ends.
             _polnimo = true;
             (nast.Nacin == "NAJBLIZJA" ? NacinNajblizja
-                : nast.Nacin == "NARAVNI" ? NacinNaravni : (System.Windows.Controls.Primitives.ToggleButton)NacinLinearno)
+                : nast.Nacin == "NARAVNI" ? NacinNaravni : NacinLinearno)
                 .IsChecked = true;
             (nast.Profil == "PAS" ? ProfilPas : ProfilVzorci).IsChecked = true;
             PoljeK.Text = nast.K.ToString(CultureInfo.InvariantCulture);
