@@ -139,12 +139,12 @@ public static class Analiza
                     if (Math.Abs(pl.GetBulgeAt(i)) < 1e-12) { continue; }
                     // On the last vertex a bulge only matters for a closed polyline, where the arc
                     // runs back to the start.
-                    bool zob = i + 1 >= pl.NumberOfVertices;
-                    if (zob && !pl.Closed) { continue; }
-                    Point3d q = zob ? p : pl.GetPoint3dAt(i + 1);
+                    bool zadnje = i + 1 >= pl.NumberOfVertices;
+                    if (zadnje && !pl.Closed) { continue; }
+                    Point3d q = zadnje ? p : pl.GetPoint3dAt(i + 1);
                     // Passing null for the end makes Gosti run to the end of the curve, which
                     // covers the closing arc.
-                    Gosti(pl, p, zob ? (Point3d?)null : q, tocke);
+                    Gosti(pl, p, zadnje ? (Point3d?)null : q, tocke);
                 }
                 // The first point is repeated so the edge loops, which walk pairs i, i+1, also see
                 // the closing edge.
