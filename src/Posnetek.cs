@@ -150,15 +150,15 @@ namespace Galtalio
                             // Null routes and routes with fewer than two points cannot form a
                             // polyline and are skipped.
                             if (trasa == null || trasa.Length < 2) continue;
-                            var realj = new Polyline();
+                            var crta = new Polyline();
                             for (int i = 0; i < trasa.Length; i++)
-                                realj.AddVertexAt(i, trasa[i], 0, 0, 0);
-                            realj.Layer = sloj;
-                            realj.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, Modra);
-                            realj.LineWeight = LineWeight.LineWeight050;
-                            prostor.AppendEntity(realj);
-                            tr.AddNewlyCreatedDBObject(realj, true);
-                            objekti.Add(realj.ObjectId);
+                                crta.AddVertexAt(i, trasa[i], 0, 0, 0);
+                            crta.Layer = sloj;
+                            crta.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, Modra);
+                            crta.LineWeight = LineWeight.LineWeight050;
+                            prostor.AppendEntity(crta);
+                            tr.AddNewlyCreatedDBObject(crta, true);
+                            objekti.Add(crta.ObjectId);
                         }
                     }
 
