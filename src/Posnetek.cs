@@ -323,11 +323,11 @@ namespace Galtalio
                     using (var tr = doc.Database.TransactionManager.StartTransaction())
                     {
                         var ps = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
-                        foreach (var ime in staro)
+                        foreach (var par in staro)
                         {
-                            if (!ps.Has(ime.Key)) continue;
-                            var ls = (LayerTableRecord)tr.GetObject(ps[ime.Key], OpenMode.ForWrite);
-                            ls.LineWeight = ime.Value;
+                            if (!ps.Has(par.Key)) continue;
+                            var ls = (LayerTableRecord)tr.GetObject(ps[par.Key], OpenMode.ForWrite);
+                            ls.LineWeight = par.Value;
                         }
                         tr.Commit();
                     }
