@@ -103,9 +103,9 @@ namespace Galtalio
 
                     double razmerje;
                     // With no suitable medium the device default stays, and razmerje stays at 4:3.
-                    var sreden = Posnetek.PrimerenMedij(preverjalnik, nastavitve, out razmerje);
-                    if (!string.IsNullOrEmpty(sreden))
-                        Posnetek.Korak("izbira velikosti slike", () => preverjalnik.SetCanonicalMediaName(nastavitve, sreden));
+                    var medij = Posnetek.PrimerenMedij(preverjalnik, nastavitve, out razmerje);
+                    if (!string.IsNullOrEmpty(medij))
+                        Posnetek.Korak("izbira velikosti slike", () => preverjalnik.SetCanonicalMediaName(nastavitve, medij));
 
                     Posnetek.Korak("merilo", () => preverjalnik.SetUseStandardScale(nastavitve, true));
                     Posnetek.Korak("prilagoditev merila", () => preverjalnik.SetStdScaleType(nastavitve, StdScaleType.ScaleToFit));
@@ -115,7 +115,7 @@ namespace Galtalio
                     var rezultat = new Izrisovalnik(doc, nastavitve, idIzrisa, razmerje,
                         staroOzadje, staraProsojnost, stareDebeline);
                     string ime = null;
-                    try { ime = sreden; } catch (Exception) { }
+                    try { ime = medij; } catch (Exception) { }
                     rezultat.Velikost = ime ?? "privzeta";
                     return rezultat;
                 }
