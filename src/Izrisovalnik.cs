@@ -114,9 +114,7 @@ namespace Galtalio
 
                     var rezultat = new Izrisovalnik(doc, nastavitve, idIzrisa, razmerje,
                         staroOzadje, staraProsojnost, stareDebeline);
-                    string ime = null;
-                    try { ime = medij; } catch (Exception) { }
-                    rezultat.Velikost = ime ?? "privzeta";
+                    rezultat.Velikost = medij ?? "privzeta";
                     return rezultat;
                 }
             }
