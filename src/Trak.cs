@@ -351,10 +351,10 @@ namespace Galtalio
             }
             // The Source can be null, so its Id is read only when the Source exists. Otherwise the
             // comparison below is made with null.
-            string gozdana = plosca.Source != null ? plosca.Source.Id : null;
+            string oznakaVira = plosca.Source != null ? plosca.Source.Id : null;
             foreach (string oznaka in new[] { OznakaHecRas, OznakaKanal, OznakaHecHms, OznakaVodovod })
             {
-                if (plosca.Id == oznaka || gozdana == oznaka)
+                if (plosca.Id == oznaka || oznakaVira == oznaka)
                 {
                     return true;
                 }
