@@ -144,7 +144,7 @@ namespace Galtalio
                 // A layer name missing from the table falls back to ACI 7 (white/black).
                 if (!plasti.Has(ent.Layer)) return 7;
                 var sl = (LayerTableRecord)tr.GetObject(plasti[ent.Layer], OpenMode.ForRead);
-                return Aci(sl.Color, out short cszs) ? cszs : (short)7;
+                return Aci(sl.Color, out short aciSloja) ? aciSloja : (short)7;
             }
             catch (Autodesk.AutoCAD.Runtime.Exception) { return 7; }
         }
