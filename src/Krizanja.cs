@@ -271,13 +271,13 @@ namespace Galtalio
                 var barva = BarvaSloja(tr, db, stavba);
                 // Each building outline usually gives two points (entry and exit); only the first,
                 // after sorting, gets the type and label.
-                var obstrehe = new List<Krizanje>();
+                var krizanjaStavbe = new List<Krizanje>();
                 foreach (Point3d pt in t)
                 {
                     double s;
                     try { s = trasa.GetDistAtPoint(trasa.GetClosestPointTo(pt, false)); }
                     catch (Autodesk.AutoCAD.Runtime.Exception) { continue; }
-                    obstrehe.Add(new Krizanje
+                    krizanjaStavbe.Add(new Krizanje
                     {
                         Stacionaza = s,
                         Tocka = pt,
@@ -286,14 +286,14 @@ namespace Galtalio
                         Barva = barva,
                     });
                 }
-                obstrehe.Sort((a, b) => a.Stacionaza.CompareTo(b.Stacionaza));
-                if (obstrehe.Count > 0)
+                krizanjaStavbe.Sort((a, b) => a.Stacionaza.CompareTo(b.Stacionaza));
+                if (krizanjaStavbe.Count > 0)
                 {
-                    obstrehe[0].Vrsta = "Stavba";
-                    obstrehe[0].Napis = objekt == "" ? "Stavba" : "Stavba " + objekt;
+                    krizanjaStavbe[0].Vrsta = "Stavba";
+                    krizanjaStavbe[0].Napis = objekt == "" ? "Stavba" : "Stavba " + objekt;
                 }
                 if (!sloji.TryGetValue(sloj, out var v)) sloji[sloj] = v = new List<Krizanje>();
-                v.AddRange(obstrehe);
+                v.AddRange(krizanjaStavbe);
             }
 
             // Only the highest-priority layer that has any crossings is returned, so KAT-STAVBE is
