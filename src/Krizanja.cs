@@ -334,7 +334,7 @@ namespace Galtalio
             List<Krizanje> preblizu;
             List<string> glava;
             List<IList<string>> podatki;
-            List<double> sirine, dvig;
+            List<double> sirine, sirineTabele;
             HashSet<int> stevilcni;
             string izhod;
             using (OpenCloseTransaction tr = dok.Database.TransactionManager.StartOpenCloseTransaction())
@@ -379,10 +379,10 @@ namespace Galtalio
                 });
             }
 
-            // These are spreadsheet column widths, one per header column; dvig holds the widths
+            // These are spreadsheet column widths, one per header column; sirineTabele holds the widths
             // for the drawing table, in the same order.
             sirine = new List<double> { 9d, 15d, 18d, 26d, 12d, 14d, 13d, 30d };
-            dvig = new List<double> { 14d, 22d, 26d, 34d, 18d, 22d, 18d, 40d };
+            sirineTabele = new List<double> { 14d, 22d, 26d, 34d, 18d, 22d, 18d, 40d };
 
             // The zero-based columns are number, chainage and angle; these are written as numbers,
             // not text.
@@ -391,7 +391,7 @@ namespace Galtalio
             izhod = Preglednica("krizanja", "Krizanja trase z GJI in vodotoki", glava, podatki, sirine, stevilcni, ed);
             // The table is offered for placement even when the spreadsheet failed; the two outputs
             // are independent.
-            Vstavi(ed, "KRIŽANJA TRASE Z GJI IN VODOTOKI", glava, podatki, dvig);
+            Vstavi(ed, "KRIŽANJA TRASE Z GJI IN VODOTOKI", glava, podatki, sirineTabele);
             if (izhod != null) ed.WriteMessage("Preglednica: {0}\n", izhod);
         }
 
