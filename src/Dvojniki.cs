@@ -91,10 +91,10 @@ namespace Galtalio
                     if (e == null)
                         continue;
 
-                    bool bsm;
-                    if (!katalog.TryGetValue(e.Layer, out bsm))
-                        katalog[e.Layer] = bsm = Katalog.KljucZaSloj(e.Layer) != null;
-                    if (bsm)
+                    bool izKataloga;
+                    if (!katalog.TryGetValue(e.Layer, out izKataloga))
+                        katalog[e.Layer] = izKataloga = Katalog.KljucZaSloj(e.Layer) != null;
+                    if (izKataloga)
                         sloji.Add(e.Layer);
                 }
 
