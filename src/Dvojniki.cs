@@ -325,13 +325,13 @@ namespace Galtalio
             if (nove.Count == 0 || stare.Count == 0)
                 return brisi;
 
-            Dictionary<string, List<Odtis>> k = new Dictionary<string, List<Odtis>>(
+            Dictionary<string, List<Odtis>> starePoOdtisu = new Dictionary<string, List<Odtis>>(
                 StringComparer.Ordinal);
             foreach (Odtis o in stare)
             {
                 List<Odtis> s;
-                if (!k.TryGetValue(o.Vse, out s))
-                    k[o.Vse] = s = new List<Odtis>();
+                if (!starePoOdtisu.TryGetValue(o.Vse, out s))
+                    starePoOdtisu[o.Vse] = s = new List<Odtis>();
                 s.Add(o);
             }
 
@@ -340,7 +340,7 @@ namespace Galtalio
             foreach (Odtis n in nove)
             {
                 List<Odtis> s;
-                if (!k.TryGetValue(n.Vse, out s))
+                if (!starePoOdtisu.TryGetValue(n.Vse, out s))
                     continue;
 
                 // Every new entity whose full fingerprint equals an old one is erased. All
