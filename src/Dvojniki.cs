@@ -385,15 +385,15 @@ namespace Galtalio
             }
 
             // 3) napisi z istimi podatki sledijo odločitvi iz 2)
-            foreach (IGrouping<string, Odtis> pb in vse
+            foreach (IGrouping<string, Odtis> sk in vse
                          .Where(o => DvojnikiJedro.JeNapis(o.Tip)
                              && o.Podatki.Length > 0
                              && (zamenjana.Contains(o.Podatki) || obdrzana.Contains(o.Podatki)))
                          .GroupBy(o => o.Kljuc + "|" + o.Besedilo, StringComparer.Ordinal))
             {
                 // Labels already erased in step 1 are excluded, so a label counts only once.
-                List<Odtis> s = pb.Where(o => !o.Nova && !brisi.Contains(o.Rocaj)).ToList();
-                List<Odtis> n = pb.Where(o => o.Nova && !brisi.Contains(o.Rocaj)).ToList();
+                List<Odtis> s = sk.Where(o => !o.Nova && !brisi.Contains(o.Rocaj)).ToList();
+                List<Odtis> n = sk.Where(o => o.Nova && !brisi.Contains(o.Rocaj)).ToList();
                 if (s.Count == 1 && n.Count == 1)
                     brisi.Add(zamenjana.Contains(s[0].Podatki) ? s[0].Rocaj : n[0].Rocaj);
             }
