@@ -135,7 +135,7 @@ namespace Galtalio
                 okno.Izbrana, okno.VD48, sredisce.Value.X, sredisce.Value.Y, polmer);
 
             int pretvorjenih = 0;
-            List<string> oviranec = new List<string>();
+            List<string> napake = new List<string>();
 
             using (doc.LockDocument())
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
@@ -150,9 +150,9 @@ namespace Galtalio
                     // force-opened. Any other open failure is collected and blocks the whole
                     // conversion.
                     try { ent = tr.GetObject(id, OpenMode.ForWrite, false, true) as Entity; }
-                    catch (System.Exception ex) { oviranec.Add(Opis(id, ex.Message)); continue; }
+                    catch (System.Exception ex) { napake.Add(Opis(id, ex.Message)); continue; }
 
-                    if (ent == null) { oviranec.Add(Opis(id, "ni entiteta")); continue; }
+                    if (ent == null) { napake.Add(Opis(id, "ni entiteta")); continue; }
                     try
                     {
                         ent.TransformBy(m);
@@ -164,24 +164,24 @@ namespace Galtalio
                     }
                     catch (System.Exception ex)
                     {
-                        oviranec.Add(ent.GetType().Name + " na sloju " + ent.Layer + ": " + ex.Message);
+                        napake.Add(ent.GetType().Name + " na sloju " + ent.Layer + ": " + ex.Message);
                     }
                 }
 
                 // All or nothing: one failed object aborts the transaction, and every object
                 // already transformed is restored.
-                if (oviranec.Count > 0)
+                if (napake.Count > 0)
                 {
                     // Če kakršna koli entiteta ne gre skozi, ne pustimo delne pretvorbe.
                     tr.Abort();
                     ed.WriteMessage("\nPretvorba PREKLICANA - risba ni spremenjena.\n" +
                         "{0} od {1} entitet ni bilo mogoce pretvoriti, delne pretvorbe pa ne pustim:\n",
-                        oviranec.Count, idji.Length);
+                        napake.Count, idji.Length);
                     // Only the first ten reasons are listed. The rest are summarised as a count.
-                    foreach (string o in oviranec.Take(10))
+                    foreach (string o in napake.Take(10))
                         ed.WriteMessage("  - {0}\n", o);
-                    if (oviranec.Count > 10)
-                        ed.WriteMessage("  - ... in se {0}\n", oviranec.Count - 10);
+                    if (napake.Count > 10)
+                        ed.WriteMessage("  - ... in se {0}\n", napake.Count - 10);
                     ed.WriteMessage("Najpogostejsi vzrok je zamrznjen ali izklopljen sloj. Odmrzni sloje in poskusi znova.\n");
                     ed.SetImpliedSelection(idji);
                     return;
