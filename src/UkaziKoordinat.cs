@@ -274,7 +274,7 @@ namespace Galtalio
         // -----------------------------------------------------------------
         // Središče in polmer obsega izbranega
         // -----------------------------------------------------------------
-        private static (Point3d? info, double polmer) Sredisce(Transaction tr, ObjectId[] idji)
+        private static (Point3d? sredisce, double polmer) Sredisce(Transaction tr, ObjectId[] idji)
         {
             bool ima = false;
             double xMin = 0, yMin = 0, xMax = 0, yMax = 0;
