@@ -49,12 +49,12 @@ public static class Legenda
     {
         // One block per entry of Bloki, in the same order, so the index found below selects the
         // matching block; empty blocks are dropped only at the end.
-        var slogi = Bloki.Select(b => new BlokLegende { Naslov = b.Naslov }).ToList();
+        var bloki = Bloki.Select(b => new BlokLegende { Naslov = b.Naslov }).ToList();
 
         var doc = Application.DocumentManager.MdiActiveDocument;
         // With no active drawing the empty blocks are returned, and the caller's filter-free count
         // check still sees them; the final Where filter is skipped here.
-        if (doc is null) return slogi;
+        if (doc is null) return bloki;
 
         var imena = Katalog.ImenaZaLegendo();
         var prikazani = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
@@ -106,7 +106,7 @@ public static class Legenda
                     if (ime.StartsWith(Bloki[i].Predpona, StringComparison.OrdinalIgnoreCase)) { blok = i; break; }
                 if (blok < 0) continue;
 
-                var vrstica = slogi[blok];
+                var vrstica = bloki[blok];
                 // Layers seen on entities but absent from the layer table are skipped rather than
                 // throwing on the indexer.
                 if (!tabela.Has(ime)) continue;
@@ -132,7 +132,7 @@ public static class Legenda
 
         // Vrstni red blokov drži Bloki (KAT, GJI, VODE, NRP), abecedno
         // razvrstene vrstice v vsakem bloku.
-        foreach (var blok in slogi)
+        foreach (var blok in bloki)
         {
             // Sorting by the label shown, not the layer name, with the current culture so local
             // letters order as users expect.
@@ -140,7 +140,7 @@ public static class Legenda
             blok.Vrstice.Clear(); blok.Vrstice.AddRange(srt);
         }
         // Blocks with no rows are removed, so an empty result means nothing to draw.
-        return slogi.Where(b => b.Vrstice.Count > 0).ToList();
+        return bloki.Where(b => b.Vrstice.Count > 0).ToList();
     }
 
     /// <summary>Ploskev je objekt, ki mu v legendi pripada polnilo:
