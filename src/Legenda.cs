@@ -106,7 +106,7 @@ public static class Legenda
                     if (ime.StartsWith(Bloki[i].Predpona, StringComparison.OrdinalIgnoreCase)) { blok = i; break; }
                 if (blok < 0) continue;
 
-                var vrstica = bloki[blok];
+                var blokSloja = bloki[blok];
                 // Layers seen on entities but absent from the layer table are skipped rather than
                 // throwing on the indexer.
                 if (!tabela.Has(ime)) continue;
@@ -116,7 +116,7 @@ public static class Legenda
                 if (zapis.IsOff || zapis.IsFrozen) continue;
 
                 sraf.TryGetValue(ime, out Srafura polnilo);
-                vrstica.Vrstice.Add(new VrsticaLegende
+                blokSloja.Vrstice.Add(new VrsticaLegende
                 {
                     Sloj = ime,
                     Naziv = Napis(ime, imena),
