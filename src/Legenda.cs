@@ -136,8 +136,8 @@ public static class Legenda
         {
             // Sorting by the label shown, not the layer name, with the current culture so local
             // letters order as users expect.
-            var srt = blok.Vrstice.OrderBy(v => v.Naziv, StringComparer.CurrentCultureIgnoreCase).ToList();
-            blok.Vrstice.Clear(); blok.Vrstice.AddRange(srt);
+            var urejene = blok.Vrstice.OrderBy(v => v.Naziv, StringComparer.CurrentCultureIgnoreCase).ToList();
+            blok.Vrstice.Clear(); blok.Vrstice.AddRange(urejene);
         }
         // Blocks with no rows are removed, so an empty result means nothing to draw.
         return bloki.Where(b => b.Vrstice.Count > 0).ToList();
