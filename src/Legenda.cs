@@ -215,7 +215,7 @@ public static class Legenda
         var doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null || bloki.Count == 0) return 0;
 
-        double zg = 2.8 * h;          // višina vrstice
+        double visinaVrstice = 2.8 * h;          // višina vrstice
         double vzorecX = 0.9 * h;     // odmik od levega roba do odseka črte
         double vzorecDo = 7.6 * h;    // konec odseka črte
         double besedaX = 9.2 * h;     // odmik od levega roba do besedila
@@ -245,15 +245,15 @@ public static class Legenda
                 y -= 2.4 * h;
 
                 double vrhVrstic = y;
-                double dnoVrstic = y - blok.Vrstice.Count * zg;
+                double dnoVrstic = y - blok.Vrstice.Count * visinaVrstice;
 
                 foreach (var v in blok.Vrstice)
                 {
-                    double sredina = y - zg / 2;
+                    double sredina = y - visinaVrstice / 2;
                     Vzorec(tr, prostor, sloj, v, tocka.X + vzorecX, tocka.X + vzorecDo, sredina, h);
                     Besedilo(tr, prostor, sloj, pisava, v.Naziv, new Point3d(tocka.X + besedaX, sredina - 0.36 * h, 0), h);
 
-                    y -= zg;
+                    y -= visinaVrstice;
                     // ločilna črta med vrsticami
                     if (y > dnoVrstic + 1e-9)
                         Crta(tr, prostor, sloj, new Point3d(tocka.X, y, 0), new Point3d(tocka.X + sirina, y, 0));
