@@ -216,7 +216,7 @@ namespace Galtalio
         public static List<DocxDel> Deli(IList<VrsticaTrase> poTrasi,
             IDictionary<string, string> obcine, IDictionary<string, string> slike)
         {
-            var dejavnosti = new List<DocxDel>();
+            var deli = new List<DocxDel>();
 
             foreach (var kljuc in Obcine(poTrasi))
             {
@@ -228,7 +228,7 @@ namespace Galtalio
                 // part.
                 if (!obcine.TryGetValue(kljuc, out var obcina)) obcina = "";
 
-                dejavnosti.Add(new DocxNaslov { Besedilo = "POPIS PARCEL ZA PRIDOBIVANJE SLUŽNOSTI – K.O. " + ime + (string.IsNullOrEmpty(obcina) ? "" : ", OBČINA " + obcina) });
+                deli.Add(new DocxNaslov { Besedilo = "POPIS PARCEL ZA PRIDOBIVANJE SLUŽNOSTI – K.O. " + ime + (string.IsNullOrEmpty(obcina) ? "" : ", OBČINA " + obcina) });
                 var tabela = new DocxTabela { Sirine = SirineSkupne };
                 tabela.Vrstice.Add(new DocxVrstica { Celice = new[] { "Popis parcel", "", "", "", "", "" }, Krepko = true, Senca = Sluznost.SencaGlave });
                 tabela.Vrstice.Add(new DocxVrstica { Celice = GlavaSkupna, Krepko = true, Senca = Sluznost.SencaGlave });
@@ -237,23 +237,23 @@ namespace Galtalio
                     var v = del[i];
                     tabela.Vrstice.Add(new DocxVrstica { Celice = new[] { (i + 1).ToString(CultureInfo.InvariantCulture), v.Parcela.KoId ?? "", Sluznost.ImeKo(v.Parcela), v.Parcela.Stevilka ?? "", Tabela.Stevilka(v.Dolzina, 1), "" } });
                 }
-                dejavnosti.Add(tabela);
+                deli.Add(tabela);
             }
 
             // Every parcel gets its own page in route order: a page break, a short table, then its
             // picture or an empty paragraph when no picture path is found under its Oznaka key.
             foreach (var v in poTrasi)
             {
-                dejavnosti.Add(new DocxPrelom());
+                deli.Add(new DocxPrelom());
                 var tabela = new DocxTabela { Sirine = SirineParcele };
                 tabela.Vrstice.Add(new DocxVrstica { Celice = GlavaParcele, Krepko = true, Senca = Sluznost.SencaParcele, Velikost = 9 });
                 tabela.Vrstice.Add(new DocxVrstica { Celice = new[] { v.Parcela.KoId ?? "", Sluznost.ImeKo(v.Parcela), v.Parcela.Stevilka ?? "", Tabela.Stevilka(v.Dolzina, 1), "" } });
-                dejavnosti.Add(tabela);
+                deli.Add(tabela);
                 if (slike != null && slike.TryGetValue(Sluznost.Oznaka(v.Parcela), out var pot) && !string.IsNullOrEmpty(pot))
-                    dejavnosti.Add(new DocxSlika { Pot = pot, SirinaCm = SirinaSlikeCm });
-                else dejavnosti.Add(new DocxOdstavek());
+                    deli.Add(new DocxSlika { Pot = pot, SirinaCm = SirinaSlikeCm });
+                else deli.Add(new DocxOdstavek());
             }
-            return dejavnosti;
+            return deli;
         }
     }
 }
