@@ -197,9 +197,9 @@ namespace Galtalio
             // + 2; with 4 parcels the total sums E3:E6. The cached value sums the per-row values
             // rounded to one decimal, so it matches the displayed cells rather than the raw
             // lengths.
-            int ksum = poObcinah.Count + 2;
+            int zadnjaVrstica = poObcinah.Count + 2;
             vrstice.Add(new List<Celica> { null, null, null,
-                                           Celica.Tekst("Skupaj:", true), Celica.Sesteto("SUM(E3:E" + ksum + ")", Math.Round(poObcinah.Sum(v => Math.Round(v.Dolzina, 1)), 1)), null });
+                                           Celica.Tekst("Skupaj:", true), Celica.Sesteto("SUM(E3:E" + zadnjaVrstica + ")", Math.Round(poObcinah.Sum(v => Math.Round(v.Dolzina, 1)), 1)), null });
 
             // A height of 0 leaves the two header rows and the total row at their default height;
             // only parcel rows get VisinaVrstice.
