@@ -178,13 +178,13 @@ namespace Galtalio
             // "Izlocam pregrade"; without a space the whole remainder is the fraction.
             string ulomek = presledek < 0 ? rep : rep.Substring(0, presledek);
             opis = presledek < 0 ? "" : rep.Substring(presledek + 1).Trim();
-            int pp = ulomek.IndexOf('/');
+            int posevnica = ulomek.IndexOf('/');
             // Rejects a missing slash and an empty numerator such as "/6".
-            if (pp <= 0) return false;
+            if (posevnica <= 0) return false;
             // Neither order nor range is checked: "7/3" and "1/0" both parse.
-            return int.TryParse(ulomek.Substring(0, pp), System.Globalization.NumberStyles.Integer,
+            return int.TryParse(ulomek.Substring(0, posevnica), System.Globalization.NumberStyles.Integer,
                  System.Globalization.CultureInfo.InvariantCulture, out koliko)
-                && int.TryParse(ulomek.Substring(pp + 1), System.Globalization.NumberStyles.Integer,
+                && int.TryParse(ulomek.Substring(posevnica + 1), System.Globalization.NumberStyles.Integer,
                  System.Globalization.CultureInfo.InvariantCulture, out od);
         }
 
