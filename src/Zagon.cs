@@ -100,14 +100,14 @@ namespace Galtalio
                 string v = e.Data;
                 okno.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    int s, o;
+                    int koliko, od;
                     string opisNapredka;
                     // A line with the marker that fails to parse falls through and is logged like
                     // ordinary output.
                     if (v.StartsWith(Oznaka, StringComparison.Ordinal) &&
-                        Razberi(v, out s, out o, out opisNapredka))
+                        Razberi(v, out koliko, out od, out opisNapredka))
                     {
-                        okno.Napreduj(s, o, opisNapredka);
+                        okno.Napreduj(koliko, od, opisNapredka);
                         return;
                     }
                     // Blank lines are still logged but never replace the final message.
