@@ -74,7 +74,7 @@ namespace Galtalio
             var doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null || string.IsNullOrEmpty(kljuc) || string.IsNullOrEmpty(obcina)) return;
 
-            // Writing to the drawing needs the document lock; Zapamtena reads without it through
+            // Writing to the drawing needs the document lock; Zapomnjena reads without it through
             // an open-close transaction.
             using (doc.LockDocument())
             using (var tr = doc.Database.TransactionManager.StartTransaction())
