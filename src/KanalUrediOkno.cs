@@ -219,17 +219,17 @@ public partial class KanalUrediOkno : Window
         var odseki = _vse.Where(p => p.KanalPrikaz == ime).ToList();
         if (ime == null || odseki.Count == 0) return;
         int jaskov = odseki.Count(p => p.JeJasek), cevi = odseki.Count - jaskov;
-        var cas = MessageBox.Show(this,
+        var odgovor = MessageBox.Show(this,
             "Izbrišem " + ime + " (" + jaskov + " jaškov, " + cevi + " odsekov) skupaj z oznakami in robovi cevi?\n\n"
             + "Da - kanal in tudi njegove vzdolžne profile\n"
             + "Ne - samo kanal, profili ostanejo\n\n"
             + "Razveljaviš z UNDO v risbi.", "GALTALIO - izbriši kanal",
             MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel);
-        if (cas == MessageBoxResult.Cancel) return;
+        if (odgovor == MessageBoxResult.Cancel) return;
         // The channel code is taken from the first item's Kanal, not from the display name of the
         // group.
         KanalZaBrisanje = odseki[0].Kanal;
-        BrisiProfile = cas == MessageBoxResult.Yes;
+        BrisiProfile = odgovor == MessageBoxResult.Yes;
         _izbrane.Clear();
         // Clearing the selection and fields makes the Prevzemi inside Koncaj write nothing from a
         // form that belongs to the deleted channel.
@@ -356,8 +356,8 @@ public partial class KanalUrediOkno : Window
 
     private string Sistemi()
     {
-        bool s = _izbrane.Any(p => p.Sistem == "F"), d = _izbrane.Any(p => p.Sistem == "M");
-        return s && d ? "Komunalna in padavinska kanalizacija" : d ? "Padavinska kanalizacija" : "Komunalna kanalizacija";
+        bool komunalna = _izbrane.Any(p => p.Sistem == "F"), padavinska = _izbrane.Any(p => p.Sistem == "M");
+        return komunalna && padavinska ? "Komunalna in padavinska kanalizacija" : padavinska ? "Padavinska kanalizacija" : "Komunalna kanalizacija";
     }
 
     private void ZgradiJasek()
@@ -386,9 +386,9 @@ public partial class KanalUrediOkno : Window
         // An empty selection is never treated as pressure pipes. For pressure pipes, the dry and
         // rain inflow cards are hidden.
         bool tlacni = _izbrane.Count > 0 && _izbrane.All(JeTlacni);
-        bool s = !tlacni && _izbrane.Any(p => p.Sistem == "F");
-        bool d = !tlacni && _izbrane.Any(p => p.Sistem == "M");
-        if (s)
+        bool komunalna = !tlacni && _izbrane.Any(p => p.Sistem == "F");
+        bool padavinska = !tlacni && _izbrane.Any(p => p.Sistem == "M");
+        if (komunalna)
         {
             var dotok = Kartica("Sušni dotok na tem odseku");
             var vrsta = new WrapPanel();
@@ -398,7 +398,7 @@ public partial class KanalUrediOkno : Window
             dotok.Children.Add(vrsta);
             dotok.Children.Add(Opomba("Vpiši samo dotok, ki priteče na ta odsek; navzdol se sešteva. Tuja voda 100 %, urni maksimum Qd/x z x = 10."));
         }
-        if (d) ZgradiPloskve();
+        if (padavinska) ZgradiPloskve();
         var box = Kartica("Odsek");
         var vrstica1 = new WrapPanel();
         vrstica1.Children.Add(Polje("KANAL", "KANAL", false, 80, "brez", "Oznaka kanala (K1, K2 ...)"));
@@ -870,12 +870,12 @@ public partial class KanalUrediOkno : Window
         // Fully ticked requires every target to hold the value. If only some do, the box shows
         // undecided, and Prevzemi then skips it.
         bool vsi = cilji.Count > 0 && cilji.All(x => x.Vrednost(kljuc) == vrednost);
-        bool nobeden = cilji.Any(x => x.Vrednost(kljuc) == vrednost);
-        var c = new CheckBox { Content = besedilo, ToolTip = pomoc, IsThreeState = false, IsChecked = vsi ? true : nobeden ? (bool?)null : false, Margin = new Thickness(0, 6, 0, 0) };
+        bool nekateri = cilji.Any(x => x.Vrednost(kljuc) == vrednost);
+        var c = new CheckBox { Content = besedilo, ToolTip = pomoc, IsThreeState = false, IsChecked = vsi ? true : nekateri ? (bool?)null : false, Margin = new Thickness(0, 6, 0, 0) };
         c.SetResourceReference(StyleProperty, "Kljukica");
         // The starting state is true only when all targets hold the value, so turning an undecided
         // box off clears the value on all of them.
-        _kljukice.Add(new KljukicaObrazca { Polje = c, Kljuc = kljuc, Vrednost = vrednost, Zacetna = vsi, Mesano = !vsi && nobeden, Cilj = cilj });
+        _kljukice.Add(new KljukicaObrazca { Polje = c, Kljuc = kljuc, Vrednost = vrednost, Zacetna = vsi, Mesano = !vsi && nekateri, Cilj = cilj });
         return c;
     }
 
@@ -885,12 +885,12 @@ public partial class KanalUrediOkno : Window
         // The bend checkbox follows the same three-state rule. It shows undecided for a mixed
         // selection.
         _zacLom = _izbrane.All(x => x.Vrednost("NI_JASEK") == "1");
-        bool nobeden = !_zacLom && _izbrane.Any(x => x.Vrednost("NI_JASEK") == "1");
+        bool mesano = !_zacLom && _izbrane.Any(x => x.Vrednost("NI_JASEK") == "1");
         _kljukicaLom = new CheckBox
         {
             Content = "Ni jašek (samo lom cevi)",
             ToolTip = "Točka ostane, a se nariše le kot lom cevi - brez jaška in brez oznake v situaciji; številčenje jaškov jo preskoči, cev gre v profilu zvezno skozi.",
-            IsChecked = nobeden ? (bool?)null : _zacLom,
+            IsChecked = mesano ? (bool?)null : _zacLom,
             IsThreeState = false,
             Margin = new Thickness(0, 6, 0, 0),
         };
@@ -902,12 +902,12 @@ public partial class KanalUrediOkno : Window
     private CheckBox KljukicaFiksna()
     {
         _zacFiksna = _izbrane.All(x => x.Vrednost("KD_FIKSNA") == "1");
-        bool nobeden = !_zacFiksna && _izbrane.Any(x => x.Vrednost("KD_FIKSNA") == "1");
+        bool mesano = !_zacFiksna && _izbrane.Any(x => x.Vrednost("KD_FIKSNA") == "1");
         _kljukicaFiksna = new CheckBox
         {
             Content = "Fiksna kota dna (obstoječi jašek, priključek)",
             ToolTip = "Kota dna je dana in je izračun ne spreminja; Minimalni nakloni jo ohranijo. Brez kljukice je vpisana kota ročna in jo Minimalni nakloni pobrišejo.",
-            IsChecked = nobeden ? (bool?)null : _zacFiksna,
+            IsChecked = mesano ? (bool?)null : _zacFiksna,
             IsThreeState = false,
             Margin = new Thickness(0, 6, 0, 0),
         };
@@ -978,9 +978,9 @@ public partial class KanalUrediOkno : Window
             Napis(c, CevOpis(odtok), 250 + pol + 14, 66, 11, false);
             var vir = new Ellipse { Width = 28, Height = 28, Stroke = Crta2, StrokeThickness = 1, StrokeDashArray = new DoubleCollection { 3, 2 } };
             Canvas.SetLeft(vir, konec - 14); Canvas.SetTop(vir, 82); c.Children.Add(vir);
-            double Le = KanalJedro.Stevilo(odtok.Vrednost("L_IZR")) is double ll ? ll : odtok.Dolzina;
+            double dolzinaIztoka = KanalJedro.Stevilo(odtok.Vrednost("L_IZR")) is double izr ? izr : odtok.Dolzina;
             Kotirna(c, 250, konec, 136, Crta2);
-            Napis(c, KanalJedro.Lepo(Le, 2) + " m", (250 + konec) / 2 - 22, 140, 12, true);
+            Napis(c, KanalJedro.Lepo(dolzinaIztoka, 2) + " m", (250 + konec) / 2 - 22, 140, 12, true);
         }
         // A bend is drawn as a cross with no circles, and the method returns before the shaft is
         // drawn.
@@ -1011,12 +1011,12 @@ public partial class KanalUrediOkno : Window
         var sistem = new SolidColorBrush(BarvaSistema(j));
         // Terrain falls back to the cover level. Without any levels, the sketch uses 100 m and a
         // bottom 2.5 m lower, which makes it schematic.
-        double? kp = Kota(j, "KP", "KP_IZR"), knp = Kota(j, "KT", "KT_IZR") != null ? Kota(j, "KT", "KT_IZR") : kp;
+        double? kp = Kota(j, "KP", "KP_IZR"), kt = Kota(j, "KT", "KT_IZR") != null ? Kota(j, "KT", "KT_IZR") : kp;
         double? kdj = Kota(j, "KD", "KD_IZR");
         // Each inflow bottom comes from the typed value if there is one, otherwise from the
         // computed value.
         var kv = dotoki.Select(o => KanalJedro.Stevilo(o.Vrednost("KD_KON")) is double k ? k : KanalJedro.Stevilo(o.Vrednost("KD_KON_IZR"))).Where(v => v != null).Select(v => v.Value).ToList();
-        double zPokrov = kp ?? 100, zTeren = knp ?? zPokrov, zDno = kdj ?? (kv.Count > 0 ? kv.Min() : zPokrov - 2.5);
+        double zPokrov = kp ?? 100, zTeren = kt ?? zPokrov, zDno = kdj ?? (kv.Count > 0 ? kv.Min() : zPokrov - 2.5);
         // The shaft is drawn down to the lowest of the outlet bottom and all inflow bottoms.
         double zDnoMin = Math.Min(zDno, kv.Count > 0 ? kv.Min() : zDno);
         double zVrh = Math.Max(zPokrov, zTeren);
@@ -1039,7 +1039,7 @@ public partial class KanalUrediOkno : Window
 
         double dn = KanalJedro.Stevilo(j.Vrednost("DN_JASKA")) ?? 1000;
         // The inner shaft width is DN/1000 × 80 px, clamped to 60–110 px and centred on x = 300.
-        double wnj = Math.Max(60, Math.Min(110, dn / 1000 * 80)), xL = 300 - wnj / 2, xD = 300 + wnj / 2;
+        double sirina = Math.Max(60, Math.Min(110, dn / 1000 * 80)), xL = 300 - sirina / 2, xD = 300 + sirina / 2;
         double yDnoK = Y(zDnoMin);                 // tu se konča jašek (najnižje dno vtoka ali iztoka)
 
         Daljica(c, 0, Y(zTeren), sx, Y(zTeren), Crta1, 1.6);                  // teren
@@ -1064,10 +1064,10 @@ public partial class KanalUrediOkno : Window
         if (odtok != null)
         {
             double db = 2 * 4;
-            double odIf = KanalJedro.Stevilo(odtok.Vrednost("DN")) is double od ? od : 300;
+            double dnIztoka = KanalJedro.Stevilo(odtok.Vrednost("DN")) is double d ? d : 300;
             // The pipe height is DN to scale, but never less than 8 px, so small pipes stay
             // visible.
-            double r0 = Math.Max(db, odIf / 1000 * merilo);
+            double r0 = Math.Max(db, dnIztoka / 1000 * merilo);
             CevP(xD + 10, Y(zDno), sx - 4, Y(zDno) + 10, r0, false);
             Smer(c, xD + 10 + 70, Y(zDno) - r0 / 2 + 2, sistem);
             KotaNa(c, xD + 10 + 110, Y(zDno), "iztok " + KanalJedro.Lepo(zDno, 2), false, true);
@@ -1076,8 +1076,8 @@ public partial class KanalUrediOkno : Window
         {
             var o = dotoki[i];
             double db = 2 * 4;
-            double vsIf = KanalJedro.Stevilo(o.Vrednost("DN")) is double vs ? vs : 300;
-            double rv = Math.Max(db, vsIf / 1000 * merilo);
+            double dnVtoka = KanalJedro.Stevilo(o.Vrednost("DN")) is double d ? d : 300;
+            double rv = Math.Max(db, dnVtoka / 1000 * merilo);
             double zVh = KanalJedro.Stevilo(o.Vrednost("KD_KON")) ?? KanalJedro.Stevilo(o.Vrednost("KD_KON_IZR")) ?? zDno;
             // Only the first inflow is solid and labelled; the others are dashed.
             CevP(4, Y(zVh) - 10, xL - 10, Y(zVh), rv, i > 0);
@@ -1085,7 +1085,7 @@ public partial class KanalUrediOkno : Window
         }
         KotaNa(c, 334, Y(zPokrov) - 4, "KP " + (kp != null ? KanalJedro.Lepo(kp.Value, 2) : "–"), false, true);
         // Terrain gets its own label only if it differs from the cover level by more than 5 mm.
-        if (knp != null && kp != null && Math.Abs(knp.Value - kp.Value) > 0.005) KotaNa(c, 30, Y(zTeren), "teren " + KanalJedro.Lepo(knp.Value, 2), true, true);
+        if (kt != null && kp != null && Math.Abs(kt.Value - kp.Value) > 0.005) KotaNa(c, 30, Y(zTeren), "teren " + KanalJedro.Lepo(kt.Value, 2), true, true);
         if (kp != null && kdj != null)
         {
             double xh = xL - 10 - 22;
@@ -1568,7 +1568,7 @@ public partial class KanalUrediOkno : Window
         // in memory, a text field whose trimmed text differs from its starting text, a changed
         // material, class, DN or checkbox, or area rows that no longer match their starting form.
         // Area rows that don't parse count as an empty list.
-        bool naKanaliIzbiri = _vse.Any(p => p.Spremenjeno) || _polja.Any(p => (p.Vnos.Text ?? "").Trim() != p.Zacetna)
+        bool spremenjeno = _vse.Any(p => p.Spremenjeno) || _polja.Any(p => (p.Vnos.Text ?? "").Trim() != p.Zacetna)
                               || (_panelMaterial != null && ((IzbranMaterial != "" && IzbranMaterial != _zacMaterial)
                                   || (IzbranRazred != "" && IzbranRazred != _zacRazred)
                                   || ((_izbiraDn.Text ?? "").Trim() != "" && (_izbiraDn.Text ?? "").Trim() != _zacDn)))
@@ -1576,7 +1576,7 @@ public partial class KanalUrediOkno : Window
                               || (_kljukicaLom != null && _kljukicaLom.IsChecked != null && _izbrane.Any(p => (p.Vrednost("NI_JASEK") == "1") != (_kljukicaLom.IsChecked == true)))
                               || (_kljukicaFiksna != null && _kljukicaFiksna.IsChecked != null && _izbrane.Any(p => (p.Vrednost("KD_FIKSNA") == "1") != (_kljukicaFiksna.IsChecked == true)))
                               || (_panelPloskev != null && Ploskev.Zapisi(PloskveIzVrstic(out _) ?? new List<Ploskev>()) != _zacPloskve);
-        if (!naKanaliIzbiri) return;
+        if (!spremenjeno) return;
         var odgovor = MessageBox.Show(this, "Shranim spremembe podatkov kanala v risbo?", "GALTALIO", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
         if (odgovor == MessageBoxResult.Cancel) { e.Cancel = true; return; }
         if (odgovor == MessageBoxResult.Yes)
