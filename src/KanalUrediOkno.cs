@@ -919,8 +919,7 @@ public partial class KanalUrediOkno : Window
 
     private static Viewbox Okvir(Canvas c, double sirina)
     {
-        var v = new Viewbox { Child = c, Stretch = Stretch.Uniform, MaxWidth = sirina, HorizontalAlignment = HorizontalAlignment.Left };
-        return v;
+        return new Viewbox { Child = c, Stretch = Stretch.Uniform, MaxWidth = sirina, HorizontalAlignment = HorizontalAlignment.Left };
     }
 
     private static Color BarvaSistema(PostavkaKanala p) =>
