@@ -161,21 +161,21 @@ namespace Galtalio
         private void Filtriraj()
         {
             bool vozl = this.Zavihek == "VOZLISCA";
-            var isk = this.Iskanje;
+            var iskanje = this.Iskanje;
             // The search matches Naziv or Opis as a substring and ignores case. An empty search
             // shows every item of the tab.
-            List<PostavkaVodovoda> vid = _vse.Where(p => p.JeVozlisce == vozl &&
-                (isk == "" || p.Naziv.IndexOf(isk, StringComparison.OrdinalIgnoreCase) >= 0 || p.Opis.IndexOf(isk, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
+            List<PostavkaVodovoda> vidne = _vse.Where(p => p.JeVozlisce == vozl &&
+                (iskanje == "" || p.Naziv.IndexOf(iskanje, StringComparison.OrdinalIgnoreCase) >= 0 || p.Opis.IndexOf(iskanje, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
             // Adding to SelectedItems raises SelectionChanged. The guard stops Seznam_Changed from
             // committing and reordering while the list is being refilled.
             _polnimo = true;
-            this.Seznam.ItemsSource = vid;
-            ICollectionView groups = CollectionViewSource.GetDefaultView(vid);
-            groups.GroupDescriptions.Clear();
-            groups.GroupDescriptions.Add(new PropertyGroupDescription("Skupina"));
+            this.Seznam.ItemsSource = vidne;
+            ICollectionView pogled = CollectionViewSource.GetDefaultView(vidne);
+            pogled.GroupDescriptions.Clear();
+            pogled.GroupDescriptions.Add(new PropertyGroupDescription("Skupina"));
             // This query is deferred and runs twice, once here and once for ToList below. It
             // captured the old _izbrane list, so both runs give the same items in the same order.
-            var izb = _izbrane.Where(vid.Contains);
+            var izb = _izbrane.Where(vidne.Contains);
             foreach (PostavkaVodovoda p in izb)
                 this.Seznam.SelectedItems.Add(p);
             _polnimo = false;
@@ -195,11 +195,11 @@ namespace Galtalio
             if (_polnimo) return;
             Prevzemi();
             _vodPregled = null;
-            List<PostavkaVodovoda> izbZ = this.Seznam.SelectedItems.Cast<PostavkaVodovoda>().ToList();
+            List<PostavkaVodovoda> izbraneZdaj = this.Seznam.SelectedItems.Cast<PostavkaVodovoda>().ToList();
             // Items that were already selected keep their order, and newly selected ones are added
             // at the end. Example: the selection was [A, B], and the user deselects A and adds C.
             // The result is [B, C], not the list's display order.
-            _izbrane = _izbrane.Where(izbZ.Contains).Concat(izbZ.Where(p => !_izbrane.Contains(p))).ToList();
+            _izbrane = _izbrane.Where(izbraneZdaj.Contains).Concat(izbraneZdaj.Where(p => !_izbrane.Contains(p))).ToList();
             Zgradi();
         }
 
@@ -457,9 +457,9 @@ namespace Galtalio
                     _panelHp.Children.Add(c);
                 }
                 hp.Children.Add(_panelHp);
-                string naczap = Izbran(_panelHp) != "" ? Izbran(_panelHp) : _zacHp;
+                string nacin = Izbran(_panelHp) != "" ? Izbran(_panelHp) : _zacHp;
                 WrapPanel vrsta = new() { Margin = new Thickness(0, 8, 0, 0) };
-                if (naczap == "KRIVULJA")
+                if (nacin == "KRIVULJA")
                 {
                     vrsta.Children.Add(Polje("HP_KRIVULJA", "KRIVULJA ČRPALKE Q:H (l/s:m)", false, 260, "npr. 0:35; 1:31; 2:24", "Točke iz kataloga proizvajalca, ločene s podpičjem. Ima prednost pred delovno točko."));
                     vrsta.Children.Add(Polje("HP_Q", "PRETOK V DELOVNI TOČKI (l/s)", true, 190, ""));
@@ -496,8 +496,8 @@ namespace Galtalio
         private void ZgradiPregledVoda()
         {
             List<PostavkaVodovoda> odseki = _izbrane;
-            HashSet<string> roc = new(odseki.SelectMany(o => new[] { o.OdRocaj, o.DoRocaj }).Where(r => r != ""), StringComparer.OrdinalIgnoreCase);
-            List<PostavkaVodovoda> vozlisca = _vse.Where(p => p.JeVozlisce && roc.Contains(p.Rocaj)).ToList();
+            HashSet<string> rocaji = new(odseki.SelectMany(o => new[] { o.OdRocaj, o.DoRocaj }).Where(r => r != ""), StringComparer.OrdinalIgnoreCase);
+            List<PostavkaVodovoda> vozlisca = _vse.Where(p => p.JeVozlisce && rocaji.Contains(p.Rocaj)).ToList();
             StackPanel karta = Kartica("Podatki voda");
             Grid mreza = new();
             mreza.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -702,9 +702,9 @@ namespace Galtalio
         {
             if (null == _izbiraDn)
                 return;
-            string tip = _izbiraDn.Text;
+            string prej = _izbiraDn.Text;
             this._izbiraDn.ItemsSource = VodovodJedro.Premeri(IzbranMaterial, IzbranRazred).Select(d => d.ToString(CultureInfo.InvariantCulture)).ToList();
-            this._izbiraDn.Text = tip;
+            this._izbiraDn.Text = prej;
         }
 
         /// <summary>
@@ -729,16 +729,16 @@ namespace Galtalio
             List<string> napake = [];
             foreach (PoljeObrazca p in _polja)
             {
-                string z = (p.Vnos.Text ?? "").Trim();
+                string vpisano = (p.Vnos.Text ?? "").Trim();
                 // Only fields whose trimmed text differs from the text shown when the form was
                 // built are written. Opening a multi-item form therefore leaves fields marked
                 // "različno" untouched.
-                if (z == p.Zacetna)
+                if (vpisano == p.Zacetna)
                     continue;
-                string nova = z;
-                if (z != "" && p.Stevilsko)
+                string nova = vpisano;
+                if (vpisano != "" && p.Stevilsko)
                 {
-                    double? v = KanalJedro.Stevilo(z);
+                    double? v = KanalJedro.Stevilo(vpisano);
                     if (v == null)
                     {
                         napake.Add(p.Oznaka + " ni število");
@@ -761,7 +761,7 @@ namespace Galtalio
                         { napake.Add("vozlišče " + nova + " že obstaja"); continue; }
                     foreach (PostavkaVodovoda r in _izbrane)
                         r.Nastavi(p.Kljuc, nova);
-                    p.Zacetna = z;
+                    p.Zacetna = vpisano;
                     // Segment names are built from node names, so they are refreshed as soon as a
                     // name changes.
                     OsveziImenaVodov();
@@ -769,7 +769,7 @@ namespace Galtalio
                 }
                 foreach (PostavkaVodovoda r in _izbrane)
                     r.Nastavi(p.Kljuc, nova);
-                p.Zacetna = z;
+                p.Zacetna = vpisano;
             }
             string tipIzb = IzbranTip;
             // A type change clears every field that does not belong to the new type, so stale
@@ -780,9 +780,9 @@ namespace Galtalio
                     foreach (PostavkaVodovoda p in _izbrane)
                     {
                         p.Nastavi("TIP", tipIzb);
-                        foreach (string kj in new[] { "P_BAR", "P_BAR_MAX", "DN_OBST", "GLADINA_MIN", "GLADINA_MAX", "PE", "Q_DODATNI", "DN_JASKA", "KD_JASKA", "HP_NACIN", "HP_Q", "HP_H", "HP_P_IZH", "HP_KRIVULJA" })
-                            if (!Ustreza(tipIzb, kj))
-                                p.Nastavi(kj, "");
+                        foreach (string kljuc in new[] { "P_BAR", "P_BAR_MAX", "DN_OBST", "GLADINA_MIN", "GLADINA_MAX", "PE", "Q_DODATNI", "DN_JASKA", "KD_JASKA", "HP_NACIN", "HP_Q", "HP_H", "HP_P_IZH", "HP_KRIVULJA" })
+                            if (!Ustreza(tipIzb, kljuc))
+                                p.Nastavi(kljuc, "");
                         if (tipIzb == "HIDROPOSTAJA" && p.Vrednost("HP_NACIN") == "")
                             p.Nastavi("HP_NACIN", "TLAK");
                     }
@@ -1056,23 +1056,23 @@ namespace Galtalio
         {
             string v = Skupna(p => p.Vrednost(kljuc));
             bool raznolika = _izbrane.Select(p => p.Vrednost(kljuc)).Distinct().Count() > 1;
-            string z = stevilsko ? v.Replace('.', ',') : v;
+            string prikaz = stevilsko ? v.Replace('.', ',') : v;
             StackPanel s = new() { Margin = new Thickness(0, 0, 14, 4) };
             s.Children.Add(Naslovek(oznaka));
             Grid mreza = new() { Width = sirina, HorizontalAlignment = HorizontalAlignment.Left };
-            TextBox vnos = new() { Text = z, ToolTip = pomoc };
+            TextBox vnos = new() { Text = prikaz, ToolTip = pomoc };
             vnos.SetResourceReference(StyleProperty, "Polje");
             if (stevilsko)
                 vnos.TextAlignment = TextAlignment.Right;
             TextBlock namig = new() { Text = raznolika ? "različno" : namigPrazno, IsHitTestVisible = false, Opacity = 0.45, FontStyle = FontStyles.Italic,
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(9, 0, 9, 0), HorizontalAlignment = stevilsko ? HorizontalAlignment.Right : HorizontalAlignment.Left,
-                Visibility = z == "" ? Visibility.Visible : Visibility.Collapsed };
+                Visibility = prikaz == "" ? Visibility.Visible : Visibility.Collapsed };
             namig.SetResourceReference(TextBlock.ForegroundProperty, "Besedilo");
             vnos.TextChanged += (_, _) => namig.Visibility = string.IsNullOrEmpty(vnos.Text) ? Visibility.Visible : Visibility.Collapsed;
             mreza.Children.Add(vnos);
             mreza.Children.Add(namig);
             s.Children.Add(mreza);
-            _polja.Add(new PoljeObrazca { Kljuc = kljuc, Oznaka = oznaka, Stevilsko = stevilsko, Vnos = vnos, Zacetna = z });
+            _polja.Add(new PoljeObrazca { Kljuc = kljuc, Oznaka = oznaka, Stevilsko = stevilsko, Vnos = vnos, Zacetna = prikaz });
             return s;
         }
 
