@@ -148,27 +148,27 @@ namespace Galtalio
             // A profile needs at least two points, and after filtering at least two with a height.
             // Otherwise nothing is drawn and 0 is returned.
             if (dokument is null || tocke is null || tocke.Count < 2) return 0;
-            var kk = tocke.Where(t => t.ImaVisino).ToList();
-            if (kk.Count < 2) return 0;
+            var zVisino = tocke.Where(t => t.ImaVisino).ToList();
+            if (zVisino.Count < 2) return 0;
 
-            double d = n.Visina, prev = n.Prevecanje;
+            double d = n.Visina, prevecanje = n.Prevecanje;
             // Break points ("Lomna") are left out of the DMR range and of the DMR line.
-            var ds = n.Dmr ? tocke.Where(t => t.ImaDmr && !t.Lomna).ToList() : new List<TockaProfila>();
+            var zDmr = n.Dmr ? tocke.Where(t => t.ImaDmr && !t.Lomna).ToList() : new List<TockaProfila>();
 
-            double najnizja = kk.Min(t => t.Visina), najvisja = kk.Max(t => t.Visina);
-            if (ds.Count > 0)
+            double najnizja = zVisino.Min(t => t.Visina), najvisja = zVisino.Max(t => t.Visina);
+            if (zDmr.Count > 0)
             {   // letev mora pokriti tudi DMR
-                najnizja = Math.Min(najnizja, ds.Min(t => t.VisinaDmr));
-                najvisja = Math.Max(najvisja, ds.Max(t => t.VisinaDmr));
+                najnizja = Math.Min(najnizja, zDmr.Min(t => t.VisinaDmr));
+                najvisja = Math.Max(najvisja, zDmr.Max(t => t.VisinaDmr));
             }
-            var merilo = Obseg(najnizja, najvisja, n.ZOd, n.ZDo, opozorila);
+            var letev = Obseg(najnizja, najvisja, n.ZOd, n.ZDo, opozorila);
             // The last point's station is taken as the horizontal length, so the points are
             // expected in increasing station order.
             double dolzina = tocke[^1].Stacionaza;   // vodoravni razpon profila
 
             // The table runs from 20 text heights left of the origin to 3 heights past the profile
             // end. Row titles sit in that left margin.
-            double spodnjaMeja = izhodisce.X - 20 * d, desniRob = izhodisce.X + dolzina + 3 * d;
+            double leviRob = izhodisce.X - 20 * d, desniRob = izhodisce.X + dolzina + 3 * d;
             double x0 = izhodisce.X - 4.5 * d;     // začetek letve
             double w = SirinaVrednosti * d;
 
@@ -196,12 +196,12 @@ namespace Galtalio
             double spodnjaTabele = tokVrha;
 
             // preslikava stacionaže/kote v koordinate risbe; spodnja kota letve leži na izhodišču
-            double primerjalna = merilo.Min;
+            double primerjalna = letev.Min;
             Func<double, double> X = s => izhodisce.X + s;
             // The rod's lower limit maps onto the origin's Y, and heights are stretched by the
-            // exaggeration. Example: prev 10, z two metres above the lower limit gives Y =
+            // exaggeration. Example: prevecanje 10, z two metres above the lower limit gives Y =
             // origin.Y + 20.
-            Func<double, double> Y = z => izhodisce.Y + (z - primerjalna) * prev;
+            Func<double, double> Y = z => izhodisce.Y + (z - primerjalna) * prevecanje;
 
             int izrisanih = 0;
             // From here until the reset, every entity added through Dodaj gets the profile name as
@@ -224,21 +224,21 @@ namespace Galtalio
                 // narrow width factor.
                 _slogOzek = slogVrednosti;
 
-                Okvir(tr, tablr, slojMreze, x0, Y(merilo.Min), x0 + w, Y(merilo.Max));
+                Okvir(tr, tablr, slojMreze, x0, Y(letev.Min), x0 + w, Y(letev.Max));
 
                 // izmenično zapolnjeni pasovi letve po pol koraka
                 bool lihi = true;
                 // The bands are half a step tall and alternate filled/empty. The last band is
                 // clipped to the top, which matters when a given limit is off the step grid.
-                for (double z = merilo.Min; z < merilo.Max - 1e-9; z += merilo.Korak / 2)
+                for (double z = letev.Min; z < letev.Max - 1e-9; z += letev.Korak / 2)
                 {
-                    double z2 = Math.Min(z + merilo.Korak / 2, merilo.Max);
+                    double z2 = Math.Min(z + letev.Korak / 2, letev.Max);
                     if (lihi) Polje(tr, tablr, slojMreze, x0, Y(z), x0 + w, Y(z2));
                     lihi = !lihi;
                 }
                 // številke letve na vsakem celem koraku
-                for (double z = merilo.Min + merilo.Korak; z <= merilo.Max + 1e-9; z += merilo.Korak)
-                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, OznakaLetve(z, merilo.Korak),
+                for (double z = letev.Min + letev.Korak; z <= letev.Max + 1e-9; z += letev.Korak)
+                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, OznakaLetve(z, letev.Korak),
                         new Point3d(x0 - 0.9 * d, Y(z), 0), d, 0, TextHorizontalMode.TextRight, TextVerticalMode.TextVerticalMid);
 
                 Primerjalna(tr, tablr, slojTabele, slojTeksta, slogVrednosti, primerjalna,
@@ -246,24 +246,24 @@ namespace Galtalio
 
                 var naslovi = new List<string> { n.Naziv, n.Oznaka };
                 if (!string.IsNullOrWhiteSpace(n.Opomba)) naslovi.Add(n.Opomba.Trim());
-                double yNaslov = Y(merilo.Max);
+                double yNaslov = Y(letev.Max);
                 foreach (string t in naslovi)
                 {
-                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, t, new Point3d(spodnjaMeja,
+                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, t, new Point3d(leviRob,
                         yNaslov - 1.2 * d, 0), 1.2 * d);
                     yNaslov -= 1.9 * d;
                 }
 
-                foreach (var ox in Kosi(tocke))
+                foreach (var kos in Kosi(tocke))
                 {
                     var pl = new Polyline();
                     pl.Layer = slojTerena;
-                    for (int i = 0; i < ox.Count; i++)
-                        pl.AddVertexAt(i, new Point2d(X(ox[i].Stacionaza), Y(ox[i].Visina)), 0, 0, 0);
+                    for (int i = 0; i < kos.Count; i++)
+                        pl.AddVertexAt(i, new Point2d(X(kos[i].Stacionaza), Y(kos[i].Visina)), 0, 0, 0);
                     Dodaj(tr, tablr, pl);
                 }
 
-                if (ds.Count >= 2)
+                if (zDmr.Count >= 2)
                 {
                     string layerDmr = Sloj(tr, db, SlojDmr, BarvaDmr, LineWeight.LineWeight013, null);
                     var (tipDmr, dolgaCrt) = TipCrte(tr, db, TipCrteKrizanj);
@@ -273,7 +273,7 @@ namespace Galtalio
                     double meriloCrt = dolgaCrt > 1e-9 ? Math.Max(0.01, 0.01 * n.MeriloH / dolgaCrt) : 1;
                     TockaProfila? zadnja = null;
 
-                    foreach (var ox in KosiDmr(tocke))
+                    foreach (var kos in KosiDmr(tocke))
                     {
                         var pl = new Polyline();
                         pl.Layer = layerDmr;
@@ -281,10 +281,10 @@ namespace Galtalio
                         // If the linetype cannot be assigned, the line is still drawn with its
                         // layer's linetype.
                         try { pl.Linetype = tipDmr; } catch (Autodesk.AutoCAD.Runtime.Exception) { }
-                        for (int i = 0; i < ox.Count; i++)
-                            pl.AddVertexAt(i, new Point2d(X(ox[i].Stacionaza), Y(ox[i].VisinaDmr)), 0, 0, 0);
+                        for (int i = 0; i < kos.Count; i++)
+                            pl.AddVertexAt(i, new Point2d(X(kos[i].Stacionaza), Y(kos[i].VisinaDmr)), 0, 0, 0);
                         Dodaj(tr, tablr, pl);
-                        zadnja = ox[^1];
+                        zadnja = kos[^1];
                     }
                     if (zadnja is not null)  // oznaka na zadnji točki DMR
                         Besedilo(tr, tablr, layerDmr, slogVrednosti, "DMR", new Point3d(X(zadnja.Stacionaza)
@@ -293,7 +293,7 @@ namespace Galtalio
                 }
 
                 // Starting at negative infinity means the first height label is always written.
-                double koNaPrejMestu = double.NegativeInfinity;   // desni rob zadnje izpisane kote
+                double konecZadnjeKote = double.NegativeInfinity;   // desni rob zadnje izpisane kote
                 foreach (TockaProfila t in tocke)
                 {
                     if (!t.ImaVisino || t.Lomna) continue;
@@ -311,12 +311,12 @@ namespace Galtalio
                         // A label is written only when the point lies more than 0.4*d right of the
                         // previous label's estimated end. Crowded points keep their dot but lose
                         // the text.
-                        if (x > koNaPrejMestu + 0.4 * d)
+                        if (x > konecZadnjeKote + 0.4 * d)
                         {
                             Besedilo(tr, tablr, slojTeksta, slogVrednosti, niz,
                                 new Point3d(x + 0.35 * d, y + 0.5 * d, 0), 0.9 * d, 0,
                                 TextHorizontalMode.TextLeft, TextVerticalMode.TextBase);
-                            koNaPrejMestu = x + 0.35 * d + sirina;
+                            konecZadnjeKote = x + 0.35 * d + sirina;
                         }
                     }
                 }
@@ -388,7 +388,7 @@ namespace Galtalio
                         double zk = VisinaNa(tocke, k.Stacionaza);
                         // The line reaches 4*d above the terrain but never higher than 4*d above
                         // the rod top. Where there is no terrain it stops at the rod top.
-                        double vrh = double.IsNaN(zk) ? Y(merilo.Max) : Math.Min(Y(zk) + 4 * d, Y(merilo.Max) + 4 * d);
+                        double vrh = double.IsNaN(zk) ? Y(letev.Max) : Math.Min(Y(zk) + 4 * d, Y(letev.Max) + 4 * d);
                         var crta = new Line(new Point3d(xk, izhodisce.Y, 0), new Point3d(xk, vrh, 0));
                         crta.Layer = slojKrizanj;
                         Pobarvaj(crta, k.Barva);
@@ -452,12 +452,12 @@ namespace Galtalio
                 }
 
                 // tabela: okvir, vrstice in njihovi naslovi
-                Okvir(tr, tablr, slojTabele, spodnjaMeja, spodnjaTabele, desniRob, izhodisce.Y);
+                Okvir(tr, tablr, slojTabele, leviRob, spodnjaTabele, desniRob, izhodisce.Y);
                 foreach (var v in vrstice)
                 {
-                    Crta(tr, tablr, slojTabele, new Point3d(spodnjaMeja, v.Dno, 0), new Point3d(desniRob, v.Dno, 0));
+                    Crta(tr, tablr, slojTabele, new Point3d(leviRob, v.Dno, 0), new Point3d(desniRob, v.Dno, 0));
                     Besedilo(tr, tablr, slojTeksta, slogNaslovi, v.Naslov,
-                        new Point3d(spodnjaMeja + 1.2 * d, v.Sredina, 0), d, 0,
+                        new Point3d(leviRob + 1.2 * d, v.Sredina, 0), d, 0,
                         TextHorizontalMode.TextLeft, TextVerticalMode.TextVerticalMid);
                 }
                 // This is the vertical table line at station 0. It stops at the bottom of the name
