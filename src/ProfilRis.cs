@@ -210,7 +210,7 @@ namespace Galtalio
             using (dokument.LockDocument())
             using (var tr = dokument.Database.TransactionManager.StartTransaction())
             {
-                var tablr = (BlockTableRecord)tr.GetObject(
+                var ms = (BlockTableRecord)tr.GetObject(
                     SymbolUtilityServices.GetBlockModelSpaceId(dokument.Database), OpenMode.ForWrite);
                 var db = dokument.Database;
                 var slojTerena = Sloj(tr, db, SlojTerena, 3, Teren, null);
@@ -224,7 +224,7 @@ namespace Galtalio
                 // narrow width factor.
                 _slogOzek = slogVrednosti;
 
-                Okvir(tr, tablr, slojMreze, x0, Y(letev.Min), x0 + w, Y(letev.Max));
+                Okvir(tr, ms, slojMreze, x0, Y(letev.Min), x0 + w, Y(letev.Max));
 
                 // izmenično zapolnjeni pasovi letve po pol koraka
                 bool lihi = true;
@@ -233,15 +233,15 @@ namespace Galtalio
                 for (double z = letev.Min; z < letev.Max - 1e-9; z += letev.Korak / 2)
                 {
                     double z2 = Math.Min(z + letev.Korak / 2, letev.Max);
-                    if (lihi) Polje(tr, tablr, slojMreze, x0, Y(z), x0 + w, Y(z2));
+                    if (lihi) Polje(tr, ms, slojMreze, x0, Y(z), x0 + w, Y(z2));
                     lihi = !lihi;
                 }
                 // številke letve na vsakem celem koraku
                 for (double z = letev.Min + letev.Korak; z <= letev.Max + 1e-9; z += letev.Korak)
-                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, OznakaLetve(z, letev.Korak),
+                    Besedilo(tr, ms, slojTeksta, slogVrednosti, OznakaLetve(z, letev.Korak),
                         new Point3d(x0 - 0.9 * d, Y(z), 0), d, 0, TextHorizontalMode.TextRight, TextVerticalMode.TextVerticalMid);
 
-                Primerjalna(tr, tablr, slojTabele, slojTeksta, slogVrednosti, primerjalna,
+                Primerjalna(tr, ms, slojTabele, slojTeksta, slogVrednosti, primerjalna,
                     izhodisce.X - 1.9 * d, izhodisce.Y, d);
 
                 var naslovi = new List<string> { n.Naziv, n.Oznaka };
@@ -249,7 +249,7 @@ namespace Galtalio
                 double yNaslov = Y(letev.Max);
                 foreach (string t in naslovi)
                 {
-                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, t, new Point3d(leviRob,
+                    Besedilo(tr, ms, slojTeksta, slogVrednosti, t, new Point3d(leviRob,
                         yNaslov - 1.2 * d, 0), 1.2 * d);
                     yNaslov -= 1.9 * d;
                 }
@@ -260,7 +260,7 @@ namespace Galtalio
                     pl.Layer = slojTerena;
                     for (int i = 0; i < kos.Count; i++)
                         pl.AddVertexAt(i, new Point2d(X(kos[i].Stacionaza), Y(kos[i].Visina)), 0, 0, 0);
-                    Dodaj(tr, tablr, pl);
+                    Dodaj(tr, ms, pl);
                 }
 
                 if (zDmr.Count >= 2)
@@ -283,11 +283,11 @@ namespace Galtalio
                         try { pl.Linetype = tipDmr; } catch (Autodesk.AutoCAD.Runtime.Exception) { }
                         for (int i = 0; i < kos.Count; i++)
                             pl.AddVertexAt(i, new Point2d(X(kos[i].Stacionaza), Y(kos[i].VisinaDmr)), 0, 0, 0);
-                        Dodaj(tr, tablr, pl);
+                        Dodaj(tr, ms, pl);
                         zadnja = kos[^1];
                     }
                     if (zadnja is not null)  // oznaka na zadnji točki DMR
-                        Besedilo(tr, tablr, layerDmr, slogVrednosti, "DMR", new Point3d(X(zadnja.Stacionaza)
+                        Besedilo(tr, ms, layerDmr, slogVrednosti, "DMR", new Point3d(X(zadnja.Stacionaza)
                             + SirinaVrednosti * d, Y(zadnja.VisinaDmr), 0), 0.8 * d, 0,
                             TextHorizontalMode.TextLeft, TextVerticalMode.TextVerticalMid);
                 }
@@ -303,7 +303,7 @@ namespace Galtalio
                     if (n.KoteNaTerenu)
                     {
                         double x = X(t.Stacionaza), y = Y(t.Visina);
-                        Pika(tr, tablr, slojTerena, x, y, 0.22 * d);
+                        Pika(tr, ms, slojTerena, x, y, 0.22 * d);
                         string niz = Kota(t.Visina);
                         // This is only an estimate: 0.62*d per character. For "305.42" and d = 1
                         // it gives 3.72.
@@ -313,7 +313,7 @@ namespace Galtalio
                         // the text.
                         if (x > konecZadnjeKote + 0.4 * d)
                         {
-                            Besedilo(tr, tablr, slojTeksta, slogVrednosti, niz,
+                            Besedilo(tr, ms, slojTeksta, slogVrednosti, niz,
                                 new Point3d(x + 0.35 * d, y + 0.5 * d, 0), 0.9 * d, 0,
                                 TextHorizontalMode.TextLeft, TextVerticalMode.TextBase);
                             konecZadnjeKote = x + 0.35 * d + sirina;
@@ -332,11 +332,11 @@ namespace Galtalio
                     // drawn above the table.
                     double yTerena = t.ImaVisino ? Y(t.Visina) : izhodisce.Y;
                     if (yTerena > izhodisce.Y + 1e-9)
-                        Crta(tr, tablr, slojMreze, new Point3d(X(t.Stacionaza), yTerena, 0),
+                        Crta(tr, ms, slojMreze, new Point3d(X(t.Stacionaza), yTerena, 0),
                             new Point3d(X(t.Stacionaza), izhodisce.Y, 0));
                     // The line through the table covers only the station and length rows, from the
                     // bottom of the name row to the bottom of row 3.
-                    Crta(tr, tablr, slojMreze, new Point3d(X(t.Stacionaza), vrhVrstice.Dno, 0),
+                    Crta(tr, ms, slojMreze, new Point3d(X(t.Stacionaza), vrhVrstice.Dno, 0),
                         new Point3d(X(t.Stacionaza), dnoVrstice.Dno, 0));
                 }
 
@@ -346,22 +346,22 @@ namespace Galtalio
                     // Points that are not stations get only a short tick in the height row. Break
                     // points get none.
                     if (t.JeStacionaza || t.Lomna) continue;
-                    Crta(tr, tablr, slojTabele, new Point3d(X(t.Stacionaza), vrsticaKote.Vrh, 0),
+                    Crta(tr, ms, slojTabele, new Point3d(X(t.Stacionaza), vrsticaKote.Vrh, 0),
                         new Point3d(X(t.Stacionaza), vrsticaKote.Dno, 0));
                 }
 
                 foreach (TockaProfila t in vozli)
-                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, t.Naziv,
+                    Besedilo(tr, ms, slojTeksta, slogVrednosti, t.Naziv,
                         new Point3d(X(t.Stacionaza), vrstice[0].Sredina, 0), d, 0,
                         TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
 
                 foreach (TockaProfila t in vozli)
-                    Navpicno(tr, tablr, slojTeksta, slogVrednosti, Kota(t.Stacionaza), X(t.Stacionaza), vrstice[1], d);
+                    Navpicno(tr, ms, slojTeksta, slogVrednosti, Kota(t.Stacionaza), X(t.Stacionaza), vrstice[1], d);
 
                 foreach (TockaProfila t in tocke)
                 {
                     if (!t.ImaVisino || t.Lomna) continue;
-                    Navpicno(tr, tablr, slojTeksta, slogVrednosti, Kota(t.Visina), X(t.Stacionaza), vrsticaKote, d);
+                    Navpicno(tr, ms, slojTeksta, slogVrednosti, Kota(t.Visina), X(t.Stacionaza), vrsticaKote, d);
                 }
 
                 // Lengths are written between consecutive stations only, at the middle of each
@@ -369,7 +369,7 @@ namespace Galtalio
                 for (int i = 1; i < vozli.Count; i++)
                 {
                     double od = vozli[i - 1].Stacionaza, doS = vozli[i].Stacionaza;
-                    Besedilo(tr, tablr, slojTeksta, slogVrednosti, Kota(doS - od),
+                    Besedilo(tr, ms, slojTeksta, slogVrednosti, Kota(doS - od),
                         new Point3d(X((od + doS) / 2), vrstice[3].Sredina, 0), 0.9 * d, 0,
                         TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
                 }
@@ -394,13 +394,13 @@ namespace Galtalio
                         Pobarvaj(crta, k.Barva);
                         crta.LinetypeScale = meriloKrizanj;
                         try { crta.Linetype = tipKrizanj; } catch (Autodesk.AutoCAD.Runtime.Exception) { }
-                        Dodaj(tr, tablr, crta);
+                        Dodaj(tr, ms, crta);
 
                         // An empty caption falls back to the crossing type. If both are empty, no
                         // text is written.
                         string napis = !string.IsNullOrWhiteSpace(k.Napis) ? k.Napis : k.Vrsta ?? "";
                         if (!string.IsNullOrWhiteSpace(napis))
-                            Pobarvaj(Besedilo(tr, tablr, slojKrizanj, slogVrednosti, napis,
+                            Pobarvaj(Besedilo(tr, ms, slojKrizanj, slogVrednosti, napis,
                                 new Point3d(xk + 1.05 * d, vrh + 0.9 * d, 0), d, Math.PI / 2), k.Barva);
                     }
                 }
@@ -429,40 +429,40 @@ namespace Galtalio
                         okvir.AddVertexAt(2, new Point2d(xb, vrsticaParcel.Vrh), 0, 0, 0);
                         okvir.AddVertexAt(3, new Point2d(xa, vrsticaParcel.Vrh), 0, 0, 0);
                         Pobarvaj(okvir, barva);
-                        Dodaj(tr, tablr, okvir);
+                        Dodaj(tr, ms, okvir);
 
                         // The offset 1.05*0.9*d matches Navpicno, so rotated text sits just right
                         // of the segment edge.
                         double xt = xa + 1.05 * 0.9 * d;
                         if (!string.IsNullOrEmpty(o.Ko))
-                            Pobarvaj(Besedilo(tr, tablr, slojParcel, slogVrednosti, o.Ko,
+                            Pobarvaj(Besedilo(tr, ms, slojParcel, slogVrednosti, o.Ko,
                                 new Point3d(xt, vrsticaParcel.Vrh - 0.4 * d, 0), 0.9 * d, Math.PI / 2,
                                 TextHorizontalMode.TextRight, TextVerticalMode.TextBase), barva);
                         if (!string.IsNullOrEmpty(o.Stevilka))
-                            Pobarvaj(Besedilo(tr, tablr, slojParcel, slogVrednosti, o.Stevilka,
+                            Pobarvaj(Besedilo(tr, ms, slojParcel, slogVrednosti, o.Stevilka,
                                 new Point3d(xt, vrsticaParcel.Dno + 0.4 * d, 0), 0.9 * d, Math.PI / 2), barva);
 
                         // Only the right edge of each segment gets a divider in the length row.
-                        Crta(tr, tablr, slojTabele, new Point3d(xb, vrsticaDolzin.Vrh, 0),
+                        Crta(tr, ms, slojTabele, new Point3d(xb, vrsticaDolzin.Vrh, 0),
                             new Point3d(xb, vrsticaDolzin.Dno, 0));
-                        Pobarvaj(Besedilo(tr, tablr, slojParcel, slogVrednosti, Kota(o.Dolzina),
+                        Pobarvaj(Besedilo(tr, ms, slojParcel, slogVrednosti, Kota(o.Dolzina),
                             new Point3d((xa + xb) / 2, vrsticaDolzin.Sredina, 0), 0.9 * d, 0,
                             TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid), barva);
                     }
                 }
 
                 // tabela: okvir, vrstice in njihovi naslovi
-                Okvir(tr, tablr, slojTabele, leviRob, spodnjaTabele, desniRob, izhodisce.Y);
+                Okvir(tr, ms, slojTabele, leviRob, spodnjaTabele, desniRob, izhodisce.Y);
                 foreach (var v in vrstice)
                 {
-                    Crta(tr, tablr, slojTabele, new Point3d(leviRob, v.Dno, 0), new Point3d(desniRob, v.Dno, 0));
-                    Besedilo(tr, tablr, slojTeksta, slogNaslovi, v.Naslov,
+                    Crta(tr, ms, slojTabele, new Point3d(leviRob, v.Dno, 0), new Point3d(desniRob, v.Dno, 0));
+                    Besedilo(tr, ms, slojTeksta, slogNaslovi, v.Naslov,
                         new Point3d(leviRob + 1.2 * d, v.Sredina, 0), d, 0,
                         TextHorizontalMode.TextLeft, TextVerticalMode.TextVerticalMid);
                 }
                 // This is the vertical table line at station 0. It stops at the bottom of the name
                 // row.
-                Crta(tr, tablr, slojTabele, new Point3d(izhodisce.X, spodnjaTabele, 0),
+                Crta(tr, ms, slojTabele, new Point3d(izhodisce.X, spodnjaTabele, 0),
                     new Point3d(izhodisce.X, vrhVrstice.Dno, 0));
 
                 tr.Commit();
@@ -515,11 +515,11 @@ namespace Galtalio
                 Pocisti(tr, db, layerBesedila, koti, 1.5 * d,
                     new[] { staroIme, n.Naziv });
 
-                var tablr = (BlockTableRecord)tr.GetObject(
+                var ms = (BlockTableRecord)tr.GetObject(
                     SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
                 foreach (var k in koti)
                 {
-                    var bes = Besedilo(tr, tablr, layerBesedila, slog, n.Naziv,
+                    var bes = Besedilo(tr, ms, layerBesedila, slog, n.Naziv,
                         k, d, 0, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
                     Podatki(tr, db, bes, "TRASA", n.Naziv);
                 }
@@ -543,12 +543,12 @@ namespace Galtalio
             using (var tr = dokument.Database.TransactionManager.StartTransaction())
             {
                 var db = dokument.Database;
-                var tablr = (BlockTableRecord)tr.GetObject(
+                var ms = (BlockTableRecord)tr.GetObject(
                     SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
 
                 // Only single-line texts on the trace-text layer whose "TRASA" value matches the
                 // name exactly (case-sensitive) are erased.
-                foreach (ObjectId oid in tablr)
+                foreach (ObjectId oid in ms)
                 {
                     if (tr.GetObject(oid, OpenMode.ForRead) is not DBText bes) continue;
                     if (bes.IsErased || !string.Equals(bes.Layer, SlojTraseTekst,
@@ -619,9 +619,9 @@ namespace Galtalio
             {
                 // Null or empty names are dropped, so they never match labels without a name.
                 var znani = (imena ?? Array.Empty<string>()).Where(i => !string.IsNullOrEmpty(i)).ToList();
-                var mtre = (BlockTableRecord)tr.GetObject(
+                var ms = (BlockTableRecord)tr.GetObject(
                     SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                foreach (ObjectId oid in mtre)
+                foreach (ObjectId oid in ms)
                 {
                     if (tr.GetObject(oid, OpenMode.ForRead) is not DBText bes) continue;
                     if (bes.IsErased || !string.Equals(bes.Layer, sloj,
@@ -654,12 +654,12 @@ namespace Galtalio
             if (ent is null || string.IsNullOrEmpty(vrednost)) return;
             try
             {
-                var lregw = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-                if (!lregw.Has("GALTALIO"))
+                var aplikacije = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
+                if (!aplikacije.Has("GALTALIO"))
                 {
-                    lregw.UpgradeOpen();
+                    aplikacije.UpgradeOpen();
                     var novaAplikacija = new RegAppTableRecord { Name = "GALTALIO" };
-                    lregw.Add(novaAplikacija);
+                    aplikacije.Add(novaAplikacija);
                     tr.AddNewlyCreatedDBObject(novaAplikacija, true);
                 }
 
@@ -677,8 +677,8 @@ namespace Galtalio
         /// standardnih .lin datotek, sicer se vrne "Continuous".</summary>
         private static (string Ime, double Dolg) TipCrte(Transaction tr, Database db, string ime)
         {
-            var tlc = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
-            if (!tlc.Has(ime))
+            var tipiCrt = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
+            if (!tipiCrt.Has(ime))
             {
                 foreach (string datoteka in new[] { "acadiso.lin", "acad.lin", "iso.lin", "default.lin" })
                 {
@@ -688,13 +688,13 @@ namespace Galtalio
                 }
                 // The table is opened again after loading, so that Has sees the newly added
                 // record.
-                tlc = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
+                tipiCrt = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
             }
             // The "Continuous" fallback reports pattern length 0. Callers then keep linetype scale
             // 1.
-            if (!tlc.Has(ime)) return ("Continuous", 0);
+            if (!tipiCrt.Has(ime)) return ("Continuous", 0);
 
-            var lrec = (LinetypeTableRecord)tr.GetObject(tlc[ime], OpenMode.ForRead);
+            var lrec = (LinetypeTableRecord)tr.GetObject(tipiCrt[ime], OpenMode.ForRead);
             return (ime, lrec.PatternLength);
         }
 
@@ -703,19 +703,19 @@ namespace Galtalio
         private static string Sloj(Transaction tr, Database db, string ime, short barva,
             LineWeight debelina, string? tipCrte = null)
         {
-            var ltmr = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
             LayerTableRecord lrec;
-            if (ltmr.Has(ime))
+            if (lt.Has(ime))
             {
-                lrec = (LayerTableRecord)tr.GetObject(ltmr[ime], OpenMode.ForWrite);
+                lrec = (LayerTableRecord)tr.GetObject(lt[ime], OpenMode.ForWrite);
             }
             else
             {
-                if (!ltmr.IsWriteEnabled) ltmr.UpgradeOpen();
+                if (!lt.IsWriteEnabled) lt.UpgradeOpen();
                 // Colour is set only on a new layer. An existing layer keeps its colour but always
                 // gets the line weight overwritten.
                 lrec = new LayerTableRecord { Name = ime, Color = Color.FromColorIndex(ColorMethod.ByAci, barva) };
-                ltmr.Add(lrec);
+                lt.Add(lrec);
                 tr.AddNewlyCreatedDBObject(lrec, true);
             }
             lrec.LineWeight = debelina;
@@ -723,11 +723,11 @@ namespace Galtalio
             {
                 try
                 {
-                    var lTipCrt = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
+                    var tipiCrt = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
                     // A linetype missing from the table is ignored, and the layer keeps its
                     // current linetype.
-                    if (lTipCrt.Has(tipCrte))
-                        lrec.LinetypeObjectId = lTipCrt[tipCrte];
+                    if (tipiCrt.Has(tipCrte))
+                        lrec.LinetypeObjectId = tipiCrt[tipCrte];
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception) { }
             }
@@ -790,18 +790,18 @@ namespace Galtalio
         }
 
         /// <summary>Navpično besedilo v vrstici tabele ob x.</summary>
-        private static void Navpicno(Transaction tr, BlockTableRecord tablr, string sloj,
+        private static void Navpicno(Transaction tr, BlockTableRecord ms, string sloj,
             ObjectId slog, string niz, double x, Vrstica vr, double d)
         {
             double v = 0.9 * d;
-            Besedilo(tr, tablr, sloj, slog, niz, new Point3d(x + 1.05 * v, vr.Sredina, 0),
+            Besedilo(tr, ms, sloj, slog, niz, new Point3d(x + 1.05 * v, vr.Sredina, 0),
                 v, Math.PI / 2, TextHorizontalMode.TextCenter,
                 TextVerticalMode.TextBase);
         }
 
         /// <summary>Znak primerjalne kote (trikotnik s konico v točki x,y) z vrednostjo
         /// <paramref name="kota"/> nad njim.</summary>
-        private static void Primerjalna(Transaction tr, BlockTableRecord tablr, string slojCrt,
+        private static void Primerjalna(Transaction tr, BlockTableRecord ms, string slojCrt,
             string slojTeksta, ObjectId slog, double kota,
             double x, double y, double d)
         {
@@ -813,14 +813,14 @@ namespace Galtalio
             pl.AddVertexAt(0, new Point2d(x, y), 0, 0, 0);
             pl.AddVertexAt(1, new Point2d(x - sirina, vrh), 0, 0, 0);
             pl.AddVertexAt(2, new Point2d(x + sirina, vrh), 0, 0, 0);
-            Dodaj(tr, tablr, pl);
-            Crta(tr, tablr, slojCrt, new Point3d(x, y, 0), new Point3d(x, vrh, 0));
+            Dodaj(tr, ms, pl);
+            Crta(tr, ms, slojCrt, new Point3d(x, y, 0), new Point3d(x, vrh, 0));
 
             var trikotnik = new Solid(new Point3d(x, y, 0), new Point3d(x, vrh, 0),
                 new Point3d(x + sirina, vrh, 0), new Point3d(x + sirina, vrh, 0));
             trikotnik.Layer = slojCrt;
-            Dodaj(tr, tablr, trikotnik);
-            Besedilo(tr, tablr, slojTeksta, slog, Kota(kota), new Point3d(x, vrh + 0.4 * d, 0), d, 0,
+            Dodaj(tr, ms, trikotnik);
+            Besedilo(tr, ms, slojTeksta, slog, Kota(kota), new Point3d(x, vrh + 0.4 * d, 0), d, 0,
                 TextHorizontalMode.TextCenter, TextVerticalMode.TextBase);
         }
 
@@ -859,7 +859,7 @@ namespace Galtalio
             return db.Textstyle;
         }
 
-        private static DBText Besedilo(Transaction tr, BlockTableRecord tablr, string sloj,
+        private static DBText Besedilo(Transaction tr, BlockTableRecord ms, string sloj,
             ObjectId slog, string niz, Point3d kje, double visina, double kot = 0,
             TextHorizontalMode vodoravno = TextHorizontalMode.TextLeft,
             TextVerticalMode navpicno = TextVerticalMode.TextBase)
@@ -882,7 +882,7 @@ namespace Galtalio
                 bes.VerticalMode = navpicno;
                 bes.AlignmentPoint = kje;
             }
-            Dodaj(tr, tablr, bes);
+            Dodaj(tr, ms, bes);
             return bes;
         }
 
@@ -894,14 +894,14 @@ namespace Galtalio
             catch (Autodesk.AutoCAD.Runtime.Exception) { }
         }
 
-        private static void Crta(Transaction tr, BlockTableRecord tablr, string sloj,
+        private static void Crta(Transaction tr, BlockTableRecord ms, string sloj,
             Point3d a, Point3d b)
         {
-            Dodaj(tr, tablr, new Line(a, b) { Layer = sloj });
+            Dodaj(tr, ms, new Line(a, b) { Layer = sloj });
         }
 
         /// <summary>Zaprt pravokotnik med (x1,y1) in (x2,y2).</summary>
-        private static void Okvir(Transaction tr, BlockTableRecord tablr, string sloj,
+        private static void Okvir(Transaction tr, BlockTableRecord ms, string sloj,
             double x1, double y1, double x2, double y2)
         {
             var pl = new Polyline();
@@ -911,11 +911,11 @@ namespace Galtalio
             pl.AddVertexAt(1, new Point2d(x2, y1), 0, 0, 0);
             pl.AddVertexAt(2, new Point2d(x2, y2), 0, 0, 0);
             pl.AddVertexAt(3, new Point2d(x1, y2), 0, 0, 0);
-            Dodaj(tr, tablr, pl);
+            Dodaj(tr, ms, pl);
         }
 
         /// <summary>Zapolnjen pravokotnik med (x1,y1) in (x2,y2).</summary>
-        private static void Polje(Transaction tr, BlockTableRecord tablr, string sloj,
+        private static void Polje(Transaction tr, BlockTableRecord ms, string sloj,
             double x1, double y1, double x2, double y2)
         {
             // Solid corners go in crossed order (bottom-left, bottom-right, top-left, top-right).
@@ -923,25 +923,25 @@ namespace Galtalio
             var solid = new Solid(new Point3d(x1, y1, 0), new Point3d(x2, y1, 0),
                 new Point3d(x1, y2, 0), new Point3d(x2, y2, 0));
             solid.Layer = sloj;
-            Dodaj(tr, tablr, solid);
+            Dodaj(tr, ms, solid);
         }
 
         /// <summary>Zapolnjen kvadrat s polovično stranico <paramref name="r"/> okoli točke.</summary>
-        private static void Pika(Transaction tr, BlockTableRecord tablr, string sloj,
+        private static void Pika(Transaction tr, BlockTableRecord ms, string sloj,
             double x, double y, double r)
         {
-            Polje(tr, tablr, sloj, x - r, y - r, x + r, y + r);
+            Polje(tr, ms, sloj, x - r, y - r, x + r, y + r);
         }
 
         /// <summary>Doda predmet v prostor; med izrisom profila mu zapiše še podatek "PROFIL".</summary>
-        private static void Dodaj(Transaction tr, BlockTableRecord tablr, Entity ent)
+        private static void Dodaj(Transaction tr, BlockTableRecord ms, Entity ent)
         {
-            tablr.AppendEntity(ent);
+            ms.AppendEntity(ent);
             tr.AddNewlyCreatedDBObject(ent, true);
             // Profile data is written only while a profile is being drawn. Trace labels get their
             // own "TRASA" data instead.
             if (!string.IsNullOrEmpty(_oznaka))
-                Podatki(tr, tablr.Database, ent, "PROFIL", _oznaka);
+                Podatki(tr, ms.Database, ent, "PROFIL", _oznaka);
         }
 
         private class Vrstica
