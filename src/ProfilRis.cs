@@ -864,13 +864,12 @@ namespace Galtalio
             TextHorizontalMode vodoravno = TextHorizontalMode.TextLeft,
             TextVerticalMode navpicno = TextVerticalMode.TextBase)
         {
-            var befb = new DBText();
-            befb.Layer = sloj;
-            befb.TextString = niz ?? "";
-            befb.Height = visina;
-            befb.Rotation = kot;
-            befb.Position = kje;
-            var bes = befb;
+            var bes = new DBText();
+            bes.Layer = sloj;
+            bes.TextString = niz ?? "";
+            bes.Height = visina;
+            bes.Rotation = kot;
+            bes.Position = kje;
             if (!slog.IsNull) bes.TextStyleId = slog;
             // The width factor is set on the text itself to match the narrow style.
             if (!slog.IsNull && slog == _slogOzek) bes.WidthFactor = SirinaVrednosti;
