@@ -627,17 +627,17 @@ namespace Galtalio
                     if (bes.IsErased || !string.Equals(bes.Layer, sloj,
                             StringComparison.OrdinalIgnoreCase)) continue;
 
-                    bool iz = Krizanja.Podatki(bes).TryGetValue("TRASA", out string? ime)
+                    bool brisi = Krizanja.Podatki(bes).TryGetValue("TRASA", out string? ime)
                               && znani.Contains(ime, StringComparer.Ordinal);
-                    if (!iz)
+                    if (!brisi)
                     {   // poravnana besedila imajo mesto v AlignmentPoint, ostala v Position
                         // A zero alignment point is treated as unset, so left/base texts are
                         // located by Position.
                         var kje = bes.AlignmentPoint.DistanceTo(Point3d.Origin) > 1e-9
                             ? bes.AlignmentPoint : bes.Position;
-                        iz = mesta.Any(m => m.DistanceTo(kje) <= doseg);
+                        brisi = mesta.Any(m => m.DistanceTo(kje) <= doseg);
                     }
-                    if (!iz) continue;
+                    if (!brisi) continue;
                     bes.UpgradeOpen();
                     bes.Erase();
                 }
