@@ -95,9 +95,9 @@ namespace Galtalio
         /// <summary>Označi natanko te sloje.</summary>
         void Oznaci(IEnumerable<string> kljuci)
         {
-            var ki = new HashSet<string>(kljuci ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            var izbrani = new HashSet<string>(kljuci ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
             foreach (var s in Vsi())
-                s.Izbran = ki.Contains(s.Kljuc);
+                s.Izbran = izbrani.Contains(s.Kljuc);
             foreach (var u in _skupine)
                 u.Osvezi();
         }
@@ -114,9 +114,9 @@ namespace Galtalio
 
         private void PokaziStanjeSeznama()
         {
-            bool je = KoSeznam.Vse().Count > 0;
-            TipkaPrenos.Visibility = je ? Visibility.Collapsed : Visibility.Visible;
-            if (!je) ImeKo.Text = "Seznam k.o. še ni prenesen.";
+            bool prenesen = KoSeznam.Vse().Count > 0;
+            TipkaPrenos.Visibility = prenesen ? Visibility.Collapsed : Visibility.Visible;
+            if (!prenesen) ImeKo.Text = "Seznam k.o. še ni prenesen.";
         }
 
         // ---- Katastrska občina: šifra ali ime, s spustnim seznamom
@@ -524,25 +524,25 @@ namespace Galtalio
                 {
                     // Fewer than three points cannot enclose an area and are not drawn.
                     if (obris.Length < 3) continue;
-                    var mn = new System.Windows.Shapes.Polygon
+                    var lik = new System.Windows.Shapes.Polygon
                     {
                         Stroke = gurs, StrokeThickness = 1.5, Fill = gursPolnilo,
                     };
-                    foreach (var t in obris) mn.Points.Add(prenos(t));
-                    Predogled.Children.Add(mn);
+                    foreach (var t in obris) lik.Points.Add(prenos(t));
+                    Predogled.Children.Add(lik);
                     // The label sits at the vertex average of the parcel's first drawable ring.
                     if (sredina == null)
                         sredina = prenos(new Point(obris.Average(t => t.X), obris.Average(t => t.Y)));
                 }
                 if (sredina != null)
                 {
-                    var oznaci = new TextBlock { Text = par.Key, Foreground = gurs, FontSize = 10.5 };
+                    var oznaka = new TextBlock { Text = par.Key, Foreground = gurs, FontSize = 10.5 };
                     // Measuring first gives DesiredSize, so the label can be centred on that
                     // point.
-                    oznaci.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                    Canvas.SetLeft(oznaci, sredina.Value.X - oznaci.DesiredSize.Width / 2);
-                    Canvas.SetTop(oznaci, sredina.Value.Y - oznaci.DesiredSize.Height / 2);
-                    Predogled.Children.Add(oznaci);
+                    oznaka.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                    Canvas.SetLeft(oznaka, sredina.Value.X - oznaka.DesiredSize.Width / 2);
+                    Canvas.SetTop(oznaka, sredina.Value.Y - oznaka.DesiredSize.Height / 2);
+                    Predogled.Children.Add(oznaka);
                 }
             }
             if (rob > 0)
@@ -565,11 +565,11 @@ namespace Galtalio
             {
                 // A stored record is tab-separated: municipality, parcels and margin. Records with
                 // fewer than three fields are not shown.
-                var grli = zapis.Split('\t');
-                if (grli.Length >= 3)
+                var deli = zapis.Split('\t');
+                if (deli.Length >= 3)
                     izid.Add(new NedavniUvoz { Zapis = zapis,
-                                               Opis = grli[0] + " · " + grli[1],
-                                               Rob = grli[2] + " m" });
+                                               Opis = deli[0] + " · " + deli[1],
+                                               Rob = deli[2] + " m" });
             }
             Nedavni.ItemsSource = izid;
             NedavniNaslov.Visibility = izid.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -578,21 +578,21 @@ namespace Galtalio
         void Nedavni_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is FrameworkElement element && element.Tag is string zapis)) return;
-            var grli = zapis.Split('\t');
-            if (grli.Length < 3) return;
+            var deli = zapis.Split('\t');
+            if (deli.Length < 3) return;
             _tiho = true;
             // Zapis swaps a known municipality for its display form. Unknown text is kept trimmed.
-            PoljeKo.Text = Zapis(grli[0]);
+            PoljeKo.Text = Zapis(deli[0]);
             _tiho = false;
             ImeKo.Text = "";
-            PoljeParcela.Text = grli[1];
-            PoljeRob.Text = grli[2];
+            PoljeParcela.Text = deli[1];
+            PoljeRob.Text = deli[2];
             ZacniPredogled();
         }
 
         // ---- Iskalnik slojev
 
-        static string Brez(string s) =>
+        static string BrezDiakritike(string s) =>
             (s ?? "").ToLowerInvariant().Normalize(NormalizationForm.FormD)
                      .Where(c => System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c)
                                  != System.Globalization.UnicodeCategory.NonSpacingMark)
@@ -601,14 +601,14 @@ namespace Galtalio
 
         void Iskalnik_TextChanged(object sender, TextChangedEventArgs e)
         {
-            var iskano = Brez(Iskalnik.Text).Trim();
+            var iskano = BrezDiakritike(Iskalnik.Text).Trim();
             IskalnikNamig.Visibility = Iskalnik.Text.Length == 0
                                        ? Visibility.Visible : Visibility.Collapsed;
             foreach (var skupina in _skupine)
             {
                 foreach (var sloj in skupina.Sloji)
                     sloj.Viden = iskano.Length == 0
-                                 || Brez(sloj.Naziv + " " + sloj.Opis + " "
+                                 || BrezDiakritike(sloj.Naziv + " " + sloj.Opis + " "
                                          + sloj.Podskupina + " " + skupina.Naziv).Contains(iskano);
                 skupina.OsveziVidnost();
                 // While searching, every group with a match opens together with its subgroups, so
@@ -681,11 +681,11 @@ namespace Galtalio
                 { Pokazi("Rob naj bo število med 0 in 5000 metri."); PoljeRob.Focus(); return; }
             var sloji = Vsi().Where(s => s.Izbran).Select(s => s.Kljuc).ToList();
             if (sloji.Count == 0) { Pokazi("Izberi vsaj en sloj."); return; }
-            var katalog = KoSeznam.Tocno(ko);
-            var imeKo = katalog?.Prikaz ?? ko;
+            var obcina = KoSeznam.Tocno(ko);
+            var imeKo = obcina?.Prikaz ?? ko;
             // The caller receives the numeric code. The settings keep the readable name, so the
             // field shows it next time.
-            ko = katalog?.Sifra.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? KoSeznam.SamoSifra(ko);
+            ko = obcina?.Sifra.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? KoSeznam.SamoSifra(ko);
             Ko = ko;
             Parcela = string.Join(",", parcele);
             Rob = rob;
