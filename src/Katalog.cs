@@ -58,11 +58,11 @@ namespace Galtalio
             // empty, so a higher one is never consulted.
             for (int i = 0; i < 4 && !string.IsNullOrEmpty(korak); i++)
             {
-                string tocka = Path.Combine(korak, "mapa.txt");
-                if (File.Exists(tocka))
+                string datoteka = Path.Combine(korak, "mapa.txt");
+                if (File.Exists(datoteka))
                 {
                     string p = null;
-                    try { p = File.ReadAllLines(tocka).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)); }
+                    try { p = File.ReadAllLines(datoteka).FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)); }
                     catch (IOException) { }
                     if (p != null) yield return p;
                     break;
@@ -262,9 +262,9 @@ namespace Galtalio
                 string dxf = Beri(par.Value, "dxf_sloj");
                 Pravilo kam = Razvrsti(dxf);   // skupina/podskupina iz razdelitve, podskupino lahko poda vnos
 
-                Jv barvaBesed;
+                Jv vrednostBarve;
                 // A missing or non-numeric colour yields 7.
-                double? barvaVrstica = par.Value.Dobi("barva", out barvaBesed) ? barvaBesed.Stevilo() : null;
+                double? barva = par.Value.Dobi("barva", out vrednostBarve) ? vrednostBarve.Stevilo() : null;
 
                 var nv = new NaVoljo
                 {
@@ -275,7 +275,7 @@ namespace Galtalio
                     DxfSloj = dxf,
                     Skupina = kam.Skupina,
                     Podskupina = string.IsNullOrEmpty(Beri(par.Value, "podskupina")) ? kam.Podskupina : Beri(par.Value, "podskupina"),
-                    Barva = barvaVrstica.HasValue ? (int)barvaVrstica.Value : 7,
+                    Barva = barva.HasValue ? (int)barva.Value : 7,
                 };
                 // Rebuilt so that grouping below uses the entry's own podskupina when given, while
                 // keeping the group from the prefix rules.
@@ -436,13 +436,13 @@ namespace Galtalio
             string pot = PotKataloga();
             if (!File.Exists(pot)) return kljuci;
 
-            Jv sloji_jv;
-            try { sloji_jv = Json.Razclen(File.ReadAllText(pot)); }
+            Jv koren;
+            try { koren = Json.Razclen(File.ReadAllText(pot)); }
             catch (JsonNapaka) { return kljuci; }
             catch (IOException) { return kljuci; }
 
             Jv sloji_katalog;
-            if (!sloji_jv.Dobi("sloji", out sloji_katalog)) return kljuci;
+            if (!koren.Dobi("sloji", out sloji_katalog)) return kljuci;
             foreach (var par in sloji_katalog.Pari())
             {
                 string dxf = Beri(par.Value, "dxf_sloj");
@@ -468,13 +468,13 @@ namespace Galtalio
             string pot = PotKataloga();
             if (!File.Exists(pot)) return ostalo;
 
-            Jv sloji_jv;
-            try { sloji_jv = Json.Razclen(File.ReadAllText(pot)); }
+            Jv koren;
+            try { koren = Json.Razclen(File.ReadAllText(pot)); }
             catch (JsonNapaka) { return ostalo; }
             catch (IOException) { return ostalo; }
 
             Jv sloji;
-            if (!sloji_jv.Dobi("sloji", out sloji)) return ostalo;
+            if (!koren.Dobi("sloji", out sloji)) return ostalo;
             foreach (var par in sloji.Pari())
             {
                 string kljuc = par.Key;
@@ -576,7 +576,7 @@ namespace Galtalio
         {
             NaloziPrikaz();
             string niz = (polje ?? "").Trim();
-            if (_polja.TryGetValue(niz, out string podpolje) && !string.IsNullOrEmpty(podpolje)) return podpolje;
+            if (_polja.TryGetValue(niz, out string prevod) && !string.IsNullOrEmpty(prevod)) return prevod;
             bool opis = false;
             // _NAZIV_SL in _OPIS_SL sta slovenski varianti osnovnega polja; opis dobi pripono.
             string gornji = niz.ToUpperInvariant();
@@ -584,8 +584,8 @@ namespace Galtalio
             // looked up again before building from words.
             if (gornji.EndsWith("_NAZIV_SL")) niz = niz.Substring(0, niz.Length - 9);
             else if (gornji.EndsWith("_OPIS_SL")) { niz = niz.Substring(0, niz.Length - 8); opis = true; }
-            if (_polja.TryGetValue(niz, out podpolje) && !string.IsNullOrEmpty(podpolje))
-                return opis ? podpolje + " (opis)" : podpolje;
+            if (_polja.TryGetValue(niz, out prevod) && !string.IsNullOrEmpty(prevod))
+                return opis ? prevod + " (opis)" : prevod;
             var deli = niz.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries)
                           .Select(d => _besede != null && _besede.TryGetValue(d, out string b) ? b : d.ToLowerInvariant());
             string z = string.Join(" ", deli).Trim();
