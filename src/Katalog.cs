@@ -372,8 +372,7 @@ namespace Galtalio
                 foreach (var par in sloji.Pari())
                 {
                     string dxf = Beri(par.Value, "dxf_sloj");
-                    Jv enota;
-                    if (string.IsNullOrEmpty(dxf) || !par.Value.Dobi("legenda", out enota)) continue;
+                    if (string.IsNullOrEmpty(dxf) || !par.Value.Dobi("legenda", out _)) continue;
                     string legenda = Beri(par.Value, "legenda");   // prazen = sloj ne sodi v legendo
                     // The first non-empty name for a dxf layer is kept, but an empty legend always
                     // overwrites, so one entry excluding the layer from the legend wins over any
