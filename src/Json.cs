@@ -100,10 +100,10 @@ namespace Galtalio
             foreach (Jv el in v.Elementi())
             {
                 // For a reference type T, a non-object element maps to null and is skipped here.
-                T tka = Preslikaj<T>(el);
-                if (tka != null)
+                T telo = Preslikaj<T>(el);
+                if (telo != null)
                 {
-                    izhod.Add(tka);
+                    izhod.Add(telo);
                 }
             }
             return izhod;
@@ -639,11 +639,11 @@ namespace Galtalio
                             {
                                 throw new JsonNapaka("okrnjen zapis \\u");
                             }
-                            string ssx = this._s[this._i..(this._i + 4)];
-                            if (!int.TryParse(ssx, NumberStyles.HexNumber,
+                            string znaki = this._s[this._i..(this._i + 4)];
+                            if (!int.TryParse(znaki, NumberStyles.HexNumber,
                                 CultureInfo.InvariantCulture, out int kod))
                             {
-                                throw new JsonNapaka("neveljaven zapis \\u" + ssx);
+                                throw new JsonNapaka("neveljaven zapis \\u" + znaki);
                             }
                             sb.Append((char)kod);
                             this._i += 4;
@@ -655,7 +655,7 @@ namespace Galtalio
 
             private Jv Stevilo()
             {
-                int zacle = this._i;
+                int zacetek = this._i;
                 if (this._i < this._s.Length && (this._s[this._i] == '-' || this._s[this._i] == '+'))
                 {
                     this._i++;
@@ -673,12 +673,12 @@ namespace Galtalio
                     }
                     break;
                 }
-                string s = this._s[zacle..this._i];
+                string s = this._s[zacetek..this._i];
                 // An empty run means the current character cannot start any value; the reported
                 // position is where that character is.
                 if (s.Length == 0)
                 {
-                    throw new JsonNapaka($"nepricakovan znak na mestu {zacle}");
+                    throw new JsonNapaka($"nepricakovan znak na mestu {zacetek}");
                 }
                 if (!double.TryParse(s, NumberStyles.Float,
                     CultureInfo.InvariantCulture, out double d))
