@@ -247,20 +247,20 @@ namespace Galtalio
             // uses the red style whenever the tree is excluded.
             Napis(drevesoOstane ? "oznaka" : "oznaka_r", Sx(64.0) + 8, Sy(4.0) + 3,
                 "drevo, streha: " + (drevesoOstane == true ? "ostane" : "izločena"));
-            double drevesoSpodaj = Sy(mediana + pragH);
+            double pragY = Sy(mediana + pragH);
             double grmY = Sy(0.8) + 3;
             // The threshold line can run through the bush label. By default the label's y is
             // Sy(0.8) + 3 = 125.4. The move applies when the threshold line lies between y 114.4
             // and 128.4, which is a median plus pragH of about 0.53 to 1.16 m. The label is then
             // lifted to 4 px above the line. Example: dz = 0.65 puts the line at 122.4, so grmY
             // becomes 118.4.
-            if (drevesoSpodaj - 1 <= grmY + 2 && drevesoSpodaj >= grmY - 11) grmY = drevesoSpodaj - 4;
+            if (pragY - 1 <= grmY + 2 && pragY >= grmY - 11) grmY = pragY - 4;
             // 0.65 is the bush's height (0.80 at station 40) minus SumMediana (0.15). Like the
             // tree's constant, it mirrors the exclusion test so that the label and the cross
             // agree.
-            bool edenOstane = 0.65 <= dz;
-            Napis(edenOstane ? "oznaka" : "oznaka_r", Sx(40.0) + 8, grmY,
-                "grm 0,8 m: " + (edenOstane == true ? "ostane" : "izločen"));
+            bool grmOstane = 0.65 <= dz;
+            Napis(grmOstane ? "oznaka" : "oznaka_r", Sx(40.0) + 8, grmY,
+                "grm 0,8 m: " + (grmOstane == true ? "ostane" : "izločen"));
 
             return r;
         }
