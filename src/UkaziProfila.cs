@@ -44,7 +44,7 @@ namespace Galtalio
             List<OdsekParcele> odseki = null;
             NastavitveProfila nast;
             double dolzina;
-            string terenOdtis, stjeOpozorilo;
+            string terenOdtis, sporocilo;
             int brezVisin;
             // An open-close transaction is used only to read. Every early return leaves the using
             // block without Commit, which ends the transaction with nothing changed.
@@ -67,21 +67,21 @@ namespace Galtalio
                 }
 
                 // 2) Opcijske stacionaze na trasi, potem pogovorno okno
-                List<double> pokazi = Pokazi(ed, krivulja);
+                List<double> stacionaze = Pokazi(ed, krivulja);
                 // Pokazi returns null when the prompt is cancelled and an empty list when Enter is
                 // pressed at once. Only null cancels the command.
-                if (pokazi == null)
+                if (stacionaze == null)
                 {
                     ed.WriteMessage("\nPreklicano.\n");
                     return;
                 }
-                if (pokazi.Count == 0)
+                if (stacionaze.Count == 0)
                 {
                     // An empty pick falls back to the route's own vertices as stations.
-                    pokazi = Profil.Ogljisca(krivulja);
-                    ed.WriteMessage("\nStacionaze so ogljisca trase ({0}).\n", pokazi.Count);
+                    stacionaze = Profil.Ogljisca(krivulja);
+                    ed.WriteMessage("\nStacionaze so ogljisca trase ({0}).\n", stacionaze.Count);
                 }
-                nast = Vprasaj(ed, dolzina, pokazi.Count);
+                nast = Vprasaj(ed, dolzina, stacionaze.Count);
                 if (nast == null)
                 {
                     ed.WriteMessage("\nPreklicano.\n");
@@ -89,7 +89,7 @@ namespace Galtalio
                 }
 
                 // 3) Vzorcenje trase
-                tocke = Profil.Vzorci(krivulja, pokazi, nast.Razmik, nast.Predpona, nast.Visina);
+                tocke = Profil.Vzorci(krivulja, stacionaze, nast.Razmik, nast.Predpona, nast.Visina);
 
                 // 3b) Krizanja in stavbe
                 if (nast.OznaciKrizanja)
@@ -113,13 +113,13 @@ namespace Galtalio
             terenOdtis = UkaziGeodeta.OdtisTerena(doc.Database);
             // Failure stops the command; the warning, if any, explains why. A true result may
             // still carry a warning, which is printed below.
-            if (!Profil.Visine(tocke, out stjeOpozorilo))
+            if (!Profil.Visine(tocke, out sporocilo))
             {
-                ed.WriteMessage("\n{0}\n", string.IsNullOrEmpty(stjeOpozorilo) ? "Visin ni bilo mogoce izracunati." : stjeOpozorilo);
+                ed.WriteMessage("\n{0}\n", string.IsNullOrEmpty(sporocilo) ? "Visin ni bilo mogoce izracunati." : sporocilo);
                 return;
             }
-            if (!string.IsNullOrEmpty(stjeOpozorilo))
-                ed.WriteMessage("\n{0}\n", stjeOpozorilo);
+            if (!string.IsNullOrEmpty(sporocilo))
+                ed.WriteMessage("\n{0}\n", sporocilo);
             // Points outside the tile's coverage keep no height. They only produce a warning and
             // do not stop the drawing.
             brezVisin = tocke.Count(t => !t.ImaVisino);
@@ -229,30 +229,30 @@ namespace Galtalio
             // brisanje profila
             if (uredi.Dejanje == DejanjeProfila.Izbrisi)
             {
-                bool risjiTrase = false;
+                bool brisiTraso = false;
                 if (!trasa.IsNull)
                 {
-                    var dopast = new PromptKeywordOptions("\nIzbrisem tudi traso profila (polilinijo v situaciji)? [Da/Ne] <Ne>: ");
-                    dopast.Keywords.Add("Da");
-                    dopast.Keywords.Add("Ne");
-                    dopast.Keywords.Default = "Ne";
-                    dopast.AllowNone = true;
-                    PromptResult dp = ed.GetKeywords(dopast);
+                    var vprasanje = new PromptKeywordOptions("\nIzbrisem tudi traso profila (polilinijo v situaciji)? [Da/Ne] <Ne>: ");
+                    vprasanje.Keywords.Add("Da");
+                    vprasanje.Keywords.Add("Ne");
+                    vprasanje.Keywords.Default = "Ne";
+                    vprasanje.AllowNone = true;
+                    PromptResult dp = ed.GetKeywords(vprasanje);
                     // Enter (None) takes the default "Ne". Only Escape or another status cancels.
                     if (dp.Status != PromptStatus.OK && dp.Status != PromptStatus.None)
                     {
                         ed.WriteMessage("\nPreklicano.\n");
                         return;
                     }
-                    risjiTrase = dp.Status == PromptStatus.OK && dp.StringResult == "Da";
+                    brisiTraso = dp.Status == PromptStatus.OK && dp.StringResult == "Da";
                 }
                 // All deletions use StariNaziv, the name before any edit in the window, because
                 // the drawing entities and the stored record are still under that name.
                 int izbrisanih = Profili.Pobrisi(uredi.StariNaziv);
-                bool napisi = ProfilRis.OdstraniTraso(trasa, uredi.StariNaziv, risjiTrase);
+                bool napisi = ProfilRis.OdstraniTraso(trasa, uredi.StariNaziv, brisiTraso);
                 Profili.Odstrani(uredi.StariNaziv);
                 ed.WriteMessage("\nProfil {0} je izbrisan: {1} entitet izrisa{2}.\n", uredi.StariNaziv,
-                    izbrisanih, risjiTrase ? ", trasa in njeni napisi" : (napisi ? "; trasa ostane v risbi, napisa ob njej sta odstranjena" : ""));
+                    izbrisanih, brisiTraso ? ", trasa in njeni napisi" : (napisi ? "; trasa ostane v risbi, napisa ob njej sta odstranjena" : ""));
                 return;
             }
 
@@ -350,7 +350,7 @@ namespace Galtalio
             if (ponovno)
             {
                 List<TockaProfila> tocke;
-                string stjeOpozorilo;
+                string sporocilo;
                 // This branch is reached only through a terrain change. Without the curve, only
                 // stored non-break points are reused, and their heights are read again.
                 if (trasa.IsNull)
@@ -381,13 +381,13 @@ namespace Galtalio
                     return;
                 }
                 ed.WriteMessage("\n{0} - berem lidarske podatke ...\n", razlog);
-                if (!Profil.Visine(tocke, out stjeOpozorilo))
+                if (!Profil.Visine(tocke, out sporocilo))
                 {
-                    ed.WriteMessage("\n{0}\n", string.IsNullOrEmpty(stjeOpozorilo) ? "Visin ni bilo mogoce izracunati." : stjeOpozorilo);
+                    ed.WriteMessage("\n{0}\n", string.IsNullOrEmpty(sporocilo) ? "Visin ni bilo mogoce izracunati." : sporocilo);
                     return;
                 }
-                if (!string.IsNullOrEmpty(stjeOpozorilo))
-                    ed.WriteMessage("\n{0}\n", stjeOpozorilo);
+                if (!string.IsNullOrEmpty(sporocilo))
+                    ed.WriteMessage("\n{0}\n", sporocilo);
                 nastavitve.Tocke = tocke;
                 nastavitve.OdtisTerena = terenOdtis;
             }
