@@ -27,12 +27,12 @@ namespace Galtalio
         /// </summary>
         private static ObjectId Slovar(Transaction tr, Database db, bool ustvari)
         {
-            var zlo = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-            if (zlo.Contains(ImeSlovarja)) return zlo.GetAt(ImeSlovarja);
+            var imenovani = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
+            if (imenovani.Contains(ImeSlovarja)) return imenovani.GetAt(ImeSlovarja);
             if (!ustvari) return ObjectId.Null;
-            zlo.UpgradeOpen();
+            imenovani.UpgradeOpen();
             var novi = new DBDictionary();
-            zlo.SetAt(ImeSlovarja, novi);
+            imenovani.SetAt(ImeSlovarja, novi);
             tr.AddNewlyCreatedDBObject(novi, true);
             return novi.ObjectId;
         }
