@@ -20,11 +20,11 @@ namespace Galtalio
             {
                 // Drops the leading "+" and splits on spaces or tabs; fields are index, fraction
                 // and height.
-                string[] pol = v.Substring(1).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] polja = v.Substring(1).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 // Lines with bad numbers or an index outside the point list are skipped silently.
-                if (pol.Length < 3 || !int.TryParse(pol[0], NumberStyles.Integer, inv, out int i)
-                    || !double.TryParse(pol[1], NumberStyles.Float, inv, out double f)
-                    || !double.TryParse(pol[2], NumberStyles.Float, inv, out double visina)
+                if (polja.Length < 3 || !int.TryParse(polja[0], NumberStyles.Integer, inv, out int i)
+                    || !double.TryParse(polja[1], NumberStyles.Float, inv, out double f)
+                    || !double.TryParse(polja[2], NumberStyles.Float, inv, out double visina)
                     || i < 0 || i >= tocke.Count)
                     continue;
                 // On the last point b equals a, so the interpolated break point sits on that point
@@ -57,14 +57,14 @@ namespace Galtalio
             sporocilo = "";
             string izhod = MapaIzmenjave(Katalog.Koren());
             string vhod = Path.Combine(izhod, "profil_tocke.txt");
-            string vsota = Path.Combine(izhod, "profil_visine.txt");
+            string datotekaVisin = Path.Combine(izhod, "profil_visine.txt");
             string datotekaSporocila = Path.Combine(izhod, "profil_visine_sporocilo.txt");
             try
             {
                 Directory.CreateDirectory(izhod);
                 // Old result files are removed first so a failed run cannot leave stale heights to
                 // be read back.
-                foreach (string d in new[] { vsota, datotekaSporocila })
+                foreach (string d in new[] { datotekaVisin, datotekaSporocila })
                     if (File.Exists(d)) File.Delete(d);
                 CultureInfo inv = CultureInfo.InvariantCulture;
                 // One "X Y" line per point with invariant culture; heights come back in the same
@@ -72,13 +72,13 @@ namespace Galtalio
                 File.WriteAllLines(vhod, tocke.Select(t => t.Lega.X.ToString("0.###", inv) + " " + t.Lega.Y.ToString("0.###", inv)));
                 string python = Katalog.Python();
                 if (!File.Exists(python)) { sporocilo = "Ne najdem okolja " + python + " - zazeni namesti.bat v mapi projekta."; return false; }
-                int zagon = Zagon.Tece("--visine \"" + vhod + "\" \"" + vsota + "\" --cakaj-prenos 15",
+                int zagon = Zagon.Tece("--visine \"" + vhod + "\" \"" + datotekaVisin + "\" --cakaj-prenos 15",
                     (dmr ? "DMR (CLSS) za primerjavo" : "Visine terena za profil"), !dmr);
                 // Exit code 3 means the user stopped the run; -1 means it could not start.
                 if (zagon == 3) { sporocilo = "Prekinjeno."; return false; }
                 if (zagon == -1) { sporocilo = "Racuna ni bilo mogoce zagnati."; return false; }
-                if (!File.Exists(vsota)) { sporocilo = File.Exists(datotekaSporocila) ? string.Join("\n", File.ReadAllLines(datotekaSporocila)) : "Visin ni bilo mogoce izracunati; poglej dnevnik\\uvoz.txt."; return false; }
-                string[] izpis = File.ReadAllLines(vsota);
+                if (!File.Exists(datotekaVisin)) { sporocilo = File.Exists(datotekaSporocila) ? string.Join("\n", File.ReadAllLines(datotekaSporocila)) : "Visin ni bilo mogoce izracunati; poglej dnevnik\\uvoz.txt."; return false; }
+                string[] izpis = File.ReadAllLines(datotekaVisin);
                 // Lines starting with "+" are break points and are excluded from the one-to-one
                 // height mapping.
                 string[] tockeIzpisa = izpis.Where(x => !x.StartsWith("+", StringComparison.Ordinal)).ToArray();
