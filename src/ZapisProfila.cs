@@ -119,7 +119,7 @@ namespace Galtalio
                 Tocke = new List<TockaProfila>(tocke ?? new List<TockaProfila>()),
             };
 
-            private static readonly CultureInfo V = CultureInfo.InvariantCulture;
+            private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         /// <summary>
         /// Tabs and line breaks in free text would break the line and field splitting, so they
@@ -142,24 +142,24 @@ namespace Galtalio
             s.Append("naziv\t").Append(Cisto(Naziv)).Append('\n');
             s.Append("opomba\t").Append(Cisto(Opomba)).Append('\n');
             s.Append("predpona\t").Append(Cisto(Predpona)).Append('\n');
-            s.Append("meriloH\t").Append(MeriloH.ToString(V)).Append('\n');
-            s.Append("meriloV\t").Append(MeriloV.ToString(V)).Append('\n');
+            s.Append("meriloH\t").Append(MeriloH.ToString(Inv)).Append('\n');
+            s.Append("meriloV\t").Append(MeriloV.ToString(Inv)).Append('\n');
             // The "0.####" format keeps at most four decimals, so a value such as 5.00004 is
             // stored as "5" and comes back rounded.
-            s.Append("razmik\t").Append(Razmik.ToString("0.####", V)).Append('\n');
-            s.Append("visina\t").Append(VisinaPisave.ToString("0.####", V)).Append('\n');
+            s.Append("razmik\t").Append(Razmik.ToString("0.####", Inv)).Append('\n');
+            s.Append("visina\t").Append(VisinaPisave.ToString("0.####", Inv)).Append('\n');
             s.Append("krizanja\t").Append(Krizanja ? "1" : "0").Append('\n');
             s.Append("parcele\t").Append(Parcele ? "1" : "0").Append('\n');
             s.Append("stavbe\t").Append(Stavbe ? "1" : "0").Append('\n');
             s.Append("koteteren\t").Append(KoteNaTerenu ? "1" : "0").Append('\n');
             // An unset height is written as an empty value. MorebitnoStevilo then fails to parse
             // it and restores null.
-            s.Append("zod\t").Append(ZOd.HasValue ? ZOd.Value.ToString("0.####", V) : "").Append('\n');
-            s.Append("zdo\t").Append(ZDo.HasValue ? ZDo.Value.ToString("0.####", V) : "").Append('\n');
-            s.Append("x\t").Append(X.ToString("0.####", V)).Append('\n');
-            s.Append("y\t").Append(Y.ToString("0.####", V)).Append('\n');
+            s.Append("zod\t").Append(ZOd.HasValue ? ZOd.Value.ToString("0.####", Inv) : "").Append('\n');
+            s.Append("zdo\t").Append(ZDo.HasValue ? ZDo.Value.ToString("0.####", Inv) : "").Append('\n');
+            s.Append("x\t").Append(X.ToString("0.####", Inv)).Append('\n');
+            s.Append("y\t").Append(Y.ToString("0.####", Inv)).Append('\n');
             s.Append("trasa\t").Append(Cisto(Trasa)).Append('\n');
-            s.Append("odtis\t").Append(Odtis.ToString("0.####", V)).Append('\n');
+            s.Append("odtis\t").Append(Odtis.ToString("0.####", Inv)).Append('\n');
             s.Append("dmr\t").Append(Dmr ? "1" : "0").Append('\n');
             // The terrain line is written only when the value is not null, so a record read
             // without it keeps OdtisTerena null.
@@ -171,14 +171,14 @@ namespace Galtalio
                 // point, DMR height or "-". A point without a height is written as "-" and read
                 // back as NaN.
                 s.Append("t\t")
-                 .Append(t.Stacionaza.ToString("0.####", V)).Append('\t')
-                 .Append(t.Lega.X.ToString("0.####", V)).Append('\t')
-                 .Append(t.Lega.Y.ToString("0.####", V)).Append('\t')
-                 .Append(t.ImaVisino ? t.Visina.ToString("0.####", V) : "-").Append('\t')
+                 .Append(t.Stacionaza.ToString("0.####", Inv)).Append('\t')
+                 .Append(t.Lega.X.ToString("0.####", Inv)).Append('\t')
+                 .Append(t.Lega.Y.ToString("0.####", Inv)).Append('\t')
+                 .Append(t.ImaVisino ? t.Visina.ToString("0.####", Inv) : "-").Append('\t')
                  .Append(Cisto(t.Naziv)).Append('\t')
                  .Append(t.Lomna ? "L" : "")
                  .Append('\t')
-                 .Append(t.ImaDmr ? t.VisinaDmr.ToString("0.####", V) : "-")
+                 .Append(t.ImaDmr ? t.VisinaDmr.ToString("0.####", Inv) : "-")
                  .Append('\n');
             }
             return s.ToString();
@@ -256,13 +256,13 @@ namespace Galtalio
         /// string or overflow.
         /// </summary>
         private static int Celo(string besedilo, int privzeto) =>
-            int.TryParse(besedilo, NumberStyles.Integer, V, out var v) ? v : privzeto;
+            int.TryParse(besedilo, NumberStyles.Integer, Inv, out var v) ? v : privzeto;
 
         private static double Stevilo(string besedilo, double privzeto) =>
-            double.TryParse(besedilo, NumberStyles.Float, V, out var v) ? v : privzeto;
+            double.TryParse(besedilo, NumberStyles.Float, Inv, out var v) ? v : privzeto;
 
         /// <summary>Brez veljavnega števila vrne null.</summary>
         private static double? MorebitnoStevilo(string besedilo) =>
-            double.TryParse(besedilo, NumberStyles.Float, V, out var v) ? v : (double?)null;
+            double.TryParse(besedilo, NumberStyles.Float, Inv, out var v) ? v : (double?)null;
     }
 }
