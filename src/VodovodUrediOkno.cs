@@ -124,7 +124,7 @@ namespace Galtalio
             _vse = VodovodJedro.Razvrsti(vse ?? []);
             List<PostavkaVodovoda> izb = (izbrani ?? []).ToList().Select(r => _vse.FirstOrDefault(p => string.Equals(p.Rocaj, r, StringComparison.OrdinalIgnoreCase))).Where(p => p != null).ToList();
             // A preselection decides the tab. If it contains even one node, the nodes tab opens
-            // and any selected pipes are dropped at line 106.
+            // and any selected pipes are dropped below.
             if (izb.Count > 0) zavihek = izb.Any(p => p.JeVozlisce) ? "VOZLISCA" : "VODI";
             // The guard keeps Zavihek_Checked and Iskanje_Changed from running Filtriraj before
             // _izbrane is set. Filtriraj runs once, explicitly, below.
