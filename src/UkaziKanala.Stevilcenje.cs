@@ -90,8 +90,8 @@ namespace Galtalio {
             var odseki = elementi.Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2).ToList();
             var gorvodni = new Dictionary<string, Element>(StringComparer.OrdinalIgnoreCase);
             foreach (var el in odseki) {
-                var zgornji = PosiziOd(el.Tocke[0], jaski);
-                var spodnji = PosiziOd(el.Tocke[el.Tocke.Count - 1], jaski);
+                var zgornji = JasekVTocki(el.Tocke[0], jaski);
+                var spodnji = JasekVTocki(el.Tocke[el.Tocke.Count - 1], jaski);
                 if (zgornji != null && spodnji != null && !ReferenceEquals(zgornji, spodnji) && !gorvodni.ContainsKey(spodnji.Rocaj))
                     gorvodni[spodnji.Rocaj] = zgornji;
             }
@@ -132,11 +132,11 @@ namespace Galtalio {
         }
 
         /// <summary>Jasek, ki stoji v tocki (znotraj dopusta povezave), ali null.</summary>
-        private static Element PosiziOd(Point2d t, System.Collections.Generic.List<Element> jaski) => jaski.FirstOrDefault(j => mz(t, j));
+        private static Element JasekVTocki(Point2d t, System.Collections.Generic.List<Element> jaski) => jaski.FirstOrDefault(j => NaJasku(t, j));
 
         /// <summary>A bend without a manhole (NI_JASEK) is numbered without the prefix, so its long
         /// name reads K1.3.</summary>
-        private static bool BrezPredpone(Element j) => nc(j);
+        private static bool BrezPredpone(Element j) => JeLom(j);
 
         /// <summary>
         /// Every manhole gets a number. A bend (NI_JASEK) keeps one once it has a name (an old "L"
@@ -145,7 +145,7 @@ namespace Galtalio {
         /// this choice.
         /// </summary>
         private static bool PotrebujeStevilko(Element j, Dictionary<string, Element> gorvodni, HashSet<string> namig) =>
-            !nc(j) || Vrednost(j, "IME") != "" || Vrednost(j, "KOTIRAJ") == "1" || namig.Contains(j.Rocaj);
+            !JeLom(j) || Vrednost(j, "IME") != "" || Vrednost(j, "KOTIRAJ") == "1" || namig.Contains(j.Rocaj);
 
         /// <summary>
         /// Kljuc razvrscanja po koti jaska: vpisana ali izracunana kota dna, negirana, da pride

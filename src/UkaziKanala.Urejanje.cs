@@ -313,7 +313,7 @@ public static partial class UkaziKanala
         // The free end manhole of the channel has a segment ending in it and none starting from
         // it; the channel must have exactly one such outlet.
         var koncni = jaski.Where(j => EnakKanal(Vrednost(j, "KANAL"), kanal)
-            && !odseki.Any(o => mz(o.Tocke[0], j)) && odseki.Any(o => mz(o.Tocke[^1], j))).ToList();
+            && !odseki.Any(o => NaJasku(o.Tocke[0], j)) && odseki.Any(o => NaJasku(o.Tocke[^1], j))).ToList();
         if (koncni.Count == 0) return "Kanal " + kanal + " nima prostega koncnega jaska - je ze prikljucen ali nima odsekov.";
         if (koncni.Count > 1) return "Kanal " + kanal + " ima " + koncni.Count + " koncnih jaskov; prikljuci lahko samo kanal z enim iztokom.";
         var konec = koncni[0];
@@ -330,7 +330,7 @@ public static partial class UkaziKanala
         var doc = Application.DocumentManager.MdiActiveDocument!;
         // All segments ending at the outlet are redirected, so one manhole can collect several
         // inflows before it is deleted.
-        var zadnji = odseki.Where(o => mz(o.Tocke[^1], konec)).ToList();
+        var zadnji = odseki.Where(o => NaJasku(o.Tocke[^1], konec)).ToList();
         using (doc.LockDocument()) using (var tr = db.TransactionManager.StartTransaction())
         {
             foreach (var od in zadnji)
