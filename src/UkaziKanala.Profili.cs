@@ -167,7 +167,7 @@ public static partial class UkaziKanala
         foreach (Element o in odseki)
             foreach (Tc t in new[] { Vtc(o.Tocke[0]), Vtc(o.Tocke[o.Tocke.Count - 1]) })
             {
-                int i = KanalJedro.NajblizjiJasek(tocke, t, 0.05);
+                int i = KanalJedro.NajblizjiJasek(tocke, t, KanalJedro.DopustPovezave);
                 if (i >= 0) zasedeni.Add(i);
             }
         // Free manholes are those that no section end touches within 0.05 drawing units. If every
@@ -183,7 +183,7 @@ public static partial class UkaziKanala
                 {
                     int i = k == 0 ? 0 : o.Tocke.Count - 1;
                     Tc t = Vtc(o.Tocke[i]);
-                    if (KanalJedro.NajblizjiJasek(tocke, t, 0.05) >= 0) continue;
+                    if (KanalJedro.NajblizjiJasek(tocke, t, KanalJedro.DopustPovezave) >= 0) continue;
                     int najblizji = prost.OrderBy(j => tocke[j].Do(t)).First();
                     ((Polyline)tr.GetObject(o.Id, OpenMode.ForWrite)).SetPointAt(i, new Autodesk.AutoCAD.Geometry.Point2d(tocke[najblizji].X, tocke[najblizji].Y));
                     o.Tocke[i] = new Autodesk.AutoCAD.Geometry.Point2d(tocke[najblizji].X, tocke[najblizji].Y);

@@ -27,7 +27,7 @@ namespace Galtalio
             List<Element> tuji = jaski.Where(j => !EnakKanal(Vrednost(j, "KANAL"), kanal)).ToList();
             List<Element> odseki = elementi
                 .Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2 && EnakKanal(Vrednost(e, "KANAL"), kanal))
-                .Where(o => tuji.Any(j => Vtc(o.Tocke[o.Tocke.Count - 1]).Do(new Tc(j.X, j.Y)) <= 0.05))
+                .Where(o => tuji.Any(j => Vtc(o.Tocke[o.Tocke.Count - 1]).Do(new Tc(j.X, j.Y)) <= KanalJedro.DopustPovezave))
                 .ToList();
             if (odseki.Count == 0)
                 return "Kanal " + kanal + " ni prikljucen v drug kanal.";
@@ -61,7 +61,7 @@ namespace Galtalio
                     string sistem = Vrednost(odsek, "SISTEM") == "M" ? "M" : "F";
                     // The new shaft copies the diameter of the segment's start shaft; if there is
                     // no start shaft or it has no diameter, 1000 is used.
-                    Element zacetni = jaski.FirstOrDefault(j => Vtc(odsek.Tocke[0]).Do(new Tc(j.X, j.Y)) <= 0.05);
+                    Element zacetni = jaski.FirstOrDefault(j => Vtc(odsek.Tocke[0]).Do(new Tc(j.X, j.Y)) <= KanalJedro.DopustPovezave);
                     double premer = (zacetni == null ? null : Stevilo(Vrednost(zacetni, "DN_JASKA"))).GetValueOrDefault(1000.0);
 
                     var jasek = new BlockReference(new Point3d(nova.X, nova.Y, 0.0), BlokJaskaZa(tr, db, premer, Nastavitve().StenaJaska));
@@ -106,8 +106,8 @@ namespace Galtalio
             var vstopi = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (Element odsek in odseki)
             {
-                Element od = jaski.FirstOrDefault(j => Vtc(odsek.Tocke[0]).Do(new Tc(j.X, j.Y)) <= 0.05);
-                Element doJaska = jaski.FirstOrDefault(j => Vtc(odsek.Tocke[odsek.Tocke.Count - 1]).Do(new Tc(j.X, j.Y)) <= 0.05);
+                Element od = jaski.FirstOrDefault(j => Vtc(odsek.Tocke[0]).Do(new Tc(j.X, j.Y)) <= KanalJedro.DopustPovezave);
+                Element doJaska = jaski.FirstOrDefault(j => Vtc(odsek.Tocke[odsek.Tocke.Count - 1]).Do(new Tc(j.X, j.Y)) <= KanalJedro.DopustPovezave);
                 if (od == null || doJaska == null || ReferenceEquals(od, doJaska))
                     return "!Odsek kanala " + ime + " ni povezan z jaskoma - najprej Osvezi.";
                 // Each shaft may start at most one segment of this channel; a second outgoing

@@ -331,7 +331,7 @@ public static partial class UkaziKanala
     /// <summary>
     /// A manhole sits on a point when it is within 0.05 drawing units of it.
     /// </summary>
-    private static bool NaJasku(Point2d t, Element j) => Vtc(t).Do(new Tc(j.X, j.Y)) <= 0.05;
+    private static bool NaJasku(Point2d t, Element j) => Vtc(t).Do(new Tc(j.X, j.Y)) <= KanalJedro.DopustPovezave;
     private static bool JeLom(Element j) => Vrednost(j, "NI_JASEK") == "1";
     private static int _merilo = 500;
     private static double _pisavaOznak = 2;

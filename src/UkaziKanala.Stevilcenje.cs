@@ -170,12 +170,12 @@ namespace Galtalio {
             for (int pass = 0; pass <= odseki.Count; pass++) {
                 // Takes the first pipe starting within 0.05 of the current manhole; at a fork only
                 // that one branch is followed.
-                var start = odseki.FirstOrDefault(x => Vtc(x.Tocke[0]).Do(cur) <= 0.05);
+                var start = odseki.FirstOrDefault(x => Vtc(x.Tocke[0]).Do(cur) <= KanalJedro.DopustPovezave);
                 if (start == null) break;
                 foreach (var p in start.Tocke.Select(Vtc)) {
                     if (rezultat.Count == 0 || rezultat[rezultat.Count - 1].Do(p) > 1e-6) rezultat.Add(p);
                 }
-                int k = KanalJedro.NajblizjiJasek(q, Vtc(start.Tocke[start.Tocke.Count - 1]), 0.05);
+                int k = KanalJedro.NajblizjiJasek(q, Vtc(start.Tocke[start.Tocke.Count - 1]), KanalJedro.DopustPovezave);
                 if (k < 0) break;
                 cur = q[k];
             }

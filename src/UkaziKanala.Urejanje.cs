@@ -74,8 +74,8 @@ public static partial class UkaziKanala
         // A segment that starts within 0.05 of the manhole means flow already leaves it, so the
         // new line is drawn against the flow; otherwise a segment ending there supplies the DN,
         // material and class.
-        var naJasek = odseki.FirstOrDefault(o => Vtc(o.Tocke[0]).Do(jt) <= 0.05);
-        var odJaska = naJasek ?? odseki.FirstOrDefault(o => Vtc(o.Tocke[^1]).Do(jt) <= 0.05);
+        var naJasek = odseki.FirstOrDefault(o => Vtc(o.Tocke[0]).Do(jt) <= KanalJedro.DopustPovezave);
+        var odJaska = naJasek ?? odseki.FirstOrDefault(o => Vtc(o.Tocke[^1]).Do(jt) <= KanalJedro.DopustPovezave);
         var n = _zadnje!.Kopija();
         n.Sistem = Vrednost(jasek, "SISTEM") == "M" ? "M" : "F";
         n.Narisi = true;
@@ -137,13 +137,13 @@ public static partial class UkaziKanala
             if (os[i].Do(projTc) <= 1) { projTc = os[i]; indeksD = i - 1; break; }
         // A null result means the projected point lies within 0.05 of an existing vertex or end of
         // the axis, which is reported as a manhole already standing there.
-        var deli = KanalJedro.Razdeli(os, indeksD, projTc, 0.05);
+        var deli = KanalJedro.Razdeli(os, indeksD, projTc, KanalJedro.DopustPovezave);
         if (deli == null) { sporocilo = "Na tem mestu je ze jasek."; return null; }
         var jaski = elementi.Where(e => e.Vrsta == "JASEK").ToList();
         string sistem = Vrednost(cilj, "SISTEM") == "M" ? "M" : "F";
         // The upstream manhole is looked up at the first point of the upstream part, which is the
         // original segment's start, using the same 0.05 tolerance as elsewhere.
-        var gorvodni = jaski.FirstOrDefault(j => new Tc(j.X, j.Y).Do(deli[0][0]) <= 0.05);
+        var gorvodni = jaski.FirstOrDefault(j => new Tc(j.X, j.Y).Do(deli[0][0]) <= KanalJedro.DopustPovezave);
         string kanal = Vrednost(cilj, "KANAL");
         string ime = KanalJedro.NovoImeVKanalu(KanalIme(elementi), kanal,
             Predpona(gorvodni != null ? Vrednost(gorvodni, "IME") : "", sistem));
@@ -213,8 +213,8 @@ public static partial class UkaziKanala
             {
                 // Segments are matched against the old position tr0, captured before the move, so
                 // both ends of a segment joining the manhole to itself are moved.
-                bool naZacetku = Vtc(od.Tocke[0]).Do(tr0) <= 0.05;
-                bool naKoncu = Vtc(od.Tocke[^1]).Do(tr0) <= 0.05;
+                bool naZacetku = Vtc(od.Tocke[0]).Do(tr0) <= KanalJedro.DopustPovezave;
+                bool naKoncu = Vtc(od.Tocke[^1]).Do(tr0) <= KanalJedro.DopustPovezave;
                 if (!naZacetku && !naKoncu) continue;
                 var pl = (Polyline)tr.GetObject(od.Id, OpenMode.ForWrite);
                 if (naZacetku) pl.SetPointAt(0, new Point2d(t.X, t.Y));
@@ -238,8 +238,8 @@ public static partial class UkaziKanala
         var tr0 = new Tc(jasek.X, jasek.Y);
         string ime = Vrednost(jasek, "IME");
         var odseki = elementi.Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2).ToList();
-        var naKoncu = odseki.Where(o => Vtc(o.Tocke[^1]).Do(tr0) <= 0.05).ToList();
-        var naZacetku = odseki.Where(o => Vtc(o.Tocke[0]).Do(tr0) <= 0.05).ToList();
+        var naKoncu = odseki.Where(o => Vtc(o.Tocke[^1]).Do(tr0) <= KanalJedro.DopustPovezave).ToList();
+        var naZacetku = odseki.Where(o => Vtc(o.Tocke[0]).Do(tr0) <= KanalJedro.DopustPovezave).ToList();
         // The first removal of an intermediate manhole only marks it NI_JASEK, keeping the point
         // in the channel; a second call on the same point merges the two segments.
         if (naKoncu.Count == 1 && naZacetku.Count == 1 && Vrednost(jasek, "NI_JASEK") != "1")
@@ -258,7 +258,7 @@ public static partial class UkaziKanala
                 // After merging the two vertex lists, every point within 0.05 of the removed
                 // manhole is filtered out, so the joint vertex disappears.
                 var zdrui = KanalJedro.Zdruzi(naKoncu[0].Tocke.Select(Vtc).ToList(), naZacetku[0].Tocke.Select(Vtc).ToList())
-                    .Where(x => x.Do(tr0) > 0.05).ToList();
+                    .Where(x => x.Do(tr0) > KanalJedro.DopustPovezave).ToList();
                 NastaviTocke(zgor, zdrui);
                 var xz = BrezRezultatov(naKoncu[0].P);
                 KanalJedro.ZdruziDotok(xz, naZacetku[0].P);
