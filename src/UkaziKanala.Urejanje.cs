@@ -16,7 +16,7 @@ public static partial class UkaziKanala
     {
         // Snapping uses a 1 m radius; a negative index means no manhole was close enough, and the
         // point stays as clicked.
-        int i = KanalJedro.NajblizjiJasek(jaski, t, 1.0);
+        int i = KanalJedro.NajblizjiJasek(jaski, t, KanalJedro.DopustKlika);
         if (i < 0) return t;
         // The index from jaski is also used on obstojeci, so the two lists must stay in the same
         // order.
@@ -121,7 +121,7 @@ public static partial class UkaziKanala
         var projTc = t;
         // Starting the best distance at 1 makes 1 m the search tolerance: a click farther than
         // that from every segment leaves cilj null.
-        double najD = 1;
+        double najD = KanalJedro.DopustKlika;
         foreach (var od in elementi.Where(e => e.Vrsta == "ODSEK"))
         {
             if (KanalJedro.Projekcija(od.Tocke.Select(Vtc).ToList(), t, out int i, out var p, out double d) && d < najD)

@@ -498,7 +498,7 @@ namespace Galtalio
                     Tc t = Wcs(ppr.Value, ucs);
                     // The nearest manhole within a tolerance of 1.0 is looked up before snapping,
                     // so a snapped end can be recognised as an existing manhole.
-                    int najblizji = KanalJedro.NajblizjiJasek(jaski, t, 1.0);
+                    int najblizji = KanalJedro.NajblizjiJasek(jaski, t, KanalJedro.DopustKlika);
                     t = Pripni(ed, t, jaski, obstojeci);
                     // A point that coincides with the previous one is ignored, so no zero-length
                     // segment is created.
