@@ -85,9 +85,9 @@ namespace Galtalio
             string opozorilo = "";
             // Leftover section copies are cleaned up before anything is read, so the loop below
             // never shows duplicates.
-            int posvojene = PocistiKopijeOdsekov(db);
-            if (posvojene > 0)
-                opozorilo = "Pobrisanih " + posvojene.ToString(CultureInfo.InvariantCulture) + " odvecnih kopij odsekov (robovi cevi iz prejsnje razlicice).";
+            int pobrisane = PocistiKopijeOdsekov(db);
+            if (pobrisane > 0)
+                opozorilo = "Pobrisanih " + pobrisane.ToString(CultureInfo.InvariantCulture) + " odvecnih kopij odsekov (robovi cevi iz prejsnje razlicice).";
             // Axis bends that received a manhole point are renumbered immediately. Otherwise, if
             // any manhole still has an "L" name but is flagged as a non-manhole, the whole network
             // is renumbered once.
@@ -140,18 +140,18 @@ namespace Galtalio
                 {
                     if (!poRocaju.TryGetValue(p.Rocaj, out Element stari))
                         continue;
-                    bool prejJas = Vrednost(stari, "NI_JASEK") == "1";
+                    bool prejLom = Vrednost(stari, "NI_JASEK") == "1";
                     // The properties are copied into a new case-insensitive dictionary, so later
                     // edits in the window's item cannot reach the element being written.
                     stari.P = new Dictionary<string, string>(p.P, StringComparer.OrdinalIgnoreCase);
                     zapisi.Add(stari);
-                    bool zdaj = Vrednost(stari, "NI_JASEK") == "1";
+                    bool zdajLom = Vrednost(stari, "NI_JASEK") == "1";
                     // The flag is compared before and after the copy, because only a real change
                     // between bend and manhole needs a block swap and a renumber.
-                    if (stari.Vrsta == "JASEK" && prejJas != zdaj) // toggle lom/jasek: blok se zamenja
+                    if (stari.Vrsta == "JASEK" && prejLom != zdajLom) // toggle lom/jasek: blok se zamenja
                     {
                         nLomov++;
-                        if (!zdaj) spremeniLome.Add(stari.Rocaj);
+                        if (!zdajLom) spremeniLome.Add(stari.Rocaj);
                     }
                 }
                 if (zapisi.Count > 0)
@@ -161,7 +161,7 @@ namespace Galtalio
                     Zapisi(db, zapisi);
                     ed.WriteMessage("\nShranjeno: {0} {1}.\n", zapisi.Count, zapisi.Count == 1 ? "element" : "elementov");
                 }
-                bool prisvojeni = false;
+                bool preracunaj = false;
                 if (nLomov > 0)
                 {
                     // Only the elements that turned from a bend back into a manhole are handed
@@ -169,20 +169,20 @@ namespace Galtalio
                     // differs between a manhole and a bend.
                     Prestevilci(db, spremeniLome);
                     UrediJaske(db, Preberi(db), Nastavitve().StenaJaska);
-                    prisvojeni = true;
+                    preracunaj = true;
                 }
-                if (okno.PisavaOznak is double nova && Math.Abs(nova - pisava) > 1e-6) { _pisavaOznak = nova; _pisavaIzOkna = true; prisvojeni = true; }
+                if (okno.PisavaOznak is double nova && Math.Abs(nova - pisava) > 1e-6) { _pisavaOznak = nova; _pisavaIzOkna = true; preracunaj = true; }
                 // A recalculation after a bend toggle or a font change runs only for actions that
                 // do not do their own calculation or geometry pass. Insert, move, remove and the
                 // other geometry actions already end in PoGeometriji.
-                if (prisvojeni && (okno.Dejanje == DejanjeKanala.Zapri || okno.Dejanje == DejanjeKanala.Izberi || okno.Dejanje == DejanjeKanala.Pokazi || okno.Dejanje == DejanjeKanala.Nadaljuj || okno.Dejanje == DejanjeKanala.Profil || okno.Dejanje == DejanjeKanala.Napisi))
+                if (preracunaj && (okno.Dejanje == DejanjeKanala.Zapri || okno.Dejanje == DejanjeKanala.Izberi || okno.Dejanje == DejanjeKanala.Pokazi || okno.Dejanje == DejanjeKanala.Nadaljuj || okno.Dejanje == DejanjeKanala.Profil || okno.Dejanje == DejanjeKanala.Napisi))
                     opozorilo = Izracunaj(doc, Preberi(db), false) ?? "Racun ni uspel; razlog je v ukazni vrstici.";
                 // The window may return handles that are no longer in this pass's snapshot, so
                 // they are filtered through poRocaju instead of being indexed directly.
                 List<Element> izbraniEls = izbrani.Where(poRocaju.ContainsKey).Select(r => poRocaju[r]).ToList();
                 // Move, remove, continue and profile act on exactly one manhole. With any other
-                // selection icel is null and those cases do nothing.
-                Element icel = izbraniEls.Count == 1 && izbraniEls[0].Vrsta == "JASEK" ? izbraniEls[0] : null;
+                // selection izbranJasek is null and those cases do nothing.
+                Element izbranJasek = izbraniEls.Count == 1 && izbraniEls[0].Vrsta == "JASEK" ? izbraniEls[0] : null;
 
                 switch (okno.Dejanje)
                 {
@@ -210,12 +210,12 @@ namespace Galtalio
                             break;
                         }
                     case DejanjeKanala.Premakni:
-                        if (icel == null) break;
-                        opozorilo = PoGeometriji(doc, PremakniJasek(ed, db, els, icel));
+                        if (izbranJasek == null) break;
+                        opozorilo = PoGeometriji(doc, PremakniJasek(ed, db, els, izbranJasek));
                         break;
                     case DejanjeKanala.Odstrani:
-                        if (icel == null) break;
-                        string odstaranjen = OdstraniJasek(ed, db, els, icel);
+                        if (izbranJasek == null) break;
+                        string odstaranjen = OdstraniJasek(ed, db, els, izbranJasek);
                         // Renumbering runs only when the removal returned a non-empty message,
                         // which is taken as a sign that something was removed.
                         if (!string.IsNullOrEmpty(odstaranjen)) Prestevilci(db, null);
@@ -226,10 +226,10 @@ namespace Galtalio
                         opozorilo = PoGeometriji(doc, ObrniOdseke(db, izbraniEls.Where(e => e.Vrsta == "ODSEK").ToList()));
                         break;
                     case DejanjeKanala.Nadaljuj:
-                        if (icel == null) break;
+                        if (izbranJasek == null) break;
                         // A successful continuation ends the loop because it starts new drawing
                         // work. A failed one returns to the window.
-                        if (!Nadaljuj(doc, els, icel)) break;
+                        if (!Nadaljuj(doc, els, izbranJasek)) break;
                         return;
                     case DejanjeKanala.Profili:
                         opozorilo = UrediProfile(doc) ?? "Racun ni uspel; razlog je v ukazni vrstici.";
@@ -256,8 +256,8 @@ namespace Galtalio
                         opozorilo = MinimalniNakloni(doc, izbraniEls) ?? "Racun ni uspel; razlog je v ukazni vrstici.";
                         break;
                     case DejanjeKanala.Profil:
-                        if (icel == null) break;
-                        if (!ProfilVeje(doc, Preberi(db), icel)) break;
+                        if (izbranJasek == null) break;
+                        if (!ProfilVeje(doc, Preberi(db), izbranJasek)) break;
                         return;
                     case DejanjeKanala.IzbrisiKanal:
                         opozorilo = IzbrisiKanal(db, okno.KanalZaBrisanje ?? "", okno.BrisiProfile);
@@ -269,10 +269,10 @@ namespace Galtalio
                     case DejanjeKanala.Prikljuci:
                     case DejanjeKanala.Odklopi:
                         {
-                            string deloZadetek = okno.KanalZaDejanje ?? "";
+                            string kanal = okno.KanalZaDejanje ?? "";
                             bool slo = false;
-                            string msg = okno.Dejanje == DejanjeKanala.Prikljuci ? PrikljuciKanal(ed, db, Preberi(db), deloZadetek, out slo)
-                                                                                 : OdklopiKanal(db, Preberi(db), deloZadetek, out slo);
+                            string msg = okno.Dejanje == DejanjeKanala.Prikljuci ? PrikljuciKanal(ed, db, Preberi(db), kanal, out slo)
+                                                                                 : OdklopiKanal(db, Preberi(db), kanal, out slo);
                             if (slo) Prestevilci(db, null);
                             opozorilo = slo ? PoGeometriji(doc, msg) : msg;
                             izbrani = new List<string>();
@@ -280,14 +280,14 @@ namespace Galtalio
                         }
                     case DejanjeKanala.ObrniOs:
                         {
-                            string os = ObrniKanal(db, okno.KanalZaDejanje ?? "");
+                            string izid = ObrniKanal(db, okno.KanalZaDejanje ?? "");
                             // A result starting with "!" is an error text without the marker. No
                             // renumber or geometry pass follows it.
-                            if (os.StartsWith("!", StringComparison.Ordinal)) opozorilo = os.Substring(1);
+                            if (izid.StartsWith("!", StringComparison.Ordinal)) opozorilo = izid.Substring(1);
                             else
                             {
                                 Prestevilci(db, null);
-                                opozorilo = PoGeometriji(doc, os);
+                                opozorilo = PoGeometriji(doc, izid);
                             }
                             break;
                         }
@@ -381,13 +381,13 @@ namespace Galtalio
             Database db = doc.Database;
             List<Element> obstojeci = Preberi(db).Where(e => e.Vrsta == "JASEK").ToList();
 
-            ObjectId kakoOs = ObjectId.Null;
+            ObjectId izbranaOs = ObjectId.Null;
             List<Tc> os;
             var lomi = new List<int>();
             if (n.Narisi || zacetek != null)
                 os = NarisiOs(ed, db, obstojeci, zacetek, n.Sistem, lomi);
             else
-                os = IzberiOs(ed, db, out kakoOs);
+                os = IzberiOs(ed, db, out izbranaOs);
             // An axis needs at least two points. A cancelled pick or draw yields null and nothing
             // is exported.
             if (os == null || os.Count < 2) return false;
@@ -421,10 +421,10 @@ namespace Galtalio
 
             Izpisi(ed, Sporocilo(dxf));
             // The picked axis is deleted only when the external run produced a DXF and the axis
-            // came from a pick, since kakoOs stays null when the axis was drawn.
+            // came from a pick, since izbranaOs stays null when the axis was drawn.
             if (!File.Exists(dxf)) return false;
-            if (n.PobrisiOs && !kakoOs.IsNull)
-                Pobrisi(db, new[] { kakoOs });
+            if (n.PobrisiOs && !izbranaOs.IsNull)
+                Pobrisi(db, new[] { izbranaOs });
             // The highest handle is recorded before insertion, so the next edit can find the newly
             // inserted sections as those with higher handles.
             _prejNovi = NajvecjiRocaj(db);
