@@ -74,12 +74,12 @@ public static partial class UkaziKanala
         // A segment that starts within 0.05 of the manhole means flow already leaves it, so the
         // new line is drawn against the flow; otherwise a segment ending there supplies the DN,
         // material and class.
-        var naJasek = odseki.FirstOrDefault(o => Vtc(o.Tocke[0]).Do(jt) <= KanalJedro.DopustPovezave);
-        var odJaska = naJasek ?? odseki.FirstOrDefault(o => Vtc(o.Tocke[^1]).Do(jt) <= KanalJedro.DopustPovezave);
+        var izJaska = odseki.FirstOrDefault(o => Vtc(o.Tocke[0]).Do(jt) <= KanalJedro.DopustPovezave);
+        var sosednji = izJaska ?? odseki.FirstOrDefault(o => Vtc(o.Tocke[^1]).Do(jt) <= KanalJedro.DopustPovezave);
         var n = _zadnje!.Kopija();
         n.Sistem = Vrednost(jasek, "SISTEM") == "M" ? "M" : "F";
         n.Narisi = true;
-        n.STokom = naJasek == null;
+        n.STokom = izJaska == null;
         n.OdpriUrejanje = true;
         n.PobrisiOs = false;
         if (Stevilo(Vrednost(jasek, "DN_JASKA")) is double dnj) n.DnJaska = (int)dnj;
@@ -87,11 +87,11 @@ public static partial class UkaziKanala
         // "K"; an empty prefix falls back to the system default.
         string stara = new string(Vrednost(jasek, "IME").TakeWhile(c => !char.IsDigit(c)).ToArray());
         n.Predpona = stara != "" ? stara : KanalJedro.Predpona(n.Sistem);
-        if (odJaska != null)
+        if (sosednji != null)
         {
-            if (Stevilo(Vrednost(odJaska, "DN")) is double dn) n.Dn = (int)dn;
-            if (Vrednost(odJaska, "MATERIAL") != "") n.Material = Vrednost(odJaska, "MATERIAL");
-            n.Razred = Vrednost(odJaska, "RAZRED");
+            if (Stevilo(Vrednost(sosednji, "DN")) is double dn) n.Dn = (int)dn;
+            if (Vrednost(sosednji, "MATERIAL") != "") n.Material = Vrednost(sosednji, "MATERIAL");
+            n.Razred = Vrednost(sosednji, "RAZRED");
         }
         // Continuing with the flow keeps the manhole's channel; a side inflow gets a fresh channel
         // name not yet used in the drawing.
@@ -157,32 +157,32 @@ public static partial class UkaziKanala
         {
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             var osPl = (Polyline)tr.GetObject(cilj.Id, OpenMode.ForWrite);
-            var izbor = BrezRezultatov(cilj.P);
+            var podatki = BrezRezultatov(cilj.P);
             string kd = Vrednost(cilj, "KD_KON");
             // KD_KON is removed from the upstream part and carried only by the downstream part,
             // since the upstream part now ends at the new manhole.
-            izbor.Remove("KD_KON");
+            podatki.Remove("KD_KON");
             NastaviTocke(osPl, deli[0]);
-            osPl.XData = XData(izbor);
+            osPl.XData = XData(podatki);
             var drugi = new Polyline();
             for (int i = 0; i < deli[1].Count; i++) drugi.AddVertexAt(i, new Point2d(deli[1][i].X, deli[1][i].Y), 0, 0, 0);
             drugi.Layer = osPl.Layer;
             ms.AppendEntity(drugi);
             tr.AddNewlyCreatedDBObject(drugi, true);
-            var xz = new Dictionary<string, string>(izbor, StringComparer.OrdinalIgnoreCase);
+            var podatkiDrugega = new Dictionary<string, string>(podatki, StringComparer.OrdinalIgnoreCase);
             // Inflow keys are dropped from the downstream copy so the inflow is counted once, on
             // the upstream part.
-            foreach (var k in KljuciDotoka) xz.Remove(k); // dolvodni del ne nosi dotoka
-            if (kd != "") xz["KD_KON"] = kd; // KD_KON ostane na dolvodnem delu
-            drugi.XData = XData(xz);
-            var markica = new BlockReference(new Point3d(projTc.X, projTc.Y, 0), BlokJaskaZa(tr, db, dnJ, Nastavitve().StenaJaska));
+            foreach (var k in KljuciDotoka) podatkiDrugega.Remove(k); // dolvodni del ne nosi dotoka
+            if (kd != "") podatkiDrugega["KD_KON"] = kd; // KD_KON ostane na dolvodnem delu
+            drugi.XData = XData(podatkiDrugega);
+            var novJasek = new BlockReference(new Point3d(projTc.X, projTc.Y, 0), BlokJaskaZa(tr, db, dnJ, Nastavitve().StenaJaska));
             string sloj = "ZR-KAN-" + sistem + "-JASKI";
-            if (((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead)).Has(sloj)) markica.Layer = sloj;
-            var idJ = ms.AppendEntity(markica);
-            tr.AddNewlyCreatedDBObject(markica, true);
+            if (((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead)).Has(sloj)) novJasek.Layer = sloj;
+            var idJ = ms.AppendEntity(novJasek);
+            tr.AddNewlyCreatedDBObject(novJasek, true);
             // The application must be registered before XData is set on the new block reference.
             Registriraj(tr, db);
-            markica.XData = XData(new() { ["VRSTA"] = "JASEK", ["IME"] = ime, ["KANAL"] = kanal, ["SISTEM"] = sistem, ["DN_JASKA"] = Stev(dnJ) });
+            novJasek.XData = XData(new() { ["VRSTA"] = "JASEK", ["IME"] = ime, ["KANAL"] = kanal, ["SISTEM"] = sistem, ["DN_JASKA"] = Stev(dnJ) });
             tr.Commit();
             sporocilo = "Vrinjen jasek " + kanal + ime + "; odsek je razdeljen na dva, dotok ostane na gorvodnem.";
             return idJ.Handle.ToString();
@@ -196,25 +196,25 @@ public static partial class UkaziKanala
     private static string PremakniJasek(Editor ed, Database db, List<Element> elementi, Element jasek)
     {
         var ucs = ed.CurrentUserCoordinateSystem;
-        var tr0 = new Tc(jasek.X, jasek.Y);
+        var staroMesto = new Tc(jasek.X, jasek.Y);
         var pr = ed.GetPoint(new PromptPointOptions("\nNovo mesto jaska " + Vrednost(jasek, "IME") + ": ")
-            { UseBasePoint = true, BasePoint = Ucs(tr0, ucs) });
+            { UseBasePoint = true, BasePoint = Ucs(staroMesto, ucs) });
         if (pr.Status != PromptStatus.OK) return "";
         var t = Wcs(pr.Value, ucs);
         var doc = Application.DocumentManager.MdiActiveDocument!;
         int spr = 0;
         using (doc.LockDocument()) using (var tr = db.TransactionManager.StartTransaction())
         {
-            var bt = (BlockReference)tr.GetObject(jasek.Id, OpenMode.ForWrite);
+            var br = (BlockReference)tr.GetObject(jasek.Id, OpenMode.ForWrite);
             // The original Z of the block is kept; only X and Y follow the picked point.
-            bt.Position = new Point3d(t.X, t.Y, bt.Position.Z);
-            bt.XData = XData(BrezRezultatov(jasek.P));
+            br.Position = new Point3d(t.X, t.Y, br.Position.Z);
+            br.XData = XData(BrezRezultatov(jasek.P));
             foreach (var od in elementi.Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2))
             {
-                // Segments are matched against the old position tr0, captured before the move, so
+                // Segments are matched against the old position staroMesto, captured before the move, so
                 // both ends of a segment joining the manhole to itself are moved.
-                bool naZacetku = Vtc(od.Tocke[0]).Do(tr0) <= KanalJedro.DopustPovezave;
-                bool naKoncu = Vtc(od.Tocke[^1]).Do(tr0) <= KanalJedro.DopustPovezave;
+                bool naZacetku = Vtc(od.Tocke[0]).Do(staroMesto) <= KanalJedro.DopustPovezave;
+                bool naKoncu = Vtc(od.Tocke[^1]).Do(staroMesto) <= KanalJedro.DopustPovezave;
                 if (!naZacetku && !naKoncu) continue;
                 var pl = (Polyline)tr.GetObject(od.Id, OpenMode.ForWrite);
                 if (naZacetku) pl.SetPointAt(0, new Point2d(t.X, t.Y));
@@ -235,11 +235,11 @@ public static partial class UkaziKanala
     /// </summary>
     private static string OdstraniJasek(Editor ed, Database db, List<Element> elementi, Element jasek)
     {
-        var tr0 = new Tc(jasek.X, jasek.Y);
+        var mesto = new Tc(jasek.X, jasek.Y);
         string ime = Vrednost(jasek, "IME");
         var odseki = elementi.Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2).ToList();
-        var naKoncu = odseki.Where(o => Vtc(o.Tocke[^1]).Do(tr0) <= KanalJedro.DopustPovezave).ToList();
-        var naZacetku = odseki.Where(o => Vtc(o.Tocke[0]).Do(tr0) <= KanalJedro.DopustPovezave).ToList();
+        var naKoncu = odseki.Where(o => Vtc(o.Tocke[^1]).Do(mesto) <= KanalJedro.DopustPovezave).ToList();
+        var naZacetku = odseki.Where(o => Vtc(o.Tocke[0]).Do(mesto) <= KanalJedro.DopustPovezave).ToList();
         // The first removal of an intermediate manhole only marks it NI_JASEK, keeping the point
         // in the channel; a second call on the same point merges the two segments.
         if (naKoncu.Count == 1 && naZacetku.Count == 1 && Vrednost(jasek, "NI_JASEK") != "1")
@@ -257,17 +257,17 @@ public static partial class UkaziKanala
                 var zgor = (Polyline)tr.GetObject(naKoncu[0].Id, OpenMode.ForWrite);
                 // After merging the two vertex lists, every point within 0.05 of the removed
                 // manhole is filtered out, so the joint vertex disappears.
-                var zdrui = KanalJedro.Zdruzi(naKoncu[0].Tocke.Select(Vtc).ToList(), naZacetku[0].Tocke.Select(Vtc).ToList())
-                    .Where(x => x.Do(tr0) > KanalJedro.DopustPovezave).ToList();
-                NastaviTocke(zgor, zdrui);
-                var xz = BrezRezultatov(naKoncu[0].P);
-                KanalJedro.ZdruziDotok(xz, naZacetku[0].P);
+                var zdruzene = KanalJedro.Zdruzi(naKoncu[0].Tocke.Select(Vtc).ToList(), naZacetku[0].Tocke.Select(Vtc).ToList())
+                    .Where(x => x.Do(mesto) > KanalJedro.DopustPovezave).ToList();
+                NastaviTocke(zgor, zdruzene);
+                var podatki = BrezRezultatov(naKoncu[0].P);
+                KanalJedro.ZdruziDotok(podatki, naZacetku[0].P);
                 // The merged segment takes KD_KON only from the downstream segment, since its end
                 // is now that segment's end.
-                xz.Remove("KD_KON"); // KD_KON se prevzame od dolvodnega odseka
+                podatki.Remove("KD_KON"); // KD_KON se prevzame od dolvodnega odseka
                 if (Vrednost(naZacetku[0], "KD_KON") != "")
-                    xz["KD_KON"] = Vrednost(naZacetku[0], "KD_KON");
-                zgor.XData = XData(xz);
+                    podatki["KD_KON"] = Vrednost(naZacetku[0], "KD_KON");
+                zgor.XData = XData(podatki);
                 tr.Commit();
             }
             // Deletion comes after the transaction commits, so the upstream polyline already
