@@ -23,7 +23,7 @@ namespace Galtalio
             var odseki = el.Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2)
                            .ToList();
             // Only sections accepted by OznakaGaltalio.JeMoj serve as originals to compare against.
-            var vsi = odseki.Where(OznakaGaltalio.JeMoj).ToList();
+            var oznaceni = odseki.Where(OznakaGaltalio.JeMoj).ToList();
             var brisi = new List<ObjectId>();
             // Only sections accepted by JeKopija can be deleted: an edge copy lies beside its pipe,
             // so neither of its ends sits on a manhole.
@@ -37,7 +37,7 @@ namespace Galtalio
                 // sit the same distance (within 0.005) from a marked section, with that distance
                 // above 0.0001 and below 1. The lower bound keeps a section from matching itself
                 // or an exact overlay.
-                if (vsi.Any(p => p.Tocke.Count == o.Tocke.Count
+                if (oznaceni.Any(p => p.Tocke.Count == o.Tocke.Count
                                  && Math.Abs(Vtc(p.Tocke[0]).Do(a)
                                              - Vtc(p.Tocke[p.Tocke.Count - 1]).Do(b)) < 0.005
                                  && Vtc(p.Tocke[0]).Do(a) > 0.0001

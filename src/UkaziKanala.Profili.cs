@@ -212,11 +212,11 @@ public static partial class UkaziKanala
                 double? sx = Stevilo(p.TryGetValue("SX", out string sxTekst) ? sxTekst : "");
                 double? sy = Stevilo(p.TryGetValue("SY", out string syTekst) ? syTekst : "");
                 if (sx == null || sy == null) continue;
-                double ob = Stevilo(p.TryGetValue("SKOT", out string kotTekst) ? kotTekst : "") ?? 0.0;
+                double kot = Stevilo(p.TryGetValue("SKOT", out string kotTekst) ? kotTekst : "") ?? 0.0;
                 // When several labels point to the same element, the last one found in model space
                 // replaces the earlier ones. The entry holds the position, SX, SY and an angle
                 // that defaults to 0.
-                znaki[z] = new[] { b.Position.X, b.Position.Y, sx.Value, sy.Value, ob };
+                znaki[z] = new[] { b.Position.X, b.Position.Y, sx.Value, sy.Value, kot };
             }
             tr.Commit();
         }

@@ -19,9 +19,9 @@ namespace Galtalio {
         /// points yields n-2 new manholes and n-2 new segments.
         /// </summary>
         private static System.Collections.Generic.List<string> TockeVLomih(Database db) {
-            var gruce = new System.Collections.Generic.List<string>();
+            var noviJaski = new System.Collections.Generic.List<string>();
             var odseki = Preberi(db).Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count > 2).ToList();
-            if (odseki.Count == 0) return gruce;
+            if (odseki.Count == 0) return noviJaski;
             using (Application.DocumentManager.MdiActiveDocument.LockDocument()) {
                 using (var tr = db.TransactionManager.StartTransaction()) {
                     var prostor = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
@@ -67,7 +67,7 @@ namespace Galtalio {
                                 // The manhole layer is set only if it already exists; otherwise
                                 // the block stays on the current layer.
                                 if (tabelaSlojev.Has(slojJaska)) jasek.Layer = slojJaska;
-                                gruce.Add(prostor.AppendEntity(jasek).Handle.ToString());
+                                noviJaski.Add(prostor.AppendEntity(jasek).Handle.ToString());
                                 tr.AddNewlyCreatedDBObject(jasek, true);
                                 jasek.XData = XData(new Dictionary<string, string> {
                                     {"VRSTA", "JASEK"}, {"IME", ""}, {"KANAL", Vrednost(el, "KANAL")}, {"SISTEM", sistem}, {"NI_JASEK", "1"}});
@@ -76,7 +76,7 @@ namespace Galtalio {
                     tr.Commit();
                 }
             }
-            return gruce;
+            return noviJaski;
         }
 
         /// <summary>
