@@ -183,9 +183,9 @@ namespace Galtalio
             }
             // Surfaces are appended, not merged by type, so two STREHA entries stay as two
             // entries.
-            var po = Ploskev.Preberi(gor.TryGetValue("PLOSKVE", out var ng) ? ng : "");
-            po.AddRange(Ploskev.Preberi(dol.TryGetValue("PLOSKVE", out var nd) ? nd : ""));
-            var niz = Ploskev.Zapisi(po);
+            var ploskve = Ploskev.Preberi(gor.TryGetValue("PLOSKVE", out var ng) ? ng : "");
+            ploskve.AddRange(Ploskev.Preberi(dol.TryGetValue("PLOSKVE", out var nd) ? nd : ""));
+            var niz = Ploskev.Zapisi(ploskve);
             // Zapisi drops surfaces with M2 <= 0, so an all-empty result removes the key.
             if (niz != "") gor["PLOSKVE"] = niz;
             else gor.Remove("PLOSKVE");
@@ -207,11 +207,11 @@ namespace Galtalio
             var naj = -1;
             // The search radius shrinks to the best distance so far, so the closest manhole within
             // dopust wins, and on a tie the earlier one.
-            var dn = dopust;
+            var polmer = dopust;
             for (var i = 0; i < jaski.Count; i++)
             {
                 var d = jaski[i].Do(p);
-                if (d <= dn) { dn = d; naj = i; }
+                if (d <= polmer) { polmer = d; naj = i; }
             }
             return naj;
         }
@@ -231,11 +231,11 @@ namespace Galtalio
                 // Axes with fewer than two points get no entry at all, unlike unlinked ends, which
                 // get "".
                 if (kv.Value.Count < 2) continue;
-                int kaj = NajblizjiJasek(poz, kv.Value[0], DopustPovezave);
+                int odkod = NajblizjiJasek(poz, kv.Value[0], DopustPovezave);
                 int kam = NajblizjiJasek(poz, kv.Value[kv.Value.Count - 1], DopustPovezave);
                 r[kv.Key] = new PovezavaOdseka
                 {
-                    Od = kaj >= 0 ? jaski[kaj].Rocaj : "",
+                    Od = odkod >= 0 ? jaski[odkod].Rocaj : "",
                     Do = kam >= 0 ? jaski[kam].Rocaj : "",
                 };
             }
@@ -366,10 +366,10 @@ namespace Galtalio
                 if (mat != "DN") d.Add(mat);
                 d.Add("L " + Lepo(p.Dolzina, 1) + " m");
                 if (p.Lomov > 0) d.Add(p.Lomov == 1 ? "1 lom" : (p.Lomov.ToString(CultureInfo.InvariantCulture) + " lomi"));
-                var nag = p.Vrednost("PADEC_IZR");
-                if (nag != "") d.Add("I " + Lepo(nag, 1) + " ‰");
-                var hit = p.Vrednost("V_IZR");
-                if (hit != "") d.Add("v " + Lepo(hit, 2) + " m/s");
+                var padec = p.Vrednost("PADEC_IZR");
+                if (padec != "") d.Add("I " + Lepo(padec, 1) + " ‰");
+                var hitrost = p.Vrednost("V_IZR");
+                if (hitrost != "") d.Add("v " + Lepo(hitrost, 2) + " m/s");
             }
             if (!p.ImaRezultat) d.Add("ni izracuna");
             return string.Join(" · ", d);
