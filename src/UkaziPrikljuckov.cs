@@ -37,38 +37,38 @@ namespace Galtalio
             string mod = vir == VirKanal ? "kanal" : "vodovod";
             if (!Licenca.ImaModul(mod)) { ed.WriteMessage("\n" + Licenca.BrezModula(mod) + "\n"); return; }
             Database db = dok.Database;
-            bool k = vir == VirKanal;
+            bool jeKanal = vir == VirKanal;
 
             string mat = Beseda(ed, "\nMaterial prikljucka",
-                k ? new[] { "PVC", "PP", "PE" } : new[] { "PE" }, k ? _matKanal : "PE");
+                jeKanal ? new[] { "PVC", "PP", "PE" } : new[] { "PE" }, jeKanal ? _matKanal : "PE");
             if (mat == null) return;
-            int dn = Celo(ed, k ? "\nDN prikljucka (mm)" : "\nZunanji premer d (mm)", k ? _dnKanal : _dnVod);
+            int dn = Celo(ed, jeKanal ? "\nDN prikljucka (mm)" : "\nZunanji premer d (mm)", jeKanal ? _dnKanal : _dnVod);
             if (dn <= 0) return;
             // Chosen material and DN become the defaults for the next call of the command in this
             // session; water connections always use PE.
-            if (k) { _matKanal = mat; _dnKanal = dn; } else { _dnVod = dn; }
+            if (jeKanal) { _matKanal = mat; _dnKanal = dn; } else { _dnVod = dn; }
 
-            Matrix3d tuk = ed.CurrentUserCoordinateSystem;
+            Matrix3d ucs = ed.CurrentUserCoordinateSystem;
             int narisano = 0;
             while (true)
             {
                 PromptPointResult rp = ed.GetPoint(new PromptPointOptions("\nTocka na objektu (zacetek prikljucka), Enter = konec: ") { AllowNone = true });
                 if (rp.Status != PromptStatus.OK) break;
-                PromptPointOptions o2 = new PromptPointOptions(k
+                PromptPointOptions o2 = new PromptPointOptions(jeKanal
                         ? "\nTocka na kanalu (odsek ali jasek): "
                         : "\nTocka na vodu: ") { UseBasePoint = true, BasePoint = rp.Value };
                 PromptPointResult rk = ed.GetPoint(o2);
                 if (rk.Status != PromptStatus.OK) break;
 
                 // obe tocki iz UCS v WCS
-                Point3d q = rp.Value.TransformBy(tuk);
-                Point3d r = rk.Value.TransformBy(tuk);
+                Point3d q = rp.Value.TransformBy(ucs);
+                Point3d r = rk.Value.TransformBy(ucs);
 
                 string opis;
                 Point2d? na = Pripni(db, vir, new Point2d(r.X, r.Y), out opis);
                 if (na == null)
                 {
-                    ed.WriteMessage("\nNa tem mestu ni {0} (do 1 m).\n", k ? "odseka ali jaska kanala" : "voda");
+                    ed.WriteMessage("\nNa tem mestu ni {0} (do 1 m).\n", jeKanal ? "odseka ali jaska kanala" : "voda");
                     continue;
                 }
                 var p = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase)
@@ -78,7 +78,7 @@ namespace Galtalio
                     ["MATERIAL"] = mat,
                     ["DN"] = dn.ToString(System.Globalization.CultureInfo.InvariantCulture)
                 };
-                if (k)
+                if (jeKanal)
                 {
                     // kanal: se vprasa se kota dna prikljucka ob objektu
                     PromptResult rKota = ed.GetString(new PromptStringOptions(
@@ -105,7 +105,7 @@ namespace Galtalio
             if (narisano > 0)
             {
                 ed.WriteMessage("\nPrikljuckov: {0}. Kote, padec, tlak in popis dobis z racunom ({1}).\n",
-                    narisano, k ? "ZRKANALRACUN" : "ZRVODOVODRACUN");
+                    narisano, jeKanal ? "ZRKANALRACUN" : "ZRVODOVODRACUN");
             }
         }
 
@@ -114,10 +114,10 @@ namespace Galtalio
         static Point2d? Pripni(Database db, string vir, Point2d p, out string opis)
         {
             opis = "";
-            Point2d? najdi = null;
+            Point2d? najdena = null;
             // Search radius in drawing units; it shrinks to each accepted distance, so the nearest
             // candidate within 1 m wins.
-            double eno = 1.0;
+            double polmer = 1.0;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 foreach (ObjectId id in (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
@@ -140,8 +140,8 @@ namespace Galtalio
                         // A manhole snaps only within 0.6 m even while the best distance is still
                         // 1 m; a VOZLISCE block is skipped here and never matched as a pipe, so
                         // nodes never capture the connection.
-                        if (d < Math.Min(eno, 0.6) && vr == "JASEK")
-                        { eno = d; najdi = new Point2d(br.Position.X, br.Position.Y);
+                        if (d < Math.Min(polmer, 0.6) && vr == "JASEK")
+                        { polmer = d; najdena = new Point2d(br.Position.X, br.Position.Y);
                           string nm; opis = "jasek " + (p2.TryGetValue("IME", out nm) ? nm : ""); }
                         continue;
                     }
@@ -155,13 +155,13 @@ namespace Galtalio
                         // Sections compete against the best distance so far, so a section nearer
                         // than an already found manhole takes over, and ties keep the earlier
                         // entity.
-                        if (d < eno)
-                        { eno = d; najdi = new Point2d(blizu3.X, blizu3.Y); opis = vr == "ODSEK" ? "odsek" : "vod"; }
+                        if (d < polmer)
+                        { polmer = d; najdena = new Point2d(blizu3.X, blizu3.Y); opis = vr == "ODSEK" ? "odsek" : "vod"; }
                     }
                 }
                 tr.Commit();
             }
-            return najdi;
+            return najdena;
         }
 
         /// <summary>Naslednje prosto ime PR1, VP2, ... po obstoječih imenih.</summary>
@@ -192,8 +192,8 @@ namespace Galtalio
                     lt.UpgradeOpen();
                     // Layer color is set only when the layer is created; an existing layer keeps
                     // its own color.
-                    var plo = new LayerTableRecord { Name = layer, Color = Autodesk_Barva(vir == VirKanal ? (short)25 : (short)5) };
-                    lt.Add(plo); tr.AddNewlyCreatedDBObject(plo, true);
+                    var sloj = new LayerTableRecord { Name = layer, Color = Autodesk_Barva(vir == VirKanal ? (short)25 : (short)5) };
+                    lt.Add(sloj); tr.AddNewlyCreatedDBObject(sloj, true);
                 }
                 RegAppTable rt = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
                 if (!rt.Has(Aplikacija))
