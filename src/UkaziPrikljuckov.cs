@@ -192,7 +192,7 @@ namespace Galtalio
                     lt.UpgradeOpen();
                     // Layer color is set only when the layer is created; an existing layer keeps
                     // its own color.
-                    var sloj = new LayerTableRecord { Name = layer, Color = Autodesk_Barva(vir == VirKanal ? (short)25 : (short)5) };
+                    var sloj = new LayerTableRecord { Name = layer, Color = Barva(vir == VirKanal ? (short)25 : (short)5) };
                     lt.Add(sloj); tr.AddNewlyCreatedDBObject(sloj, true);
                 }
                 RegAppTable rt = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
@@ -215,7 +215,7 @@ namespace Galtalio
             }
         }
 
-        static Color Autodesk_Barva(short aci) { return Color.FromColorIndex(ColorMethod.ByAci, aci); }
+        static Color Barva(short aci) { return Color.FromColorIndex(ColorMethod.ByAci, aci); }
 
         /// <summary>Priključek, prebran iz risbe.</summary>
         public sealed class Prikljucek
@@ -254,20 +254,20 @@ namespace Galtalio
         public static string Json(Database db, string vir)
         {
             return "[" + string.Join(",", Preberi(db, vir).Select(e =>
-                "{\"id\":" + ob(e.Rocaj) + ",\"ime\":" + ob(e.Ime) +
+                "{\"id\":" + Niz(e.Rocaj) + ",\"ime\":" + Niz(e.Ime) +
                 ",\"tocke\":[" + string.Join(",", e.Tocke.Select(t =>
                     "[" + t.X.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "," +
                     t.Y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "]")) + "]" +
-                ",\"material\":" + ob(e.P.TryGetValue("MATERIAL", out var m) ? m : "") +
-                ",\"dn\":" + oc(e.P, "DN") + ",\"razred\":" + ob(e.P.TryGetValue("RAZRED", out var rz) ? rz : "") +
-                ",\"kota_objekt\":" + oc(e.P, "KOTA_OBJEKT") +
-                ",\"kt_objekt\":" + oc(e.P, "KT_OBJEKT") +
-                ",\"pe\":" + oc(e.P, "PE") +
-                ",\"q_dodatni\":" + oc(e.P, "Q_DODATNI") + "}")) + "]";
+                ",\"material\":" + Niz(e.P.TryGetValue("MATERIAL", out var m) ? m : "") +
+                ",\"dn\":" + StevAliNull(e.P, "DN") + ",\"razred\":" + Niz(e.P.TryGetValue("RAZRED", out var rz) ? rz : "") +
+                ",\"kota_objekt\":" + StevAliNull(e.P, "KOTA_OBJEKT") +
+                ",\"kt_objekt\":" + StevAliNull(e.P, "KT_OBJEKT") +
+                ",\"pe\":" + StevAliNull(e.P, "PE") +
+                ",\"q_dodatni\":" + StevAliNull(e.P, "Q_DODATNI") + "}")) + "]";
         }
 
-        internal static string ob(string s) { return Json_Niz(s); }
-        internal static string oc(System.Collections.Generic.Dictionary<string, string> p, string k)
+        internal static string Niz(string s) { return Json_Niz(s); }
+        internal static string StevAliNull(System.Collections.Generic.Dictionary<string, string> p, string k)
         {
             // A missing or non-numeric value is written as JSON null, not as 0; numbers keep at
             // most three decimals.
