@@ -222,12 +222,12 @@ namespace Galtalio
                             + (Izracunaj(doc, null, null) ?? "Racun ni uspel; razlog je v ukazni vrstici.");
                         continue;
                     case DejanjeVodovoda.ObrniOs:
-                        string napakaOs = ObrniVod(db, okno.VodZaDejanje ?? "");
+                        string izid = ObrniVod(db, okno.VodZaDejanje ?? "");
                         // A result starting with "!" marks a failure: the text after it is shown
                         // as is and no recalculation runs. Any other result is followed by a
                         // recalculation message.
-                        sporocilo = napakaOs.StartsWith("!", StringComparison.Ordinal) ? napakaOs.Substring(1)
-                            : napakaOs + " " + (Izracunaj(doc, null, null) ?? "Racun ni uspel; razlog je v ukazni vrstici.");
+                        sporocilo = izid.StartsWith("!", StringComparison.Ordinal) ? izid.Substring(1)
+                            : izid + " " + (Izracunaj(doc, null, null) ?? "Racun ni uspel; razlog je v ukazni vrstici.");
                         izbrani = new List<string>();
                         continue;
                     case DejanjeVodovoda.Oznake:
@@ -289,9 +289,9 @@ namespace Galtalio
             // When drawing starts from a node, the new pipe keeps the name of a pipe already
             // ending there, picked the same way as in Postavke. Otherwise the next free name is
             // generated from the existing ones.
-            string na = zacetek != null ? Preberi(db).Where(e => e.Vrsta == "VOD" && Konec(e, new Tc(zacetek.X, zacetek.Y)))
+            string vodNaZacetku = zacetek != null ? Preberi(db).Where(e => e.Vrsta == "VOD" && Konec(e, new Tc(zacetek.X, zacetek.Y)))
                 .Select(e => V(e.P, "VOD")).Where(x => x != "").OrderBy(x => x, Comparer<string>.Create(KanalJedro.PrimerjajImena)).FirstOrDefault() : null;
-            _novVod.Vod = na ?? VodovodJedro.NaslednjiVod(obstojeci);
+            _novVod.Vod = vodNaZacetku ?? VodovodJedro.NaslednjiVod(obstojeci);
             var okno = new VodovodNovOkno(_novVod);
             // Cancelling the dialog returns an empty list, and the caller then does nothing.
             if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalWindow(okno) != true || okno.Izbrano == null) return narisani;
@@ -326,15 +326,15 @@ namespace Galtalio
                 // Enter, Esc or the Konec keyword all end drawing; pipes already made are kept.
                 if (tocka.Status != PromptStatus.OK) break;
                 Point3d wcs = tocka.Value.TransformBy(ucs);
-                string rocaj = Vozlisce(db, new Tc(wcs.X, wcs.Y), out Tc prva);
+                string rocaj = Vozlisce(db, new Tc(wcs.X, wcs.Y), out Tc polozaj);
                 // A null handle from Vozlisce ends drawing just like cancelling.
                 if (rocaj == null) break;
                 // Picking the same node twice in a row makes no pipe, so no zero-length segment is
                 // drawn. The point still becomes the new start.
                 if (prejsnji != null && prejsnji != rocaj)
-                    narisani.Add(NovVod(db, prejsnjaTocka, prva, material, dn, razred, _novVod.Vod));
+                    narisani.Add(NovVod(db, prejsnjaTocka, polozaj, material, dn, razred, _novVod.Vod));
                 prejsnji = rocaj;
-                prejsnjaTocka = prva;
+                prejsnjaTocka = polozaj;
             }
             return narisani;
         }
@@ -381,13 +381,13 @@ namespace Galtalio
             Tc prejsnjaTocka = default;
             foreach (Tc t in tocke)
             {
-                string rocaj = Vozlisce(db, t, out Tc prva);
+                string rocaj = Vozlisce(db, t, out Tc polozaj);
                 // As in manual drawing, consecutive points snapping to the same node create no
                 // pipe.
                 if (prejsnji != null && prejsnji != rocaj)
-                    narisani.Add(NovVod(db, prejsnjaTocka, prva, material, dn, razred, _novVod.Vod));
+                    narisani.Add(NovVod(db, prejsnjaTocka, polozaj, material, dn, razred, _novVod.Vod));
                 prejsnji = rocaj;
-                prejsnjaTocka = prva;
+                prejsnjaTocka = polozaj;
             }
 
             // The source polyline is erased only when at least one pipe was made from it.
