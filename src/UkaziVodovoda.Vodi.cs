@@ -233,19 +233,19 @@ namespace Galtalio
             Tc konec = zacetek ? vod.Tocke[0] : vod.Tocke[n - 1];
             Tc blizu = zacetek ? vod.Tocke[1] : vod.Tocke[n - 2];
             Element staro = elementi.FirstOrDefault(e => e.Vrsta == "VOZLISCE" && new Tc(e.X, e.Y).Do(konec) <= Dopust);
-            double dol = konec.Do(blizu);
+            double dolzina = konec.Do(blizu);
             // Below 0.02 m the moved end would sit almost on the neighbouring vertex.
-            if (dol < 0.02)
+            if (dolzina < 0.02)
                 return "Prva daljica voda je prekratka.";
             // daljica se ne sme obrniti: pri kratki se gre do polovice
-            double dnova = Math.Min(0.5, dol / 2);
-            // Linear interpolation from the end towards the neighbour by dnova/dol.
-            Tc nt = new Tc(konec.X + (blizu.X - konec.X) * dnova / dol, konec.Y + (blizu.Y - konec.Y) * dnova / dol);
+            double odmik = Math.Min(0.5, dolzina / 2);
+            // Linear interpolation from the end towards the neighbour by odmik/dolzina.
+            Tc nt = new Tc(konec.X + (blizu.X - konec.X) * odmik / dolzina, konec.Y + (blizu.Y - konec.Y) * odmik / dolzina);
             List<Tc> nove = new List<Tc>(vod.Tocke);
             nove[zacetek ? 0 : n - 1] = nt;
             NastaviVod(db, vod.Id, nove);
             NovoVozlisce(db, nt, elementi);
-            return "Vod odklopljen od vozlisca " + (staro != null ? V(staro.P, "IME") : "") + "; konec ima novo vozlisce " + KanalJedro.Lepo(dnova, 2) + " m stran.";
+            return "Vod odklopljen od vozlisca " + (staro != null ? V(staro.P, "IME") : "") + "; konec ima novo vozlisce " + KanalJedro.Lepo(odmik, 2) + " m stran.";
         }
 
         /// <summary>
@@ -309,11 +309,11 @@ namespace Galtalio
             if (odseki.Count == 0)
                 return "!Vod " + naslov + " nima odsekov.";
 
-            Element vozlAt(Tc t) => vozl.FirstOrDefault(v => new Tc(v.X, v.Y).Do(t) <= Dopust);
+            Element VozliscePoTocki(Tc t) => vozl.FirstOrDefault(v => new Tc(v.X, v.Y).Do(t) <= Dopust);
             Dictionary<string, List<Tuple<Element, Element>>> sosedi = new Dictionary<string, List<Tuple<Element, Element>>>(StringComparer.OrdinalIgnoreCase);
             foreach (Element o in odseki)
             {
-                Element a = vozlAt(o.Tocke[0]), b = vozlAt(o.Tocke[o.Tocke.Count - 1]);
+                Element a = VozliscePoTocki(o.Tocke[0]), b = VozliscePoTocki(o.Tocke[o.Tocke.Count - 1]);
                 // Each segment must start and end on two different nodes, or the adjacency map
                 // would be wrong.
                 if (a == null || b == null || a == b)
@@ -341,49 +341,49 @@ namespace Galtalio
             // used.
             string zac = kon.FirstOrDefault(k => elementi.Count(e => e.Vrsta == "VOD" && Konec(e, new Tc(vozl.First(v => v.Rocaj == k).X, vozl.First(v => v.Rocaj == k).Y))) == 1) ?? kon[0];
 
-            List<Element> oz = new List<Element> { vozl.First(v => v.Rocaj == zac) };
-            List<Element> oj = new List<Element>();
+            List<Element> vozliscaPoti = new List<Element> { vozl.First(v => v.Rocaj == zac) };
+            List<Element> vodiPoti = new List<Element>();
             while (true)
             {
-                Element tek = oz[oz.Count - 1];
+                Element tek = vozliscaPoti[vozliscaPoti.Count - 1];
                 // Take the first segment at the current node not yet walked, by Id; with at most
                 // two entries per node this follows the chain and stops at the far end.
-                Tuple<Element, Element> d = sosedi[tek.Rocaj].FirstOrDefault(t => oj.All(o => o.Id != t.Item1.Id));
-                if (d == null) break;
-                oj.Add(d.Item1);
-                oz.Add(d.Item2);
+                Tuple<Element, Element> korak = sosedi[tek.Rocaj].FirstOrDefault(t => vodiPoti.All(o => o.Id != t.Item1.Id));
+                if (korak == null) break;
+                vodiPoti.Add(korak.Item1);
+                vozliscaPoti.Add(korak.Item2);
             }
 
-            List<string> imena = oz.Select(x => V(x.P, "IME")).ToList();
+            List<string> imena = vozliscaPoti.Select(x => V(x.P, "IME")).ToList();
             imena.Reverse();
             using (DocumentLock zl = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                for (int i = 0; i < oj.Count; i++)
+                for (int i = 0; i < vodiPoti.Count; i++)
                 {
-                    List<Tc> t = new List<Tc>(oj[i].Tocke);
+                    List<Tc> t = new List<Tc>(vodiPoti[i].Tocke);
                     // A segment whose first vertex lies on the walk node before it runs along the
                     // walk direction and is reversed; one already running the other way is left as
                     // it is.
-                    if (t[0].Do(new Tc(oz[i].X, oz[i].Y)) <= Dopust)
+                    if (t[0].Do(new Tc(vozliscaPoti[i].X, vozliscaPoti[i].Y)) <= Dopust)
                         t.Reverse();
-                    Polyline p = (Polyline)tr.GetObject(oj[i].Id, OpenMode.ForWrite);
+                    Polyline p = (Polyline)tr.GetObject(vodiPoti[i].Id, OpenMode.ForWrite);
                     NastaviTocke(p, t);
                     // Results are cleared on every walked segment, including ones whose direction
                     // was unchanged.
-                    p.XData = XData(BrezRezultatov(oj[i].P));
+                    p.XData = XData(BrezRezultatov(vodiPoti[i].P));
                 }
-                for (int i = 0; i < oz.Count; i++)
+                for (int i = 0; i < vozliscaPoti.Count; i++)
                 {
-                    Dictionary<string, string> par = BrezRezultatov(oz[i].P);
+                    Dictionary<string, string> par = BrezRezultatov(vozliscaPoti[i].P);
                     // Node names are reassigned in reverse walk order, so for nodes A, B, C the
                     // new names are C, B, A and the first name written is the old last one.
                     par["IME"] = imena[i];
-                    ((Entity)tr.GetObject(oz[i].Id, OpenMode.ForWrite)).XData = XData(par);
+                    ((Entity)tr.GetObject(vozliscaPoti[i].Id, OpenMode.ForWrite)).XData = XData(par);
                 }
                 tr.Commit();
             }
-            return "Os voda " + naslov + " je obrnjena: " + oj.Count.ToString(CultureInfo.InvariantCulture) + " odsekov, " + imena[0] + " je zdaj prvo vozlisce.";
+            return "Os voda " + naslov + " je obrnjena: " + vodiPoti.Count.ToString(CultureInfo.InvariantCulture) + " odsekov, " + imena[0] + " je zdaj prvo vozlisce.";
         }
 
         /// <summary>Prosti konci voda z dano oznako: vozlisce na koncu, odsek in ali je to zacetek odseka.</summary>
