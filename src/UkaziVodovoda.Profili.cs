@@ -83,11 +83,11 @@ namespace Galtalio
             using (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                var txt = (BlockReference)tr.GetObject(v.Id, OpenMode.ForWrite);
-                txt.Position = new Point3d(t.X, t.Y, txt.Position.Z);
+                var br = (BlockReference)tr.GetObject(v.Id, OpenMode.ForWrite);
+                br.Position = new Point3d(t.X, t.Y, br.Position.Z);
                 // Moving geometry invalidates computed results, so they are cleared on the node
                 // and on every attached pipe.
-                txt.XData = XData(BrezRezultatov(v.P));
+                br.XData = XData(BrezRezultatov(v.P));
                 foreach (var vod in elementi.Where(e => e.Vrsta == "VOD" && Konec(e, stara)))
                 {
                     var tocke = new List<Tc>(vod.Tocke);
@@ -225,15 +225,15 @@ namespace Galtalio
             // Nodes passed in are used in order, and only the missing ones are asked for.
             var od = vozlisca.Count > 0 ? vozlisca[0] : IzberiVozlisce(ed, db, "\nZacetno vozlisce profila: ");
             if (od == null) return null;
-            var dok = vozlisca.Count > 1 ? vozlisca[1] : IzberiVozlisce(ed, db, "\nKoncno vozlisce profila (od " + V(od.P, "IME") + "): ");
-            if (dok == null) return null;
+            var koncno = vozlisca.Count > 1 ? vozlisca[1] : IzberiVozlisce(ed, db, "\nKoncno vozlisce profila (od " + V(od.P, "IME") + "): ");
+            if (koncno == null) return null;
             // A profile needs two distinct nodes.
-            if (dok.Id == od.Id)
+            if (koncno.Id == od.Id)
             {
                 ed.WriteMessage("\nZacetno in koncno vozlisce sta isto ({0}) - izberi dve razlicni vozlisci.\n", V(od.P, "IME"));
                 return null;
             }
-            var r = ed.GetPoint(new PromptPointOptions("\nIzhodisce profila " + V(od.P, "IME") + "-" + V(dok.P, "IME") + " (levo spodaj, zacetek tabele): "));
+            var r = ed.GetPoint(new PromptPointOptions("\nIzhodisce profila " + V(od.P, "IME") + "-" + V(koncno.P, "IME") + " (levo spodaj, zacetek tabele): "));
             if (r.Status != PromptStatus.OK) return null;
             var izh = r.Value.TransformBy(ed.CurrentUserCoordinateSystem);
             int mh = Celo(ed, "\nVodoravno merilo 1:", 1000);
@@ -246,7 +246,7 @@ namespace Galtalio
             var pr = new ProfilKanala
             {
                 Oznaka = "VP" + naslednji,
-                Od = od.Rocaj, Do = dok.Rocaj,
+                Od = od.Rocaj, Do = koncno.Rocaj,
                 X = izh.X, Y = izh.Y, Mh = mh, Mv = mv,
                 Vrste = VodovodJedro.VrsticeProfila,
             };
@@ -271,11 +271,11 @@ namespace Galtalio
             var db = doc.Database;
             var profili = ProfiliVRisbi(db);
             if (profili.Count == 0) return "V risbi ni profila vodovoda. Naredi ga z ZRVODOVODPROFIL.";
-            var vozlisca = Preberi(db);
+            var elementi = Preberi(db);
             foreach (var pr in profili)
             {
-                pr.OdIme = V(vozlisca.FirstOrDefault(e => e.Rocaj == pr.Od)?.P, "IME");
-                pr.DoIme = V(vozlisca.FirstOrDefault(e => e.Rocaj == pr.Do)?.P, "IME");
+                pr.OdIme = V(elementi.FirstOrDefault(e => e.Rocaj == pr.Od)?.P, "IME");
+                pr.DoIme = V(elementi.FirstOrDefault(e => e.Rocaj == pr.Do)?.P, "IME");
             }
             var okno = new KanalProfilOkno(profili, "PROFILI VODOVODA");
             // Closing or cancelling the window leaves the drawing unchanged.
