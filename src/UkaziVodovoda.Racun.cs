@@ -24,7 +24,7 @@ public static partial class UkaziVodovoda
         Element? VozliscePoTocki(Tc t) => vozl.FirstOrDefault(x => new Tc(x.X, x.Y).Do(t) <= Dopust);
         var vodi = elementi.Where(e => e.Vrsta == "VOD" && e.Tocke.Count >= 2).ToList();
         var graf = new Dictionary<string, List<(Element drugo, Element vod, double dolz)>>();
-        var krov = new Dictionary<string, double> { { od, 0 } };
+        var razdalje = new Dictionary<string, double> { { od, 0 } };
         foreach (var vod in vodi)
         {
             var v1 = VozliscePoTocki(vod.Tocke[0]);
@@ -42,15 +42,15 @@ public static partial class UkaziVodovoda
                 sez.Add((par.Item2, vod, dolz));
             }
         }
-        var visak = new Dictionary<string, Tuple<string, Element>>();
+        var predhodniki = new Dictionary<string, Tuple<string, Element>>();
         var obiskani = new HashSet<string>();
         while (true)
         {
-            // This is Dijkstra with a linear scan instead of a priority queue. krov holds the best
+            // This is Dijkstra with a linear scan instead of a priority queue. razdalje holds the best
             // known distance for every reached node, and the unvisited one with the lowest
             // distance is settled next. Each round is O(n log n), which is fine for drawing-sized
             // networks.
-            var kand = krov.Where(kv => !obiskani.Contains(kv.Key)).OrderBy(kv => kv.Value).ToList();
+            var kand = razdalje.Where(kv => !obiskani.Contains(kv.Key)).OrderBy(kv => kv.Value).ToList();
             if (kand.Count == 0) break;
             var u = kand[0].Key;
             // The search stops as soon as the target is the cheapest unvisited node, because its
@@ -60,39 +60,39 @@ public static partial class UkaziVodovoda
             if (!graf.TryGetValue(u, out var sosedi)) continue;
             foreach (var (v, vod, dolz) in sosedi)
             {
-                var novo = krov[u] + dolz;
-                if (!krov.TryGetValue(v.Rocaj, out var star) || novo < star)
+                var novo = razdalje[u] + dolz;
+                if (!razdalje.TryGetValue(v.Rocaj, out var star) || novo < star)
                 {
-                    krov[v.Rocaj] = novo;
-                    visak[v.Rocaj] = Tuple.Create(u, vod);
+                    razdalje[v.Rocaj] = novo;
+                    predhodniki[v.Rocaj] = Tuple.Create(u, vod);
                 }
             }
         }
         // Returns null when the target was never reached, or when start and end are the same node.
         // Callers treat null as "no path".
-        return krov.ContainsKey(@do) && od != @do ? visak : null;
+        return razdalje.ContainsKey(@do) && od != @do ? predhodniki : null;
     }
 
     /// <summary>Točke vseh cevi po najkrajši poti od vozlišča od do vozlišča do.</summary>
     private static List<Tc> PotProfila(List<Element> elementi, string od, string @do)
     {
         var pot = new List<Tc>();
-        var visak = NajkrajsaPot(elementi, od, @do);
-        if (visak == null) return pot;
+        var predhodniki = NajkrajsaPot(elementi, od, @do);
+        if (predhodniki == null) return pot;
         var cevi = new List<List<Tc>>();
         // tocke posameznih cevi izvlecemo od @do proti @od, nato obrnemo
-        var tr = @do;
+        var trenutno = @do;
         // Walks the predecessor chain back from @do to od. Every node on it, except od, has an
-        // entry in visak, because NajkrajsaPot returned non-null.
-        while (tr != od)
+        // entry in predhodniki, because NajkrajsaPot returned non-null.
+        while (trenutno != od)
         {
-            var (prd, vod) = visak[tr];
-            var vozl = elementi.First(e => e.Rocaj == tr);
+            var (prd, vod) = predhodniki[trenutno];
+            var vozl = elementi.First(e => e.Rocaj == trenutno);
             var tockeCevi = new List<Tc>(vod.Tocke);
             // orientiraj jih od prejšnjega vozlišča proti trenutnemu
             if (tockeCevi[0].Do(new Tc(vozl.X, vozl.Y)) <= Dopust) tockeCevi.Reverse();
             cevi.Add(tockeCevi);
-            tr = prd;
+            trenutno = prd;
         }
         cevi.Reverse();
         foreach (var c in cevi)
@@ -244,7 +244,7 @@ public static partial class UkaziVodovoda
         Pobrisi(db, new[] { SlojOznake });
         if (File.Exists(oznakeDxf))
             ukazi.Append("(zr:vstavi \"" + oznakeDxf.Replace("\\", "/") + "\") ");
-        var vse = 0;
+        var profilov = 0;
         if (o.Dobi("profili", out var profs))
             foreach (var p in profs.Elementi())
             {
@@ -258,13 +258,13 @@ public static partial class UkaziVodovoda
                 }
                 PobrisiProfil(db, p.NizPri("id"));
                 ukazi.Append("(zr:vstavi \"" + dxfProfila.Replace("\\", "/") + "\") ");
-                vse++;
+                profilov++;
             }
         // All inserts are sent as one batch of Lisp commands after the database edits above.
         if (ukazi.Length > 0) Lisp.Poslji(doc, ukazi.ToString());
         var potXlsx = o.NizPri("xlsx");
         return "Vodovod izracunan: " + napake + " napak, " + opozorila + " opozoril"
-            + (vse > 0 ? ", " + vse + " profilov" : "") + (shem > 0 ? ", " + shem + " montaznih shem" : "")
+            + (profilov > 0 ? ", " + profilov + " profilov" : "") + (shem > 0 ? ", " + shem + " montaznih shem" : "")
             + (potXlsx != "" ? "; preglednica " + potXlsx : "") + (o.NizPri("popis") != "" ? "; popis " + o.NizPri("popis") : "") + (o.NizPri("porocilo") != "" ? "; porocilo " + o.NizPri("porocilo") : "") + ".";
     }
 
