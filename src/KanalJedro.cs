@@ -319,7 +319,7 @@ namespace Galtalio
             // The comma is turned into a dot, so a thousands separator is not supported: "1,234.5"
             // fails to parse.
             return double.TryParse(s.Trim().Replace(',', '.'), NumberStyles.Float,
-                CultureInfo.InvariantCulture, out v) ? (double?)v : null;
+                CultureInfo.InvariantCulture, out v) ? v : null;
         }
 
         /// <summary>

@@ -252,7 +252,7 @@ namespace Galtalio
             double? d = KanalJedro.Stevilo(IzbiraDn.Text);
             // Both zero and negative values count as invalid. A valid value is rounded to whole
             // mm, so 299.6 becomes 300.
-            return d.HasValue && d.Value > 0 ? (int)Math.Round(d.Value) : (int?)null;
+            return d.HasValue && d.Value > 0 ? (int)Math.Round(d.Value) : null;
         }
 
         private void Naprej_Click(object sender, RoutedEventArgs e)

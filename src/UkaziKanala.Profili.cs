@@ -248,9 +248,9 @@ public static partial class UkaziKanala
                     X = Stevilo(Polje("X")) ?? 0.0, Y = Stevilo(Polje("Y")) ?? 0.0,
                     Mh = Stevilo(Polje("MH")) ?? 1000.0, Mv = Stevilo(Polje("MV")) ?? 100.0,
                     Pisava = Stevilo(Polje("PISAVA")) ?? 2.5, PisavaNaslova = Stevilo(Polje("PISAVA_N")) ?? 3.5,
-                    ZOd = Polje("Z_OD") == "" ? (double?)null : Stevilo(Polje("Z_OD")),
-                    PisavaKot = Polje("PISAVA_K") == "" ? (double?)null : Stevilo(Polje("PISAVA_K")),
-                    ZDo = Polje("Z_DO") == "" ? (double?)null : Stevilo(Polje("Z_DO")),
+                    ZOd = Polje("Z_OD") == "" ? null : Stevilo(Polje("Z_OD")),
+                    PisavaKot = Polje("PISAVA_K") == "" ? null : Stevilo(Polje("PISAVA_K")),
+                    ZDo = Polje("Z_DO") == "" ? null : Stevilo(Polje("Z_DO")),
                     Vrstice = Polje("VRSTICE") == "" ? null : Polje("VRSTICE").Split(new[] { ',', '-' }, StringSplitOptions.RemoveEmptyEntries).ToList()
                 });
             }

@@ -248,7 +248,7 @@ public static partial class UkaziKanala
         {
             foreach (ObjectId id in (BlockTableRecord)tr.GetObject(
                          SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
-                if ((long)id.Handle.Value > najvec) najvec = (long)id.Handle.Value;
+                if (id.Handle.Value > najvec) najvec = id.Handle.Value;
             tr.Commit();
         }
         return najvec;

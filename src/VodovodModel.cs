@@ -146,7 +146,7 @@ namespace Galtalio
         /// <summary>Razpoložljivi premeri za material in razred.</summary>
         public static IList<int> Premeri(string material, string razred) =>
             material == "PE" ? (razred == "SDR17" ? PremeriSdr17 : PremeriPe) :
-            material == "NL" ? (IList<int>)PremeriNl : Array.Empty<int>();
+            material == "NL" ? PremeriNl : Array.Empty<int>();
 
         public static string OznakaCevi(PostavkaVodovoda o)
         {
