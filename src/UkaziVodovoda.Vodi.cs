@@ -197,8 +197,7 @@ namespace Galtalio
         {
             Editor ed = doc.Editor;
             Database db = doc.Database;
-            PromptEntityOptions opt = new PromptEntityOptions("\nVod, ki ga locis (klikni blizu vozlisca): ");
-            PromptEntityResult pr = ed.GetEntity(opt);
+            PromptEntityResult pr = ed.GetEntity(new PromptEntityOptions("\nVod, ki ga locis (klikni blizu vozlisca): "));
             if (pr.Status != PromptStatus.OK)
                 return "";
 
