@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
-using DbApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Galtalio
 {
@@ -31,7 +31,7 @@ namespace Galtalio
         static void Novi(string vir)
         {
             if (!Prijava.Zahtevaj()) return;
-            Document dok = DbApplication.DocumentManager.MdiActiveDocument;
+            Document dok = AcadApp.DocumentManager.MdiActiveDocument;
             if (dok == null) return;
             Editor ed = dok.Editor;
             string mod = vir == VirKanal ? "kanal" : "vodovod";
@@ -181,7 +181,7 @@ namespace Galtalio
 
         static void Narisi(Database db, string vir, Point2d a, Point2d b, System.Collections.Generic.Dictionary<string, string> p)
         {
-            Document dok = DbApplication.DocumentManager.MdiActiveDocument;
+            Document dok = AcadApp.DocumentManager.MdiActiveDocument;
             string layer = vir == VirKanal ? "ZR-KAN-PRIKLJUCKI" : "ZR-VOD-PRIKLJUCKI";
             using (dok.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction())
@@ -282,7 +282,7 @@ namespace Galtalio
             // Lookup is by entity handle text; ToDictionary throws if two connections share a
             // handle string, which the database does not allow.
             var map = Preberi(db, vir).ToDictionary(e => e.Rocaj, StringComparer.OrdinalIgnoreCase);
-            using (DbApplication.DocumentManager.MdiActiveDocument.LockDocument())
+            using (AcadApp.DocumentManager.MdiActiveDocument.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 foreach (Jv r in tab.Elementi())
