@@ -160,7 +160,7 @@ namespace Galtalio {
         /// </summary>
         private static System.Collections.Generic.List<Tc> PotVeje(System.Collections.Generic.List<Element> elementi, string odRocaj) {
             var jaski = elementi.Where(e => e.Vrsta == "JASEK").ToList();
-            var q = jaski.Select(j => new Tc(j.X, j.Y)).ToList();
+            var polozaji = jaski.Select(j => new Tc(j.X, j.Y)).ToList();
             var odseki = elementi.Where(e => e.Vrsta == "ODSEK" && e.Tocke.Count >= 2).ToList();
             var rezultat = new System.Collections.Generic.List<Tc>();
             var zacetek = jaski.FirstOrDefault(j => string.Equals(j.Rocaj, odRocaj, System.StringComparison.OrdinalIgnoreCase));
@@ -175,9 +175,9 @@ namespace Galtalio {
                 foreach (var p in start.Tocke.Select(Vtc)) {
                     if (rezultat.Count == 0 || rezultat[rezultat.Count - 1].Do(p) > 1e-6) rezultat.Add(p);
                 }
-                int k = KanalJedro.NajblizjiJasek(q, Vtc(start.Tocke[start.Tocke.Count - 1]), KanalJedro.DopustPovezave);
+                int k = KanalJedro.NajblizjiJasek(polozaji, Vtc(start.Tocke[start.Tocke.Count - 1]), KanalJedro.DopustPovezave);
                 if (k < 0) break;
-                cur = q[k];
+                cur = polozaji[k];
             }
             return rezultat;
         }
