@@ -215,11 +215,11 @@ namespace Galtalio
                         break;
                     case DejanjeKanala.Odstrani:
                         if (izbranJasek == null) break;
-                        string odstaranjen = OdstraniJasek(ed, db, els, izbranJasek);
+                        string odstranjen = OdstraniJasek(ed, db, els, izbranJasek);
                         // Renumbering runs only when the removal returned a non-empty message,
                         // which is taken as a sign that something was removed.
-                        if (!string.IsNullOrEmpty(odstaranjen)) Prestevilci(db, null);
-                        opozorilo = PoGeometriji(doc, odstaranjen);
+                        if (!string.IsNullOrEmpty(odstranjen)) Prestevilci(db, null);
+                        opozorilo = PoGeometriji(doc, odstranjen);
                         izbrani = new List<string>();
                         break;
                     case DejanjeKanala.Obrni:
