@@ -52,10 +52,8 @@ public partial class KanalUrediOkno : Window
     private bool _polnimo;
     private bool _zapiram;
     private CheckBox _kljukicaFiksna;
-    private bool _zacFiksna;
     private string _kanalPregled;
     private CheckBox _kljukicaLom;
-    private bool _zacLom;
     private WrapPanel _panelMaterial;
     private string _zacMaterial = "";
     private WrapPanel _panelRazred;
@@ -84,10 +82,13 @@ public partial class KanalUrediOkno : Window
         public CheckBox Polje;
         public string Kljuc;
         public string Vrednost;
-        public bool Zacetna;
-        public bool Mesano;
         public List<PostavkaKanala> Cilj;
     }
+
+    // A decided checkbox differs when at least one target does not match it, so turning an
+    // undecided box either way writes to all targets.
+    private static bool Drugacna(CheckBox polje, IEnumerable<PostavkaKanala> cilji, string kljuc, string vrednost) =>
+        polje != null && polje.IsChecked != null && cilji.Any(p => (p.Vrednost(kljuc) == vrednost) != (polje.IsChecked == true));
 
     /// <summary>Vnosna polja ploskev: vrsta, površina in ψ. ψ naj bo prazen, kadar velja privzetek za vrsto,
     /// da se sprememba privzetka v nastavitvah vidi povsod (vpisana vrednost bi vedno zmagala).</summary>
@@ -873,9 +874,7 @@ public partial class KanalUrediOkno : Window
         bool nekateri = cilji.Any(x => x.Vrednost(kljuc) == vrednost);
         var c = new CheckBox { Content = besedilo, ToolTip = pomoc, IsThreeState = false, IsChecked = vsi ? true : nekateri ? (bool?)null : false, Margin = new Thickness(0, 6, 0, 0) };
         c.SetResourceReference(StyleProperty, "Kljukica");
-        // The starting state is true only when all targets hold the value, so turning an undecided
-        // box off clears the value on all of them.
-        _kljukice.Add(new KljukicaObrazca { Polje = c, Kljuc = kljuc, Vrednost = vrednost, Zacetna = vsi, Mesano = !vsi && nekateri, Cilj = cilj });
+        _kljukice.Add(new KljukicaObrazca { Polje = c, Kljuc = kljuc, Vrednost = vrednost, Cilj = cilj });
         return c;
     }
 
@@ -884,13 +883,13 @@ public partial class KanalUrediOkno : Window
     {
         // The bend checkbox follows the same three-state rule. It shows undecided for a mixed
         // selection.
-        _zacLom = _izbrane.All(x => x.Vrednost("NI_JASEK") == "1");
-        bool mesano = !_zacLom && _izbrane.Any(x => x.Vrednost("NI_JASEK") == "1");
+        bool zacLom = _izbrane.All(x => x.Vrednost("NI_JASEK") == "1");
+        bool mesano = !zacLom && _izbrane.Any(x => x.Vrednost("NI_JASEK") == "1");
         _kljukicaLom = new CheckBox
         {
             Content = "Ni jašek (samo lom cevi)",
             ToolTip = "Točka ostane, a se nariše le kot lom cevi - brez jaška in brez oznake v situaciji; številčenje jaškov jo preskoči, cev gre v profilu zvezno skozi.",
-            IsChecked = mesano ? (bool?)null : _zacLom,
+            IsChecked = mesano ? (bool?)null : zacLom,
             IsThreeState = false,
             Margin = new Thickness(0, 6, 0, 0),
         };
@@ -901,13 +900,13 @@ public partial class KanalUrediOkno : Window
     /// <summary>Dana kota dna se ne spreminja - niti z Minimalnimi nakloni. Brez kljukice je vpisana kota le ročni vhodni podatek, ki jo Minimalni nakloni pobrišejo kakor katero koli drugo ročno polje.</summary>
     private CheckBox KljukicaFiksna()
     {
-        _zacFiksna = _izbrane.All(x => x.Vrednost("KD_FIKSNA") == "1");
-        bool mesano = !_zacFiksna && _izbrane.Any(x => x.Vrednost("KD_FIKSNA") == "1");
+        bool zacFiksna = _izbrane.All(x => x.Vrednost("KD_FIKSNA") == "1");
+        bool mesano = !zacFiksna && _izbrane.Any(x => x.Vrednost("KD_FIKSNA") == "1");
         _kljukicaFiksna = new CheckBox
         {
             Content = "Fiksna kota dna (obstoječi jašek, priključek)",
             ToolTip = "Kota dna je dana in je izračun ne spreminja; Minimalni nakloni jo ohranijo. Brez kljukice je vpisana kota ročna in jo Minimalni nakloni pobrišejo.",
-            IsChecked = mesano ? (bool?)null : _zacFiksna,
+            IsChecked = mesano ? (bool?)null : zacFiksna,
             IsThreeState = false,
             Margin = new Thickness(0, 6, 0, 0),
         };
@@ -1424,26 +1423,20 @@ public partial class KanalUrediOkno : Window
         {
             // An undecided checkbox (mixed selection) is skipped, so each item keeps its own
             // value.
-            if (kljukica.Polje.IsChecked == null) continue;
-            bool vrednost = kljukica.Polje.IsChecked == true;
-            if (vrednost != kljukica.Zacetna || kljukica.Mesano)
+            if (Drugacna(kljukica.Polje, kljukica.Cilj ?? _izbrane, kljukica.Kljuc, kljukica.Vrednost))
             {
                 // A checked box writes its value. An unchecked box writes "", which clears the
                 // key.
-                foreach (var p in kljukica.Cilj ?? _izbrane) p.Nastavi(kljukica.Kljuc, vrednost ? kljukica.Vrednost : "");
-                kljukica.Zacetna = vrednost;
-                kljukica.Mesano = false;
+                foreach (var p in kljukica.Cilj ?? _izbrane) p.Nastavi(kljukica.Kljuc, kljukica.Polje.IsChecked == true ? kljukica.Vrednost : "");
             }
         }
-        if (_kljukicaLom != null && _kljukicaLom.IsChecked != null && _izbrane.Any(p => (p.Vrednost("NI_JASEK") == "1") != (_kljukicaLom.IsChecked == true)))
+        if (Drugacna(_kljukicaLom, _izbrane, "NI_JASEK", "1"))
         {
             foreach (var p in _izbrane) p.Nastavi("NI_JASEK", (_kljukicaLom.IsChecked == true) ? "1" : "");
-            _zacLom = _kljukicaLom.IsChecked == true;
         }
-        if (_kljukicaFiksna != null && _kljukicaFiksna.IsChecked != null && _izbrane.Any(p => (p.Vrednost("KD_FIKSNA") == "1") != (_kljukicaFiksna.IsChecked == true)))
+        if (Drugacna(_kljukicaFiksna, _izbrane, "KD_FIKSNA", "1"))
         {
             foreach (var p in _izbrane) p.Nastavi("KD_FIKSNA", (_kljukicaFiksna.IsChecked == true) ? "1" : "");
-            _zacFiksna = _kljukicaFiksna.IsChecked == true;
         }
         if (_panelPloskev != null)
         {
@@ -1571,9 +1564,9 @@ public partial class KanalUrediOkno : Window
                               || (_panelMaterial != null && ((IzbranMaterial != "" && IzbranMaterial != _zacMaterial)
                                   || (IzbranRazred != "" && IzbranRazred != _zacRazred)
                                   || ((_izbiraDn.Text ?? "").Trim() != "" && (_izbiraDn.Text ?? "").Trim() != _zacDn)))
-                              || _kljukice.Any(k => k.Polje.IsChecked != null && ((k.Polje.IsChecked == true) != k.Zacetna || k.Mesano))
-                              || (_kljukicaLom != null && _kljukicaLom.IsChecked != null && _izbrane.Any(p => (p.Vrednost("NI_JASEK") == "1") != (_kljukicaLom.IsChecked == true)))
-                              || (_kljukicaFiksna != null && _kljukicaFiksna.IsChecked != null && _izbrane.Any(p => (p.Vrednost("KD_FIKSNA") == "1") != (_kljukicaFiksna.IsChecked == true)))
+                              || _kljukice.Any(k => Drugacna(k.Polje, k.Cilj ?? _izbrane, k.Kljuc, k.Vrednost))
+                              || Drugacna(_kljukicaLom, _izbrane, "NI_JASEK", "1")
+                              || Drugacna(_kljukicaFiksna, _izbrane, "KD_FIKSNA", "1")
                               || (_panelPloskev != null && Ploskev.Zapisi(PloskveIzVrstic(out _) ?? new List<Ploskev>()) != _zacPloskve);
         if (!spremenjeno) return;
         var odgovor = MessageBox.Show(this, "Shranim spremembe podatkov kanala v risbo?", "GALTALIO", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
