@@ -240,9 +240,10 @@ namespace Galtalio
             if (mh <= 0) return null;
             int mv = Celo(ed, "\nNavpicno merilo 1:", 100);
             if (mv <= 0) return null;
-            // The new profile is named VP plus one more than the number of profiles in the
-            // drawing.
-            int naslednji = ProfiliVRisbi(db).Count + 1;
+            // The new profile is named VP plus one more than the highest VP number in the drawing,
+            // so it never takes the label of a profile that is still there.
+            int naslednji = ProfiliVRisbi(db).Select(p => p.Oznaka.StartsWith("VP", StringComparison.Ordinal)
+                && int.TryParse(p.Oznaka.Substring(2), out int st) ? st : 0).DefaultIfEmpty(0).Max() + 1;
             var pr = new ProfilKanala
             {
                 Oznaka = "VP" + naslednji,

@@ -193,6 +193,20 @@ namespace GaltalioPalette.Tests
             var pr = Prvi(Preberi(), "profili");
             Assert.Equal("VP1 1000 200", pr.NizPri("id") + " " + Stev(pr, "merilo_h") + " " + Stev(pr, "merilo_v"));
             Assert.Equal((string)Polje(Vozlisce(db, "V3"), "Rocaj"), pr.NizPri("do"));
+
+            // VP1 je izbrisan, VP2 ostane: nov profil je VP3, ne se en VP2.
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var mt = new DBPoint(new Point3d(0, -50, 0));
+                ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(mt);
+                tr.AddNewlyCreatedDBObject(mt, true);
+                mt.XData = (ResultBuffer)K("XData", new Dictionary<string, string> { ["VRSTA"] = "PROFIL", ["PROFIL"] = "VP2" });
+                tr.Commit();
+            }
+            Vnos("0,-50\n\n\n");
+            Racun(() => K("ProfilMed", Doc, Seznam(Vozlisce(db, "V1"), Vozlisce(db, "V3"))));
+            Preberi().Dobi("profili", out var profili);
+            Assert.Equal("VP2 VP3", string.Join(" ", profili.Elementi().Select(p => p.NizPri("id"))));
         }
 
         static string Stev(Jv o, string k) => o.Dobi(k, out var v) ? v.Stevilo().ToString() : "";
