@@ -195,14 +195,7 @@ namespace GaltalioPalette.Tests
             Assert.Equal((string)Polje(Vozlisce(db, "V3"), "Rocaj"), pr.NizPri("do"));
 
             // VP1 je izbrisan, VP2 ostane: nov profil je VP3, ne se en VP2.
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var mt = new DBPoint(new Point3d(0, -50, 0));
-                ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(mt);
-                tr.AddNewlyCreatedDBObject(mt, true);
-                mt.XData = (ResultBuffer)K("XData", new Dictionary<string, string> { ["VRSTA"] = "PROFIL", ["PROFIL"] = "VP2" });
-                tr.Commit();
-            }
+            OznacevalnaTocka(db, new Dictionary<string, string> { ["VRSTA"] = "PROFIL", ["PROFIL"] = "VP2" });
             Vnos("0,-50\n\n\n");
             Racun(() => K("ProfilMed", Doc, Seznam(Vozlisce(db, "V1"), Vozlisce(db, "V3"))));
             Preberi().Dobi("profili", out var profili);
@@ -210,6 +203,19 @@ namespace GaltalioPalette.Tests
         }
 
         static string Stev(Jv o, string k) => o.Dobi(k, out var v) ? v.Stevilo().ToString() : "";
+
+        /// <summary>Oznacevalna tocka profila, kot jo vstavi DXF orodja.</summary>
+        static void OznacevalnaTocka(Database db, Dictionary<string, string> p)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var mt = new DBPoint(new Point3d(0, -50, 0));
+                ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(mt);
+                tr.AddNewlyCreatedDBObject(mt, true);
+                mt.XData = (ResultBuffer)K("XData", p);
+                tr.Commit();
+            }
+        }
 
         [Fact]
         public void ProfiliUredi_ZapisInTemenaNaGlobino()
@@ -219,16 +225,8 @@ namespace GaltalioPalette.Tests
             var (v1, v2, v3) = (Vozlisce(db, "V1"), Vozlisce(db, "V2"), Vozlisce(db, "V3"));
             P(v1)["KT"] = "300"; P(v2)["KT_IZR"] = "299.5"; P(v2)["P_IZR"] = "4.2";
             K("Zapisi", db, Seznam(v1, v2));
-            // Oznacevalna tocka profila, kot jo vstavi DXF orodja.
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var mt = new DBPoint(new Point3d(0, -50, 0));
-                ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(mt);
-                tr.AddNewlyCreatedDBObject(mt, true);
-                mt.XData = (ResultBuffer)K("XData", new Dictionary<string, string>
-                    { ["VRSTA"] = "PROFIL", ["PROFIL"] = "VP1", ["OD"] = (string)Polje(v1, "Rocaj"), ["DO"] = (string)Polje(v3, "Rocaj"), ["MH"] = "500" });
-                tr.Commit();
-            }
+            OznacevalnaTocka(db, new Dictionary<string, string>
+                { ["VRSTA"] = "PROFIL", ["PROFIL"] = "VP1", ["OD"] = (string)Polje(v1, "Rocaj"), ["DO"] = (string)Polje(v3, "Rocaj"), ["MH"] = "500" });
 
             var pr = Assert.Single((List<ProfilKanala>)K("ProfiliVRisbi", db));
             Assert.Equal(("VP1", 500.0, 100.0, (List<string>)null), (pr.Oznaka, pr.Mh, pr.Mv, pr.Vrstice));
