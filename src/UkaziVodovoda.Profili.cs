@@ -242,11 +242,9 @@ namespace Galtalio
             if (mv <= 0) return null;
             // The new profile is named VP plus one more than the highest VP number in the drawing,
             // so it never takes the label of a profile that is still there.
-            int naslednji = ProfiliVRisbi(db).Select(p => p.Oznaka.StartsWith("VP", StringComparison.Ordinal)
-                && int.TryParse(p.Oznaka.Substring(2), out int st) ? st : 0).DefaultIfEmpty(0).Max() + 1;
             var pr = new ProfilKanala
             {
-                Oznaka = "VP" + naslednji,
+                Oznaka = KanalJedro.NovoIme(ProfiliVRisbi(db).Select(p => p.Oznaka), "VP"),
                 Od = od.Rocaj, Do = koncno.Rocaj,
                 X = izh.X, Y = izh.Y, Mh = mh, Mv = mv,
                 Vrste = VodovodJedro.VrsticeProfila,
